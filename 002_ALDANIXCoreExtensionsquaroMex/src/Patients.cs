@@ -1,0 +1,79 @@
+using ALDANIX.Business;
+using ALDANIX.Business.EventArgs;
+using ALDANIX.Business.Interfaces;
+using ALDANIX.Business.Settings;
+using ALDANIX.Repository.quaroMex;
+using Microsoft.Extensions.DependencyInjection;
+using System;
+
+namespace ALDANIX.CoreExtensions.quaroMex
+{
+    /// <summary>
+    /// Stamps the creator on new patients and rewrites DateOfBirth as a UTC MM/dd/yyyy string on
+    /// both add and update.
+    /// </summary>
+    public class Patients : IGenericExtensionService
+    {
+        GenericRepository<PatientInfo> Repo;
+
+        IServiceProvider Services { get; set; }
+        EntityManager Entities { get; set; }
+        CoreSettings Settings { get; set; }
+
+        public void Setup(CoreSettings settings, IServiceProvider services)
+        {
+            Settings = settings;
+            Services = services;
+        }
+        public void Start()
+        {
+            Entities = Services.GetRequiredService<EntityManager>();
+            Repo = Services.GetRequiredService<GenericRepository<PatientInfo>>();
+
+            Repo.BeforeAdd += Repo_BeforeAdd;
+            Repo.BeforeUpdate += Repo_BeforeUpdate;
+        }       
+
+        private void Repo_BeforeAdd(object sender, EntityEventArg e)
+        {
+            try
+            {
+                UserInfo user = SessionManager.CurrentUser;
+                PatientInfo item = e.Item as PatientInfo;
+                
+                // The string is parsed with the current culture and converted from local time, so
+                // a midnight date can move a day. For example, "1980-03-05" read at UTC+2 becomes
+                // "03/04/1980".
+                if (!string.IsNullOrEmpty(item.DateOfBirth))
+                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth).ToUniversalTime().ToString("MM/dd/yyyy");
+
+                // This runs after the date rewrite, so a date that fails to parse also skips the
+                // creator stamp.
+                item.CreatedByKey = user.Key;
+                item.CreatedByName = user.UserName;
+            }
+            catch
+            {
+
+            }
+        }
+
+        /// <summary>
+        /// An update only normalises the date; the creator fields keep their stored values.
+        /// </summary>
+        private void Repo_BeforeUpdate(object sender, EntityEventArg e)
+        {
+            try
+            {
+                PatientInfo item = e.Item as PatientInfo;
+
+                if (!string.IsNullOrEmpty(item.DateOfBirth))
+                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth).ToUniversalTime().ToString("MM/dd/yyyy");
+            }
+            catch
+            {
+
+            }
+        }
+    }
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Hangfire;
+using ALDANIX.Business;
+using ALDANIX.Business.Enums;
+using ALDANIX.Business.Helpers;
+using ALDANIX.Business.Hubs;
+using ALDANIX.Business.Helpers.iConnect;
+using ALDANIX.Business.Interfaces;
+using ALDANIX.Business.Report;
+using ALDANIX.Business.Request;
+using ALDANIX.Business.Responses;
+using ALDANIX.Business.ViewModels;
+using MediatR;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using ALDANIX.Repository.quaroMex;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Serilog;
+using Swashbuckle.AspNetCore.Swagger;
+using ALDANIX.Business.Domains.iConnect;
+using ALDANIX.Business.Settings;
+
+namespace LabWebPortalCore.Controllers
+{
+    [Route("[controller]")]
+    public partial class ExternalCommunicationsController : Controller
+    {
+
+        public ExternalCommunicationsController(IServiceProvider services, CoreSettings settings)
+        {
+
+            Journal = services.GetRequiredService<Journalizer>();
+
+            Users = services.GetRequiredService<IUserRepository>();
+
+            _settings = settings;
+        }
+
+
+        public class ExternalCommunicationRequestInfo
+        {
+        }
+
+
+
+        [HttpPut("LORBEREXSchedulePickup")]
+        public IActionResult LORBEREXSchedulePickup([FromBody]Dictionary<string, string> parameters)
+        {
+            // A missing key and a null value are checked separately because indexing a Dictionary
+            // with an absent key throws instead of returning null; both cases answer 404 with the
+            // same message.
+            if (!parameters.ContainsKey("cnpj"))
+            {
+                return NotFound("There was no CNPJ number found!");
+            }
+
+            string cnpj = parameters["cnpj"];
+            if (cnpj == null)
+            {
+                return NotFound("There was no CNPJ number found!");
+            }
+
+
+            var request = this.Request.HttpContext.Request;
+            string baseUrl = request.Scheme + "://" + request.Host + request.PathBase;
+
+
+            // This fixed address replaces the one built from the request just above, so the return
+            // address never depends on the incoming host.
+            baseUrl = "https://sandbox-web.portal.example/lab-br";
+
+            // Set the information for validation by Brudam
+            Response.Cookies.Append("Tracy", cnpj,
+                new CookieOptions { HttpOnly = false, Secure = false }
+            );
+
+            // The return address travels both in this cookie and in the query string below, so
+            // either channel carries it.
+            Response.Cookies.Append("RedirectTo", baseUrl,
+                new CookieOptions { HttpOnly = false, Secure = false }
+            );
+
+            // Both values are escaped with Uri.EscapeDataString so a "&" or "=" in the number or
+            // the return address cannot split the query string, e.g. "a&b" becomes "a%26b".
+            var RedirectURL = $@"https://pickup-test.courier.example/portal/auth.php?tracy={Uri.EscapeDataString(cnpj)}&RedirectTo={Uri.EscapeDataString(baseUrl)}";
+
+            RedirectResponse response = new RedirectResponse()
+            {
+                RedirectURL = RedirectURL,
+                AddTab = false
+            };
+
+            // The permanent flag yields a 301, which clients may cache and then skip this endpoint
+            // on repeat calls.
+            return new RedirectResult(RedirectURL, true);
+        }
+
+        private bool ValidateUserLogin(string userName, string password)
+        {
+            LoginResponse response = Users.Login(userName, password);
+            return response.Result == LoginResult.Success;
+        }
+
+        [HttpPost("Login")]
+        public IActionResult Login([FromBody]LoginRequest request)
+        {
+            // The request body is passed as route values, so its properties end up in the
+            // redirect's query string.
+            return RedirectToAction("Login", "Login", request);
+        }
+
+        [HttpPost("UpdateUser/UserName")]
+        public IActionResult UpdateUser(string userName, [FromBody] JObject info)
+        {
+            return new OkResult();
+        }
+
+        [HttpPost("RemoveUser/UserName")]
+        public IActionResult RemoveUser(string userName)
+        {
+            return new OkResult();
+        }
+
+        [HttpPost("AddRoleOnUser/UserName/RoleName")]
+        public IActionResult AddRoleOnUser(string userName, string roleName)
+        {
+            return new OkResult();
+        }
+
+        [HttpPost("DeleteRoleOnUser/UserName/RoleName")]
+        public IActionResult DeleteRoleOnUser(string userName, string roleName)
+        {
+            return new OkResult();
+        }
+
+    }
+}

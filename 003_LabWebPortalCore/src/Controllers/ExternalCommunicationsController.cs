@@ -1,0 +1,153 @@
+using ALDANIX.Business.Interfaces;
+using ALDANIX.Business.Request;
+using ALDANIX.Business.Responses;
+using ALDANIX.Business.Settings;
+using ALDANIX.Repository.quaroMex;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+
+namespace LabWebPortalCore.Controllers
+{
+    /// <summary>
+    /// This class is the controller of the external communications
+    /// </summary>
+    [Route("[controller]")]
+    public class ExternalCommunicationsController : Controller
+    {
+        private Journalizer Journal { get; }
+        private IUserRepository Users { get; }
+        private readonly CoreSettings _settings;
+
+        public ExternalCommunicationsController(IServiceProvider services, CoreSettings settings)
+        {
+            Journal = services.GetRequiredService<Journalizer>();
+            Users = services.GetRequiredService<IUserRepository>();
+            _settings = settings;
+        }
+
+        /// <summary>
+        /// This method will receive the CNPJ from LORBEREX Brazil and redirect the user to the portal authentication page
+        /// </summary>
+        /// <param name="parameters">Parameters stored inside of a dictionary</param>
+        /// <returns>Permanent redirect to the authentication page</returns>
+        [HttpPut("LORBEREXSchedulePickup")]
+        public IActionResult LORBEREXSchedulePickup([FromBody] Dictionary<string, string> parameters)
+        {
+            if (!ModelState.IsValid) { ModelState.Clear(); }
+
+            if (!parameters.ContainsKey("cnpj"))
+            {
+                return NotFound("There was no CNPJ number found!");
+            }
+
+            string tracy = parameters["cnpj"];
+            if (tracy == null)
+            {
+                return NotFound("There was no CNPJ number found!");
+            }
+
+            string locationPath = "https://sandbox-web.portal.example/lorberex-br";
+
+            this.Response.Cookies.Append("Tracy", tracy, new CookieOptions { HttpOnly = false, Secure = false });
+
+            this.Response.Cookies.Append("RedirectTo", locationPath, new CookieOptions { HttpOnly = false, Secure = false });
+
+            string newLocation = "https://pickup-auth.example/portal/auth.php?tracy=" + Uri.EscapeDataString(tracy) + "&RedirectTo=" + locationPath;
+
+            return new RedirectResult(newLocation, permanent: true);
+        }
+        /// <summary>
+        /// This method will simply validate if the user login is correct
+        /// </summary>
+        /// <param name="userName">User name to be validated</param>
+        /// <param name="password">Password to be validated</param>
+        /// <returns>True if the login is correct, false if the login information is not correct</returns>
+        private bool ValidateUserLogin(string userName, string password)
+        {
+            LoginResponse info = Users.Login(userName, password);
+            return info.Result.Equals(ALDANIX.Business.Enums.LoginResult.Success);
+        }
+        /// <summary>
+        /// This method will receive a request to perform the authentication in the portal, this method will simply redirecto to the default login page
+        /// </summary>
+        /// <param name="request">Information to perform the authentication</param>
+        /// <returns>Login page of the application</returns>
+        [HttpPost("Login")]
+        public IActionResult Login([FromBody] LoginRequest request)
+        {
+            if (!ModelState.IsValid) { ModelState.Clear(); }
+
+            return RedirectToAction("Login", "Login", request);
+        }
+        /// <summary>
+        /// This method will receive a external request to update an existing user
+        /// </summary>
+        /// <param name="userName">Username to be updated</param>
+        /// <param name="info">Information to be applied on the existing user</param>
+        /// <returns>The action result</returns>
+        [HttpPost("UpdateUser/UserName")]
+        public IActionResult UpdateUser(string userName, [FromBody] JObject info)
+        {
+            if (!ModelState.IsValid) { ModelState.Clear(); }
+
+            return new OkResult();
+        }
+        /// <summary>
+        /// This method will be called to delete an existing user by username
+        /// </summary>
+        /// <param name="userName">Username of the user to be deleted</param>
+        /// <returns>The action result</returns>
+        [HttpPost("RemoveUser/UserName")]
+        public IActionResult RemoveUser(string userName)
+        {
+            if (!ModelState.IsValid) { ModelState.Clear(); }
+
+            return new OkResult();
+        }
+        /// <summary>
+        /// This method will add a new role in an existing user
+        /// </summary>
+        /// <param name="userName">Username of the user to adopt the new role</param>
+        /// <param name="roleName">Name of the role to be added</param>
+        /// <returns>The action result object</returns>
+        [HttpPost("AddRoleOnUser/UserName/RoleName")]
+        public IActionResult AddRoleOnUser(string userName, string roleName)
+        {
+            if (!ModelState.IsValid) { ModelState.Clear(); }
+
+            return new OkResult();
+        }
+        /// <summary>
+        /// This method will receive a request to remove a role from an existing user
+        /// </summary>
+        /// <param name="userName">Name of the user to have his role removed</param>
+        /// <param name="roleName">Name of the role to be removed</param>
+        /// <returns>The action result object</returns>
+        [HttpPost("DeleteRoleOnUser/UserName/RoleName")]
+        public IActionResult DeleteRoleOnUser(string userName, string roleName)
+        {
+            if (!ModelState.IsValid) { ModelState.Clear(); }
+
+            return new OkResult();
+        }
+        public class ExternalCommunicationRequestInfo
+        {
+            public string UserName { get; set; }
+
+            public string Password { get; set; }
+
+            public string Action { get; set; }
+
+            public string JsonData { get; set; }
+
+            public string EmailResponseTo { get; set; }
+        }
+    }
+}
