@@ -1,6 +1,5 @@
 using Hangfire;
 using ALDANIX.Business;
-using ALDANIX.Business.Constants;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.Enums;

@@ -1,7 +1,6 @@
 using Hangfire;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
-using ALDANIX.Business.Extensions;
 using ALDANIX.Business.Request;
 using ALDANIX.Business.Settings;
 using ALDANIX.Repository.quaroMex.Extensions;

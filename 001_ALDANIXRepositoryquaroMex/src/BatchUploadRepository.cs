@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Web;
 using ALDANIX.Business;
 using ALDANIX.Business.DataRequest;
-using ALDANIX.Business.Dtos;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Notifications;

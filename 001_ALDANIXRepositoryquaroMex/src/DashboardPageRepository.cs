@@ -2,9 +2,7 @@ using ALDANIX.Business;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Dashboard;
 using ALDANIX.Business.Entity;
-using ALDANIX.Business.QueryEngine;
 using ALDANIX.Business.SupportClasses;
-using ALDANIX.Business.Utilities;
 using ALDANIX.Repository.quaroMex.Tier0;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -15,7 +13,7 @@ using System.Dynamic;
 using System.Linq;
 using System.Linq.Expressions;
 using ALDANIX.Business.Settings;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 
 namespace ALDANIX.Repository.quaroMex
 {

@@ -6,7 +6,6 @@ using ALDANIX.Business.SupportClasses;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Repository.quaroMex.Tier0;
-using ALDANIX.Business.Utilities;
 using ALDANIX.Business.Settings;
 using ALDANIX.Business;
 using Microsoft.Extensions.DependencyInjection;

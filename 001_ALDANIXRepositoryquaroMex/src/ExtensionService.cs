@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ALDANIX.Business;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.Request;
 using ALDANIX.Business.Settings;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ALDANIX.Business;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.SupportClasses;

@@ -4,8 +4,6 @@ namespace ALDANIX.Repository.quaroMex
 {
     using System;
     using System.Threading.Tasks;
-    using Lifti;
-    using Lifti.Querying;
     using System.Linq;
     using System.Collections.Generic;
 

@@ -1,5 +1,5 @@
 using ALDANIX.Business;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 using ALDANIX.Business.Translation;
 using System;
 using System.IO;

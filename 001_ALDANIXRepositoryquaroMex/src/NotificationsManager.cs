@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 using ALDANIX.Business.DataRequest;
 
 namespace ALDANIX.Repository.quaroMex

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Text.RegularExpressions;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 
 namespace ALDANIX.Repository.quaroMex
 {

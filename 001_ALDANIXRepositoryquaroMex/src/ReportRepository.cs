@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Amazon;
 using Amazon.S3;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 
 using ALDANIX.Repository.quaroMex.Exceptions;
 using ALDANIX.Repository.quaroMex.Extensions;

@@ -1,11 +1,9 @@
 using ALDANIX.Business;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.EventArgs;
-using ALDANIX.Business.Identity.Requests;
-using ALDANIX.Business.Interfaces.Batches;
 using ALDANIX.Business.Notifications;
 using ALDANIX.Business.Request;
 using ALDANIX.Business.Settings;

@@ -1,7 +1,7 @@
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.Request;
 using ALDANIX.Business.Settings;
-using Lifti;
+using ALDANIX.Business;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,6 +1,5 @@
 using Hangfire.Logging;
 using ALDANIX.Business;
-using ALDANIX.Business.Admin;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.Enums;

@@ -1,7 +1,7 @@
 using ALDANIX.Business;
 using ALDANIX.Business.EventArgs;
 using ALDANIX.Business.Helpers;
-using ALDANIX.Business.Helpers.TK5Cryptography;
+using ALDANIX.Business.Encryption;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Request;
 using ALDANIX.Business.Settings;

@@ -11,7 +11,6 @@ using ALDANIX.Business.Responses;
 using ALDANIX.Business.Settings;
 using ALDANIX.Business.Encryption;
 using ALDANIX.Business.DataRequest;
-using ALDANIX.Business.Exceptions;
 using System.Collections.Concurrent;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,6 +1,5 @@
 using Hangfire;
 using ALDANIX.Business;
-using ALDANIX.Business.Admin;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.Helpers;
 using ALDANIX.Business.Interfaces;

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;
 using System.Threading;
 using System.Threading.Tasks;
-using ALDANIX.Business.Data.MainDB.Repository;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Settings;
 

@@ -5,13 +5,9 @@ using Hangfire;
 using ALDANIX.Business;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.Helpers;
-using ALDANIX.Business.Hubs;
-using ALDANIX.Business.Helpers.iConnect;
 using ALDANIX.Business.Interfaces;
-using ALDANIX.Business.Report;
 using ALDANIX.Business.Request;
 using ALDANIX.Business.Responses;
-using ALDANIX.Business.ViewModels;
 using MediatR;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -21,7 +17,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using Swashbuckle.AspNetCore.Swagger;
-using ALDANIX.Business.Domains.iConnect;
 using ALDANIX.Business.Settings;
 
 namespace LabWebPortalCore.Controllers

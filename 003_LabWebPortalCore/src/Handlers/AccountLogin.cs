@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using Serilog;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Request;
 using ALDANIX.Business;

@@ -10,7 +10,7 @@ using ALDANIX.Business.Entity;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.Helpers;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 using ALDANIX.Repository.quaroMex;
 using LabWebPortalCore.Queries;
 using ALDANIX.Business;

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using LabWebPortalCore.Managers;
 using LabWebPortalCore.Models;
 using ALDANIX.Business;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.Helpers;

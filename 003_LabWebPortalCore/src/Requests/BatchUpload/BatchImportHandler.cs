@@ -16,7 +16,7 @@ using ALDANIX.Business.Enums;
 using ALDANIX.Business.DataRequest;
 using System.Linq.Dynamic.Core;
 using MediatR;
-using ALDANIX.Business.Common;
+using static ALDANIX.Business.Common;
 using System.Linq;
 using LabWebPortalCore.Managers;
 using ALDANIX.Repository.quaroMex.Managers;

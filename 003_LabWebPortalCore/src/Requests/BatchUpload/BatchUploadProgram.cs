@@ -1,6 +1,5 @@
 using ALDANIX.Business;
 using ALDANIX.Business.Entity;
-using ALDANIX.Business.Enumerators;
 using ALDANIX.Repository.quaroMex;
 using MediatR;
 using Microsoft.AspNetCore.Http;
