@@ -37,7 +37,7 @@ namespace ALDANIX.Business
         public string OrganizationText { get; set; }
         public string FacilityKey { get; set; }
         public string FacilityName { get; set; }
-        public object RequestedOrganization { get; set; }
+        public FacilityInfo RequestedOrganization { get; set; }
         public string RequestedOrganizationKey { get; set; }
         public object TestsRequested { get; set; }
         public bool IsAdmin { get; set; }
@@ -94,6 +94,7 @@ namespace ALDANIX.Business
 
     public class EntityDuplicationException : Exception
     {
+        public EntityDuplicationException() : base("The record already exists.") { }
         public EntityDuplicationException(string message) : base(message) { }
     }
 }

@@ -187,12 +187,12 @@ namespace ALDANIX.Repository.quaroMex
             KeyKeeper.SetLastKey(item.Prefix, keyNum);
         }
 
-        public virtual void AddIndex(string field, bool isUnique, bool recreate = false)
+        public virtual void AddIndex(string field, bool unique = false, bool recreate = false)
         {
             if (recreate)
                 DropIndex(field);
 
-            DataStorage.AddIndex(field, isUnique);
+            DataStorage.AddIndex(field, unique);
         }
 
         public virtual void DropIndex(string field)
@@ -942,7 +942,7 @@ namespace ALDANIX.Repository.quaroMex
             return qData;
         }
 
-        public virtual int LookupCount(List<FieldFilterInfo> filters)
+        public virtual int LookupCount(List<FieldFilterInfo> filters = null)
         {
             return Lookup(filters).Count();
         }
@@ -1162,7 +1162,7 @@ namespace ALDANIX.Repository.quaroMex
         /// This really is just a base function, intentionally, as that if derived entities which use the results
         /// are implemented then they also must override this to use the functionality desired.
         /// </remarks>
-        public object FetchFirst(string fieldName, object value)
+        public T FetchFirst(string fieldName, object value)
         {
             string rClause = string.Format("{0} == \"{1}\"", fieldName, value);
             var query = Records.Values.AsQueryable().Where(rClause);
@@ -1175,6 +1175,8 @@ namespace ALDANIX.Repository.quaroMex
         {
             return Lookup(filters);
         }
+
+        object IRepository.FetchFirst(string fieldName, object value) => FetchFirst(fieldName, value);
 
         public DataResults Get(DataRequest request, DataRequestFilter filter)
         {

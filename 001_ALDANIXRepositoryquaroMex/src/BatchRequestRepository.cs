@@ -21,7 +21,7 @@ namespace ALDANIX.Repository.quaroMex
         private string FileCacheLocation
         {
             // Uses a hard-coded backslash, so the path assumes Windows separators.
-            get { return Settings.CacheLocation + @"\BatchRequest\"; }
+            get { return System.IO.Path.Combine(Settings.CacheLocation, "BatchRequest") + System.IO.Path.DirectorySeparatorChar; }
 
         }
 

@@ -35,10 +35,10 @@ namespace ALDANIX.Repository.quaroMex
 		private ExtensionService Extensions => Services.GetService<ExtensionService>();
 
 		/// <summary>
-		/// Cache files live under CacheLocation\BatchUpload\, with an optional subfolder per client
+		/// Cache files live under CacheLocation/BatchUpload/, with an optional subfolder per client
 		/// code.
 		/// </summary>
-		private string FileCacheLocation => Settings.CacheLocation + "\\" + RootFolder + "\\";
+		private string FileCacheLocation => Path.Combine(Settings.CacheLocation, RootFolder) + Path.DirectorySeparatorChar;
 
 		private string RootFolder => "BatchUpload";
 

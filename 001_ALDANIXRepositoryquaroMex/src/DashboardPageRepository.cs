@@ -22,8 +22,8 @@ namespace ALDANIX.Repository.quaroMex
         static DashboardPageInfo Storage { get; set; }
         static string JsonPageInfo { get; set; }
 
-        private string FileCacheLocation { get { return Settings.CacheLocation + "\\Dashboard\\"; } }
-        private string AnnouncementCacheLocation { get { return Settings.CacheLocation + "\\Announcement\\"; } }
+        private string FileCacheLocation { get { return System.IO.Path.Combine(Settings.CacheLocation, "Dashboard") + System.IO.Path.DirectorySeparatorChar; } }
+        private string AnnouncementCacheLocation { get { return System.IO.Path.Combine(Settings.CacheLocation, "Announcement") + System.IO.Path.DirectorySeparatorChar; } }
         private IServiceProvider Services { get; }
 
         private EntityManager Entities    { get { return SessionManager.GetManager(); } }
@@ -305,7 +305,7 @@ namespace ALDANIX.Repository.quaroMex
             var annFiles = System.IO.Directory.GetFiles(AnnouncementCacheLocation, "*.Announcement");
             foreach (var file in dashFiles)
             {
-                var newFile = file.Replace("\\Dashboard\\", "\\Announcement\\");
+                var newFile = file.Replace(FileCacheLocation, AnnouncementCacheLocation);
                 if (!annFiles.Contains(newFile))
                 {
                     System.IO.File.Move(file, newFile);

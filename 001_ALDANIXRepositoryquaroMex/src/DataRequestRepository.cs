@@ -16,7 +16,7 @@ namespace ALDANIX.Repository.quaroMex
     {
         static ConcurrentDictionary<string, DataRequest> Records { get; set; }
 
-        private string FileCacheLocation { get { return Settings.CacheLocation + "\\DataRequest\\"; } }
+        private string FileCacheLocation { get { return System.IO.Path.Combine(Settings.CacheLocation, "DataRequest") + System.IO.Path.DirectorySeparatorChar; } }
 
         private EntityManager Entities
         {

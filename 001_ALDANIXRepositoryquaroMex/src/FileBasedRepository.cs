@@ -21,7 +21,7 @@ namespace ALDANIX.Repository.quaroMex
 		/// </summary>
 		private static ConcurrentDictionary<string, RoleInfo> _records;
 		private CoreSettings Settings { get; }
-		private string CacheLocation => Settings.CacheLocation + @"\RolesRepository.json";
+		private string CacheLocation => System.IO.Path.Combine(Settings.CacheLocation, "RolesRepository.json");
 
 		public FileBasedRepository(CoreSettings settings)
 		{

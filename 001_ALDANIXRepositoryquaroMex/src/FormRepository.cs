@@ -27,7 +27,7 @@ namespace ALDANIX.Repository.quaroMex
         /// The path is built with a backslash separator, so the folder layout assumes Windows-style
         /// paths.
         /// </summary>
-        private string FileCacheLocation => Settings.CacheLocation + "\\" + RootFolder + "\\";
+        private string FileCacheLocation => Path.Combine(Settings.CacheLocation, RootFolder) + Path.DirectorySeparatorChar;
         public string RootFolder => "Form";
 
         private EntityManager Entities => SessionManager.GetManager();

@@ -19,7 +19,7 @@ namespace ALDANIX.Repository.quaroMex
         /// <summary>
         /// Backslash separators tie this path to Windows-style paths.
         /// </summary>
-        private string FileCacheLocation => Settings.CacheLocation + "\\GridView\\";
+        private string FileCacheLocation => System.IO.Path.Combine(Settings.CacheLocation, "GridView") + System.IO.Path.DirectorySeparatorChar;
 
         private EntityManager Entities => SessionManager.GetManager();
 

@@ -14,7 +14,7 @@ namespace ALDANIX.Repository.quaroMex
         /// </summary>
         private static HelpPageInfo _info;
         private CoreSettings Settings { get; set; }
-        private string _fileCacheLocation => Settings.CacheLocation + "\\HelpPageRepository.json";
+        private string _fileCacheLocation => System.IO.Path.Combine(Settings.CacheLocation, "HelpPageRepository.json");
 
         public HelpPageRepository(CoreSettings settings)
         {

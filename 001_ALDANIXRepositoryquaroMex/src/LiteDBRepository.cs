@@ -120,11 +120,11 @@ namespace ALDANIX.Repository.quaroMex {
             this.DataStorage.Upsert(obj);
         }
 
-        public virtual void AddIndex(string field, bool isUnique, bool recreate = false) {
+        public virtual void AddIndex(string field, bool unique = false, bool recreate = false) {
             if (recreate) {
                 this.DropIndex(field);
             }
-            this.DataStorage.AddIndex(field, isUnique);
+            this.DataStorage.AddIndex(field, unique);
         }
 
         public virtual void DropIndex(string field) {
@@ -727,7 +727,7 @@ namespace ALDANIX.Repository.quaroMex {
                             });
                         }
                     }
-                    var fg = this.CreateQuery(newFilters, singleColumnData.First().GetType());
+                    string fg = this.CreateQuery(newFilters, singleColumnData.First().GetType());
                     if (!String.IsNullOrEmpty(fg)) {
                         finalData = singleColumnData.ToAnonymousList().AsQueryable().Where(fg).ToDynamicList();
                     }
@@ -796,7 +796,7 @@ namespace ALDANIX.Repository.quaroMex {
                         if (propInfo.GetIndexParameters().Length == 0) {
                             dynamic? propVal = propInfo.GetValue(obj);
                             if (propInfo.CanRead && propVal != null) {
-                                if (skipKeys != null && skipOnProp != null && propInfo.Name == skipOnProp && skipKeys.Contains(propVal)) {
+                                if (skipKeys != null && skipOnProp != null && propInfo.Name == skipOnProp && skipKeys.Contains((object)propVal)) {
                                     matches.Add(obj);
                                     break;
                                 }

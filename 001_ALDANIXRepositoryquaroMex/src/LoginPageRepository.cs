@@ -16,7 +16,7 @@ namespace ALDANIX.Repository.quaroMex
         private static LoginPageInfo _info;
         private Business.Settings.CoreSettings Settings { get; set; }
 
-        private string _fileCacheLocation => Settings.CacheLocation + "\\LoginPageRepository.json";
+        private string _fileCacheLocation => System.IO.Path.Combine(Settings.CacheLocation, "LoginPageRepository.json");
         private ResourcesRepository Resources { get; set; }
 
         public LoginPageRepository(Business.Settings.CoreSettings settings, ResourcesRepository resources)

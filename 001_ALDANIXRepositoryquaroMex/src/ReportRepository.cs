@@ -44,7 +44,7 @@ namespace ALDANIX.Repository.quaroMex
 
         public Dictionary<string, string> ENCKEYS;
         private TestOrderRepository TestOrders => Services.GetRequiredService<TestOrderRepository>();
-        private string StorageLocation => this.Settings.CacheLocation + "\\" + this.EntityName;
+        private string StorageLocation => Path.Combine(this.Settings.CacheLocation, this.EntityName);
         private string TempFolder { get; set; }
         protected override void AfterStartup()
         {
@@ -96,8 +96,8 @@ namespace ALDANIX.Repository.quaroMex
             canJournalize = Settings.ReportingSettings.CanJournalize;
         }
 
-        private string SharedReportData => StorageLocation + "\\SharedReports.Repo";
-        private string SharedLinksData => StorageLocation + "\\SharedLinks.Repo";
+        private string SharedReportData => Path.Combine(StorageLocation, "SharedReports.Repo");
+        private string SharedLinksData => Path.Combine(StorageLocation, "SharedLinks.Repo");
 
         public void PublishReportsTile(DashboardDisplayItem ddi)
         {
@@ -691,7 +691,7 @@ namespace ALDANIX.Repository.quaroMex
 
         private void AddReportingFieldsUpdate()
         {
-            string filePath = StorageLocation + "\\ReportingFieldsUpdate.Done";
+            string filePath = Path.Combine(StorageLocation, "ReportingFieldsUpdate.Done");
             if (File.Exists(filePath))
                 return;
 
@@ -715,7 +715,7 @@ namespace ALDANIX.Repository.quaroMex
 
         private void EncryptReports()
         {
-            string filePath = StorageLocation + "\\EncryptReports.Done";
+            string filePath = Path.Combine(StorageLocation, "EncryptReports.Done");
             if (File.Exists(filePath))
                 return;
 

@@ -26,7 +26,7 @@ namespace ALDANIX.Repository.quaroMex
 		/// <summary>
 		/// Backslash separator, so the path is built Windows-style.
 		/// </summary>
-		private string CacheLocation { get { return Settings.CacheLocation + "\\ResourcesRepository.json"; } }
+		private string CacheLocation { get { return System.IO.Path.Combine(Settings.CacheLocation, "ResourcesRepository.json"); } }
 
 		public ResourcesRepository(CoreSettings settings)
 		{

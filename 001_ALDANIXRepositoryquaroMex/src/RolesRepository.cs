@@ -24,9 +24,8 @@ namespace ALDANIX.Repository.quaroMex
         private static ConcurrentDictionary<string, RoleInfo> _records;
         private string CacheLocation
         {
-            // Backslash separator, so the file sits directly inside Settings.CacheLocation as
-            // RolesRepository.json.
-            get { return Settings.CacheLocation + "\\RolesRepository.json"; }
+            // The file sits directly inside Settings.CacheLocation as RolesRepository.json.
+            get { return System.IO.Path.Combine(Settings.CacheLocation, "RolesRepository.json"); }
         }
 
         public RolesRepository(CoreSettings settings)

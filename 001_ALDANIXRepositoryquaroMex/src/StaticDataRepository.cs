@@ -139,9 +139,8 @@ namespace ALDANIX.Repository.quaroMex
         {
             get
             {
-                // Builds the path with a backslash, so it assumes Windows paths; the folder is
-                // created on first read.
-                var path = Settings.CacheLocation + "\\" + EntityName;
+                // The folder is created on first read.
+                var path = System.IO.Path.Combine(Settings.CacheLocation, EntityName);
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);

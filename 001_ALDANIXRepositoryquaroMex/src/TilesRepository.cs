@@ -17,7 +17,7 @@ namespace ALDANIX.Repository.quaroMex
         private static ConcurrentDictionary<string, TileInfo> _records;
         CoreSettings Settings { get; set; }
 
-        string CacheLocation => $"{Settings.CacheLocation}\\TilesRepository.json";
+        string CacheLocation => System.IO.Path.Combine(Settings.CacheLocation, "TilesRepository.json");
 
         public TilesRepository(CoreSettings settings)
         {

@@ -952,7 +952,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             if (value.RawValue is List<BsonValue>)
             {
-                var bsonList = (List<BsonValue>)value;
+                var bsonList = (List<BsonValue>)value.RawValue;
                 var result = new List<object>();
                 foreach(var item in bsonList)
                 {
@@ -963,7 +963,7 @@ namespace ALDANIX.Repository.quaroMex
             }
             else if (value.RawValue is Dictionary<string, BsonValue>)
             {
-                var dictInput = (Dictionary<string, BsonValue>)value;
+                var dictInput = (Dictionary<string, BsonValue>)value.RawValue;
                 var dictOutput = new Dictionary<string, object>();
                 foreach(KeyValuePair<string, BsonValue> item1 in dictInput)
                 {

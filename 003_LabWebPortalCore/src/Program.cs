@@ -40,8 +40,8 @@ services.AddSingleton<ILogger>(logger);
 var repositories = new Dictionary<string, Type>
 {
     ["Key"] = typeof(KeyRepository),
-    ["Users"] = typeof(UsersRepository),
-    ["UserInfo"] = typeof(UserInfoRepository),
+    ["Users"] = typeof(UserInfoRepository),
+    ["Facility"] = typeof(FacilityRepository),
 };
 var listing = new RepositoryListing();
 foreach (var repo in repositories)
@@ -50,6 +50,7 @@ foreach (var repo in repositories)
     listing.RepoTypes[repo.Key] = repo.Value.AssemblyQualifiedName;
 }
 services.AddSingleton(listing);
+services.AddSingleton<UsersRepository>();
 services.AddSingleton<IUserRepository>(sp => sp.GetRequiredService<UsersRepository>());
 services.AddSingleton<Journalizer>();
 services.AddSingleton<DataRequestRepository>();
@@ -67,14 +68,17 @@ var app = builder.Build();
 SessionManager.Configure(app.Services.GetRequiredService<IHttpContextAccessor>(), settings);
 
 // Keys first: every other repository reads its last key while it starts.
-using (var scope = app.Services.CreateScope())
-{
-    var keys = app.Services.GetRequiredService<KeyRepository>();
-    keys.Setup("Key", scope.ServiceProvider);
-    keys.Startup();
-    while (!keys.IsReady) System.Threading.Thread.Sleep(10);
-    scope.ServiceProvider.GetRequiredService<EntityManager>().StartRepositories();
-}
+var keys = app.Services.GetRequiredService<KeyRepository>();
+keys.Setup("Key", app.Services);
+keys.Startup();
+while (!keys.IsReady) System.Threading.Thread.Sleep(10);
+var users = app.Services.GetRequiredService<UsersRepository>();
+users.Setup(settings, app.Services);
+users.Start();
+var entities = new EntityManager(settings, app.Services);
+entities.StartRepositories();
+// Serve once every repository has loaded its records.
+while (listing.RepoTypes.Keys.Any(name => !entities.GetRepository(name).IsReady)) System.Threading.Thread.Sleep(10);
 
 app.UseSession();
 app.UseAuthentication();

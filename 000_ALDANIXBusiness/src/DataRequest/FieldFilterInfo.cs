@@ -141,7 +141,7 @@ namespace ALDANIX.Business.DataRequest
             if (type.IsPrimitive || type == typeof(decimal))
                 return Convert.ToString(Convert.ChangeType(value, type, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
             var text = Convert.ToString(value, CultureInfo.InvariantCulture);
-            return "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            return "\"" + text.Replace("\"", "\\\"") + "\"";
         }
     }
 

@@ -37,11 +37,7 @@ namespace ALDANIX.Business.Enums
 
     public enum InternalPortalStatus { Active, Inactive }
 
-    public enum InternalStatus { Active, Preview }
-
     public enum InternalStatusEnum { Active, Completed }
-
-    public enum FacilityType { LAB, Epi }
 
     public enum EpiReviewStatus { None, Approved, Rejected, NotApproved, OnHold, RejectedRecollect, NeedInfo }
 
@@ -56,4 +52,11 @@ namespace ALDANIX.Business.Enums
     public enum OrderNotificationRecepient { Custom }
 
     public enum ChartType { Sector, Pie }
+}
+
+namespace ALDANIX.Business.Entity
+{
+    public enum InternalStatus { Active, Preview }
+
+    public enum FacilityType { LAB, Epi }
 }

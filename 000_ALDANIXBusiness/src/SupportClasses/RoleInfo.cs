@@ -10,6 +10,7 @@ namespace ALDANIX.Business.SupportClasses
         public string Name { get; set; }
         public string Description { get; set; }
         public DateTime LastModified { get; set; }
+        public bool IsAdmin { get; set; }
         public bool AdminApplicationEnabled { get; set; }
         public bool CanExport { get; set; }
         public string EpiEmailTemplateName { get; set; }

@@ -14,9 +14,7 @@ using LiteDB;
 using ALDANIX.Business;
 using ALDANIX.Business.Settings;
 using ALDANIX.Business.DataRequest;
-using ALDANIX.Business.SQL;
 using ALDANIX.Business.Entity;
-using ALDANIX.Business.Exceptions;
 using ALDANIX.Business.Responses;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.Interfaces;
@@ -27,14 +25,13 @@ using ALDANIX.Business.Encryption;
 using System.Threading.Tasks;
 using Polly;
 using System.Dynamic;
-using ALDANIX.Business.Utils;
 using System.Linq.Dynamic.Core;
 
 namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 {
   internal class LiteDbDriver<T> : IUpdate, IDataDriver<T> where T : EntityRecord
   {
-    private LiteCollection<T> _db;
+    private ILiteCollection<T> _db;
     private LiteDatabase _connection;
     private ConnectionString _connectionString;
     private ILogger _logger;
@@ -47,7 +44,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
     public string RepositoryName { get; private set; }
     public string StorageFilePath { get; private set; }
-    public string StorageLocation { get { return Settings.CacheLocation + "\\" + RepositoryName; } }
+    public string StorageLocation { get { return Path.Combine(Settings.CacheLocation, RepositoryName); } }
 
     public Type GetRecordType()
     {
@@ -65,7 +62,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       RepositoryName = repoName;
       Settings = settings;
-      StorageFilePath = StorageLocation + "\\" + RepositoryName + ".Repo3";
+      StorageFilePath = Path.Combine(StorageLocation, RepositoryName + ".Repo3");
       Startup(repoName, StorageFilePath, settings);
     }
 
@@ -100,7 +97,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     /// Opens the database on first use. Pending journal and upsert files are replayed right after,
     /// so they are written before any caller reads.
     /// </summary>
-    private LiteCollection<T> DB
+    private ILiteCollection<T> DB
     {
       get
       {
@@ -128,7 +125,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     /// caller keeps the connection in _connection so CloseDB and DisconnectDatabase can release the
     /// file later.
     /// </summary>
-    private LiteCollection<T> OpenDatabase()
+    private ILiteCollection<T> OpenDatabase()
     {
       ConnectionString connString = GetConnectionString();
       _connection = new LiteDatabase(connString);
@@ -207,7 +204,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
     public T FirstOrDefault(List<FieldFilterInfo> filters)
     {
-      Query query = CreateQuery(filters);
+      BsonExpression query = CreateQuery(filters);
       return DB.FindOne(query);
     }
 
@@ -225,7 +222,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       // Keys are matched in upper case, so stored keys must be upper case to be found. Delete
       // follows the same rule.
-      Query query = LiteDB.Query.EQ("Key", key.ToUpper());
+      BsonExpression query = LiteDB.Query.EQ("Key", key.ToUpper());
 
       return DB.FindOne(query);
     }
@@ -278,7 +275,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       DataResults returnInfo = new DataResults();
 
-      Query query = CreateQuery(filters);
+      BsonExpression query = CreateQuery(filters);
       returnInfo.TotalItems = DB.Count(query);
       returnInfo.Data = DB.Find(query, 0, int.MaxValue).Cast<Object>().ToList();
 
@@ -294,7 +291,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     public IEnumerable<T> QueryData(List<FieldFilterInfo> filters)
     {
       // Throws when filters is empty.
-      Query query = CreateQuery(filters[0]);
+      BsonExpression query = CreateQuery(filters[0]);
       IEnumerable<T> iresult = DB.Find(query, 0, int.MaxValue);
 
       var recType = GetRecordType();
@@ -320,7 +317,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       // Page numbers start at 1: page 3 with 20 per page skips 40. Page 0 returns every match.
       int skip = (query.PageNumber - 1) * query.NumberPerPage;
 
-      Query filteringQuery = CreateQuery(query.Filters);
+      Query filteringQuery = LiteDB.Query.All();
+      filteringQuery.Where.Add(CreateQuery(query.Filters));
       // TotalItems is counted before ordering is merged in, so it reflects the filters only.
       returnInfo.TotalItems = DB.Count(filteringQuery);
       // filters
@@ -328,7 +326,9 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       {
         if (query.Filters.Count > 0)
         {
-          filteringQuery = LiteDB.Query.And(filteringQuery, CreateOrderQuery(query));
+          var orderQuery = CreateOrderQuery(query);
+          filteringQuery.OrderBy = orderQuery.OrderBy;
+          filteringQuery.Order = orderQuery.Order;
         }
         else
         {
@@ -547,8 +547,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
       try
       {
-        Query query = LiteDB.Query.EQ("Key", key.ToUpper());
-        return DB.Delete(query);
+        BsonExpression query = LiteDB.Query.EQ("Key", key.ToUpper());
+        return DB.DeleteMany(query);
       }
       catch (Exception ex)
       {
@@ -584,7 +584,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
         // KEYS uses a case-insensitive comparer, so "lite" finds the Lite property of EncKeys.
         string pw = GetPW(KEYS["lite"]);
         _connectionString = new ConnectionString($"Filename=\"{StorageFilePath}\";Password=\"{pw}\"");
-        _connectionString.Mode = LiteDB.FileMode.Exclusive;
+        _connectionString.Connection = ConnectionType.Direct;
       }
 
       return _connectionString;
@@ -595,12 +595,12 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       GetKeys();
       string pw = GetPW(KEYS["lite"]);
-      return new ConnectionString($"Filename=\"{filePath}\";Password=\"{pw}\"") { Mode = LiteDB.FileMode.Exclusive };
+      return new ConnectionString($"Filename=\"{filePath}\";Password=\"{pw}\"") { Connection = ConnectionType.Direct };
     }
 
     private ConnectionString MakeConnectionString(string filePath, string password)
     {
-      return new ConnectionString($"Filename=\"{filePath}\";Password=\"{password}\"") { Mode = LiteDB.FileMode.Exclusive };
+      return new ConnectionString($"Filename=\"{filePath}\";Password=\"{password}\"") { Connection = ConnectionType.Direct };
     }
 
 
@@ -724,7 +724,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       if (filters != null && filters.Any())
       {
-        Query query = CreateQuery(filters);
+        BsonExpression query = CreateQuery(filters);
         return DB.Count(query);
       }
       else
@@ -762,7 +762,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
       if (qs.Count > 1)
       {
-        return LiteDB.Query.And(qs.ToArray());
+        return qs[0]; //LiteDB 5: a Query holds a single OrderBy, so the first ordering is used
       }
       else
       {
@@ -773,15 +773,15 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     /// Each filter becomes one query, and a chain of OrFilter links becomes a single Or group. The
     /// groups are combined with And. No filters gives All, which matches every document.
     /// </summary>
-    private Query CreateQuery(List<FieldFilterInfo> filters)
+    private BsonExpression CreateQuery(List<FieldFilterInfo> filters)
     {
-      List<Query> qs = new List<Query>();
+      List<BsonExpression> qs = new List<BsonExpression>();
       foreach (FieldFilterInfo filter in filters)
       {
         var q = CreateQuery(filter);
         if (filter.OrFilter != null)
         {
-          var orGrp = new List<Query>();
+          var orGrp = new List<BsonExpression>();
           orGrp.Add(q);
           var o = filter;
           while (true)
@@ -801,7 +801,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
       if (qs.Count == 0)
       {
-        return LiteDB.Query.All(1);
+        return LiteDB.Query.Not("_id", null); //LiteDB 5: a predicate matching every document
       }
       else if (qs.Count == 1)
       {
@@ -817,7 +817,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     /// The first letter of the field name is upper-cased to match the C# property names used as
     /// document fields, so "stamp" queries "Stamp".
     /// </summary>
-    private Query CreateQuery(FieldFilterInfo filter)
+    private BsonExpression CreateQuery(FieldFilterInfo filter)
     {
 
       var values = filter.Values;
@@ -871,7 +871,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     /// Several values become an In query. A single value on a DateTime or DateTime? property is
     /// parsed as a date, and if parsing fails the method returns null.
     /// </summary>
-    private Query CreateEqualsClause(String field, List<Object> values)
+    private BsonExpression CreateEqualsClause(String field, List<Object> values)
     {
       if (values.Count > 1)
       {
@@ -905,7 +905,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       return null;
     }
 
-    private Query CreateContainsClause(String field, String value)
+    private BsonExpression CreateContainsClause(String field, String value)
     {
 
       var fieldInfo = GetFieldPropertyInfo(field);
@@ -913,11 +913,11 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
     }
 
-    private Query CreateNotEqualsClause(String field, List<Object> values)
+    private BsonExpression CreateNotEqualsClause(String field, List<Object> values)
     {
       var fieldInfo = GetFieldPropertyInfo(field);
 
-      var notQueries = new List<Query>();
+      var notQueries = new List<BsonExpression>();
 
       foreach (var value in values)
       {
@@ -950,11 +950,11 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       }
     }
 
-    private Query CreateNotContainsClause(String field, List<Object> values)
+    private BsonExpression CreateNotContainsClause(String field, List<Object> values)
     {
       var fieldInfo = GetFieldPropertyInfo(field);
 
-      var queries = new List<Query>();
+      var queries = new List<BsonExpression>();
 
       foreach (var value in values)
       {
@@ -972,7 +972,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
             queries.Add(LiteDB.Query.Not(field, valueDate2));
             break;
           default:
-            queries.Add(LiteDB.Query.Not(LiteDB.Query.Contains(field, value.ToString()), LiteDB.Query.Ascending));
+            queries.Add(BsonExpression.Create("(" + LiteDB.Query.Contains(field, value.ToString()).Source + ") = false"));
             break;
         };
       }
@@ -991,7 +991,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     /// Both ends are inclusive. Date fields compare as dates only when both bounds parse; otherwise
     /// the bounds compare as strings.
     /// </summary>
-    private Query CreateBetweenClause(String field, String valueLeft, String valueRight)
+    private BsonExpression CreateBetweenClause(String field, String valueLeft, String valueRight)
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
@@ -1001,31 +1001,31 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(valueLeft.ToString(), out DateTime dateLeft) &&
               DateTime.TryParse(valueRight.ToString(), out DateTime dateRight))
-            return LiteDB.Query.Between(field, dateLeft, dateRight, true, true);
+            return LiteDB.Query.Between(field, dateLeft, dateRight);
           break;
         case "System.DateTime":
           if (DateTime.TryParse(valueLeft.ToString(), out DateTime dateLeft2) &&
               DateTime.TryParse(valueRight.ToString(), out DateTime dateRight2))
-            return LiteDB.Query.Between(field, dateLeft2, dateRight2, true, true);
+            return LiteDB.Query.Between(field, dateLeft2, dateRight2);
           break;
         default:
-          return LiteDB.Query.Between(field, valueLeft, valueRight, true, true);
+          return LiteDB.Query.Between(field, valueLeft, valueRight);
       };
 
-      return LiteDB.Query.Between(field, valueLeft, valueRight, true, true);
+      return LiteDB.Query.Between(field, valueLeft, valueRight);
     }
 
-    private Query CreateStartsWithClause(String field, String value)
+    private BsonExpression CreateStartsWithClause(String field, String value)
     {
       var fieldInfo = GetFieldPropertyInfo(field);
       return LiteDB.Query.StartsWith(field, value);
 
     }
 
-    private Query CreateEndsWithClause(String field, String value)
+    private BsonExpression CreateEndsWithClause(String field, String value)
     {
       var fieldInfo = GetFieldPropertyInfo(field);
-      return LiteDB.Query.Contains(field, value);
+      return BsonExpression.Create($"$.{field} LIKE @0", "%" + value);
 
     }
 
@@ -1033,7 +1033,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     /// Date properties compare as dates when the value parses and fall back to string comparison
     /// when it does not. The three methods below follow the same rule.
     /// </summary>
-    private Query CreateGreaterClause(String field, String value)
+    private BsonExpression CreateGreaterClause(String field, String value)
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
@@ -1055,7 +1055,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       return LiteDB.Query.GT(field, new BsonValue(value));
     }
 
-    private Query CreateGreaterEqualClause(String field, String value)
+    private BsonExpression CreateGreaterEqualClause(String field, String value)
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
@@ -1077,7 +1077,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       return LiteDB.Query.GTE(field, new BsonValue(value));
     }
 
-    private Query CreateLessClause(String field, String value)
+    private BsonExpression CreateLessClause(String field, String value)
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
@@ -1099,7 +1099,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       return LiteDB.Query.LT(field, new BsonValue(value));
     }
 
-    private Query CreateLessEqualClause(String field, String value)
+    private BsonExpression CreateLessEqualClause(String field, String value)
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
@@ -1120,13 +1120,13 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
       return LiteDB.Query.LTE(field, new BsonValue(value));
     }
-    private Query CreateIncludesClause(String field, List<Object> values)
+    private BsonExpression CreateIncludesClause(String field, List<Object> values)
     {
       List<BsonValue> bsonvalues = new List<BsonValue>();
       (values).ForEach(x => { bsonvalues.Add(new BsonValue(x)); });
       return LiteDB.Query.In(field, bsonvalues.ToArray());
     }
-    private Query CreateIncludesStringClause(String field, List<Object> values)
+    private BsonExpression CreateIncludesStringClause(String field, List<Object> values)
     {
 
       return CreateIncludesClause(field, values);
@@ -1214,15 +1214,25 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     public Dictionary<string, bool> GetIndexes()
     {
       var results = new Dictionary<string, bool>();
-      var r = DB.GetIndexes().ToList();
+      var r = GetIndexInfos();
       foreach (var rr in r)
       {
-        var fieldName = rr.Field;
-        var fieldValue = rr.Unique;
+        var fieldName = rr["name"].AsString;
+        var fieldValue = rr["unique"].AsBoolean;
         results.Add(fieldName, fieldValue);
       }
 
       return results;
+    }
+
+    /// <summary>
+    /// LiteDB 5 lists indexes in the $indexes system collection (collection, name, expression,
+    /// unique). DB is read first so the connection is open.
+    /// </summary>
+    private List<BsonDocument> GetIndexInfos()
+    {
+      var collectionName = DB.Name;
+      return _connection.GetCollection("$indexes").Find(LiteDB.Query.EQ("collection", collectionName)).ToList();
     }
 
     /// <summary>
@@ -1273,10 +1283,10 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       var newRepo = new LiteDbDriver<T>(RepositoryName, Settings, newFileLocation);
 
       //Add Indexes
-      foreach (var i in DB.GetIndexes())
+      foreach (var i in GetIndexInfos())
       {
-        var fieldName = i.Field;
-        var fieldValue = i.Unique;
+        var fieldName = i["name"].AsString;
+        var fieldValue = i["unique"].AsBoolean;
         newRepo.AddIndex(fieldName, fieldValue);
       }
 
@@ -1403,10 +1413,10 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
           //Get the password
           string pw = GetPW(KEYS["lite"]);
-          var cnn = new ConnectionString($"Filename=\"{upsertNowDbFilePath}\";Password=\"{pw}\"") { Mode = LiteDB.FileMode.Exclusive };
+          var cnn = new ConnectionString($"Filename=\"{upsertNowDbFilePath}\";Password=\"{pw}\"") { Connection = ConnectionType.Direct };
           upsertNowDb = new LiteDatabase(cnn);
           tableName = upsertNowDb.GetCollection<T>().Name;
-          var upsertNowDbData = upsertNowDb.Engine.FindAll(tableName);
+          var upsertNowDbData = upsertNowDb.GetCollection(tableName).FindAll();
 
           _logger.LogEvent("Started Data Migration for " + tableName);
           aInfo = AddToALDANIX(tableName, fromdate, upsertNowDbData);

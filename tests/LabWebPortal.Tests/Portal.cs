@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LabWebPortal.Tests
+{
+    /// <summary>
+    /// The program, started by its own Program.cs, over a data folder of the test's own. Starting
+    /// another Portal over the same folder is a restart of the program.
+    /// </summary>
+    public sealed class Portal : WebApplicationFactory<Program>
+    {
+        public string DataFolder { get; }
+
+        public Portal(string dataFolder = null)
+        {
+            DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "labportal-tests", Guid.NewGuid().ToString("N"));
+            // The program reads its settings while it builds, so they are handed over in the environment.
+            Environment.SetEnvironmentVariable("CoreSettings__CacheLocation", Path.Combine(DataFolder, "cache"));
+            Environment.SetEnvironmentVariable("CoreSettings__JournalLocation", Path.Combine(DataFolder, "journal"));
+            Environment.SetEnvironmentVariable("CoreSettings__ReportingServiceLocation", Path.Combine(DataFolder, "reporting"));
+            Environment.SetEnvironmentVariable("CoreSettings__ReportingSettings__ReportStorageLocation", Path.Combine(DataFolder, "reports"));
+            _ = Services; // start it
+        }
+
+        public T Get<T>() => Services.GetRequiredService<T>();
+
+        /// <summary>A service of one request's scope, such as the EntityManager.</summary>
+        public T Scoped<T>() => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
+    }
+}
