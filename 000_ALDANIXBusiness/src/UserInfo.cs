@@ -87,6 +87,12 @@ namespace ALDANIX.Business
         }
     }
 
+    /// <summary>Entity names the code reaches repositories by.</summary>
+    public static class EntityNames
+    {
+        public const string Sample = "Sample";
+    }
+
     public class MaintenanceModeException : Exception
     {
         public MaintenanceModeException() : base("The system is in maintenance mode.") { }

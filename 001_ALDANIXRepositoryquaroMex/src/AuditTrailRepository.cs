@@ -136,7 +136,7 @@ namespace ALDANIX.Repository.quaroMex
 
             if (value.RawValue is List<BsonValue>)
             {
-                var list = (List<BsonValue>)value;
+                var list = (List<BsonValue>)value.RawValue;
                 var resultList = new List<object?>();
                 foreach (var item in list)
                 {
@@ -148,7 +148,7 @@ namespace ALDANIX.Repository.quaroMex
             }
             else if (value.RawValue is Dictionary<string, BsonValue>)
             {
-                var dictBson = (Dictionary<string, BsonValue>)value;
+                var dictBson = (Dictionary<string, BsonValue>)value.RawValue;
                 var resultDict = new Dictionary<string, object?>();
                 foreach (var kv in dictBson)
                 {

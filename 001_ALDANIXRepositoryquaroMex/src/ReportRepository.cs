@@ -14,7 +14,6 @@ using static ALDANIX.Business.Common;
 using ALDANIX.Repository.quaroMex.Exceptions;
 using ALDANIX.Repository.quaroMex.Extensions;
 using Microsoft.Extensions.DependencyInjection;
-using AsyncIO.FileSystem;
 using Newtonsoft.Json.Linq;
 using ALDANIX.Business.Request;
 using ALDANIX.Business.Responses;
@@ -670,7 +669,7 @@ namespace ALDANIX.Repository.quaroMex
                         {
                             var data = new Dictionary<string, string>();
                             string txn = "TestOrder";
-                            Notifications.AddNotification(data, np, null, txn, nameof(NotificationsManager.SendSummaryNotification));
+                            Notifications.AddNotification(data, np, null, txn, nameof(TestOrderRepository.SendSummaryNotification));
                         }
                     }
 
@@ -1184,7 +1183,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             string tempBaseName = Guid.NewGuid().ToString().Replace("-", "");
             string reportName = tempBaseName + ".pdf";
-            await AsyncFile.WriteAllBytesAsync(Path.Combine(TempFolder, reportName), bytes, cancellationToken);
+            await File.WriteAllBytesAsync(Path.Combine(TempFolder, reportName), bytes, cancellationToken);
             return tempBaseName;
         }
         public string GetTempReportPath(string tempKey)
@@ -1195,7 +1194,7 @@ namespace ALDANIX.Repository.quaroMex
         public async Task<byte[]> GetTempReportBytes(string tempKey, CancellationToken cancellationToken)
         {
             string reportName = tempKey + ".pdf";
-            return await AsyncFile.ReadAllBytesAsync(Path.Combine(TempFolder, reportName), cancellationToken);
+            return await File.ReadAllBytesAsync(Path.Combine(TempFolder, reportName), cancellationToken);
         }
         private void WipeTemp()
         {

@@ -10,6 +10,7 @@ using ALDANIX.Business.Settings;
 using ALDANIX.Business.SupportClasses;
 using ALDANIX.Repository.quaroMex.Extensions;
 using ALDANIX.Repository.quaroMex.Managers;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -832,7 +833,7 @@ namespace ALDANIX.Repository.quaroMex
 
             // Every stored result for the order gets the order's current DateReceived, even when
             // that value is null.
-            List<OrderResultInfo> results = OrderResults.Fetch(r => r.OrderKey == item.Key);
+            List<OrderResultInfo> results = OrderResults.Fetch(r => r.OrderKey == item.Key).ToList();
             foreach (var result in results)
             {
                 var resultCopy = result.Copy<OrderResultInfo>();

@@ -6,6 +6,7 @@ using ALDANIX.Business;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Settings;
 using ALDANIX.Repository.quaroMex;
+using ALDANIX.Repository.quaroMex.Managers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -41,7 +42,49 @@ var repositories = new Dictionary<string, Type>
 {
     ["Key"] = typeof(KeyRepository),
     ["Users"] = typeof(UserInfoRepository),
+    ["Analyte"] = typeof(AnalyteRepository),
+    ["AnimalOrder"] = typeof(AnimalOrderRepository),
+    ["Attachment"] = typeof(AttachmentRepository),
+    ["AuditTrail"] = typeof(AuditTrailRepository),
+    ["Comment"] = typeof(CommentRepository),
+    ["Contact"] = typeof(ContactRepository),
+    ["Drug"] = typeof(DrugRepository),
+    ["EnvironmentalOrder"] = typeof(ALDANIX.Repository.quaroMex.Environmental.EnvironmentalOrderRepository),
+    ["EpiPriority"] = typeof(EpiPriorityRepository),
+    ["EpiProgram"] = typeof(EpiProgramRepository),
+    ["EpiQuestion"] = typeof(EpiQuestionRepository),
+    ["EpiState"] = typeof(EpiStateRepository),
+    ["EpiStatus"] = typeof(EpiStatusRepository),
     ["Facility"] = typeof(FacilityRepository),
+    ["Failure"] = typeof(FailureRepository),
+    ["IcdCode"] = typeof(IcdCodeRepository),
+    ["InsuranceProvider"] = typeof(InsuranceProviderRepository),
+    ["Job"] = typeof(ALDANIX.Repository.quaroMex.Environmental.JobRepository),
+    ["LabContact"] = typeof(LabContactRepository),
+    ["LabLocation"] = typeof(LabLocationRepository),
+    ["Language"] = typeof(LanguageRepository),
+    ["Location"] = typeof(ALDANIX.Repository.quaroMex.Environmental.LocationRepository),
+    ["Namespace"] = typeof(NamespaceRepository),
+    ["NamespaceTranslation"] = typeof(NamespaceTranslationRepository),
+    ["Notification"] = typeof(NotificationRepository),
+    ["NotificationPreference"] = typeof(NotificationPreferenceRepository),
+    ["OldForm"] = typeof(OldFormRepository),
+    ["OrderResult"] = typeof(OrderResultRepository),
+    ["PacCode"] = typeof(ALDANIX.Repository.quaroMex.Environmental.PacCodeRepository),
+    ["Patient"] = typeof(PatientRepository),
+    ["PatientInsurance"] = typeof(PatientInsuranceRepository),
+    ["PendingOrder"] = typeof(PendingOrderRepository),
+    ["Physician"] = typeof(PhysicianRepository),
+    ["Report"] = typeof(ReportRepository),
+    ["Result"] = typeof(ResultRepository),
+    ["Sample"] = typeof(ALDANIX.Repository.quaroMex.Environmental.SampleRepository),
+    ["SampleTest"] = typeof(ALDANIX.Repository.quaroMex.Environmental.SampleTestRepository),
+    ["StaticData"] = typeof(StaticDataRepository),
+    ["SupplyOrder"] = typeof(ALDANIX.Repository.quaroMex.Environmental.SupplyOrderRepository),
+    ["Test"] = typeof(TestRepository),
+    ["TestOrder"] = typeof(TestOrderRepository),
+    ["TestProfile"] = typeof(TestProfileRepository),
+    ["Translation"] = typeof(TranslationRepository),
 };
 var listing = new RepositoryListing();
 foreach (var repo in repositories)
@@ -53,15 +96,24 @@ services.AddSingleton(listing);
 services.AddSingleton<UsersRepository>();
 services.AddSingleton<IUserRepository>(sp => sp.GetRequiredService<UsersRepository>());
 services.AddSingleton<Journalizer>();
+// The stores kept in JSON files.
+services.AddSingleton<BatchRequestRepository>();
+services.AddSingleton<BatchUploadRepository>();
+services.AddSingleton<DashboardPageRepository>();
 services.AddSingleton<DataRequestRepository>();
-services.AddSingleton<GridViewRepository>();
+services.AddSingleton<FileBasedRepository>();
 services.AddSingleton<FormRepository>();
-services.AddSingleton<ResourcesRepository>();
+services.AddSingleton<GridViewRepository>();
+services.AddSingleton<HelpPageRepository>();
 services.AddSingleton<LoginPageRepository>();
-services.AddSingleton<RolesRepository>();
 services.AddSingleton<PasswordPolicyRepository>();
+services.AddSingleton<ResourcesRepository>();
+services.AddSingleton<RolesRepository>();
+services.AddSingleton<TilesRepository>();
 services.AddSingleton<ExtensionService>();
+services.AddSingleton<QueueProcessor>();
 services.AddScoped<EntityManager>();
+services.AddScoped<NotificationsManager>();
 
 var app = builder.Build();
 

@@ -37,8 +37,6 @@ namespace ALDANIX.Business.Enums
 
     public enum InternalPortalStatus { Active, Inactive }
 
-    public enum InternalStatusEnum { Active, Completed }
-
     public enum EpiReviewStatus { None, Approved, Rejected, NotApproved, OnHold, RejectedRecollect, NeedInfo }
 
     public enum FlaggedForReview { None, Flagged, Check }
@@ -59,4 +57,6 @@ namespace ALDANIX.Business.Entity
     public enum InternalStatus { Active, Preview }
 
     public enum FacilityType { LAB, Epi }
+
+    public enum InternalStatusEnum { Active, Completed }
 }

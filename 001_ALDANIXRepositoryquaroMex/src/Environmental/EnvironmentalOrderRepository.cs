@@ -12,6 +12,7 @@ using ALDANIX.Business.EventArgs;
 using ALDANIX.Business.Notifications;
 using ALDANIX.Business.Request;
 using ALDANIX.Repository.quaroMex.Extensions;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -176,7 +176,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                     item.HasAccessioningReport = true;
                     // When report creation fails, the flag stays false, so the next save tries
                     // again.
-                    AddOrUpdate(item, saveDuplicate: false);
+                    AddOrUpdate(item, false);
                 }
 
                 // The email is sent even when report is null; SendEmail then reads report.Name,
