@@ -1,3 +1,5 @@
+extern alias portal;
+
 using System;
 using System.IO;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -9,12 +11,13 @@ namespace LabWebPortal.Tests
     /// The program, started by its own Program.cs, over a data folder of the test's own. Starting
     /// another Portal over the same folder is a restart of the program.
     /// </summary>
-    public sealed class Portal : WebApplicationFactory<Program>
+    public sealed class Portal : WebApplicationFactory<portal::Program>
     {
         public string DataFolder { get; }
 
         public Portal(string dataFolder = null)
         {
+            StandIns.Start();
             DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "labportal-tests", Guid.NewGuid().ToString("N"));
             // The program reads its settings while it builds, so they are handed over in the environment.
             Environment.SetEnvironmentVariable("CoreSettings__CacheLocation", Path.Combine(DataFolder, "cache"));
