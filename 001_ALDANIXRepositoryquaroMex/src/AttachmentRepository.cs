@@ -35,6 +35,8 @@ namespace ALDANIX.Repository.quaroMex
             byte[] attachmentContent = result.AttachmentFileBytes.ToArray();
             result.AttachmentFileBytes = null;
 
+            // The file is stored under the record's key, so a new record gets its key first.
+            AssignNewKey(result);
             FixInfo(result, attachmentContent);
             base.AddOrUpdate(result, true);
 

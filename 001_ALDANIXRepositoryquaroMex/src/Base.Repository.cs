@@ -30,7 +30,7 @@ namespace ALDANIX.Repository.quaroMex
     /// Base repository for iConnect entity records.
     /// </summary>
     /// <typeparam name="T">Anything that inherits from EntityRecord</typeparam>
-    public abstract class Repository<T> : IRepository where T : EntityRecord
+    public abstract class Repository<T> : GenericRepository<T>, IRepository where T : EntityRecord
     {
 
         internal static ConcurrentDictionary<string, T> Records { get; set; } = new ConcurrentDictionary<string, T>(StringComparer.OrdinalIgnoreCase);
@@ -159,7 +159,7 @@ namespace ALDANIX.Repository.quaroMex
             var dataResults = DataStorage.GetAll();
             Records.Clear();
             Records = null;
-            Records = new ConcurrentDictionary<string, T>();
+            Records = new ConcurrentDictionary<string, T>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var item in dataResults)
             {
@@ -215,6 +215,7 @@ namespace ALDANIX.Repository.quaroMex
         protected void RaiseBeforeAdd(T item, UserInfo user, out bool cancel)
         {
             cancel = false;
+            RaiseBeforeAddEvent(EntityName, item);
             if (OnBeforeAdd is not null)
             {
                 var e = new RepositoryCancelableEventArg<T>
@@ -228,6 +229,7 @@ namespace ALDANIX.Repository.quaroMex
 
         protected Task<bool> RaiseAfterAdd(T item, UserInfo user)
         {
+            RaiseAfterAddEvent(EntityName, item);
             if (OnAfterAdd is not null)
             {
                 var e = new RepositoryRecordEventArg<T> {Item = item, CurrentUser = user};
@@ -240,6 +242,7 @@ namespace ALDANIX.Repository.quaroMex
         protected void RaiseBeforeUpdate(T item, UserInfo user, out bool cancel)
         {
             cancel = false;
+            RaiseBeforeUpdateEvent(EntityName, item);
             if (OnBeforeUpdate is not null)
             {
                 var e = new RepositoryCancelableEventArg<T>
@@ -253,6 +256,7 @@ namespace ALDANIX.Repository.quaroMex
 
         protected Task<bool> RaiseAfterUpdate(T item, UserInfo user)
         {
+            RaiseAfterUpdateEvent(EntityName, item);
             if (OnAfterUpdate is not null)
             {
                 var e = new RepositoryRecordEventArg<T>
@@ -780,6 +784,8 @@ namespace ALDANIX.Repository.quaroMex
             return AddOrUpdate(request);
         }
 
+        public override T Update(T item) => AddOrUpdate(item);
+
         /// <summary>
         /// Add or update the given item depending on whether it exists.
         /// </summary>
@@ -1254,6 +1260,7 @@ namespace ALDANIX.Repository.quaroMex
             {
                 if (UseSearchEngine)
                 {
+                    _searchEngine.AddData(Repository<T>.Records.Values.Cast<TestInfo>().ToList()).Wait();
                     var resultIds = _searchEngine.Search(filter.GlobalSearchValue);
                     var newData = new List<T>();
                     foreach (var itemId in resultIds)

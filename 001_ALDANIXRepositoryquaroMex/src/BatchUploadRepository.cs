@@ -55,10 +55,9 @@ namespace ALDANIX.Repository.quaroMex
 
 		public Task<BatchUploadInfo> GetBatch(string key)
 		{
-			// Returns a null Task rather than a Task holding null, so awaiting a missing key
-			// throws instead of yielding null.
+			// A missing key gives a Task holding null, so callers can report it.
 			if (!Records.ContainsKey(key))
-				return null;
+				return Task.FromResult<BatchUploadInfo>(null);
 			return Task.FromResult<BatchUploadInfo>(Records[key]);
 		}
 

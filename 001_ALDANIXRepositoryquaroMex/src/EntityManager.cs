@@ -848,6 +848,11 @@ namespace ALDANIX.Repository.quaroMex
             return (IRepository)repo[0];
         }
 
+        public IRepository GetRepo(string entityName)
+        {
+            return GetRepository(entityName);
+        }
+
         private void ExecuteAfterLookUpMethod(RepoCommandRequest e)
         {
             var repo = GetRepository(e.Repo);

@@ -112,7 +112,7 @@ namespace ALDANIX.Repository.quaroMex
                    new FieldFilterInfo { FieldName = "Status", Operator = FieldFilterOperator.Equals, Values = new List<object> { NotificationStatus.Pending } },
                    new FieldFilterInfo { FieldName = "TimeToSend", Operator = FieldFilterOperator.LessThanEqual, Values = new List<object> { DateTime.UtcNow } }
                 });
-            var toSend = lookup.Select(t => (NotificationInfo)t);
+            var toSend = lookup.Select(t => (NotificationInfo)t).ToList();
             if (limit != 0)
             {
                 // The batch is copied into a list, so the second loop sees the same items even
@@ -192,9 +192,8 @@ namespace ALDANIX.Repository.quaroMex
                     }
 
                 }
-                // This runs after every branch, so a Failed status set above is overwritten and
-                // gets saved as Completed.
-                notification.Status = NotificationStatus.Completed;
+                if (notification.Status == NotificationStatus.InProgress)
+                    notification.Status = NotificationStatus.Completed;
                 Manager.AddOrUpdate("Notification", notification);
 
                 //JOURNALIZE

@@ -825,10 +825,10 @@ namespace ALDANIX.Repository.quaroMex
             string converted = Convert.ToString(id, 16);
             for (int i = 0; i <= converted.Length - 1; i++)
             {
-                sb.Append('\\', 1);
+                sb.Append(Path.DirectorySeparatorChar, 1);
                 sb.Append(converted[i], 1);
             }
-            return sb.ToString().Remove(0, 1);  //Remove the leading '\' character
+            return sb.ToString().Remove(0, 1);  //Remove the leading separator
         }
 
         public void SetupLocalStorageLocation(ReportInfo info)
@@ -1091,14 +1091,18 @@ namespace ALDANIX.Repository.quaroMex
                     keyId = TK5Cryptography.DecodeString(keyId);
                 }
 
+                AmazonS3Config config = new AmazonS3Config { RegionEndpoint = regionEndpoint };
+                if (S3Info.ContainsKey("ServiceURL"))
+                    config = new AmazonS3Config { ServiceURL = S3Info["ServiceURL"], ForcePathStyle = true, RequestChecksumCalculation = Amazon.Runtime.RequestChecksumCalculation.WHEN_REQUIRED };
+
                 BucketName = S3Info["BucketName"];
                 if (string.IsNullOrEmpty(secret) && string.IsNullOrEmpty(keyId))
                 {
-                    AWS = new AmazonS3Client(regionEndpoint);
+                    AWS = new AmazonS3Client(config);
                 }
                 else
                 {
-                    AWS = new AmazonS3Client(keyId, secret, regionEndpoint);
+                    AWS = new AmazonS3Client(keyId, secret, config);
                 }
 
                 return true;

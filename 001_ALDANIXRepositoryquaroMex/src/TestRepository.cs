@@ -36,6 +36,8 @@ namespace ALDANIX.Repository.quaroMex
         protected override void BeforeAddOrUpdate(TestInfo item, UserInfo user, out bool cancel)
         {
             base.BeforeAddOrUpdate(item, user, out cancel);
+            if (user == null)
+                return;
             if (item.IsFavorite)
             {
                 if (!item.UsersFavorite.Contains(user.Key))

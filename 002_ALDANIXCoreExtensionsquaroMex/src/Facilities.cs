@@ -1,4 +1,5 @@
 using ALDANIX.Business;
+using ALDANIX.Business.Entity;
 using ALDANIX.Business.EventArgs;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Settings;

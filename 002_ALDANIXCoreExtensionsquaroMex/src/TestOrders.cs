@@ -1,4 +1,5 @@
 using ALDANIX.Business;
+using ALDANIX.Business.Entity;
 using ALDANIX.Business.EventArgs;
 using ALDANIX.Business.Helpers;
 using ALDANIX.Business.Encryption;
@@ -315,7 +316,7 @@ namespace ALDANIX.CoreExtensions.quaroMex
                 var stringContent = new StringContent(json, Encoding.UTF8, "application/json");
                 // The request goes to the "/pdf" path of the extension service endpoint, and the
                 // response body is saved as the PDF.
-                var response = await client.PostAsync(new Uri($"{this.Settings.ExtensionServiceEndpoint}/pdf"), stringContent);
+                var response = await client.PostAsync(new Uri($"{this.Settings.ExtensionServiceEndpoint.TrimEnd('/')}/pdf"), stringContent);
                 // Each order gets its own folder under the reporting location, named by the key
                 // passed in, which is the order key.
                 var location = Path.Combine(this.Settings.ReportingServiceLocation, unique);

@@ -3,10 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ALDANIX.Business;
+using ALDANIX.Business.Entity;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Settings;
 using ALDANIX.Repository.quaroMex;
 using ALDANIX.Repository.quaroMex.Managers;
+using Hangfire;
+using LabWebPortalCore.Managers;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -14,6 +18,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
+// ExcelDataReader reads the code pages of older sheets.
+System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 var builder = WebApplication.CreateBuilder(args);
 
 // Settings: the data folders are relative to the program's folder.
@@ -32,6 +38,24 @@ services.AddMediatR(c => c.RegisterServicesFromAssembly(typeof(Program).Assembly
 services.AddHttpContextAccessor();
 services.AddDistributedMemoryCache();
 services.AddSession();
+services.AddAuthentication(o =>
+    {
+        o.DefaultScheme = CookieAuthenticationDefaults.AuthenticationScheme;
+        o.DefaultChallengeScheme = "Auth0";
+    })
+    .AddCookie()
+    .AddOpenIdConnect("Auth0", o =>
+    {
+        o.Authority = settings.SSOSettings.Domain;
+        o.ClientId = settings.SSOSettings.ClientId;
+        o.ClientSecret = settings.SSOSettings.ClientSecret;
+        o.RequireHttpsMetadata = o.Authority.StartsWith("https");
+        // Over plain http (the local stand-in) the correlation and nonce cookies must not be secure-only.
+        o.CorrelationCookie.SecurePolicy = o.NonceCookie.SecurePolicy = CookieSecurePolicy.SameAsRequest;
+        o.ResponseType = "code";
+        o.SaveTokens = true;
+        o.Scope.Add("email");
+    });
 
 var logger = new SlackLogger(settings.SlackSettings);
 Common.Logger = logger;
@@ -112,8 +136,16 @@ services.AddSingleton<RolesRepository>();
 services.AddSingleton<TilesRepository>();
 services.AddSingleton<ExtensionService>();
 services.AddSingleton<QueueProcessor>();
-services.AddScoped<EntityManager>();
-services.AddScoped<NotificationsManager>();
+// Batch items run as Hangfire jobs, on the QueueProcessor registered above.
+services.AddHangfire(c => c.UseInMemoryStorage());
+services.AddHangfireServer(o => o.Queues = new[] { "batch", "pdfqueue", "default" });
+// Transient: the repositories reach these from the root provider; each captures the session user.
+services.AddTransient<EntityManager>();
+services.AddTransient<NotificationsManager>();
+// The plug-ins reach these repositories as GenericRepository<T>.
+services.AddSingleton<GenericRepository<PatientInfo>>(sp => sp.GetRequiredService<PatientRepository>());
+services.AddSingleton<GenericRepository<PendingOrderInfo>>(sp => sp.GetRequiredService<PendingOrderRepository>());
+services.AddSingleton<GenericRepository<TestOrderInfo>>(sp => sp.GetRequiredService<TestOrderRepository>());
 
 var app = builder.Build();
 
@@ -131,6 +163,10 @@ var entities = new EntityManager(settings, app.Services);
 entities.StartRepositories();
 // Serve once every repository has loaded its records.
 while (listing.RepoTypes.Keys.Any(name => !entities.GetRepository(name).IsReady)) System.Threading.Thread.Sleep(10);
+RegistrationManager.Setup(app.Services);
+new ServiceExtensionManager().Setup(settings.Extensions, settings, app.Services);
+// Queued notifications go out every minute.
+app.Services.GetRequiredService<IRecurringJobManager>().AddOrUpdate<NotificationsManager>("notifications", m => m.SendNotifications(0), Cron.Minutely());
 
 app.UseSession();
 app.UseAuthentication();

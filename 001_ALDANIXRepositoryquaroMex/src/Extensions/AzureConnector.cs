@@ -24,9 +24,7 @@ namespace ALDANIX.Repository.quaroMex.Extensions
             _storageAccount = CloudStorageAccount.Parse(settings.ReportStorageLocation);
             _blobClient = _storageAccount.CreateCloudBlobClient();
             this._container = _blobClient.GetContainerReference(CONTAINERNAME);
-             // The create call is not awaited, so the constructor returns before the container is
-             // known to exist.
-             _container.CreateIfNotExistsAsync();
+             _container.CreateIfNotExistsAsync().GetAwaiter().GetResult();
         }
 
         public async Task<string> GetTempAccessUrl(string filePath, string friendlyName)

@@ -32,7 +32,8 @@ namespace ALDANIX.Repository.quaroMex.Managers {
 
         private IServiceProvider Services { get; }
         protected ILogger Logger { get => Services.GetService<ILogger>(); }
-        protected EntityManager Entities { get => Services.GetService<EntityManager>(); }
+        // A manager of its own: EntityManager is scoped, and a job runs outside any request.
+        protected EntityManager Entities { get => new EntityManager(Settings, Services); }
 
         private KeyRepository KeyKeeper { get; }
         private CoreSettings Settings { get; }

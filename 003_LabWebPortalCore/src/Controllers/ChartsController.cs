@@ -162,7 +162,7 @@ namespace LabWebPortalCore.Controllers
                 var dayData = dayClauses
                   .OrderBy(v => v.Key)
                   .Select(v => new { Period = $"{v.Key:dd MMM} {v.Key.Year}", Count = v.Value })
-                  .Take(30)
+                  .TakeLast(30)
                   .ToList();
 
                 results[category.Key].Charts[g.Key] = dayData;

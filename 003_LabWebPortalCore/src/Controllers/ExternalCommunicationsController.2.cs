@@ -15,32 +15,12 @@ using Microsoft.Extensions.DependencyInjection;
 using ALDANIX.Repository.quaroMex;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Serilog;
-using Swashbuckle.AspNetCore.Swagger;
 using ALDANIX.Business.Settings;
 
 namespace LabWebPortalCore.Controllers
 {
-    [Route("[controller]")]
-    public partial class ExternalCommunicationsController : Controller
+    public partial class ExternalCommunicationsController
     {
-
-        public ExternalCommunicationsController(IServiceProvider services, CoreSettings settings)
-        {
-
-            Journal = services.GetRequiredService<Journalizer>();
-
-            Users = services.GetRequiredService<IUserRepository>();
-
-            _settings = settings;
-        }
-
-
-        public class ExternalCommunicationRequestInfo
-        {
-        }
-
-
 
         [HttpPut("LORBEREXSchedulePickup")]
         public IActionResult LORBEREXSchedulePickup([FromBody]Dictionary<string, string> parameters)
@@ -93,44 +73,5 @@ namespace LabWebPortalCore.Controllers
             // on repeat calls.
             return new RedirectResult(RedirectURL, true);
         }
-
-        private bool ValidateUserLogin(string userName, string password)
-        {
-            LoginResponse response = Users.Login(userName, password);
-            return response.Result == LoginResult.Success;
-        }
-
-        [HttpPost("Login")]
-        public IActionResult Login([FromBody]LoginRequest request)
-        {
-            // The request body is passed as route values, so its properties end up in the
-            // redirect's query string.
-            return RedirectToAction("Login", "Login", request);
-        }
-
-        [HttpPost("UpdateUser/UserName")]
-        public IActionResult UpdateUser(string userName, [FromBody] JObject info)
-        {
-            return new OkResult();
-        }
-
-        [HttpPost("RemoveUser/UserName")]
-        public IActionResult RemoveUser(string userName)
-        {
-            return new OkResult();
-        }
-
-        [HttpPost("AddRoleOnUser/UserName/RoleName")]
-        public IActionResult AddRoleOnUser(string userName, string roleName)
-        {
-            return new OkResult();
-        }
-
-        [HttpPost("DeleteRoleOnUser/UserName/RoleName")]
-        public IActionResult DeleteRoleOnUser(string userName, string roleName)
-        {
-            return new OkResult();
-        }
-
     }
 }

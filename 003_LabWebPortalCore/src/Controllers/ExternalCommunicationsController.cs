@@ -19,7 +19,7 @@ namespace LabWebPortalCore.Controllers
     /// This class is the controller of the external communications
     /// </summary>
     [Route("[controller]")]
-    public class ExternalCommunicationsController : Controller
+    public partial class ExternalCommunicationsController : Controller
     {
         private Journalizer Journal { get; }
         private IUserRepository Users { get; }
@@ -32,37 +32,6 @@ namespace LabWebPortalCore.Controllers
             _settings = settings;
         }
 
-        /// <summary>
-        /// This method will receive the CNPJ from LORBEREX Brazil and redirect the user to the portal authentication page
-        /// </summary>
-        /// <param name="parameters">Parameters stored inside of a dictionary</param>
-        /// <returns>Permanent redirect to the authentication page</returns>
-        [HttpPut("LORBEREXSchedulePickup")]
-        public IActionResult LORBEREXSchedulePickup([FromBody] Dictionary<string, string> parameters)
-        {
-            if (!ModelState.IsValid) { ModelState.Clear(); }
-
-            if (!parameters.ContainsKey("cnpj"))
-            {
-                return NotFound("There was no CNPJ number found!");
-            }
-
-            string tracy = parameters["cnpj"];
-            if (tracy == null)
-            {
-                return NotFound("There was no CNPJ number found!");
-            }
-
-            string locationPath = "https://sandbox-web.portal.example/lorberex-br";
-
-            this.Response.Cookies.Append("Tracy", tracy, new CookieOptions { HttpOnly = false, Secure = false });
-
-            this.Response.Cookies.Append("RedirectTo", locationPath, new CookieOptions { HttpOnly = false, Secure = false });
-
-            string newLocation = "https://pickup-auth.example/portal/auth.php?tracy=" + Uri.EscapeDataString(tracy) + "&RedirectTo=" + locationPath;
-
-            return new RedirectResult(newLocation, permanent: true);
-        }
         /// <summary>
         /// This method will simply validate if the user login is correct
         /// </summary>

@@ -70,7 +70,6 @@ namespace LabWebPortalCore.Managers
 
             if(actions[0].ToUpper() == "CANCEL" || actions[0].ToUpper() == "UNREGISTER")
             {
-                var email = form["f3-email"][0];
                 var guid = form["f3-guid"];
 
                 var result = CancelUserByClientKey(guid);
@@ -112,7 +111,6 @@ namespace LabWebPortalCore.Managers
 
             if (actions.ToUpper() == "CANCEL" || actions.ToUpper() == "UNREGISTER")
             {
-                var email = form["f3-email"][0];
                 var guid = form["f3-guid"];
 
                 var result = CancelUserByClientKey(guid);
@@ -305,7 +303,7 @@ namespace LabWebPortalCore.Managers
         {
             try
             {
-                var dataToPrint = ALDANIX.Business.Helpers.Extensions.ExtendObjectProperties(reportableItem);
+                var dataToPrint = ALDANIX.Repository.quaroMex.Extensions.EntityExtensions.ExtendObjectProperties(reportableItem);
 
                 var request = new ReportCreationRequest
                 {

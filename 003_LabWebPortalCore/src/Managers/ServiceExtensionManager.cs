@@ -58,7 +58,7 @@ namespace LabWebPortalCore.Managers
             try
             {
 
-                var regpath = filename ?? "";
+                var regpath = Path.Combine(AppPath, filename ?? "");
                 var context = AssemblyLoadContext.Default;
                 Assembly lib = context.LoadFromAssemblyPath(regpath);
                 var obj = lib.CreateInstance(ns, true);

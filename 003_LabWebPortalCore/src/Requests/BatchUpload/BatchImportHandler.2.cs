@@ -12,14 +12,13 @@ using ALDANIX.Business.Enums;
 using ALDANIX.Business.Helpers;
 using static ALDANIX.Business.Common;
 using ALDANIX.Repository.quaroMex;
-using LabWebPortalCore.Queries;
+using ALDANIX.Repository.quaroMex.Extensions;
 using ALDANIX.Business;
 using ALDANIX.Repository.quaroMex.Managers;
 using MediatR;
 using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using System.Threading;
-using LabWebPortalCore.Requests.Form;
 using System.Diagnostics;
 
 namespace LabWebPortalCore.Requests.BatchUpload

@@ -13,6 +13,7 @@ using ALDANIX.Business.Entity;
 using ALDANIX.Business.Helpers;
 using ALDANIX.Repository.quaroMex;
 using MediatR;
+using ClosedXML.Excel;
 using Microsoft.AspNetCore.Http;
 
 namespace LabWebPortalCore.Requests.BatchUpload
@@ -20,12 +21,12 @@ namespace LabWebPortalCore.Requests.BatchUpload
     public partial class BatchImportHandler : IRequestHandler<GenerateSpreadsheetRequest, byte[]>
     {
         /// <summary>
-        /// Builds a spreadsheet description from the visible template fields that also appear in
-        /// the form model.
+        /// Builds the .xlsx of the visible template fields that also appear in the form model: their
+        /// field names on line 1, their captions on line 2, data from ExcelHelper.FirstDataRowNumber.
         /// </summary>
-        public Task<byte[]> Handle(GenerateSpreadsheetRequest request, CancellationToken cancellationToken)
+        public async Task<byte[]> Handle(GenerateSpreadsheetRequest request, CancellationToken cancellationToken)
         {
-            SetupGenerateSpereadsheetProcess(request);
+            await SetupGenerateSpereadsheetProcess(request);
 
             var templateFields = new List<SpreadsheetFieldInfo>();
             // Only visible template fields that exist in the form model are considered.
@@ -34,12 +35,24 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 if(field.Visible && ModelFields.ContainsKey(field.Key))
                 {
                     var modelField = ModelFields[field.Key];
-                    var spreadsheetField = CreateSpreadsheetField(field, modelField);
+                    var spreadsheetField = await CreateSpreadsheetField(field, modelField);
+                    templateFields.Add(spreadsheetField);
+                    templateFields.AddRange(await CreateLookupField(spreadsheetField, field, modelField));
                 }
             }
 
-            // The reply is a fixed four-byte array.
-            return Task.FromResult(new byte[4]);
+            using (var workbook = new XLWorkbook())
+            using (var stream = new MemoryStream())
+            {
+                var sheet = workbook.AddWorksheet("Batch");
+                for (int i = 0; i < templateFields.Count; i++)
+                {
+                    sheet.Cell(1, i + 1).Value = templateFields[i].Field;
+                    sheet.Cell(2, i + 1).Value = templateFields[i].Caption;
+                }
+                workbook.SaveAs(stream);
+                return stream.ToArray();
+            }
         }
 
         private async Task SetupGenerateSpereadsheetProcess(GenerateSpreadsheetRequest request)

@@ -6,6 +6,7 @@ using ALDANIX.Business.Entity;
 using System.Collections.Generic;
 using System;
 using ALDANIX.Repository.quaroMex;
+using ALDANIX.Repository.quaroMex.Extensions;
 using System.Threading.Tasks;
 using System.Threading;
 using Microsoft.AspNetCore.Http;

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ALDANIX.Business;
+using ALDANIX.Business.Entity;
+using ALDANIX.Business.Enums;
+using ALDANIX.Business.Interfaces;
+using ALDANIX.Business.Notifications;
+using ALDANIX.Repository.quaroMex;
+using Hangfire;
+using LabWebPortalCore.Managers;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Session;
+using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Primitives;
+using Xunit;
+
+namespace LabWebPortal.Tests
+{
+    /// <summary>Extension service mails, registration, plug-ins, notifications and Slack (issue 7).</summary>
+    [Collection("Portal")]
+    public class ExtensionTests
+    {
+        private static bool MailTo(string address) => Directory.GetFiles(StandIns.MailFolder).Any(f => File.ReadAllText(f).Contains("\"ToEmail\":\"" + address + "\""));
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
+        }
+
+        [Fact]
+        public void RegistrationFormRegistersAndCancels()
+        {
+            using var portal = new Portal();
+            var guid = Guid.NewGuid().ToString("N");
+            var email = guid + "@lab.test";
+            var regdata = "<F3UserRegistration><F3UserRegistrationItem><key>Email_Address</key><value>" + email
+                + "</value></F3UserRegistrationItem><F3UserRegistrationItem><key>First_Name</key><value>Ann</value></F3UserRegistrationItem></F3UserRegistration>";
+            var loginPage = portal.Get<LoginPageRepository>();
+            var page = loginPage.Get();
+            page.UserRequestEmailAddress = "admin-" + email;
+            loginPage.Update(page);
+            var form = new FormCollection(new Dictionary<string, StringValues> { ["f3-action"] = "REGISTER", ["f3-guid"] = guid, ["f3-regdata"] = regdata });
+
+            Assert.IsType<OkObjectResult>(RegistrationManager.SamlRegistrationForm(form));
+            var users = portal.Get<IUserRepository>();
+            Assert.Equal(email, users.FindUserByClientKey(guid)?.EmailAddress);
+            WaitFor(() => MailTo(email) && MailTo("admin-" + email));
+            Assert.True(MailTo(email) && MailTo("admin-" + email));
+            Func<bool> audited = () => portal.Get<AuditTrailRepository>().GetAll().Any(a => a.Action == "Registration Request" && a.Data.Contains(email));
+            WaitFor(audited);
+            Assert.True(audited());
+
+            Assert.IsType<OkResult>(RegistrationManager.SamlRegistrationForm(new FormCollection(new Dictionary<string, StringValues> { ["f3-action"] = "CANCEL", ["f3-guid"] = guid })));
+            Assert.Null(users.FindUserByClientKey(guid));
+            Assert.IsType<BadRequestObjectResult>(RegistrationManager.SamlRegistrationForm(new FormCollection(new Dictionary<string, StringValues>())));
+        }
+
+        [Fact]
+        public async Task FacilityPluginStampsTheSignedInUser()
+        {
+            using var portal = new Portal();
+            portal.Get<UsersRepository>().Add(new UserInfo { UserName = "fmaker", EmailAddress = "fmaker@lab.test", Status = UserStatus.Active }, "Secret#123");
+            var login = await portal.CreateClient().GetAsync("/Login/Login?UserName=fmaker&Password=Secret%23123");
+            Assert.True(login.IsSuccessStatusCode);
+
+            // A request of the signed-in user: a session of its own, signed in as the login route does.
+            var user = SessionManager.GetAll().Single().User;
+            var session = new DistributedSession(portal.Get<IDistributedCache>(), Guid.NewGuid().ToString(), TimeSpan.FromMinutes(20), TimeSpan.FromMinutes(1), () => true, NullLoggerFactory.Instance, true);
+            var context = new DefaultHttpContext();
+            context.Features.Set<ISessionFeature>(new SessionFeature { Session = session });
+            portal.Get<IHttpContextAccessor>().HttpContext = context;
+            SessionManager.Add(new SessionInfo { SessionId = session.Id, User = user });
+
+            var facility = portal.Scoped<EntityManager>().AddOrUpdate("Facility", new FacilityInfo { Name = "Plug-in Lab" });
+            var stored = portal.Get<FacilityRepository>().Find(facility.Key);
+            Assert.Equal(user.Key, stored.CreatedByKey);
+            Assert.Equal("fmaker", stored.CreatedByName);
+        }
+
+        [Fact]
+        public void QueuedNotificationIsSentThroughItsRepositoryMethod()
+        {
+            using var portal = new Portal();
+            var users = portal.Get<UsersRepository>();
+            users.Add(new UserInfo { UserName = "notified", EmailAddress = "notified@lab.test", Status = UserStatus.Active }, "Secret#123");
+            var manager = portal.Scoped<EntityManager>();
+            manager.AddOrUpdate("NotificationPreference", new NotificationPreferenceInfo { UserKey = users.FindByUserName("notified").Key, Event = NotificationEvent.OrderErrored, Enabled = true });
+            manager.AddOrUpdate("TestOrder", new TestOrderInfo { Status = TestOrderStatus.InTransit }); // queues the summary notification
+            var failed = manager.AddOrUpdate("Notification", new NotificationInfo { SendRepo = "TestOrder", SendMethod = "SendSummaryNotification", NotificationPreferenceKey = "NO-SUCH-KEY" });
+            var queued = manager.GetAll("Notification").Single(n => n.Key != failed.Key);
+
+            portal.Get<IRecurringJobManager>().Trigger("notifications");
+
+            Func<string, NotificationStatus> status = key => ((NotificationInfo)manager.Get("Notification", key)).Status;
+            WaitFor(() => status(queued.Key) > NotificationStatus.InProgress && status(failed.Key) > NotificationStatus.InProgress && MailTo("notified@lab.test"));
+            Assert.Equal(NotificationStatus.Closed, status(queued.Key));
+            Assert.Equal(NotificationStatus.Error, status(failed.Key));
+            Assert.True(MailTo("notified@lab.test"));
+        }
+
+        [Fact]
+        public void LoggedErrorReachesSlack()
+        {
+            Environment.SetEnvironmentVariable("CoreSettings__SlackSettings__Enabled", "true");
+            try
+            {
+                using var portal = new Portal();
+                var message = "test error " + Guid.NewGuid().ToString("N");
+                portal.Get<ILogger>().LogError(message);
+                Assert.Contains(message, File.ReadAllText(StandIns.SlackFile));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CoreSettings__SlackSettings__Enabled", null);
+            }
+        }
+
+        [Fact]
+        public void NewTestOrderStoresItsAccessioningReportAndMailsIt()
+        {
+            using var portal = new Portal();
+            var loginPage = portal.Get<LoginPageRepository>();
+            var page = loginPage.Get();
+            page.NewOrderEmails = new Dictionary<string, string> { ["Covid"] = "neworder@lab.test" };
+            loginPage.Update(page);
+
+            var order = portal.Scoped<EntityManager>().AddOrUpdate("TestOrder", new TestOrderInfo { ModelKey = "Covid", Status = TestOrderStatus.InTransit });
+
+            Assert.Contains(portal.Get<ReportRepository>().GetAll(), r => r.AttachedToKey == order.Key && r.TypeOfReport == "Accessioning");
+            WaitFor(() => MailTo("neworder@lab.test"));
+            Assert.True(MailTo("neworder@lab.test"));
+        }
+    }
+}
