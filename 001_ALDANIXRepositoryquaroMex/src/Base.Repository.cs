@@ -1033,13 +1033,17 @@ namespace ALDANIX.Repository.quaroMex
         public string SyncFromClient(SyncRecord info)
         {
             bool hasKey = !string.IsNullOrEmpty(info.EntityObject["key"]?.Value<string>());
-            bool found = FindByClientKey(info.SyncFrom, info.GetKey(info.SyncFrom)) is not null;
+            var match = FindByClientKey(info.SyncFrom, info.GetKey(info.SyncFrom));
+            bool found = match is not null;
             T item = info.EntityObject.ToObject<T>();
             UpsertRequest request = new UpsertRequest { Item = info.EntityObject, RecordJournal = false };
             if (hasKey)
                 item = Update(request);
             else if (found)
+            {
+                info.EntityObject["key"] = match.Key;
                 item = Update(request);
+            }
             else
             {
                 request.RecordJournal = true;

@@ -20,7 +20,6 @@ namespace ALDANIX.Repository.quaroMex
         private static ConcurrentDictionary<String, BatchRequestInfo> Records { get; set; }
         private string FileCacheLocation
         {
-            // Uses a hard-coded backslash, so the path assumes Windows separators.
             get { return System.IO.Path.Combine(Settings.CacheLocation, "BatchRequest") + System.IO.Path.DirectorySeparatorChar; }
 
         }

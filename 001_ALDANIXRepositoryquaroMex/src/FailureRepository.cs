@@ -77,7 +77,6 @@ namespace ALDANIX.Repository.quaroMex
 
 		private bool PutErrorInCoreLogs(FailureInfo item)
 		{
-			// Path uses a backslash separator, so it assumes Windows paths.
 			var logPath = Path.Combine(Directory.GetCurrentDirectory(), "Logs");
 			// A GUID in the name gives each failure its own file, so none overwrite.
 			var fileTime = "ErrorInWorkflow" + Guid.NewGuid().ToString() + ".log";

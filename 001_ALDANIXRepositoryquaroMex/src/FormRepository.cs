@@ -23,10 +23,6 @@ namespace ALDANIX.Repository.quaroMex
         /// </summary>
         private static ConcurrentDictionary<string, FormInfo> Records { get; set; }
         private static ConcurrentDictionary<string, FormModelInfo> Models { get; set; }
-        /// <summary>
-        /// The path is built with a backslash separator, so the folder layout assumes Windows-style
-        /// paths.
-        /// </summary>
         private string FileCacheLocation => Path.Combine(Settings.CacheLocation, RootFolder) + Path.DirectorySeparatorChar;
         public string RootFolder => "Form";
 

@@ -16,9 +16,6 @@ namespace ALDANIX.Repository.quaroMex
         /// case.
         /// </summary>
         private static ConcurrentDictionary<string, GridViewInfo> Records { get; set; }
-        /// <summary>
-        /// Backslash separators tie this path to Windows-style paths.
-        /// </summary>
         private string FileCacheLocation => System.IO.Path.Combine(Settings.CacheLocation, "GridView") + System.IO.Path.DirectorySeparatorChar;
 
         private EntityManager Entities => SessionManager.GetManager();

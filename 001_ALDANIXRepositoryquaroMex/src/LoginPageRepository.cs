@@ -70,6 +70,7 @@ namespace ALDANIX.Repository.quaroMex
             if (_info == null)
             {
                 _info = new LoginPageInfo();
+                SetFlags(_info);
             }
         }
 

@@ -23,9 +23,6 @@ namespace ALDANIX.Repository.quaroMex
 
 		private CoreSettings Settings { get; set; }
 
-		/// <summary>
-		/// Backslash separator, so the path is built Windows-style.
-		/// </summary>
 		private string CacheLocation { get { return System.IO.Path.Combine(Settings.CacheLocation, "ResourcesRepository.json"); } }
 
 		public ResourcesRepository(CoreSettings settings)

@@ -34,6 +34,7 @@ namespace ALDANIX.Repository.quaroMex
                 item.Key = Guid.NewGuid().ToString().ToUpper();
             }
             _records.TryAdd(item.Key, item);
+            FileCache.DumpToFile(CacheLocation, _records);
         }
 
         public IEnumerable<TileInfo> GetAll()
@@ -58,6 +59,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             TileInfo item;
             _records.TryRemove(key.ToUpper(), out item);
+            FileCache.DumpToFile(CacheLocation, _records);
         }
 
         /// <summary>
@@ -68,6 +70,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             var current = Find(item.Key);
             _records.TryUpdate(item.Key.ToUpper(), item, current);
+            FileCache.DumpToFile(CacheLocation, _records);
         }
 
 

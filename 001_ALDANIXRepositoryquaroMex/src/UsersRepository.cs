@@ -198,10 +198,10 @@ namespace ALDANIX.Repository.quaroMex
         public void ChangePassword(UserInfo user, string password)
         {
             var completeUser = FetchFirst(x => x.UserKey == user.Key);
-            if (completeUser != null)
-            {
-                ChangePassword(completeUser, password);
-            }
+            if (completeUser == null)
+                return;
+
+            ChangePassword(completeUser, password);
 
             var request = new UpsertRequest
             {
@@ -238,7 +238,7 @@ namespace ALDANIX.Repository.quaroMex
                 base.Update(request);
             }
 
-            return true;
+            return completeUser != null;
         }
 
         public LoginResponse Login(string userName, string password)

@@ -1,0 +1,81 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ALDANIX.Business;
+using ALDANIX.Business.Dashboard;
+using ALDANIX.Business.DataRequest;
+using ALDANIX.Business.Entity;
+using ALDANIX.Business.SupportClasses;
+using ALDANIX.Repository.quaroMex;
+using Xunit;
+
+namespace LabWebPortal.Tests
+{
+    /// <summary>The configuration stores and the failure and audit stores (jobs 19 and 21).</summary>
+    [Collection("Portal")]
+    public class ConfigStoreTests
+    {
+        [Fact]
+        public void StoresKeepWhatIsSavedAcrossARestart()
+        {
+            string folder;
+            using (var portal = new Portal())
+            {
+                folder = portal.DataFolder;
+                portal.Get<TilesRepository>().Add(new TileInfo { Key = "T1", Title = "Orders" });
+                portal.Get<RolesRepository>().Add(new RoleInfo { Key = "Clinic", Name = "Clinic staff" });
+                portal.Get<FormRepository>().Add(new FormInfo { Key = "F1", Name = "Intake" });
+                portal.Get<GridViewRepository>().Add(new GridViewInfo { Key = "G1", DataRequestKey = "D1" });
+                portal.Get<HelpPageRepository>().Update(new HelpPageInfo { FAQ = { new HelpQuestionInfo { Key = "Q1", Question = "Why?" } } });
+                portal.Get<PasswordPolicyRepository>().SetPasswordPolicy(new PasswordPolicy { MinPasswordLength = 9 });
+                portal.Get<ResourcesRepository>().Add(new ResourceInfo { Key = "privacystatement" });
+                portal.Get<DashboardPageRepository>().Update(new DashboardPageInfo { Menu = { new DashboardDisplayItem { Key = "M1" } } });
+            }
+            using (var portal = new Portal(folder))
+            {
+                Assert.Equal("Orders", portal.Get<TilesRepository>().Find("T1")?.Title);
+                Assert.Equal("Clinic staff", portal.Get<RolesRepository>().Find("clinic").Name);
+                Assert.Equal("Intake", portal.Get<FormRepository>().GetFormOnly("F1").Name);
+                Assert.Equal("D1", portal.Get<GridViewRepository>().GetGridView("G1").DataRequestKey);
+                Assert.Equal("Why?", portal.Get<HelpPageRepository>().Get().FAQ.Single().Question);
+                Assert.Equal(9, portal.Get<PasswordPolicyRepository>().GetPasswordPolicy().MinPasswordLength);
+                Assert.True(portal.Get<LoginPageRepository>().Get().HasPrivacyStatement);
+                Assert.Equal("M1", portal.Get<DashboardPageRepository>().GetPageInformation().Menu.Single().Key);
+            }
+        }
+
+        [Fact]
+        public void RoleOverridesTheFiltersOfADataRequest()
+        {
+            using var portal = new Portal();
+            var requests = portal.Get<DataRequestRepository>();
+            requests.Add(new DataRequest { Key = "Orders", RepoName = "TestOrder", Filters = { new FieldFilterInfo { FieldName = "Status", Values = { "Received" } } } });
+            var role = new RoleInfo { Key = "Clinic", OverwrittenDataRequests = { new DataRequest { Key = "Orders", Filters = { new FieldFilterInfo { FieldName = "FacilityKey" } } } } };
+
+            Assert.Equal("FacilityKey", requests.GetRequest("Orders", role).Filters.Single().FieldName);
+            Assert.Equal("Status", requests.GetRequest("Orders", new RoleInfo { Key = "Other" }).Filters.Single().FieldName);
+        }
+
+        [Fact]
+        public void FailureWritesItsLogAndMailsSupport()
+        {
+            using var portal = new Portal();
+            var logs = Path.Combine(Directory.GetCurrentDirectory(), "Logs");
+            int before = Directory.Exists(logs) ? Directory.GetFiles(logs).Length : 0;
+
+            var failure = portal.Get<FailureRepository>().AddOrUpdate(new FailureInfo { FromSystem = "LIMS", Status = "Open" });
+
+            Assert.Equal(before + 1, Directory.GetFiles(logs).Length);
+            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(StandIns.MailFolder).Any(f => File.ReadAllText(f).Contains(failure.Key) && File.ReadAllText(f).Contains("support@lab.test")), 5000));
+        }
+
+        [Fact]
+        public void AuditTrailStoresARecord()
+        {
+            using var portal = new Portal();
+            var record = portal.Scoped<EntityManager>().AddOrUpdate("AuditTrail", new AuditTrailInfo { Action = "Report Viewed", Data = "R1" });
+
+            Assert.True(SpinWait.SpinUntil(() => portal.Get<AuditTrailRepository>().Find(record.Key)?.Data == "R1", 5000));
+        }
+    }
+}

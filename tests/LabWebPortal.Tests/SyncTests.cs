@@ -1,0 +1,48 @@
+using System.IO;
+using ALDANIX.Business;
+using ALDANIX.Business.Entity;
+using ALDANIX.Business.Journals;
+using ALDANIX.Repository.quaroMex;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace LabWebPortal.Tests
+{
+    /// <summary>The entity store's sync from the client and its journal files (J12).</summary>
+    [Collection("Portal")]
+    public class SyncTests
+    {
+        private static SyncRecord FromLims(string name) => new SyncRecord
+        {
+            ALDANIXEntityName = "Facility", SyncFrom = "LIMS",
+            Keys = { ["LIMS"] = "F-7" },
+            EntityObject = JObject.FromObject(new FacilityInfo { Name = name, LimsKey = "<lims|f-7>" })
+        };
+
+        [Fact]
+        public void ClientSyncAddsThenUpdatesTheSameRecordAndJournalsIt()
+        {
+            using var portal = new Portal();
+            var entities = portal.Scoped<EntityManager>();
+            var key = entities.SyncFromClient(FromLims("North Lab"));
+            Assert.Equal("North Lab", ((FacilityInfo)entities.Get("Facility", key))?.Name);
+            Assert.True(File.Exists(Path.Combine(portal.DataFolder, "journal", $"Facility.{key}.journal")));
+
+            Assert.Equal(key, entities.SyncFromClient(FromLims("South Lab")));
+            Assert.Equal("South Lab", ((FacilityInfo)entities.Get("Facility", key))?.Name);
+        }
+
+        [Fact]
+        public void SyncFilesLeftOnDiskAreReplayedAtStart()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "labportal-tests", System.Guid.NewGuid().ToString("N"));
+            var file = Path.Combine(folder, "journal", "Facility.x.DbItem");
+            JSON.DumpToFile(file, FromLims("West Lab"));
+
+            using var portal = new Portal(folder);
+            var found = (FacilityInfo)portal.Scoped<EntityManager>().GetByClientKey("Facility", "LIMS", "F-7");
+            Assert.Equal("West Lab", found?.Name);
+            Assert.False(File.Exists(file));
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using ALDANIX.Business;
+using ALDANIX.Business.Enums;
+using ALDANIX.Business.Interfaces;
+using ALDANIX.Business.Request;
+using ALDANIX.Business.Responses;
+using ALDANIX.Business.SupportClasses;
+using ALDANIX.Repository.quaroMex;
+using Xunit;
+
+namespace LabWebPortal.Tests
+{
+    /// <summary>The user store: lockout, password policy and history, registration, profile (J15).</summary>
+    [Collection("Portal")]
+    public class UserStoreTests
+    {
+        [Fact]
+        public void UserIsLockedOutAfterTheAllowedFailedLogins()
+        {
+            using var portal = new Portal();
+            portal.Get<PasswordPolicyRepository>().SetPasswordPolicy(new PasswordPolicy { MaxFailedLoginAttempts = 2 });
+            var users = portal.Get<UsersRepository>();
+            users.Add(new UserInfo { UserName = "jdoe", EmailAddress = "jdoe@lab.test", Status = UserStatus.Active }, "Secret#123");
+
+            Assert.Equal(LoginResult.BadCredentials, users.Login("jdoe", "wrong").Result);
+            Assert.Equal(LoginResult.UserLocked, users.Login("jdoe", "wrong").Result);
+            Assert.Equal(LoginResult.IsNotActive, users.Login("jdoe", "Secret#123").Result);
+        }
+
+        [Fact]
+        public void PasswordPolicyAndHistoryRefuseAPassword()
+        {
+            using var portal = new Portal();
+            var policy = new PasswordPolicy { RestrictPassword = true, MinPasswordLength = 8, EnforcePasswordHistory = 3 };
+            var policies = portal.Get<PasswordPolicyRepository>();
+            policies.SetPasswordPolicy(policy);
+            Assert.NotEmpty(policies.ValidatePasswordPolicy("short", "jdoe"));
+            var users = portal.Get<UsersRepository>();
+
+            var user = new UserInfo { UserName = "jdoe", Status = UserStatus.Active };
+            users.Add(user, "Secret#123");
+            Assert.True(users.ChangePassword(user, "Secret#123", "Other#456"));
+            Assert.NotEmpty(users.ValidatePasswordHistory(user, "Secret#123", policy));
+            Assert.Empty(users.ValidatePasswordHistory(user, "Fresh#789", policy));
+            Assert.False(users.ChangePassword(new UserInfo { Key = "NOBODY" }, "Secret#123", "Other#456"));
+            users.ChangePassword(new UserInfo { Key = "NOBODY" }, "Other#456");
+        }
+
+        [Fact]
+        public void RegisteredUserLogsInByClientKeyAndKeepsItsProfile()
+        {
+            using var portal = new Portal();
+            var users = portal.Get<UsersRepository>();
+            Assert.True(users.Register(new UserInfo { EmailAddress = "amy@lab.test", Password = "Secret#123", ClientKey = "sso-7" }).Result);
+            var user = portal.Get<IUserRepository>().FindByUserName("amy@lab.test");
+            user.Status = UserStatus.Active;
+            users.Update(user);
+
+            var login = users.LoginByClientKey("SSO-7");
+            Assert.Equal(LoginResult.Success, login.Result);
+            users.SetUserProfile(login.User, new UserProfileRequest { FirstName = "Amy", NotificationSettings = new NotificationSettings() });
+            Assert.Equal("Amy", users.FillUserProfile(login.User).FirstName);
+        }
+    }
+}
