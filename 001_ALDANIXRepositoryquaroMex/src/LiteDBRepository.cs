@@ -524,7 +524,8 @@ namespace ALDANIX.Repository.quaroMex {
         public string SyncFromClient(SyncRecord info) {
             var key = info.EntityObject?["key"]?.Value<string>();
             bool hasKey = !String.IsNullOrEmpty(key);
-            var hasClientKey = this.FindByClientKey(((SyncIndex)info).SyncFrom, ((SyncIndex)info).GetKey(((SyncIndex)info).SyncFrom)) != null;
+            var match = this.FindByClientKey(((SyncIndex)info).SyncFrom, ((SyncIndex)info).GetKey(((SyncIndex)info).SyncFrom));
+            var hasClientKey = match != null;
             var item = ((JToken)info.EntityObject).ToObject<T>();
             var r = new UpsertRequest {
                 Item = info.EntityObject,
@@ -534,6 +535,7 @@ namespace ALDANIX.Repository.quaroMex {
                 item = this.Update(r);
             }
             else if (hasClientKey) {
+                info.EntityObject["key"] = match.Key;
                 item = this.Update(r);
             }
             else {

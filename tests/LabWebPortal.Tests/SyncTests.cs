@@ -33,6 +33,20 @@ namespace LabWebPortal.Tests
         }
 
         [Fact]
+        public void ClientSyncOfALiteDbEntityUpdatesTheRecordItMatches()
+        {
+            using var portal = new Portal();
+            var entities = portal.Scoped<EntityManager>();
+            SyncRecord Location(string name) => new SyncRecord
+            {
+                ALDANIXEntityName = "Location", SyncFrom = "LIMS", Keys = { ["LIMS"] = "L-7" },
+                EntityObject = JObject.FromObject(new ALDANIX.Business.Entity.Environmental.LocationInfo { Name = name, LimsKey = "<lims|l-7>" })
+            };
+
+            Assert.Equal(entities.SyncFromClient(Location("Dock")), entities.SyncFromClient(Location("Lab")));
+        }
+
+        [Fact]
         public void SyncFilesLeftOnDiskAreReplayedAtStart()
         {
             string folder = Path.Combine(Path.GetTempPath(), "labportal-tests", System.Guid.NewGuid().ToString("N"));
