@@ -75,6 +75,7 @@ namespace LabWebPortal.Tests
             var done = await browser.GetAsync((await browser.GetAsync(back.Headers.Location.PathAndQuery)).Headers.Location);
 
             Assert.Equal("You have been Logged out of the System.", await done.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.Redirect, (await browser.GetAsync("/Account/Auth0Validate")).StatusCode); // signed out: challenged again
             Assert.Equal(HttpStatusCode.OK, (await browser.PostAsync("/Account/Auth0Callback",
                 new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = "c", ["state"] = "s" }))).StatusCode);
         }

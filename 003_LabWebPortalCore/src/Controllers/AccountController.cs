@@ -1,6 +1,7 @@
 using LabWebPortalCore.Handlers;
 using MediatR;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
@@ -126,6 +127,8 @@ namespace LabWebPortalCore.Controllers
         [Authorize]
         public async Task Auth0Logout()
         {
+            // The local cookie goes too, so the user is no longer signed in here.
+            await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             // Signing out of the "Auth0" scheme sends the user to the provider, which then returns
             // them to /Account/Done. That path must be an allowed callback at the provider.
             await HttpContext.SignOutAsync("Auth0", new AuthenticationProperties()
