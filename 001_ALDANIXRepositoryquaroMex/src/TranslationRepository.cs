@@ -1,6 +1,7 @@
 using ALDANIX.Business;
 using ALDANIX.Business.Request;
 using ALDANIX.Business.Translation;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -8,7 +9,7 @@ using System.Linq;
 
 namespace ALDANIX.Repository.quaroMex
 {
-    public class TranslationRepository : Repository<Translation>
+    public class TranslationRepository : Repository<Translation>, ITranslationManager
     {
    
         protected override void AfterStartup()
@@ -84,6 +85,10 @@ namespace ALDANIX.Repository.quaroMex
         {
             return Where(x => !String.IsNullOrEmpty(x.TranslationKey)).Where(x => x.LangKey.Equals(langKey,StringComparison.InvariantCultureIgnoreCase) &&  x.NameSpaceKey == namespaceName);
         }
+
+        public IEnumerable<Language> GetLanguageList() => Services.GetRequiredService<LanguageRepository>().GetAll();
+
+        public Translation GetTranslationByKey(string langKey, string translationKey, string nameSpaceKey) => GetByKey(langKey, nameSpaceKey, translationKey);
 
         public Translation GetByKey(string langKey, string namespaceKey, string translationKey)
         {

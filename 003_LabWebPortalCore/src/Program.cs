@@ -119,6 +119,7 @@ foreach (var repo in repositories)
 services.AddSingleton(listing);
 services.AddSingleton<UsersRepository>();
 services.AddSingleton<IUserRepository>(sp => sp.GetRequiredService<UsersRepository>());
+services.AddSingleton<ALDANIX.Business.Translation.ITranslationManager>(sp => sp.GetRequiredService<TranslationRepository>());
 services.AddSingleton<Journalizer>();
 // The stores kept in JSON files.
 services.AddSingleton<BatchRequestRepository>();
