@@ -79,7 +79,7 @@ namespace ALDANIX.Repository.quaroMex
                             // A date picker answer keeps only the date, for example
                             // "2021-03-04T10:00" becomes "03/04/2021"; text that does not parse is
                             // kept as it is.
-                            if (modelField.Type.ToLower() == "datepicker")
+                            if (modelField?.Type.ToLower() == "datepicker")
                             {
                                 question.Type = QuestionType.Text;
 
@@ -88,7 +88,7 @@ namespace ALDANIX.Repository.quaroMex
                                     answer = dt.ToString(DateOnlyFormateString);
                                 }
                             }
-                            if (modelField.Type.ToLower() == "datetimepicker")
+                            if (modelField?.Type.ToLower() == "datetimepicker")
                             {
                                 question.Type = QuestionType.DateTime;
 
@@ -97,7 +97,7 @@ namespace ALDANIX.Repository.quaroMex
                                     answer = dt.ToString();
                                 }
                             }
-                            question.QuestionText = modelField.Options.Label;
+                            question.QuestionText = modelField?.Options.Label;
                             question.SetAnswer(answer, SessionManager.CurrentSession.UserLocalTime);
                             epiQuestions.Add(question);
 
