@@ -87,7 +87,7 @@ namespace LabWebPortal.Tests
         {
             using var portal = new Portal();
             var (entities, facility) = Start(portal, "Animal", "animal@lab.test");
-            var contact = entities.AddOrUpdate("Contact", new ContactInfo { Prefix = "CNT", FirstName = "Bo", LastName = "Vet" });
+            var contact = entities.AddOrUpdate("Contact", new ContactInfo { FirstName = "Bo", LastName = "Vet" });
 
             var order = (AnimalOrderInfo)entities.AddOrUpdate("AnimalOrder", new AnimalOrderInfo { FacilityKey = facility.Key, ContactKey = contact.Key, IsPending = true, Status = TestOrderStatus.Pending });
             Assert.Equal("North Lab", order.FacilityName);

@@ -7,6 +7,9 @@ namespace ALDANIX.Business.Entity
     {
         private string _fullName;
 
+        /// <summary>Contact keys start with CNT: the orders tell a contact from a physician by it.</summary>
+        public override string Prefix { get; set; } = "CNT";
+
         public PortalStatus InternalStatus { get; set; }
         public string FacilityKey { get; set; }
         public string ContactType { get; set; }
