@@ -112,65 +112,6 @@ namespace ALDANIX.Business.Entity.Vermont
         public string ContactPhoneMain { get; set; }
         public string ContactPhoneFax { get; set; }
         public string ContactEmail { get; set; }
-
-        /// <summary>Copies the facility's address and contact fields; a null facility clears them.</summary>
-        public void FillFacilityDetails(FacilityInfo facility)
-        {
-            FacilityCity = facility?.City;
-            FacilityCountry = facility?.Country;
-            FacilityCounty = facility?.County;
-            FacilityEmail = facility?.Email;
-            FacilityPhoneFax = facility?.PhoneFax;
-            FacilityName = facility?.Name;
-            FacilityPhoneMain = facility?.PhoneMain;
-            FacilityState = facility?.State;
-            FacilityAddress = facility?.Address;
-            FacilityZipCode = facility?.ZipCode;
-        }
-
-        /// <summary>Copies the patient's details; a null patient clears them.</summary>
-        public void FillPatientDetails(PatientInfo item)
-        {
-            PatientLimsKey = item?.LimsKey;
-            PatientMrn = item?.Mrn;
-            PatientFirstName = item?.FirstName;
-            PatientMiddleName = item?.MiddleName;
-            PatientLastName = item?.LastName;
-            PatientDateOfBirth = item?.DateOfBirth;
-            PatientGender = item?.Gender;
-            PatientRace = item?.Race;
-            PatientEthnicity = item?.Ethnicity;
-            PatientSocialSecurityNumber = item?.SocialSecurityNumber;
-            PatientAddress = item?.Address;
-            PatientAddressLine2 = item?.Address2;
-            PatientCity = item?.City;
-            PatientCounty = item?.County;
-            PatientState = item?.State;
-            PatientZipCode = item?.ZipCode;
-            PatientCountry = item?.Country;
-            PatientPhoneMain = item?.PhoneMain;
-            PatientEmail = item?.Email;
-        }
-
-        /// <summary>Copies the order contact's details; a null contact clears them.</summary>
-        public void FillContactDetails(ContactInfo item)
-        {
-            ContactType = item?.ContactType;
-            ContactTitle = item?.Title;
-            ContactFirstName = item?.FirstName;
-            ContactLastName = item?.LastName;
-            ContactFullName = item?.FullName;
-            ContactNpi = item?.Npi;
-            ContactAddress = item?.Address;
-            ContactAddress2 = item?.Address2;
-            ContactCity = item?.City;
-            ContactState = item?.State;
-            ContactZipCode = item?.ZipCode;
-            ContactCountry = item?.Country;
-            ContactPhoneMain = item?.PhoneMain;
-            ContactPhoneFax = item?.PhoneFax;
-            ContactEmail = item?.Email;
-        }
     }
 
     /// <summary>A copy of a Vermont order made for the report templates, with the names of its tests.</summary>
