@@ -60,6 +60,7 @@ namespace LabWebPortal.Tests
             Assert.IsType<OkResult>(RegistrationManager.SamlRegistrationForm(new FormCollection(new Dictionary<string, StringValues> { ["f3-action"] = "CANCEL", ["f3-guid"] = guid })));
             Assert.Null(users.FindUserByClientKey(guid));
             Assert.IsType<BadRequestObjectResult>(RegistrationManager.SamlRegistrationForm(new FormCollection(new Dictionary<string, StringValues>())));
+            Assert.Equal("Do not know this action RENEW", ((OkObjectResult)RegistrationManager.SamlRegistrationForm(new Dictionary<string, string> { ["f3-action"] = "RENEW" })).Value);
         }
 
         [Fact]

@@ -132,7 +132,7 @@ namespace LabWebPortalCore.Managers
 
 
             }
-            return new OkObjectResult($"Do not know this action {actions[0]}");
+            return new OkObjectResult($"Do not know this action {actions}");
         }
 
         public static IActionResult SAMLRegisterNewUser(string token, string xmlRegistrationInfo)
