@@ -156,14 +156,14 @@ SessionManager.Configure(app.Services.GetRequiredService<IHttpContextAccessor>()
 var keys = app.Services.GetRequiredService<KeyRepository>();
 keys.Setup("Key", app.Services);
 keys.Startup();
-while (!keys.IsReady) System.Threading.Thread.Sleep(10);
+WaitUntilReady(new[] { "Key" }, name => keys.IsReady);
 var users = app.Services.GetRequiredService<UsersRepository>();
 users.Setup(settings, app.Services);
 users.Start();
 var entities = new EntityManager(settings, app.Services);
 entities.StartRepositories();
 // Serve once every repository has loaded its records.
-while (listing.RepoTypes.Keys.Any(name => !entities.GetRepository(name).IsReady)) System.Threading.Thread.Sleep(10);
+WaitUntilReady(listing.RepoTypes.Keys, name => entities.GetRepository(name).IsReady);
 RegistrationManager.Setup(app.Services);
 new ServiceExtensionManager().Setup(settings.Extensions, settings, app.Services);
 // Queued notifications go out every minute.
@@ -174,5 +174,18 @@ app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
 app.Run();
+
+// A repository loads on a background task that ends without IsReady when its load throws: the start
+// then stops with the names of those not ready instead of waiting for ever.
+static void WaitUntilReady(IEnumerable<string> names, Func<string, bool> isReady)
+{
+    var waited = System.Diagnostics.Stopwatch.StartNew();
+    while (names.Any(name => !isReady(name)))
+    {
+        if (waited.Elapsed > TimeSpan.FromMinutes(2))
+            throw new InvalidOperationException("Repositories not ready after 2 minutes: " + string.Join(", ", names.Where(name => !isReady(name))));
+        System.Threading.Thread.Sleep(10);
+    }
+}
 
 public partial class Program { }

@@ -22,6 +22,7 @@ namespace LabWebPortal.Tests
             using (var portal = new Portal())
             {
                 folder = portal.DataFolder;
+                portal.KeepData = true;
                 portal.Get<TilesRepository>().Add(new TileInfo { Key = "T1", Title = "Orders" });
                 portal.Get<RolesRepository>().Add(new RoleInfo { Key = "Clinic", Name = "Clinic staff" });
                 portal.Get<FormRepository>().Add(new FormInfo { Key = "F1", Name = "Intake" });

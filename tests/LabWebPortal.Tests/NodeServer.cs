@@ -59,7 +59,8 @@ namespace LabWebPortal.Tests
         public void Dispose()
         {
             if (!_process.HasExited) _process.Kill(true);
-            _process.WaitForExit();
+            _process.WaitForExit(10000);
+            Portal.Delete(Folder);
         }
     }
 }

@@ -27,9 +27,25 @@ namespace LabWebPortal.Tests
             _ = Services; // start it
         }
 
+        /// <summary>Keeps the data folder when disposed, for a restart over it.</summary>
+        public bool KeepData { get; set; }
+
         public T Get<T>() => Services.GetRequiredService<T>();
 
         /// <summary>A service of one request's scope, such as the EntityManager.</summary>
         public T Scoped<T>() => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
+
+        /// <summary>Each start fills its data folder with some megabytes: the run removes them as it goes.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (!KeepData) Delete(DataFolder);
+        }
+
+        public static void Delete(string folder)
+        {
+            try { Directory.Delete(folder, true); }
+            catch (IOException) { } // a timer of the stopped program may still write into it
+        }
     }
 }

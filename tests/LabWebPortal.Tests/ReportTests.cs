@@ -56,7 +56,7 @@ namespace LabWebPortal.Tests
         [Fact]
         public async Task AzureReportIsReadBackAndByItsLink()
         {
-            using var azurite = new NodeServer("azurite-blob", "--blobHost 127.0.0.1 --blobPort 0 --location {0} --silent");
+            using var azurite = new NodeServer("azurite-blob", "--blobHost 127.0.0.1 --blobPort 0 --location {0} --silent --disableTelemetry");
             using var portal = new Portal();
             var reporting = portal.Get<CoreSettings>().ReportingSettings;
             reporting.ServiceToUse = "azure";
@@ -107,6 +107,7 @@ namespace LabWebPortal.Tests
             using (var portal = new Portal())
             {
                 folder = portal.DataFolder;
+                portal.KeepData = true;
                 portal.Scoped<EntityManager>().AddOrUpdate("Test", new TestInfo { Name = "Glucose Fasting", TestCode = "GLU" });
             }
 

@@ -26,6 +26,7 @@ namespace LabWebPortal.Tests
             using (var portal = new Portal())
             {
                 folder = portal.DataFolder;
+                portal.KeepData = true;
                 var saved = portal.Scoped<EntityManager>().AddOrUpdate("Facility", new FacilityInfo { Name = "North Lab" });
                 key = saved.Key;
                 lastKey = portal.Get<KeyRepository>().GetNextKey("TST");
