@@ -182,8 +182,8 @@ static void WaitUntilReady(IEnumerable<string> names, Func<string, bool> isReady
     var waited = System.Diagnostics.Stopwatch.StartNew();
     while (names.Any(name => !isReady(name)))
     {
-        if (waited.Elapsed > TimeSpan.FromMinutes(2))
-            throw new InvalidOperationException("Repositories not ready after 2 minutes: " + string.Join(", ", names.Where(name => !isReady(name))));
+        if (waited.Elapsed > TimeSpan.FromMinutes(1))
+            throw new InvalidOperationException("Repositories not ready after a minute: " + string.Join(", ", names.Where(name => !isReady(name))));
         System.Threading.Thread.Sleep(10);
     }
 }
