@@ -17,7 +17,7 @@ namespace LabWebPortal.Tests
     [Collection("Portal")]
     public class ChartsTests
     {
-        private static readonly DateTime Today = DateTime.Today;
+        private static DateTime Today => DateTime.Today;
 
         /// <summary>
         /// Orders "vt" and "VT" today, "NY" 60 days ago and one without a state; a monthly and a daily
@@ -98,15 +98,27 @@ namespace LabWebPortal.Tests
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Charts/StatesInfo/Daily/Nope")).StatusCode);
         }
 
+        /// <summary>On a server east of UTC too: the first of a month is no day of the month before.</summary>
         [Fact]
         public async Task ChartDataCountsMonthsOfTheFilteredRecords()
         {
-            var (portal, client) = await Start();
-            using var _ = portal;
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var (portal, client) = await Start();
+                using var _ = portal;
 
-            var months = await Json(client, "/Charts/Data/Monthly/States/v");
-            Assert.Equal($"{Today:MMM} {Today.Year}:2", string.Join(" ", months.Select(m => $"{m["period"]}:{m["count"]}")));
-            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Charts/Data/Nope/States/v")).StatusCode);
+                var months = await Json(client, "/Charts/Data/Monthly/States/v");
+                Assert.Equal($"{Today:MMM} {Today.Year}:2", string.Join(" ", months.Select(m => $"{m["period"]}:{m["count"]}")));
+                Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Charts/Data/Nope/States/v")).StatusCode);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

@@ -114,7 +114,7 @@ namespace LabWebPortalCore.Controllers
                   g.GroupBy(x => new DateTime(((DateTime)((DynamicClass)x).GetDynamicPropertyValue(category.DateField)).Year, ((DateTime)((DynamicClass)x).GetDynamicPropertyValue(category.DateField)).Month, 1));
 
                 Dictionary<DateTime, int> monthClauses =
-                  monthGroups.ToDictionary(gd => gd.Key.ToUniversalTime(), gd => gd.Count());
+                  monthGroups.ToDictionary(gd => gd.Key, gd => gd.Count());
 
                 // Pads the current month and the eleven before it with zero counts. For example,
                 // on 15 Mar 2024 this covers Apr 2023 to Mar 2024. Months found in the data
@@ -144,7 +144,7 @@ namespace LabWebPortalCore.Controllers
                   g.GroupBy(x => new DateTime(((DateTime)((DynamicClass)x).GetDynamicPropertyValue(category.DateField)).Year, ((DateTime)((DynamicClass)x).GetDynamicPropertyValue(category.DateField)).Month, ((DateTime)((DynamicClass)x).GetDynamicPropertyValue(category.DateField)).Day));
 
                 Dictionary<DateTime, int> dayClauses =
-                  dayGroups.ToDictionary(gd => gd.Key.ToUniversalTime(), gd => gd.Count());
+                  dayGroups.ToDictionary(gd => gd.Key, gd => gd.Count());
 
                 // Pads today and the 29 days before it with zero counts. The same text matching is
                 // used, on "dd MMM yyyy".
@@ -311,7 +311,7 @@ namespace LabWebPortalCore.Controllers
         recordsResult.Data.GroupBy(x => new DateTime(((DateTime)((DynamicClass)x).GetDynamicPropertyValue(category.DateField)).Year, ((DateTime)((DynamicClass)x).GetDynamicPropertyValue(category.DateField)).Month, 1));
 
       Dictionary<DateTime, int> monthClauses =
-        monthGroups.ToDictionary(gd => gd.Key.ToUniversalTime(), gd => gd.Count());
+        monthGroups.ToDictionary(gd => gd.Key, gd => gd.Count());
 
       // This data has no zero-filling and no ordering, so only months present in the data appear,
       // in dictionary order.
