@@ -86,7 +86,6 @@ namespace ALDANIX.Repository.quaroMex
                     repo.Startup();
             }
 
-            RecoverSyncFiles();
             Logger.LogMessage("Repostiories Loaded!");
         }
 
@@ -1014,7 +1013,11 @@ namespace ALDANIX.Repository.quaroMex
             return value;
         }
 
-        private void RecoverSyncFiles()
+        /// <summary>
+        /// Replays the sync files a stopped run left in the journal folder. Called once every repository
+        /// is ready: a repository still loading would open its file a second time and load over them.
+        /// </summary>
+        public void RecoverSyncFiles()
         {
             var journalDir = AldanixSettings.JournalLocation;
             if (!Directory.Exists(journalDir))

@@ -164,6 +164,7 @@ var entities = new EntityManager(settings, app.Services);
 entities.StartRepositories();
 // Serve once every repository has loaded its records.
 WaitUntilReady(listing.RepoTypes.Keys, name => entities.GetRepository(name).IsReady);
+entities.RecoverSyncFiles();
 RegistrationManager.Setup(app.Services);
 new ServiceExtensionManager().Setup(settings.Extensions, settings, app.Services);
 // Queued notifications go out every minute.

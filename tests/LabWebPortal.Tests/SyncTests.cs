@@ -46,10 +46,17 @@ namespace LabWebPortal.Tests
             Assert.Equal(entities.SyncFromClient(Location("Dock")), entities.SyncFromClient(Location("Lab")));
         }
 
+        /// <summary>Into a restart over a stored record that no client sent (its LimsKey comes back from LiteDB as null).</summary>
         [Fact]
         public void SyncFilesLeftOnDiskAreReplayedAtStart()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "labportal-tests", System.Guid.NewGuid().ToString("N"));
+            string folder;
+            using (var first = new Portal())
+            {
+                folder = first.DataFolder;
+                first.KeepData = true;
+                first.Scoped<EntityManager>().AddOrUpdate("Facility", new FacilityInfo { Name = "East Lab" });
+            }
             var file = Path.Combine(folder, "journal", "Facility.x.DbItem");
             JSON.DumpToFile(file, FromLims("West Lab"));
 

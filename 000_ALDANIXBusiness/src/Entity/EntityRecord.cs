@@ -15,11 +15,15 @@ namespace ALDANIX.Business.Entity
     public class EntityRecord
     {
         private string _keyEncoded;
+        private string _limsKey = string.Empty;
 
         public Guid Id { get; set; }
         public string Key { get; set; }
-        /// <summary>Lower-case list of the client keys, each as "&lt;client|key&gt;".</summary>
-        public string LimsKey { get; set; }
+        /// <summary>
+        /// Lower-case list of the client keys, each as "&lt;client|key&gt;". Never null, as the repositories
+        /// search every record's LimsKey: LiteDB stores an empty string as null.
+        /// </summary>
+        public string LimsKey { get => _limsKey; set => _limsKey = value ?? string.Empty; }
         public DateTime Stamp { get; set; } = DateTime.UtcNow;
         public DateTime CreationDate { get; set; } = DateTime.UtcNow;
         public DateTime LastModified { get; set; }
