@@ -27,17 +27,41 @@ namespace LabWebPortal.Tests
             return user;
         }
 
-        /// <summary>Goes through the SSO stand-in as the user with that subject; returns Auth0Validate's answer.</summary>
-        private static async Task<HttpResponseMessage> SignInWithSso(HttpClient browser, string sub)
+        /// <summary>Passes a challenge through the SSO stand-in as the user with that subject; returns the callback's answer.</summary>
+        private static async Task<HttpResponseMessage> PassProvider(HttpClient browser, HttpResponseMessage challenge, string sub)
         {
-            var challenge = await browser.GetAsync("/Account/Auth0Login");
             Assert.Equal(HttpStatusCode.Redirect, challenge.StatusCode);
             using var provider = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
             var page = await (await provider.GetAsync(challenge.Headers.Location + "&login_hint=" + sub)).Content.ReadAsStringAsync();
             var fields = Regex.Matches(page, "name=\"(\\w+)\" value=\"([^\"]*)\"").ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
-            var callback = await browser.PostAsync("/signin-oidc", new FormUrlEncodedContent(fields));
+            return await browser.PostAsync("/signin-oidc", new FormUrlEncodedContent(fields));
+        }
+
+        /// <summary>Goes through the SSO stand-in as the user with that subject; returns Auth0Validate's answer.</summary>
+        private static async Task<HttpResponseMessage> SignInWithSso(HttpClient browser, string sub)
+        {
+            var callback = await PassProvider(browser, await browser.GetAsync("/Account/Auth0Login"), sub);
             Assert.Equal("/Account/Auth0Validate", callback.Headers.Location?.OriginalString);
             return await browser.GetAsync("/Account/Auth0Validate");
+        }
+
+        /// <summary>Signs out as a browser does (through the SSO stand-in, which first signs in a browser that only has a portal session); returns the Done page.</summary>
+        private static async Task<string> SignOut(HttpClient browser)
+        {
+            var logout = await browser.GetAsync("/Account/Auth0Logout");
+            if (logout.Headers.Location.AbsolutePath.EndsWith("/authorize"))
+                logout = await browser.GetAsync((await PassProvider(browser, logout, "passer-by")).Headers.Location);
+            using var provider = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            var back = await provider.GetAsync(logout.Headers.Location);
+            var done = await browser.GetAsync((await browser.GetAsync(back.Headers.Location.PathAndQuery)).Headers.Location);
+            return await done.Content.ReadAsStringAsync();
+        }
+
+        /// <summary>The chart routes with the browser's cookies: 401 unless the portal session has a user.</summary>
+        private static async Task AssertChartsAnswer(HttpClient browser, bool signedIn)
+        {
+            foreach (var url in new[] { "/Charts/Data/Pie", "/Charts/StatesInfo/Daily/States" })
+                Assert.Equal(signedIn, (await browser.GetAsync(url)).StatusCode != HttpStatusCode.Unauthorized);
         }
 
         [Fact]
@@ -62,37 +86,45 @@ namespace LabWebPortal.Tests
         }
 
         [Fact]
-        public async Task SsoSignOutEndsAtDone()
+        public async Task SsoSignOutEndsAtDoneAndEndsThePortalSession()
         {
             using var portal = new Portal();
             AddUser(portal, "leaving", "sso-sub-2");
             var browser = Browser(portal);
             await SignInWithSso(browser, "sso-sub-2");
+            await AssertChartsAnswer(browser, signedIn: true);
 
-            var logout = await browser.GetAsync("/Account/Auth0Logout");
-            using var provider = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            var back = await provider.GetAsync(logout.Headers.Location);
-            var done = await browser.GetAsync((await browser.GetAsync(back.Headers.Location.PathAndQuery)).Headers.Location);
-
-            Assert.Equal("You have been Logged out of the System.", await done.Content.ReadAsStringAsync());
+            Assert.Equal("You have been Logged out of the System.", await SignOut(browser));
             Assert.Equal(HttpStatusCode.Redirect, (await browser.GetAsync("/Account/Auth0Validate")).StatusCode); // signed out: challenged again
+            await AssertChartsAnswer(browser, signedIn: false);
             Assert.Equal(HttpStatusCode.OK, (await browser.PostAsync("/Account/Auth0Callback",
                 new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = "c", ["state"] = "s" }))).StatusCode);
+
+            Assert.Equal(HttpStatusCode.OK, (await SignInWithSso(browser, "sso-sub-2")).StatusCode);
+            await AssertChartsAnswer(browser, signedIn: true);
         }
 
         [Fact]
-        public async Task PasswordSignInThroughThePartnerRoute()
+        public async Task PasswordSignInThroughThePartnerRouteAndSignOut()
         {
             using var portal = new Portal();
             var user = AddUser(portal, "partner");
-            var client = portal.CreateClient();
-            HttpContent Body(string password) => new StringContent($"{{\"userName\":\"partner\",\"password\":\"{password}\"}}", Encoding.UTF8, "application/json");
+            var browser = Browser(portal);
+            async Task<HttpResponseMessage> SignIn(string password) => await browser.GetAsync((await browser.PostAsync("/ExternalCommunications/Login",
+                new StringContent($"{{\"userName\":\"partner\",\"password\":\"{password}\"}}", Encoding.UTF8, "application/json"))).Headers.Location);
 
-            Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/ExternalCommunications/Login", Body("wrong"))).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await SignIn("wrong")).StatusCode);
             Assert.Empty(SessionManager.GetAll());
 
-            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/ExternalCommunications/Login", Body("Secret#123"))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await SignIn("Secret#123")).StatusCode);
             Assert.Contains(SessionManager.GetAll(), s => s.User.Key == user.Key);
+            await AssertChartsAnswer(browser, signedIn: true);
+
+            Assert.Equal("You have been Logged out of the System.", await SignOut(browser));
+            await AssertChartsAnswer(browser, signedIn: false);
+
+            Assert.Equal(HttpStatusCode.OK, (await SignIn("Secret#123")).StatusCode);
+            await AssertChartsAnswer(browser, signedIn: true);
         }
 
         [Fact]

@@ -17,6 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Settings;
+using ALDANIX.Repository.quaroMex;
 
 namespace LabWebPortalCore.Controllers
 {
@@ -127,7 +128,8 @@ namespace LabWebPortalCore.Controllers
         [Authorize]
         public async Task Auth0Logout()
         {
-            // The local cookie goes too, so the user is no longer signed in here.
+            // The local cookie and the portal session go too, so the user is no longer signed in here.
+            SessionManager.Remove(SessionManager.GetThisSessionId());
             await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             // Signing out of the "Auth0" scheme sends the user to the provider, which then returns
             // them to /Account/Done. That path must be an allowed callback at the provider.
