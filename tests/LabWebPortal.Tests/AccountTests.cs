@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ALDANIX.Business;
 using ALDANIX.Business.Enums;
+using ALDANIX.Business.SupportClasses;
 using ALDANIX.Repository.quaroMex;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
@@ -142,9 +143,39 @@ namespace LabWebPortal.Tests
             var missing = await client.PutAsync("/ExternalCommunications/LORBEREXSchedulePickup", new StringContent("{}", Encoding.UTF8, "application/json"));
             Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
             Assert.Equal("There was no CNPJ number found!", await missing.Content.ReadAsStringAsync());
+        }
 
-            foreach (var route in new[] { "UpdateUser/UserName", "RemoveUser/UserName", "AddRoleOnUser/UserName/RoleName", "DeleteRoleOnUser/UserName/RoleName" })
-                Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/ExternalCommunications/" + route, new StringContent("{}", Encoding.UTF8, "application/json"))).StatusCode);
+        [Fact]
+        public async Task PartnerUserRoutesChangeTheStoredUser()
+        {
+            using var portal = new Portal();
+            var users = portal.Get<UsersRepository>();
+            var roles = portal.Get<RolesRepository>();
+            var kept = AddUser(portal, "kept");
+            AddUser(portal, "changed");
+            roles.Add(new RoleInfo { Key = "R-LAB", Name = "Lab" });
+            roles.Add(new RoleInfo { Key = "R-OFFICE", Name = "Office" });
+            var client = portal.CreateClient();
+            Task<HttpResponseMessage> Post(string route, string body = "") =>
+                client.PostAsync("/ExternalCommunications/" + route, new StringContent(body, Encoding.UTF8, "application/json"));
+
+            Assert.Equal(HttpStatusCode.OK, (await Post("UpdateUser/UserName?userName=changed", "{\"emailAddress\":\"new@lab.test\",\"firstName\":\"Ana\"}")).StatusCode);
+            Assert.Equal("new@lab.test", users.FindByUserName("changed").EmailAddress);
+            Assert.Equal("Ana", users.Login("changed", "Secret#123").User.FirstName);
+
+            Assert.Equal(HttpStatusCode.OK, (await Post("AddRoleOnUser/UserName/RoleName?userName=changed&roleName=Lab")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await Post("AddRoleOnUser/UserName/RoleName?userName=changed&roleName=Office")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await Post("DeleteRoleOnUser/UserName/RoleName?userName=changed&roleName=Lab")).StatusCode);
+            Assert.Equal(new[] { "R-OFFICE" }, users.FindByUserName("changed").Roles);
+            Assert.Equal(HttpStatusCode.NotFound, (await Post("AddRoleOnUser/UserName/RoleName?userName=changed&roleName=Nope")).StatusCode);
+
+            Assert.Equal(HttpStatusCode.OK, (await Post("RemoveUser/UserName?userName=changed")).StatusCode);
+            Assert.Equal(LoginResult.UnknownUser, users.Login("changed", "Secret#123").Result);
+            Assert.Equal(kept.Key, users.FindByUserName("kept").Key);
+
+            var unknown = await Post("RemoveUser/UserName?userName=changed");
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+            Assert.Equal("There was no user found!", await unknown.Content.ReadAsStringAsync());
         }
     }
 }

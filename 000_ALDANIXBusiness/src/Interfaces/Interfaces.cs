@@ -84,6 +84,7 @@ namespace ALDANIX.Business.Interfaces
         IEnumerable<UserInfo> GetAll();
         void Remove(string key);
         UserInfo FindByUserName(string userName);
+        void Update(UserInfo item);
         UserInfo FindUserByClientKey(string key);
         LoginResponse Login(string userName, string password);
         LoginResponse LoginByClientKey(string clientKey);

@@ -23,12 +23,14 @@ namespace LabWebPortalCore.Controllers
     {
         private Journalizer Journal { get; }
         private IUserRepository Users { get; }
+        private RolesRepository Roles { get; }
         private readonly CoreSettings _settings;
 
         public ExternalCommunicationsController(IServiceProvider services, CoreSettings settings)
         {
             Journal = services.GetRequiredService<Journalizer>();
             Users = services.GetRequiredService<IUserRepository>();
+            Roles = services.GetRequiredService<RolesRepository>();
             _settings = settings;
         }
 
@@ -66,6 +68,14 @@ namespace LabWebPortalCore.Controllers
         {
             if (!ModelState.IsValid) { ModelState.Clear(); }
 
+            var user = Users.FindByUserName(userName);
+            if (user == null)
+            {
+                return NotFound("There was no user found!");
+            }
+            JsonConvert.PopulateObject(info.ToString(), user);
+            Users.Update(user);
+
             return new OkResult();
         }
         /// <summary>
@@ -77,6 +87,13 @@ namespace LabWebPortalCore.Controllers
         public IActionResult RemoveUser(string userName)
         {
             if (!ModelState.IsValid) { ModelState.Clear(); }
+
+            var user = Users.FindByUserName(userName);
+            if (user == null)
+            {
+                return NotFound("There was no user found!");
+            }
+            Users.Remove(user.Key);
 
             return new OkResult();
         }
@@ -91,6 +108,22 @@ namespace LabWebPortalCore.Controllers
         {
             if (!ModelState.IsValid) { ModelState.Clear(); }
 
+            var user = Users.FindByUserName(userName);
+            if (user == null)
+            {
+                return NotFound("There was no user found!");
+            }
+            var role = Roles.GetAll().FirstOrDefault(r => r.Name == roleName);
+            if (role == null)
+            {
+                return NotFound("There was no role found!");
+            }
+            if (!user.Roles.Contains(role.Key))
+            {
+                user.Roles.Add(role.Key);
+            }
+            Users.Update(user);
+
             return new OkResult();
         }
         /// <summary>
@@ -103,6 +136,19 @@ namespace LabWebPortalCore.Controllers
         public IActionResult DeleteRoleOnUser(string userName, string roleName)
         {
             if (!ModelState.IsValid) { ModelState.Clear(); }
+
+            var user = Users.FindByUserName(userName);
+            if (user == null)
+            {
+                return NotFound("There was no user found!");
+            }
+            var role = Roles.GetAll().FirstOrDefault(r => r.Name == roleName);
+            if (role == null)
+            {
+                return NotFound("There was no role found!");
+            }
+            user.Roles.Remove(role.Key);
+            Users.Update(user);
 
             return new OkResult();
         }
