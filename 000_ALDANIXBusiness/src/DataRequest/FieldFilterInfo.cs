@@ -48,10 +48,19 @@ namespace ALDANIX.Business.DataRequest
         }
 
         /// <summary>
-        /// This one condition (not its OR chain) as a Dynamic LINQ where clause over the given record
-        /// type, values written in as literals. Empty when the field or operator is unknown.
+        /// This condition and its OR chain as a Dynamic LINQ where clause over the given record type,
+        /// values written in as literals. A condition whose field or operator is unknown is left out;
+        /// empty when none is known.
         /// </summary>
         public string ConvertToWhereClause(Type recordType)
+        {
+            var clause = ConvertConditionToWhereClause(recordType);
+            var orClause = OrFilter?.ConvertToWhereClause(recordType);
+            if (string.IsNullOrEmpty(orClause)) return clause;
+            return string.IsNullOrEmpty(clause) ? orClause : $"({clause} OR {orClause})";
+        }
+
+        private string ConvertConditionToWhereClause(Type recordType)
         {
             if (string.IsNullOrEmpty(FieldName)) return string.Empty;
 

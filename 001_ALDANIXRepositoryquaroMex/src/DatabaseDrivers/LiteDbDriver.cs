@@ -291,7 +291,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     public IEnumerable<T> QueryData(List<FieldFilterInfo> filters)
     {
       // Throws when filters is empty.
-      BsonExpression query = CreateQuery(filters[0]);
+      BsonExpression query = CreateQuery(filters.GetRange(0, 1));
       IEnumerable<T> iresult = DB.Find(query, 0, int.MaxValue);
 
       var recType = GetRecordType();
@@ -1025,7 +1025,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     private BsonExpression CreateEndsWithClause(String field, String value)
     {
       var fieldInfo = GetFieldPropertyInfo(field);
-      return BsonExpression.Create($"$.{field} LIKE @0", "%" + value);
+      // The value is written into the expression: Query.And/Or rebuild it from its source text.
+      return BsonExpression.Create($"$.{field} LIKE {new BsonValue("%" + value)}");
 
     }
 
