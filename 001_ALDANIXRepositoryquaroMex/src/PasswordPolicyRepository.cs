@@ -226,12 +226,16 @@ namespace ALDANIX.Repository.quaroMex
             {
                 _passwordPolicy = new PasswordPolicy();
             }
-            // A file loaded from disk gives back a dictionary with the default comparer, so only a
-            // newly created one ignores case.
-            _records = FileCache.LoadFromFile<ConcurrentDictionary<string, PasswordRecovery>>(CacheLocation);
-            if (_records != null) return;
+            // A file loaded from disk gives back a dictionary with the default comparer, so its
+            // entries are copied into one that ignores case (keys that clash by case keep the first).
+            var records = FileCache.LoadFromFile<ConcurrentDictionary<string, PasswordRecovery>>(CacheLocation);
             _records = new ConcurrentDictionary<string, PasswordRecovery>(StringComparer.OrdinalIgnoreCase);
-            Dump();
+            if (records == null)
+            {
+                Dump();
+                return;
+            }
+            foreach (var item in records) _records.TryAdd(item.Key, item.Value);
         }
 
         private void Dump()

@@ -76,18 +76,21 @@ namespace ALDANIX.Repository.quaroMex
 
 
         /// <summary>
-        /// A loaded cache is used as is; only when loading returns null is an empty
-        /// case-insensitive dictionary created and written back to the file.
+        /// A loaded cache is copied into a case-insensitive dictionary (keys that clash by case keep
+        /// the first); only when loading returns null is the empty one written back to the file.
         /// </summary>
         void Fetch()
         {
-            _records = FileCache.LoadFromFile<ConcurrentDictionary<string, TileInfo>>(CacheLocation);
-            if (_records != null)
+            var records = FileCache.LoadFromFile<ConcurrentDictionary<string, TileInfo>>(CacheLocation);
+            _records = new ConcurrentDictionary<string, TileInfo>(StringComparer.OrdinalIgnoreCase);
+            if (records != null)
             {
+                foreach (var item in records)
+                {
+                    _records.TryAdd(item.Key, item.Value);
+                }
                 return;
             }
-
-            _records = new ConcurrentDictionary<string, TileInfo>(StringComparer.OrdinalIgnoreCase);
 
             FileCache.DumpToFile(CacheLocation, _records);
         }

@@ -169,6 +169,9 @@ RegistrationManager.Setup(app.Services);
 new ServiceExtensionManager().Setup(settings.Extensions, settings, app.Services);
 // Queued notifications go out every minute.
 app.Services.GetRequiredService<IRecurringJobManager>().AddOrUpdate<NotificationsManager>("notifications", m => m.SendNotifications(0), Cron.Minutely());
+// Every repository writes what it holds once a day and when the program stops.
+app.Services.GetRequiredService<IRecurringJobManager>().AddOrUpdate<EntityManager>("dump", m => m.DumpAll(), Cron.Daily());
+app.Lifetime.ApplicationStopping.Register(entities.DumpAll);
 
 app.UseSession();
 app.UseAuthentication();

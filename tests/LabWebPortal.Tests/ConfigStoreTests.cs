@@ -7,6 +7,7 @@ using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.SupportClasses;
 using ALDANIX.Repository.quaroMex;
+using Hangfire.Storage;
 using Xunit;
 
 namespace LabWebPortal.Tests
@@ -23,7 +24,10 @@ namespace LabWebPortal.Tests
             {
                 folder = portal.DataFolder;
                 portal.KeepData = true;
-                portal.Get<TilesRepository>().Add(new TileInfo { Key = "T1", Title = "Orders" });
+                portal.Get<TilesRepository>().Add(new TileInfo { Key = "t1", Title = "Orders" });
+                portal.Get<PasswordPolicyRepository>().Add(new PasswordRecovery { Key = "r1", UserKey = "U1" });
+                portal.Scoped<EntityManager>().AddOrUpdate("StaticData", new StaticValueInfo { Category = "Colors", Display = "Teal", Value = "teal" });
+                Assert.Contains(Hangfire.JobStorage.Current.GetConnection().GetRecurringJobs(), job => job.Id == "dump");
                 portal.Get<RolesRepository>().Add(new RoleInfo { Key = "Clinic", Name = "Clinic staff" });
                 portal.Get<FormRepository>().Add(new FormInfo { Key = "F1", Name = "Intake" });
                 portal.Get<GridViewRepository>().Add(new GridViewInfo { Key = "G1", DataRequestKey = "D1" });
@@ -32,9 +36,13 @@ namespace LabWebPortal.Tests
                 portal.Get<ResourcesRepository>().Add(new ResourceInfo { Key = "privacystatement" });
                 portal.Get<DashboardPageRepository>().Update(new DashboardPageInfo { Menu = { new DashboardDisplayItem { Key = "M1" } } });
             }
+            // Static data is kept in a static field that outlives the stop, so the stop's own write is looked for on disk.
+            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(folder, "Colors.StaticData", SearchOption.AllDirectories)
+                .Any(f => File.ReadAllText(f).Contains("Teal")), 5000));
             using (var portal = new Portal(folder))
             {
                 Assert.Equal("Orders", portal.Get<TilesRepository>().Find("T1")?.Title);
+                Assert.Equal("U1", portal.Get<PasswordPolicyRepository>().Find("r1")?.UserKey);
                 Assert.Equal("Clinic staff", portal.Get<RolesRepository>().Find("clinic").Name);
                 Assert.Equal("Intake", portal.Get<FormRepository>().GetFormOnly("F1").Name);
                 Assert.Equal("D1", portal.Get<GridViewRepository>().GetGridView("G1").DataRequestKey);
