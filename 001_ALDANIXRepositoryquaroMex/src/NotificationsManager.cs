@@ -183,7 +183,6 @@ namespace ALDANIX.Repository.quaroMex
                                 ToFull = notification.SendTo,
                                 Parameters = attachedToEntities.ToObject<Dictionary<string, object>>()
                             };
-                            notification.Status = NotificationStatus.Completed;
                             Extensions.SendEmail(request, new CancellationToken());
 
                             break;

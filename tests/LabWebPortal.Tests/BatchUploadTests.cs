@@ -44,7 +44,9 @@ namespace LabWebPortal.Tests
                 FileCache.DumpToFile(Path.Combine(cache, "BatchUpload", key + ".BatchUpload"), new BatchUploadInfo
                 {
                     Key = key, Name = "Locations " + key, ModelKey = "M1",
-                    Fields = { new BatchUploadField { Key = "name", Label = "Name", Visible = true }, new BatchUploadField { Key = "city", Label = "City", Visible = true }, new BatchUploadField { Key = "phoneMain", Label = "Phone" } }
+                    // A group heading, with "name" in it and "city" in no group.
+                    Fields = { new BatchUploadField { Key = "place", Label = "Place", IsGroup = true }, new BatchUploadField { Key = "name", Label = "Name", Visible = true, Groups = { "place" } },
+                        new BatchUploadField { Key = "city", Label = "City", Visible = true }, new BatchUploadField { Key = "phoneMain", Label = "Phone" } }
                 });
             return Path.GetDirectoryName(cache);
         }

@@ -86,23 +86,31 @@ namespace LabWebPortal.Tests
         }
 
         [Fact]
-        public void QueuedNotificationIsSentThroughItsRepositoryMethod()
+        public void QueuedNotificationsAreSentAndKeepTheirOutcome()
         {
             using var portal = new Portal();
             var users = portal.Get<UsersRepository>();
             users.Add(new UserInfo { UserName = "notified", EmailAddress = "notified@lab.test", Status = UserStatus.Active }, "Secret#123");
             var manager = portal.Scoped<EntityManager>();
-            manager.AddOrUpdate("NotificationPreference", new NotificationPreferenceInfo { UserKey = users.FindByUserName("notified").Key, Event = NotificationEvent.OrderErrored, Enabled = true });
+            var preference = manager.AddOrUpdate("NotificationPreference", new NotificationPreferenceInfo { UserKey = users.FindByUserName("notified").Key, Event = NotificationEvent.OrderErrored, Enabled = true });
             manager.AddOrUpdate("TestOrder", new TestOrderInfo { Status = TestOrderStatus.InTransit }); // queues the summary notification
             var failed = manager.AddOrUpdate("Notification", new NotificationInfo { SendRepo = "TestOrder", SendMethod = "SendSummaryNotification", NotificationPreferenceKey = "NO-SUCH-KEY" });
             var queued = manager.GetAll("Notification").Single(n => n.Key != failed.Key);
+            // E-mails sent by the manager itself: one attached to a facility that exists, one to a missing one.
+            var facility = manager.AddOrUpdate("Facility", new FacilityInfo { Name = "North Lab" });
+            NotificationInfo Mail(string facilityKey) => (NotificationInfo)manager.AddOrUpdate("Notification", new NotificationInfo
+                { NotificationPreferenceKey = preference.Key, AttachedToEntities = { ["Facility"] = facilityKey } });
+            var mailed = Mail(facility.Key);
+            var orphan = Mail("NO-SUCH-FACILITY");
 
             portal.Get<IRecurringJobManager>().Trigger("notifications");
 
             Func<string, NotificationStatus> status = key => ((NotificationInfo)manager.Get("Notification", key)).Status;
-            WaitFor(() => status(queued.Key) > NotificationStatus.InProgress && status(failed.Key) > NotificationStatus.InProgress && MailTo("notified@lab.test"));
+            WaitFor(() => new[] { queued, failed, mailed, orphan }.All(n => status(n.Key) > NotificationStatus.InProgress) && MailTo("notified@lab.test"));
             Assert.Equal(NotificationStatus.Closed, status(queued.Key));
             Assert.Equal(NotificationStatus.Error, status(failed.Key));
+            Assert.Equal(NotificationStatus.Completed, status(mailed.Key));
+            Assert.Equal(NotificationStatus.Failed, status(orphan.Key));
             Assert.True(MailTo("notified@lab.test"));
         }
 

@@ -75,7 +75,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
         }
 
         /// <summary>
-        /// Describes one template column. Its group comes from the template's first group entry,
+        /// Describes one template column. Its group comes from the field's first group entry,
         /// and its allowed values come from the model.
         /// </summary>
         private Task<SpreadsheetFieldInfo> CreateSpreadsheetField(BatchUploadField templateField, ModelFieldInfoTemplate modelField)
@@ -90,9 +90,8 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 LookupDataRequest = modelField.DataParams?.DataRequestKey,
                 LookupDisplayField = modelField.DataParams?.DisplayField
             };
-            // This runs as soon as the template has any group, even when this field has none
-            // itself.
-            if (groups.Any())
+            // Only a field that belongs to a group gets one; a field in no group is left ungrouped.
+            if (groups.Any() && templateField.Groups.Any())
             {
                 var group = groups.FirstOrDefault(f => f.Key == templateField.Groups.First());
                 spreadsheetField.GroupLevel = group.Key;
