@@ -45,10 +45,14 @@ namespace ALDANIX.Repository.quaroMex.Managers {
 
         /// <summary>
         /// A delay of zero enqueues at once; any other value schedules the job that many minutes
-        /// ahead. The entry is added after the job id is known.
+        /// ahead. The entry is added before the job is queued, so a worker that takes the job at
+        /// once finds it (else the item waited two minutes); its job id is set when known.
         /// </summary>
         public void QueueBatchItem(BatchItem item, int minutesDelay = 0) {
             JobInfo info = new JobInfo() { BatchId = item.BatchKey };
+            // TryAdd keeps the first entry when the key is already present, so a requeue while the
+            // old entry remains does not replace its job id.
+            Jobs.TryAdd(item.Key, info);
             string jobId = string.Empty;
             if (minutesDelay == 0) {
                 jobId = BackgroundJob.Enqueue(() => ProcessBatchItem(item));
@@ -57,9 +61,6 @@ namespace ALDANIX.Repository.quaroMex.Managers {
                 jobId = BackgroundJob.Schedule(() => ProcessBatchItem(item), new TimeSpan(0, minutesDelay, 0));
             }
             info.JobId = jobId;
-            // TryAdd keeps the first entry when the key is already present, so a requeue while the
-            // old entry remains does not replace its job id.
-            Jobs.TryAdd(item.Key, info);
         }
 
         [Queue("batch")]
