@@ -108,23 +108,7 @@ namespace LabWebPortalCore.Controllers
         {
             if (!ModelState.IsValid) { ModelState.Clear(); }
 
-            var user = Users.FindByUserName(userName);
-            if (user == null)
-            {
-                return NotFound("There was no user found!");
-            }
-            var role = Roles.GetAll().FirstOrDefault(r => r.Name == roleName);
-            if (role == null)
-            {
-                return NotFound("There was no role found!");
-            }
-            if (!user.Roles.Contains(role.Key))
-            {
-                user.Roles.Add(role.Key);
-            }
-            Users.Update(user);
-
-            return new OkResult();
+            return ChangeRole(userName, roleName, (roles, key) => { if (!roles.Contains(key)) roles.Add(key); });
         }
         /// <summary>
         /// This method will receive a request to remove a role from an existing user
@@ -137,6 +121,13 @@ namespace LabWebPortalCore.Controllers
         {
             if (!ModelState.IsValid) { ModelState.Clear(); }
 
+            return ChangeRole(userName, roleName, (roles, key) => roles.Remove(key));
+        }
+        /// <summary>
+        /// Applies a change to the role keys of the user, with the key of the role of that name
+        /// </summary>
+        private IActionResult ChangeRole(string userName, string roleName, Action<List<string>, string> change)
+        {
             var user = Users.FindByUserName(userName);
             if (user == null)
             {
@@ -147,7 +138,7 @@ namespace LabWebPortalCore.Controllers
             {
                 return NotFound("There was no role found!");
             }
-            user.Roles.Remove(role.Key);
+            change(user.Roles, role.Key);
             Users.Update(user);
 
             return new OkResult();
