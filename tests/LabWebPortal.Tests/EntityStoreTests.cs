@@ -5,8 +5,10 @@ using System.Text;
 using System.Threading.Tasks;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
+using ALDANIX.Business.Entity.Environmental;
 using ALDANIX.Business.Enums;
 using ALDANIX.Repository.quaroMex;
+using ALDANIX.Repository.quaroMex.Environmental;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -61,6 +63,29 @@ namespace LabWebPortal.Tests
             var stored = attachments.AddOrUpdate(new AttachmentInfo { FileName = "note.txt", AttachmentFileBytes = bytes, AttachedToEntity = "TestOrder", AttachedToKey = "T1" });
 
             Assert.Equal(bytes, await attachments.GetAttachmentFile(attachments.Find(stored.Key)));
+        }
+
+        [Fact]
+        public async Task LiteDbEntityDataFileIsCopiedForANewVersionAndForAnIndex()
+        {
+            using var portal = new Portal();
+            var entities = portal.Scoped<EntityManager>();
+            var locations = portal.Get<LocationRepository>();
+            var key = entities.AddOrUpdate("Location", new LocationInfo { Name = "Office" }).Key;
+            entities.AddOrUpdate("Location", new LocationInfo { Name = "Bench" });
+            var file = Path.Combine(portal.DataFolder, "cache", "Location", "Location.Repo3");
+
+            // A unique index that the records break makes a copy of the data file, which is let go after.
+            locations.AddIndex("CreatedByName", true);
+            File.Open(Path.ChangeExtension(file, "RepoNext"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+
+            // The copy for a new version holds new records of that version, with no update pending.
+            await locations.RebuildRepo(portal.Get<ALDANIX.Business.Interfaces.ILogger>());
+            await locations.DisconnectDatabase();
+            File.Move(Path.ChangeExtension(file, "RepoCopy"), file, true);
+            var copied = (LocationInfo)entities.Get("Location", key);
+            Assert.NotNull(copied.CoreVersion);
+            Assert.False(copied.HasPendingUpdate);
         }
     }
 }

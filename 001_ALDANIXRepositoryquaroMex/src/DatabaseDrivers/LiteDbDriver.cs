@@ -704,6 +704,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
         newRepo.Upsert(q);
       }
 
+      newRepo.CloseDB();
     }
 
     /// <summary>
@@ -1298,10 +1299,10 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       {
         var newRecObj = JObject.FromObject(q).ToObject<T>();
 
-        q.Id = Guid.Empty;
-        q.CoreVersion = currentCoreVersion;
-        q.IsDirty = false;
-        q.HasPendingUpdate = false;
+        newRecObj.Id = Guid.Empty;
+        newRecObj.CoreVersion = currentCoreVersion;
+        newRecObj.IsDirty = false;
+        newRecObj.HasPendingUpdate = false;
         newRepo.Upsert(newRecObj);
         count++;
         if (DateTime.Now > nextWriteInLog)
