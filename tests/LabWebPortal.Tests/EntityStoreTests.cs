@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -86,6 +87,30 @@ namespace LabWebPortal.Tests
             var copied = (LocationInfo)entities.Get("Location", key);
             Assert.NotNull(copied.CoreVersion);
             Assert.False(copied.HasPendingUpdate);
+        }
+
+        [Fact]
+        public async Task LiteDbEntityReplaysASaveItCouldNotWriteAndRefreshesWhileDisconnected()
+        {
+            using var portal = new Portal();
+            var entities = portal.Scoped<EntityManager>();
+            var locations = portal.Get<LocationRepository>();
+            var key = entities.AddOrUpdate("Location", new LocationInfo { Name = "Office" }).Key;
+            var file = Path.Combine(portal.DataFolder, "cache", "Location", "Location.Repo3");
+
+            // The data file can't be opened: the save is journaled, and replayed onto the same record.
+            await locations.DisconnectDatabase();
+            File.Move(file, file + ".aside");
+            Directory.CreateDirectory(file);
+            locations.UpdateDirect(new LocationInfo { Key = key, Name = "Bench" });
+            Directory.Delete(file);
+            File.Move(file + ".aside", file);
+            Assert.Equal(1, entities.LookupCount("Location", new List<FieldFilterInfo> { FieldFilterInfo.EqualsValue("Key", key) }));
+
+            // A refresh imports the records again, with the database not open.
+            await locations.DisconnectDatabase();
+            await locations.RefreshDatabase(DateTime.Today.AddDays(-1));
+            Assert.Equal("Bench", ((LocationInfo)entities.Get("Location", key))?.Name);
         }
     }
 }

@@ -409,9 +409,10 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     private void SaveDBJournal(T record)
     {
       var recId = record.Id;
-      if (record.Id == Guid.Empty)
+      if (record.Id == Guid.Empty && string.IsNullOrEmpty(record.Key))
       {
-        // Gives the record an Id so it can be upserted as-is when replayed.
+        // Gives a record without a Key an Id so it can be upserted as-is when replayed. One with a
+        // Key keeps the empty Id, so the replay takes the Id of the stored record with that Key.
         record.Id = Guid.NewGuid();
       }
       var filePath = Path.Combine(StorageLocation, RepositoryName + "." + record.Key + "." + Guid.NewGuid().ToString() + ".DbItem");
@@ -1620,7 +1621,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     public Task RefreshDatabase(DateTime fromCreationDate)
     {
       //Making the new database will kick off the upsert.
-      _connection.Dispose();
+      _connection?.Dispose();
       _connection = null;
       _db = null;
 
