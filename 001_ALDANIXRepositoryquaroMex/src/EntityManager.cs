@@ -110,7 +110,7 @@ namespace ALDANIX.Repository.quaroMex
         /// Syncing from Client, upsert if record exists, else add a copy of that record to this repository.
         /// </summary>
         /// <param name="info">SyncRecord with a ALDANIXEntityName to identify the repository and relavent info.</param>
-        /// <returns>Error string or an empty string.</returns>
+        /// <returns>The key of the synced record, an empty string when it failed, or an error text.</returns>
         public string SyncFromClient(SyncRecord info)
         {
             if (info == null)
@@ -1036,7 +1036,8 @@ namespace ALDANIX.Repository.quaroMex
                 try
                 {
                     var record = FileCache.LoadFromFile<SyncRecord>(file);
-                    if (!string.IsNullOrEmpty(SyncFromClient(record)))
+                    var result = SyncFromClient(record);
+                    if (!string.IsNullOrEmpty(result) && !result.StartsWith("ERROR:"))
                     {
                         File.Delete(file);
                     }

@@ -59,11 +59,17 @@ namespace LabWebPortal.Tests
             }
             var file = Path.Combine(folder, "journal", "Facility.x.DbItem");
             JSON.DumpToFile(file, FromLims("West Lab"));
+            // One for a repository the program doesn't have fails, and stays for a later start.
+            var unknown = Path.Combine(folder, "journal", "Clinic.x.DbItem");
+            var clinic = FromLims("Clinic");
+            clinic.ALDANIXEntityName = "Clinic";
+            JSON.DumpToFile(unknown, clinic);
 
             using var portal = new Portal(folder);
             var found = (FacilityInfo)portal.Scoped<EntityManager>().GetByClientKey("Facility", "LIMS", "F-7");
             Assert.Equal("West Lab", found?.Name);
             Assert.False(File.Exists(file));
+            Assert.True(File.Exists(unknown));
         }
     }
 }
