@@ -50,7 +50,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             using (var rep = GetRepository<T>(entityName))
             {
-                IEnumerable<T> data = rep.Query<T>().ToEnumerable();
+                IEnumerable<T> data = rep.Query<T>().ToList();
                 return data;
             }
         }
@@ -62,7 +62,7 @@ namespace ALDANIX.Repository.quaroMex
             using (var rep = GetRepository<T>(entityName))
             {
                 var q = LiteDB.Query.GT("Stamp", DateTime.UtcNow.AddDays(-90));
-                return rep.Query<T>().Where(q).ToEnumerable();
+                return rep.Query<T>().Where(q).ToList();
             }
         }
         /// <summary>
@@ -124,10 +124,10 @@ namespace ALDANIX.Repository.quaroMex
             var startDate = DateTime.UtcNow.AddDays(ScanDays);
             using (var rep = GetRepository<T>(entityName))
             {
-                var query = rep.Query<T>(entityName)
+                var query = rep.Query<T>()
                     .Where(x => x is EntityRecord record && record.Stamp >= startDate);
                 rep.Fetch<T>(x => x is EntityRecord record && record.Stamp >= startDate);
-                return query.ToEnumerable();
+                return query.ToList();
             }
         }
         /// <summary>
@@ -205,10 +205,10 @@ namespace ALDANIX.Repository.quaroMex
         }
         public static IEnumerable<T> Query<T>(string entityName, Query query)
         {
-            var db = GetDatabase<T>(entityName);
-
-            return db.Find(query);
-
+            using (var rep = GetRepository<T>(entityName))
+            {
+                return rep.Fetch<T>(query);
+            }
         }
 
 
