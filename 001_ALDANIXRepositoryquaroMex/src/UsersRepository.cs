@@ -722,7 +722,7 @@ namespace ALDANIX.Repository.quaroMex
 
         private bool ChangePassword(UserItem completeUser, string newPassword)
         {
-            var salt = GenerateRandomString();
+            var salt = Pbkdf2SaltPrefix + GenerateRandomString();
             var newEncrypted = EncryptPassword(newPassword, salt);
             var newPass = new PasswordItem
             {
@@ -820,14 +820,24 @@ namespace ALDANIX.Repository.quaroMex
             return response.Result == LoginResult.Successful;
         }
 
+        private const string Pbkdf2SaltPrefix = "PBKDF2:";
+
         /// <summary>
-        /// Requires: salt is a base64 encoded byte[]
+        /// Requires: salt is a base64 encoded byte[]. A salt written with the PBKDF2 prefix takes
+        /// PBKDF2 (HMAC-SHA512, 210000 rounds); one without it is from a password stored with the
+        /// salted MD5 below, which still verifies.
         /// </summary>
         /// <param name="password"></param>
         /// <param name="salt"></param>
         /// <returns></returns>
         private string EncryptPassword(string password, string salt)
         {
+            if (salt.StartsWith(Pbkdf2SaltPrefix, StringComparison.Ordinal))
+            {
+                var pbkdf2Salt = Convert.FromBase64String(salt.Substring(Pbkdf2SaltPrefix.Length));
+                return Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, pbkdf2Salt, 210000, HashAlgorithmName.SHA512, 64));
+            }
+
             // step 1 create the hasher
             var hasher = MD5.Create();
 

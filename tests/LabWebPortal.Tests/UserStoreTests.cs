@@ -1,4 +1,9 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using ALDANIX.Business;
+using ALDANIX.Business.Entity;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Request;
@@ -30,10 +35,11 @@ namespace LabWebPortal.Tests
         public void PasswordPolicyAndHistoryRefuseAPassword()
         {
             using var portal = new Portal();
-            var policy = new PasswordPolicy { RestrictPassword = true, MinPasswordLength = 8, EnforcePasswordHistory = 3 };
+            var policy = new PasswordPolicy { RestrictPassword = true, MinPasswordLength = 8, EnforcePasswordHistory = 3, PasswordMask = "AAAAAAS000" };
             var policies = portal.Get<PasswordPolicyRepository>();
             policies.SetPasswordPolicy(policy);
             Assert.NotEmpty(policies.ValidatePasswordPolicy("short", "jdoe"));
+            Assert.Empty(policies.ValidatePasswordPolicy("Secret#123", "jdoe"));
             var users = portal.Get<UsersRepository>();
 
             var user = new UserInfo { UserName = "jdoe", Status = UserStatus.Active };
@@ -43,6 +49,23 @@ namespace LabWebPortal.Tests
             Assert.Empty(users.ValidatePasswordHistory(user, "Fresh#789", policy));
             Assert.False(users.ChangePassword(new UserInfo { Key = "NOBODY" }, "Secret#123", "Other#456"));
             users.ChangePassword(new UserInfo { Key = "NOBODY" }, "Other#456");
+        }
+
+        [Fact]
+        public void StoredMd5PasswordStillVerifiesAndANewOneIsNotMd5()
+        {
+            using var portal = new Portal();
+            var users = portal.Get<UsersRepository>();
+            var user = new UserInfo { UserName = "jdoe", Status = UserStatus.Active };
+            users.Add(user, "Secret#123");
+            var item = users.GetCompleteUser(user.Key);
+            var salt = new byte[32];
+            item.Password = new PasswordItem { PasswordSalt = Convert.ToBase64String(salt), Password = Convert.ToBase64String(MD5.HashData(salt.Concat(Encoding.UTF32.GetBytes("Secret#123")).ToArray())) };
+            users.AddOrUpdate(item);
+
+            Assert.True(users.ChangePassword(user, "Secret#123", "Other#456"));
+            // A single MD5 digest is 16 bytes.
+            Assert.NotEqual(16, Convert.FromBase64String(users.GetCompleteUser(user.Key).Password.Password).Length);
         }
 
         [Fact]
