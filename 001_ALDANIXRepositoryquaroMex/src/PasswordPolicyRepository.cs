@@ -181,13 +181,12 @@ namespace ALDANIX.Repository.quaroMex
                 {
                     // Each mask letter stands for one character of its class, anchored to the
                     // whole password. Example: "AA00" needs two letters followed by two digits.
-                    // The special set is put in unescaped, so its characters are read as regex
-                    // syntax.
+                    // The special set goes in as a class of its characters, each escaped.
                     var mask = "^" + p.PasswordMask
                                 .Replace("A", alphaCharacters)
                                 .Replace("0", digitCharacters)
                                 .Replace("X", alphaNumCharacters)
-                                .Replace("S", specialCharacters) + "$";
+                                .Replace("S", "[" + Regex.Escape(specialCharacters).Replace("]", "\\]").Replace("-", "\\-") + "]") + "$";
 
                     if (!Regex.IsMatch(newPassword, mask))
                     {
