@@ -31,8 +31,8 @@ namespace ALDANIX.Repository.quaroMex
         public override AttachmentInfo AddOrUpdate(AttachmentInfo item)
         {
             AttachmentInfo result = item;
-            // Throws if the bytes are null, before FixInfo's null check is ever reached.
-            byte[] attachmentContent = result.AttachmentFileBytes.ToArray();
+            // Null bytes (a change of the record alone) reach FixInfo as null and keep the stored file.
+            byte[] attachmentContent = result.AttachmentFileBytes?.ToArray();
             result.AttachmentFileBytes = null;
 
             // The file is stored under the record's key, so a new record gets its key first.

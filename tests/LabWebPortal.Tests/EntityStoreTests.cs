@@ -61,6 +61,8 @@ namespace LabWebPortal.Tests
             var stored = attachments.AddOrUpdate(new AttachmentInfo { FileName = "note.txt", AttachmentFileBytes = bytes, AttachedToEntity = "TestOrder", AttachedToKey = "T1" });
 
             Assert.Equal(bytes, await attachments.GetAttachmentFile(attachments.Find(stored.Key)));
+            stored.FileName = "renamed.txt"; // the returned record holds no bytes
+            Assert.Equal(bytes, await attachments.GetAttachmentFile(attachments.Find(attachments.AddOrUpdate(stored).Key)));
         }
     }
 }
