@@ -197,11 +197,14 @@ namespace ALDANIX.Repository.quaroMex
         }
         /// <summary>
         /// Gathers data request keys from the fields, from the grid views they look up and,
-        /// recursively, from the models of forms they look up. The set removes duplicates. A form
-        /// that looks itself up, directly or through other forms, recurses without end.
+        /// recursively, from the models of forms they look up. The set removes duplicates. Each
+        /// model is read once, so a form that looks itself up, directly or through other forms,
+        /// ends.
         /// </summary>
-        public List<string> GetModelDataRequests(string modelKey)
+        public List<string> GetModelDataRequests(string modelKey, HashSet<string> readModels = null)
         {
+            readModels ??= new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            readModels.Add(modelKey);
             var model = GetModel(modelKey);
 
             HashSet<string> items = new HashSet<string>();
@@ -227,9 +230,9 @@ namespace ALDANIX.Repository.quaroMex
                 if (!string.IsNullOrEmpty(formKey))
                 {
                     var form = GetFormOnly(formKey);
-                    if (form != null)
+                    if (form != null && !readModels.Contains(form.ModelKey))
                     {
-                        foreach (string subformKey in GetModelDataRequests(form.ModelKey))
+                        foreach (string subformKey in GetModelDataRequests(form.ModelKey, readModels))
                         {
                             items.Add(subformKey);
                         }

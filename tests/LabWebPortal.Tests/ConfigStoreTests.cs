@@ -8,6 +8,7 @@ using ALDANIX.Business.Entity;
 using ALDANIX.Business.SupportClasses;
 using ALDANIX.Repository.quaroMex;
 using Hangfire.Storage;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LabWebPortal.Tests
@@ -51,6 +52,18 @@ namespace LabWebPortal.Tests
                 Assert.True(portal.Get<LoginPageRepository>().Get().HasPrivacyStatement);
                 Assert.Equal("M1", portal.Get<DashboardPageRepository>().GetPageInformation().Menu.Single().Key);
             }
+        }
+
+        [Fact]
+        public void FormThatLooksItselfUpListsItsDataRequests()
+        {
+            using var portal = new Portal();
+            var forms = portal.Get<FormRepository>();
+            var field = new ModelFieldInfo { LookupOptions = new ModelLookupOptions { FormId = "F1" }, DataParams = new ModelDataParams { DataRequestKey = "D1" } };
+            forms.AddModel(new FormModelInfo { Key = "M1", Fields = JObject.FromObject(new { Lab = field }) });
+            forms.Add(new FormInfo { Key = "F1", Name = "Intake", ModelKey = "M1" });
+
+            Assert.Equal("D1", forms.GetModelDataRequests("M1").Single());
         }
 
         [Fact]
