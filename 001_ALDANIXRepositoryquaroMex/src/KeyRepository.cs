@@ -13,9 +13,10 @@ namespace ALDANIX.Repository.quaroMex
     public class KeyRepository : Repository<KeyInfo>
     {
         /// <summary>
-        /// A locking mechanism for concurrent key generation.
+        /// A locking mechanism for concurrent key generation. Names ignore case, as the record
+        /// lookup does.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, object> _locks = new ConcurrentDictionary<string, object>();
+        private static readonly ConcurrentDictionary<string, object> _locks = new ConcurrentDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Determines the priority of synchronization for keys.
@@ -70,7 +71,7 @@ namespace ALDANIX.Repository.quaroMex
             var year = DateTime.UtcNow.ToString("yy");
 
             // One lock object per name serialises read, increment and save. Names differing only
-            // in case get separate locks, although the lookup ignores case.
+            // in case share a lock, as the lookup ignores case.
             lock (_locks.GetOrAdd(name, (_) => new object()))
             {
                 var keyInfo = GetRecord(name);
@@ -185,30 +186,32 @@ namespace ALDANIX.Repository.quaroMex
         /// <param name="num">The new last used number.</param>
         internal void SetLastKey(string prefix, long num)
         {
-            //Remember: We can only set the Key number to a higher number, never to a lower number.
-            if (this.GetNextIncrement(prefix, false) >= num)
+            // The check and the write hold the per-name lock, as the issuing methods do.
+            lock (_locks.GetOrAdd(prefix, (_) => new object()))
             {
-                // The counter can only move up. A number at or below the current one is ignored.
-                return;
-            }
-            var keyInfo = GetRecord(prefix);
-            if ((keyInfo == null))
-            {
-                keyInfo = new KeyInfo
+                //Remember: We can only set the Key number to a higher number, never to a lower number.
+                if (this.GetNextIncrement(prefix, false) >= num)
                 {
-                    Name = prefix,
-                    Identity = num,
-                    ClientCode = ClientCode,
-                    Year = DateTime.UtcNow.ToString("yy"),
-                };
+                    // The counter can only move up. A number at or below the current one is ignored.
+                    return;
+                }
+                var keyInfo = GetRecord(prefix);
+                if ((keyInfo == null))
+                {
+                    keyInfo = new KeyInfo
+                    {
+                        Name = prefix,
+                        Identity = num,
+                        ClientCode = ClientCode,
+                        Year = DateTime.UtcNow.ToString("yy"),
+                    };
+                }
+                else
+                {
+                    keyInfo.Identity = num;
+                }
+                AddOrUpdate(keyInfo);
             }
-            else
-            {
-                // This check-then-write runs outside the per-name lock, unlike the issuing
-                // methods.
-                keyInfo.Identity = num;
-            }
-            AddOrUpdate(keyInfo);
         }
 
         /// <summary>
