@@ -92,9 +92,9 @@ namespace ALDANIX.Repository.quaroMex
 
         private void Fetch()
         {
-            // A new dictionary replaces the old one, so anything held only in memory by earlier
-            // instances is lost.
-            Records = new ConcurrentDictionary<String, BatchRequestInfo>(StringComparer.OrdinalIgnoreCase);
+            // A new dictionary replaces the old one once it is filled, so readers never see it
+            // half loaded; anything held only in memory by earlier instances is lost.
+            var records = new ConcurrentDictionary<String, BatchRequestInfo>(StringComparer.OrdinalIgnoreCase);
             if (!Directory.Exists(FileCacheLocation))
             {
                 Directory.CreateDirectory(FileCacheLocation);
@@ -104,8 +104,9 @@ namespace ALDANIX.Repository.quaroMex
             foreach (string f in files)
             {
                 BatchRequestInfo request = FileCache.LoadFromFile<BatchRequestInfo>(f);
-                Records.TryAdd(request.Key, request);
+                records.TryAdd(request.Key, request);
             }
+            Records = records;
                
         }
     }

@@ -21,6 +21,7 @@ namespace ALDANIX.Repository.quaroMex
     {
         static DashboardPageInfo Storage { get; set; }
         static string JsonPageInfo { get; set; }
+        static readonly object FetchLock = new object();
 
         private string FileCacheLocation { get { return System.IO.Path.Combine(Settings.CacheLocation, "Dashboard") + System.IO.Path.DirectorySeparatorChar; } }
         private string AnnouncementCacheLocation { get { return System.IO.Path.Combine(Settings.CacheLocation, "Announcement") + System.IO.Path.DirectorySeparatorChar; } }
@@ -282,10 +283,11 @@ namespace ALDANIX.Repository.quaroMex
 
         void Fetch()
         {
-            Storage = new DashboardPageInfo();
-            JsonPageInfo = string.Empty;
-            lock (Storage)
+            // One lock for every reload, and the page read before stays served until the new one
+            // is complete.
+            lock (FetchLock)
             {
+                Storage = new DashboardPageInfo();
                 LoadAnnouncements();
                 LoadTiles();
                 LoadCharts();

@@ -256,14 +256,15 @@ namespace ALDANIX.Repository.quaroMex
         private void Fetch()
         {
             // OrdinalIgnoreCase makes keys that differ only in case one entry. For example,
-            // "Admin" and "ADMIN" collide, and TryAdd below keeps whichever comes first.
-            _records = new ConcurrentDictionary<string, RoleInfo>(StringComparer.OrdinalIgnoreCase);
+            // "Admin" and "ADMIN" collide, and TryAdd below keeps whichever comes first. The store
+            // is filled before it replaces the shared one, so no Dump writes it half loaded.
+            var store = new ConcurrentDictionary<string, RoleInfo>(StringComparer.OrdinalIgnoreCase);
 
             // With no cache file yet, an empty store is written at once so later loads find a
             // file.
             if (!System.IO.File.Exists(CacheLocation))
             {
-                ALDANIX.Business.FileCache.DumpToFile(CacheLocation, _records);
+                ALDANIX.Business.FileCache.DumpToFile(CacheLocation, store);
             }
             else
             {
@@ -273,9 +274,10 @@ namespace ALDANIX.Repository.quaroMex
                 // When loaded keys clash by case, the first one is kept.
                 foreach (var item in records)
                 {
-                    _records.TryAdd(item.Key, item.Value);
+                    store.TryAdd(item.Key, item.Value);
                 }
             }
+            _records = store;
         }
     }
 }
