@@ -70,8 +70,8 @@ namespace ALDANIX.Repository.quaroMex
 
 		private void Repo_BeforeAddOrUpdate(ContactInfo item, UserInfo user, out bool cancel)
 		{
-			// Validation runs before the error list is reset, so errors it records are cleared
-			// straight after.
+			// ValidateRecord records no errors (it only takes the key of a matching record), so
+			// the reset below clears what an earlier save left.
 			ValidateRecord(item);
 			cancel = false;
 			item.HasErrors = false;
