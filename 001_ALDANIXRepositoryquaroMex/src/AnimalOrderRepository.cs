@@ -482,11 +482,11 @@ namespace ALDANIX.Repository.quaroMex
                         Parameters = formdata.ToObject<Dictionary<string, object>>(),
                     };
 
-                    // The status is set to Sent before SendEmail is called, and the returned task
-                    // is not awaited, so a failed send still shows as Sent.
+                    // The send is waited for, so a failed send throws to the caller, which marks the
+                    // notification Failed.
                     notification.Status = NotificationStatus.Sent;
 
-                    Extensions.SendEmail(request, new CancellationToken());
+                    Extensions.SendEmail(request, new CancellationToken()).GetAwaiter().GetResult();
                     break;
             }
         }
@@ -557,7 +557,7 @@ namespace ALDANIX.Repository.quaroMex
 
                     notification.Status = NotificationStatus.Sent;
 
-                    Extensions.SendEmail(request, new CancellationToken());
+                    Extensions.SendEmail(request, new CancellationToken()).GetAwaiter().GetResult();
                     break;
             }
         }

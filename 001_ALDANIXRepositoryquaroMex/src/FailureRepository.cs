@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace ALDANIX.Repository.quaroMex
 {
@@ -54,10 +55,10 @@ namespace ALDANIX.Repository.quaroMex
 		}
 
 		/// <summary>
-		/// async void: the caller never awaits it, and exceptions after the first await escape the
-		/// try in AfterAddOrUpdate.
+		/// The caller never awaits the returned task, so a failed send stays in it and never
+		/// blocks the save.
 		/// </summary>
-		private async void SendEmail(FailureInfo item)
+		private async Task SendEmail(FailureInfo item)
 		{
 			// Add the SyncKey to the parameters
 			var jParameters = JObject.FromObject(item);

@@ -130,66 +130,77 @@ namespace ALDANIX.Repository.quaroMex
 
             foreach (var notification in toSend)
             {
-                if (!string.IsNullOrEmpty(notification.SendMethod))
+                // A notification that throws, such as on a refused e-mail, is marked Failed and the
+                // rest of the batch is still sent.
+                try
                 {
-                    // A custom send method takes over the whole send; the repository and method
-                    // are called by name.
-                    Manager.RunMethod(notification.SendRepo, notification.SendMethod, new List<object> { notification });
-                }
-                else
-                {
-                    switch (notification.Type)
+                    if (!string.IsNullOrEmpty(notification.SendMethod))
                     {
-                        case NotificationType.Email:
-                            var attachedToEntities = new JObject();
-                            var setting = (NotificationPreferenceInfo)Manager.Get("NotificationPreference", notification.NotificationPreferenceKey);
-                            if (setting == null)
-                            {
-                                notification.Status = NotificationStatus.Failed;
-                                break;
-                            }
-                            if (!string.IsNullOrEmpty(setting.UserKey))
-                            {
-                                var user = UsersRepo.Find(setting.UserKey);
-                                if (user == null)
-                                {
-                                    notification.Status = NotificationStatus.Failed;
-                                    break;
-                                }
-                                attachedToEntities = JObject.FromObject(user);
-                                notification.SendTo = user.EmailAddress;
-                            }
-
-                            foreach (var entityKey in notification.AttachedToEntities)
-                            {
-                                var entity = Manager.Get(entityKey.Key, entityKey.Value);
-                                if (entity == null)
-                                {
-                                    notification.Status = NotificationStatus.Failed;
-                                    // This break only leaves the entity loop, so the e-mail is
-                                    // still built and sent without the missing entity.
-                                    break;
-                                }
-                                attachedToEntities.Add(entityKey.Key, JObject.FromObject(entity));
-                            }
-
-                            // Template parameters are the user's fields plus one object per
-                            // attached entity, keyed by entity type. A duplicate key makes
-                            // JObject.Add throw.
-                            var request = new ALDANIX.Business.Request.EmailSendRequest
-                            {
-                                Template = notification.Template ?? $"NotificationEmail.{AldanixSettings.ClientCode}.txt",
-                                ToEmail = notification.SendTo,
-                                ToFull = notification.SendTo,
-                                Parameters = attachedToEntities.ToObject<Dictionary<string, object>>()
-                            };
-                            Extensions.SendEmail(request, new CancellationToken());
-
-                            break;
-                        case NotificationType.WebHook:
-                            break;
+                        // A custom send method takes over the whole send; the repository and method
+                        // are called by name.
+                        Manager.RunMethod(notification.SendRepo, notification.SendMethod, new List<object> { notification });
                     }
+                    else
+                    {
+                        switch (notification.Type)
+                        {
+                            case NotificationType.Email:
+                                var attachedToEntities = new JObject();
+                                var setting = (NotificationPreferenceInfo)Manager.Get("NotificationPreference", notification.NotificationPreferenceKey);
+                                if (setting == null)
+                                {
+                                    notification.Status = NotificationStatus.Failed;
+                                    break;
+                                }
+                                if (!string.IsNullOrEmpty(setting.UserKey))
+                                {
+                                    var user = UsersRepo.Find(setting.UserKey);
+                                    if (user == null)
+                                    {
+                                        notification.Status = NotificationStatus.Failed;
+                                        break;
+                                    }
+                                    attachedToEntities = JObject.FromObject(user);
+                                    notification.SendTo = user.EmailAddress;
+                                }
 
+                                foreach (var entityKey in notification.AttachedToEntities)
+                                {
+                                    var entity = Manager.Get(entityKey.Key, entityKey.Value);
+                                    if (entity == null)
+                                    {
+                                        notification.Status = NotificationStatus.Failed;
+                                        // This break only leaves the entity loop; the check below
+                                        // then leaves the switch, so nothing is sent.
+                                        break;
+                                    }
+                                    attachedToEntities.Add(entityKey.Key, JObject.FromObject(entity));
+                                }
+                                if (notification.Status == NotificationStatus.Failed)
+                                    break;
+
+                                // Template parameters are the user's fields plus one object per
+                                // attached entity, keyed by entity type. A duplicate key makes
+                                // JObject.Add throw.
+                                var request = new ALDANIX.Business.Request.EmailSendRequest
+                                {
+                                    Template = notification.Template ?? $"NotificationEmail.{AldanixSettings.ClientCode}.txt",
+                                    ToEmail = notification.SendTo,
+                                    ToFull = notification.SendTo,
+                                    Parameters = attachedToEntities.ToObject<Dictionary<string, object>>()
+                                };
+                                Extensions.SendEmail(request, new CancellationToken()).GetAwaiter().GetResult();
+
+                                break;
+                            case NotificationType.WebHook:
+                                break;
+                        }
+
+                    }
+                }
+                catch (Exception)
+                {
+                    notification.Status = NotificationStatus.Failed;
                 }
                 if (notification.Status == NotificationStatus.InProgress)
                     notification.Status = NotificationStatus.Completed;
@@ -261,9 +272,8 @@ namespace ALDANIX.Repository.quaroMex
         }
 
         /// <summary>
-        /// Daily sends at the next PreferedTime: today if that time has not passed yet, otherwise
-        /// tomorrow. The check uses UTC time of day but builds the date from local DateTime.Today.
-        /// Other frequencies send now.
+        /// Daily sends at the next PreferedTime, as a UTC time of day: today if that time has not
+        /// passed yet, otherwise tomorrow. Other frequencies send now.
         /// </summary>
         private DateTime WhenToSend(NotificationPreferenceInfo setting)
         {
@@ -275,11 +285,11 @@ namespace ALDANIX.Repository.quaroMex
                 case NotificationFrequency.Daily:
                     if (DateTime.UtcNow.TimeOfDay <= setting.PreferedTime.TimeOfDay)
                     {
-                        timeToSend = DateTime.Today.Add(setting.PreferedTime.TimeOfDay);
+                        timeToSend = DateTime.UtcNow.Date.Add(setting.PreferedTime.TimeOfDay);
                     }
                     else
                     {
-                        timeToSend = DateTime.Today.AddDays(1).Add(setting.PreferedTime.TimeOfDay);
+                        timeToSend = DateTime.UtcNow.Date.AddDays(1).Add(setting.PreferedTime.TimeOfDay);
                     }
                     break;
             }

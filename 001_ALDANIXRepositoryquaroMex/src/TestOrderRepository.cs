@@ -526,7 +526,8 @@ namespace ALDANIX.Repository.quaroMex
                     {
                         this.Notifications.AddNotification(new Dictionary<string, string>()
                         {
-                            { "testOrder", order.Key }
+                            { "testOrder", order.Key },
+                            { "reporting", Reports.GetInfos(order.Key, "Accessioning").FirstOrDefault()?.Key }
                         }, notificationSetting, "NotificationReceivedInLabEmail." + Settings.ClientCode + ".txt", "TestOrder", "SendNotification");
                     }
                 }
@@ -2207,7 +2208,7 @@ namespace ALDANIX.Repository.quaroMex
             parameters.Add("TestOrder", JObject.FromObject(testOrder));
 
             // A notification needs a "reporting" entry to send. The received-in-lab notifications
-            // queued above carry only "testOrder", so they end as Error.
+            // queued above carry the order's accessioning report.
             if (!notification.AttachedToEntities.ContainsKey("reporting"))
             {
                 notification.Status = NotificationStatus.Error;
@@ -2232,8 +2233,9 @@ namespace ALDANIX.Repository.quaroMex
             };
 
             notification.Status = NotificationStatus.Closed;
-            // The send is not awaited, so the Closed status does not depend on delivery.
-            this.Extensions.SendEmail(request);
+            // The send is waited for, so a failed send throws to the caller, which marks the
+            // notification Failed.
+            this.Extensions.SendEmail(request).GetAwaiter().GetResult();
 
             foreach (var item in GetRecipients(setting, testOrder))
             {
@@ -2309,14 +2311,14 @@ namespace ALDANIX.Repository.quaroMex
             };
 
             notification.Status = NotificationStatus.Closed;
-            this.Extensions.SendEmail(request);
+            this.Extensions.SendEmail(request).GetAwaiter().GetResult();
         }
 
         /// <summary>
-        /// This method is async void, so exceptions here, such as a missing last report, do not
-        /// reach the caller.
+        /// The caller does not await the returned task, so exceptions here, such as a missing last
+        /// report, do not reach the caller.
         /// </summary>
-        private async void SendNotificationEmailToThirdParty(TestOrderInfo testOrder, Tuple<string, string> recipient)
+        private async Task SendNotificationEmailToThirdParty(TestOrderInfo testOrder, Tuple<string, string> recipient)
         {
             SharedReportsInfo sharedReport = new SharedReportsInfo();
             var report = Reports.GetLastInfo(testOrder.Key);

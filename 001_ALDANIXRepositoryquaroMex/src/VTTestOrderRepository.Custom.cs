@@ -310,7 +310,7 @@ namespace ALDANIX.Repository.quaroMex
                         }
                     }).Select(t => (NotificationInfo)t);
                     if (!alreadyHas.Any())
-                        Notifications.AddNotification(new Dictionary<string, string>(), setting,
+                        Notifications?.AddNotification(new Dictionary<string, string>(), setting,
                             null, "VTTestOrder", "SendSummaryNotification");
                 }
             }
@@ -602,9 +602,9 @@ namespace ALDANIX.Repository.quaroMex
 
         /// <summary>
         /// The caller does not wait for this. The save goes on while the amendment email to the
-        /// client service address is sent.
+        /// client service address is sent, and a failed send stays in the returned task.
         /// </summary>
-        public async void SendTestOrderAmendedEmail(VTTestOrderInfo testOrder, UserInfo user)
+        public async Task SendTestOrderAmendedEmail(VTTestOrderInfo testOrder, UserInfo user)
         {
             var parameters = JObject.FromObject(user);
             var loginInfo = LoginPageRepo.Get();
@@ -717,7 +717,7 @@ namespace ALDANIX.Repository.quaroMex
                         Parameters = parameters.ToObject<Dictionary<string, object>>()
                     };
 
-                    this.Extensions.SendEmail(sender);
+                    this.Extensions.SendEmail(sender).GetAwaiter().GetResult();
 
                     // Third-party emails go out only to recipients that both the preference and
                     // the login page configuration allow. See GetRecipients.
@@ -728,7 +728,8 @@ namespace ALDANIX.Repository.quaroMex
 
                     break;
             }
-            notification.Status = NotificationStatus.Sent;
+            if (notification.Status == NotificationStatus.InProgress)
+                notification.Status = NotificationStatus.Sent;
         }
 
         public void SendSummaryNotification(NotificationInfo notification)
@@ -804,14 +805,15 @@ namespace ALDANIX.Repository.quaroMex
 
                         notification.Status = NotificationStatus.Sent;
 
-                        this.Extensions.SendEmail(sender);
+                        this.Extensions.SendEmail(sender).GetAwaiter().GetResult();
                     }
                     break;
             }
-            notification.Status = NotificationStatus.Sent;
+            if (notification.Status == NotificationStatus.InProgress)
+                notification.Status = NotificationStatus.Sent;
         }
 
-        private async void SendNotificationEmailToThirdParty(VTTestOrderInfo testOrder, Tuple<string, string> recipient)
+        private async Task SendNotificationEmailToThirdParty(VTTestOrderInfo testOrder, Tuple<string, string> recipient)
         {
             var shareRequest = new SharedReportsInfo();
             // Shares the most recent report on the order, whatever its type.

@@ -79,6 +79,17 @@ namespace LabWebPortal.Tests
         }
 
         [Fact]
+        public void FailureIsKeptWhenTheMailServiceRefusesIt()
+        {
+            using var portal = StandIns.PortalWithRefusingService();
+
+            var failure = portal.Get<FailureRepository>().AddOrUpdate(new FailureInfo { FromSystem = "LIMS", Status = "Open" });
+
+            Thread.Sleep(2000); // the refused send has ended by then
+            Assert.Equal("LIMS", portal.Get<FailureRepository>().Find(failure.Key)?.FromSystem);
+        }
+
+        [Fact]
         public void AuditTrailStoresARecord()
         {
             using var portal = new Portal();

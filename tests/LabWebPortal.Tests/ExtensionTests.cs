@@ -92,10 +92,15 @@ namespace LabWebPortal.Tests
             var users = portal.Get<UsersRepository>();
             users.Add(new UserInfo { UserName = "notified", EmailAddress = "notified@lab.test", Status = UserStatus.Active }, "Secret#123");
             var manager = portal.Scoped<EntityManager>();
-            var preference = manager.AddOrUpdate("NotificationPreference", new NotificationPreferenceInfo { UserKey = users.FindByUserName("notified").Key, Event = NotificationEvent.OrderErrored, Enabled = true });
-            manager.AddOrUpdate("TestOrder", new TestOrderInfo { Status = TestOrderStatus.InTransit }); // queues the summary notification
+            var userKey = users.FindByUserName("notified").Key;
+            var preference = manager.AddOrUpdate("NotificationPreference", new NotificationPreferenceInfo { UserKey = userKey, Event = NotificationEvent.OrderErrored, Enabled = true });
+            manager.AddOrUpdate("NotificationPreference", new NotificationPreferenceInfo { UserKey = userKey, Event = NotificationEvent.OrderReceivedInLab, Enabled = true });
+            var order = (TestOrderInfo)manager.AddOrUpdate("TestOrder", new TestOrderInfo { Status = TestOrderStatus.InTransit }); // queues the summary notification
+            order.Status = TestOrderStatus.Received;
+            manager.AddOrUpdate("TestOrder", order); // queues the received-in-lab notification
             var failed = manager.AddOrUpdate("Notification", new NotificationInfo { SendRepo = "TestOrder", SendMethod = "SendSummaryNotification", NotificationPreferenceKey = "NO-SUCH-KEY" });
-            var queued = manager.GetAll("Notification").Single(n => n.Key != failed.Key);
+            var queued = manager.GetAll("Notification").Single(n => n.Key != failed.Key && ((NotificationInfo)n).SendMethod == "SendSummaryNotification");
+            var inLab = manager.GetAll("Notification").Single(n => ((NotificationInfo)n).SendMethod == "SendNotification");
             // E-mails sent by the manager itself: one attached to a facility that exists, one to a missing one.
             var facility = manager.AddOrUpdate("Facility", new FacilityInfo { Name = "North Lab" });
             NotificationInfo Mail(string facilityKey) => (NotificationInfo)manager.AddOrUpdate("Notification", new NotificationInfo
@@ -106,12 +111,61 @@ namespace LabWebPortal.Tests
             portal.Get<IRecurringJobManager>().Trigger("notifications");
 
             Func<string, NotificationStatus> status = key => ((NotificationInfo)manager.Get("Notification", key)).Status;
-            WaitFor(() => new[] { queued, failed, mailed, orphan }.All(n => status(n.Key) > NotificationStatus.InProgress) && MailTo("notified@lab.test"));
+            WaitFor(() => new[] { queued, failed, mailed, orphan, inLab }.All(n => status(n.Key) > NotificationStatus.InProgress) && MailTo("notified@lab.test"));
             Assert.Equal(NotificationStatus.Closed, status(queued.Key));
             Assert.Equal(NotificationStatus.Error, status(failed.Key));
             Assert.Equal(NotificationStatus.Completed, status(mailed.Key));
             Assert.Equal(NotificationStatus.Failed, status(orphan.Key));
-            Assert.True(MailTo("notified@lab.test"));
+            Assert.Equal(NotificationStatus.Closed, status(inLab.Key));
+            // The orphan sends nothing: one mail of the manager's own template.
+            Assert.Single(Directory.GetFiles(StandIns.MailFolder).Select(File.ReadAllText), m => m.Contains("\"ToEmail\":\"notified@lab.test\"") && m.Contains("\"Template\":\"NotificationEmail."));
+        }
+
+        [Fact]
+        public void NotificationsTheMailServiceRefusesAreFailedAndTheBatchGoesOn()
+        {
+            using var portal = StandIns.PortalWithRefusingService();
+            var manager = portal.Scoped<EntityManager>();
+            var preference = manager.AddOrUpdate("NotificationPreference", new NotificationPreferenceInfo { Event = NotificationEvent.OrderErrored, Enabled = true });
+            var animal = manager.AddOrUpdate("AnimalOrder", new AnimalOrderInfo { IsPending = true, Status = TestOrderStatus.Pending });
+            var report = portal.Get<ReportRepository>().AddReport(new ReportInfo { AttachedToKey = animal.Key, Name = "final.pdf", TypeOfReport = "Final" });
+            NotificationInfo Queue(string repo, string method, Dictionary<string, string> attached = null) => (NotificationInfo)manager.AddOrUpdate("Notification",
+                new NotificationInfo { NotificationPreferenceKey = preference.Key, SendTo = "refused@lab.test", SendRepo = repo, SendMethod = method, AttachedToEntities = attached ?? new Dictionary<string, string>() });
+            // The manager's own e-mail, the order summaries and an animal order notification.
+            var notifications = new[] { Queue(null, null), Queue("TestOrder", "SendSummaryNotification"), Queue("AnimalOrder", "SendSummaryNotification"),
+                Queue("AnimalOrder", "SendNotification", new Dictionary<string, string> { ["animalOrder"] = animal.Key, ["reporting"] = report.Key }) };
+
+            portal.Get<IRecurringJobManager>().Trigger("notifications");
+
+            Func<string, NotificationStatus> status = key => ((NotificationInfo)manager.Get("Notification", key)).Status;
+            WaitFor(() => notifications.All(n => status(n.Key) > NotificationStatus.InProgress));
+            Assert.All(notifications, n => Assert.Equal(NotificationStatus.Failed, status(n.Key)));
+        }
+
+        [Fact]
+        public void DailyNotificationIsDueAtTheNextPreferredUtcTime()
+        {
+            // A server zone whose date is not the UTC date at this hour.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", DateTime.UtcNow.Hour < 12 ? "Etc/GMT+12" : "Pacific/Kiritimati");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                using var portal = new Portal();
+                var users = portal.Get<UsersRepository>();
+                users.Add(new UserInfo { UserName = "daily", EmailAddress = "daily@lab.test", Status = UserStatus.Active }, "Secret#123");
+                var preference = new NotificationPreferenceInfo { UserKey = users.FindByUserName("daily").Key, Frequency = NotificationFrequency.Daily, PreferedTime = DateTime.UtcNow.AddHours(1) };
+
+                portal.Get<NotificationsManager>().AddNotification(new Dictionary<string, string>(), preference);
+
+                var due = ((NotificationInfo)portal.Scoped<EntityManager>().GetAll("Notification").Single()).TimeToSend;
+                Assert.InRange(due - DateTime.UtcNow, TimeSpan.FromMinutes(50), TimeSpan.FromMinutes(70));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Stubs.ExtensionService;
 using Stubs.OidcProvider;
 using Stubs.Slack;
@@ -36,6 +38,37 @@ namespace LabWebPortal.Tests
                 _started = true;
             }
         }
+
+        /// <summary>
+        /// A portal whose extension service answers every call with 409 Conflict, which the client
+        /// throws on at once, without retries.
+        /// </summary>
+        public static Portal PortalWithRefusingService()
+        {
+            Start();
+            lock (Locker)
+            {
+                if (_refusing == null)
+                {
+                    var app = WebApplication.Create();
+                    app.Urls.Add("http://127.0.0.1:0");
+                    app.Run(context => { context.Response.StatusCode = 409; return Task.CompletedTask; });
+                    _refusing = Run(app);
+                }
+            }
+            var endpoint = Environment.GetEnvironmentVariable("CoreSettings__ExtensionServiceEndpoint");
+            Environment.SetEnvironmentVariable("CoreSettings__ExtensionServiceEndpoint", _refusing);
+            try
+            {
+                return new Portal();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CoreSettings__ExtensionServiceEndpoint", endpoint);
+            }
+        }
+
+        private static string _refusing;
 
         private static string Run(WebApplication app)
         {
