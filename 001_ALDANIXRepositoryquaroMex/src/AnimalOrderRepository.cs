@@ -114,8 +114,8 @@ namespace ALDANIX.Repository.quaroMex
 
             SetFormInfo(item);
 
-            // Runs for pending orders too, so every saved order ends with a DateSubmitted, even
-            // one that is never submitted.
+            // Runs for pending orders too; a pending order keeps no DateSubmitted until it is
+            // submitted.
             CorrectDates(item);
 
             // The first save seen in InProcess records when processing began, and later saves keep
@@ -240,7 +240,7 @@ namespace ALDANIX.Repository.quaroMex
 
         private void CorrectDates(AnimalOrderInfo order)
         {
-            if (order.DateSubmitted == null || order.DateSubmitted == DateTime.MinValue)
+            if (!order.IsPending && (order.DateSubmitted == null || order.DateSubmitted == DateTime.MinValue))
             {
                 order.DateSubmitted = DateTime.UtcNow;
             }

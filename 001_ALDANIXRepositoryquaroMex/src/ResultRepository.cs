@@ -63,18 +63,19 @@ namespace ALDANIX.Repository.quaroMex
 
 		/// <summary>
 		/// Marks the order as results-pending, then fills known analyte codes with fixed sample
-		/// pathology text. Codes not listed keep their current value.
+		/// pathology text. Codes not listed keep their current value. Returns null, changing
+		/// nothing, when the order or its result entry from CreateResultEntry does not exist.
 		/// </summary>
 		public ResultInfo FakeResults(string accessioningKey)
 		{
 			var order = Accessioning.Find(accessioningKey);
 			if (order == null)
 				return null;
+			ResultInfo result = FetchFirst(x => x.AccessioningKey == accessioningKey);
+			if (result == null)
+				return null;
 			order.Status = TestOrderStatus.ResultsPending;
 			Accessioning.AddOrUpdate(order);
-			// Assumes CreateResultEntry already ran for this order; FetchFirst returning null
-			// would fail in the loop below.
-			ResultInfo result = FetchFirst(x => x.AccessioningKey == accessioningKey);
 			foreach (var test in result.Tests)
 			{
 				foreach (var analyte in test.Analytes)

@@ -201,9 +201,10 @@ namespace ALDANIX.Repository.quaroMex
                     // are picked up on later calls.
                     foreach (var order in ordersToCancel.Take(100))
                     {
-                        // Only the status on the fetched instance is changed here. No save call
-                        // for the order appears in this method.
+                        // The order is saved, so a later run or a restart does not cancel it
+                        // again.
                         order.Status = TestOrderStatus.Canceled;
+                        AddOrUpdate(order);
 
                         UserInfo admin = Users.FindByUserName("aldanix_admin");
                         // The email is sent on a background task, so its failure does not stop the

@@ -933,6 +933,8 @@ namespace ALDANIX.Repository.quaroMex
                     // Drugs and ICD codes are copied into new lists, so later edits to the item do
                     // not change the patient.
                     var patient = (PatientInfo)Entities.Get("Patient", patientKey);
+                    if (patient == null)
+                        continue;
 
                     if (type.GetProperties().Any(p => p.Name.Equals("Drugs")))
                     {

@@ -92,11 +92,40 @@ namespace LabWebPortal.Tests
             var order = (AnimalOrderInfo)entities.AddOrUpdate("AnimalOrder", new AnimalOrderInfo { FacilityKey = facility.Key, ContactKey = contact.Key, IsPending = true, Status = TestOrderStatus.Pending });
             Assert.Equal("North Lab", order.FacilityName);
             Assert.False(HasReport(portal, order.Key));
+            Assert.Null(order.DateSubmitted); // a draft is not submitted yet
             order.IsPending = false;
             order = (AnimalOrderInfo)entities.AddOrUpdate("AnimalOrder", order);
             Assert.Equal(TestOrderStatus.Received, order.Status);
+            Assert.NotNull(order.DateSubmitted);
             Assert.True(HasReport(portal, order.Key));
             Assert.Equal("Bo", ((AnimalOrderInfo)entities.Get("AnimalOrder", order.Key)).ContactFirstName);
+        }
+
+        [Fact]
+        public void StaleOrderStaysCanceledAfterARestart()
+        {
+            string folder, key;
+            using (var portal = new Portal { KeepData = true })
+            {
+                folder = portal.DataFolder;
+                key = portal.Scoped<EntityManager>().AddOrUpdate("TestOrder", new TestOrderInfo { Status = TestOrderStatus.InTransit, DateSubmitted = DateTime.UtcNow.AddDays(-40) }).Key;
+            }
+            using (var portal = new Portal(folder) { KeepData = true })
+            {
+                var loginPage = portal.Get<LoginPageRepository>();
+                var page = loginPage.Get();
+                page.AutoCancelOrders = true;
+                page.AutoCancelOrdersAfterDays = 30;
+                loginPage.Update(page);
+                portal.Get<TestOrderRepository>().Dump();
+            }
+            using (var portal = new Portal(folder))
+            {
+                Assert.Equal(TestOrderStatus.Canceled, portal.Get<TestOrderRepository>().Find(key).Status);
+                // Without a result entry no results are made and the order keeps its status.
+                Assert.Null(portal.Get<ResultRepository>().FakeResults(key));
+                Assert.Equal(TestOrderStatus.Canceled, portal.Get<TestOrderRepository>().Find(key).Status);
+            }
         }
 
         [Fact]
