@@ -133,6 +133,7 @@ namespace LabWebPortal.Tests
                 new NotificationInfo { NotificationPreferenceKey = preference.Key, SendTo = "refused@lab.test", SendRepo = repo, SendMethod = method, AttachedToEntities = attached ?? new Dictionary<string, string>() });
             // The manager's own e-mail, the order summaries and an animal order notification.
             var notifications = new[] { Queue(null, null), Queue("TestOrder", "SendSummaryNotification"), Queue("AnimalOrder", "SendSummaryNotification"),
+                Queue("EnvironmentalOrder", "SendSummaryNotification"), Queue("Sample", "SendSummaryNotification"),
                 Queue("AnimalOrder", "SendNotification", new Dictionary<string, string> { ["animalOrder"] = animal.Key, ["reporting"] = report.Key }) };
 
             portal.Get<IRecurringJobManager>().Trigger("notifications");

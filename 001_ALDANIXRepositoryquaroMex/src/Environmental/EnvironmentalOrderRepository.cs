@@ -496,10 +496,10 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                         Parameters = model.ToObject<Dictionary<string, object>>()
                     };
 
-                    // Status is set to Complete before sending, and the returned send is not
-                    // awaited here. A send that fails afterwards does not change the status.
+                    // Status is set to Complete before sending, and the send is waited for, so a
+                    // failed send throws to the caller, which marks the notification Failed.
                     notification.Status = NotificationStatus.Complete;
-                    Extensions.SendEmail(req);
+                    Extensions.SendEmail(req).GetAwaiter().GetResult();
                     break;
                 }
                 default: return;
@@ -595,7 +595,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                     };
 
                     notification.Status = NotificationStatus.Complete;
-                    Extensions.SendEmail(req);
+                    Extensions.SendEmail(req).GetAwaiter().GetResult();
                     break;
                 }
                 default: return;

@@ -710,11 +710,11 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                 Parameters = jtoken.ToObject<Dictionary<string, object>>()
             };
 
-            // Status is set to Sent before sending, so an exception from SendEmail propagates with
-            // the notification already marked Sent.
+            // Status is set to Sent before sending; a failed send throws to the caller, which marks
+            // the notification Failed.
             notification.Status = NotificationStatus.Sent;
 
-            Extensions.SendEmail(emailRequst);
+            Extensions.SendEmail(emailRequst).GetAwaiter().GetResult();
 
         }
 
@@ -788,7 +788,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
             // As with single notifications, Sent is set before the send is attempted.
             notification.Status = NotificationStatus.Sent;
 
-            Extensions.SendEmail(emailRequst);
+            Extensions.SendEmail(emailRequst).GetAwaiter().GetResult();
         }
     }
 }
