@@ -114,8 +114,8 @@ namespace ALDANIX.Repository.quaroMex
 
             SetFormInfo(item);
 
-            // Runs for pending orders too, so every saved order ends with a DateSubmitted, even
-            // one that is never submitted.
+            // Runs for pending orders too; a pending order keeps no DateSubmitted until it is
+            // submitted.
             CorrectDates(item);
 
             // The first save seen in InProcess records when processing began, and later saves keep
@@ -240,7 +240,7 @@ namespace ALDANIX.Repository.quaroMex
 
         private void CorrectDates(AnimalOrderInfo order)
         {
-            if (order.DateSubmitted == null || order.DateSubmitted == DateTime.MinValue)
+            if (!order.IsPending && (order.DateSubmitted == null || order.DateSubmitted == DateTime.MinValue))
             {
                 order.DateSubmitted = DateTime.UtcNow;
             }
@@ -482,11 +482,11 @@ namespace ALDANIX.Repository.quaroMex
                         Parameters = formdata.ToObject<Dictionary<string, object>>(),
                     };
 
-                    // The status is set to Sent before SendEmail is called, and the returned task
-                    // is not awaited, so a failed send still shows as Sent.
+                    // The send is waited for, so a failed send throws to the caller, which marks the
+                    // notification Failed.
                     notification.Status = NotificationStatus.Sent;
 
-                    Extensions.SendEmail(request, new CancellationToken());
+                    Extensions.SendEmail(request, new CancellationToken()).GetAwaiter().GetResult();
                     break;
             }
         }
@@ -557,7 +557,7 @@ namespace ALDANIX.Repository.quaroMex
 
                     notification.Status = NotificationStatus.Sent;
 
-                    Extensions.SendEmail(request, new CancellationToken());
+                    Extensions.SendEmail(request, new CancellationToken()).GetAwaiter().GetResult();
                     break;
             }
         }
