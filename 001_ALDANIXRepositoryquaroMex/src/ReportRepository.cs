@@ -125,13 +125,13 @@ namespace ALDANIX.Repository.quaroMex
             }
 
             List<string> entityIds = (from object x in request.Data
-                                      select x.GetType().GetProperty(attachedTo).GetValue(x)).Cast<string>().ToList();
+                                      select x.GetType().GetProperty(attachedTo).GetValue(x)).Cast<string>().Distinct().ToList();
 
             string userId = ((UserInfo)request.CurrentUser).Key;
             Dictionary<string, bool> notSeen = HasUserNotSeenThoseReports(userId, entityIds, typeOfReport);
             foreach (dynamic o in request.Data)
             {
-                dynamic key = o.Key;
+                dynamic key = o.GetType().GetProperty(attachedTo).GetValue(o);
                 dynamic b = notSeen[key];
                 o.HasUnreadReport = b; o.IsNew = b;
             }
@@ -165,7 +165,7 @@ namespace ALDANIX.Repository.quaroMex
             List<string> entityIds = request.Data.Select(x => prop.GetValue(x)).Cast<string>().Distinct().ToList();
             List<string> noReport = GetUnreadReports(entityIds, userId, typeOfReport).Select(x => x.AttachedToKey).Distinct().ToList();
 
-            var unreadCnt = request.Data.Join(noReport, x => (object)((dynamic)x).Key, y => (object)y, (x, y) => x);
+            var unreadCnt = request.Data.Join(noReport, x => prop.GetValue(x), y => (object)y, (x, y) => x);
 
 
 
@@ -1431,7 +1431,7 @@ namespace ALDANIX.Repository.quaroMex
             string bucketName = this.BucketName;
             string key = this.BuildAwsKey(info);
             string oldPdfName = key.Replace(ENCRYPTED_FILE_EXTENSION, ".pdf");
-            bool encryptedFileExists = await CheckS3FileExists(oldPdfName, bucketName, cancellationToken);
+            bool encryptedFileExists = await CheckS3FileExists(key, bucketName, cancellationToken);
             bool s3FileExists = await this.CheckS3FileExists(oldPdfName, bucketName, cancellationToken);
 
             if (!encryptedFileExists & s3FileExists)

@@ -8,10 +8,13 @@ using System.Threading.Tasks;
 using ALDANIX.Business;
 using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
+using ALDANIX.Business.Request;
 using ALDANIX.Business.Settings;
 using ALDANIX.Repository.quaroMex;
 using Amazon.Runtime;
 using Amazon.Runtime.Internal;
+using Amazon.S3;
+using Amazon.S3.Model;
 using Xunit;
 
 namespace LabWebPortal.Tests
@@ -53,6 +56,31 @@ namespace LabWebPortal.Tests
             Assert.Equal(Plain, await reports.GetReportBytes(reports.FindInfo(link.ReportKeys.Single()), default));
         }
 
+        /// <summary>A row of a lookup whose reports are attached to its order.</summary>
+        public class SampleRow
+        {
+            public string Key { get; set; }
+            public string OrderKey { get; set; }
+            public bool HasUnreadReport { get; set; }
+            public bool IsNew { get; set; }
+        }
+
+        [Fact]
+        public void UnreadReportCommandsMatchRowsByTheChosenKeyProperty()
+        {
+            using var portal = new Portal();
+            AddReport(portal);
+            var rows = new[] { new SampleRow { Key = "S1", OrderKey = "JOB1" }, new SampleRow { Key = "S2", OrderKey = "JOB1" }, new SampleRow { Key = "S3", OrderKey = "JOB2" } };
+            RepoCommandRequest Command(string name) => new RepoCommandRequest { Repo = "Report", CommandName = name, Args = { ["attachedToKeyProp"] = "OrderKey" } };
+            var entities = portal.Scoped<EntityManager>();
+            var user = new UserInfo { Key = "USR1" };
+
+            entities.CheckForAfterEvents(new List<RepoCommandRequest> { Command("SetHasUnreadReport") }, rows, user);
+            Assert.Equal(new[] { true, true, false }, rows.Select(r => r.HasUnreadReport));
+            var unread = entities.CheckForAfterEvents(new List<RepoCommandRequest> { Command("SkipReadReport") }, rows, user);
+            Assert.Equal(new[] { "S1", "S2" }, unread.Cast<SampleRow>().Select(r => r.Key));
+        }
+
         [Fact]
         public async Task AzureReportIsReadBackAndByItsLink()
         {
@@ -78,9 +106,21 @@ namespace LabWebPortal.Tests
             reporting.ServiceToUse = "aws";
             reporting.ReportingServiceSettings = new Dictionary<string, string> { ["RegionEndpoint"] = "useast1", ["KeyId"] = "S3RVER", ["Secret"] = "S3RVER", ["BucketName"] = "reports", ["ServiceURL"] = s3rver.Url };
             var report = AddReport(portal);
+            var reports = portal.Get<ReportRepository>();
 
             Assert.NotEqual(Plain, File.ReadAllBytes(Directory.GetFiles(s3rver.Folder, "*._S3rver_object", SearchOption.AllDirectories).Single()));
-            Assert.Equal(Plain, await portal.Get<ReportRepository>().GetReportBytes(report, default));
+            Assert.Equal(Plain, await reports.GetReportBytes(report, default));
+
+            // An unencrypted copy is removed only once the encrypted one is there.
+            var s3 = new AmazonS3Client("S3RVER", "S3RVER", new AmazonS3Config { ServiceURL = s3rver.Url, ForcePathStyle = true, RequestChecksumCalculation = RequestChecksumCalculation.WHEN_REQUIRED });
+            string pdfKey = portal.Get<CoreSettings>().ClientCode + "/" + report.StorageLocation.Replace('\\', '/');
+            await s3.DeleteObjectAsync("reports", pdfKey.Replace(".pdf", ".encrypted"));
+            await s3.PutObjectAsync(new PutObjectRequest { BucketName = "reports", Key = pdfKey, InputStream = new MemoryStream(Plain) });
+            await reports.UpdateFileAndRemoveUnencryptedPdf(report, default);
+            Assert.True(await reports.CheckS3FileExists(pdfKey, "reports", default));
+            Assert.Equal(Plain, await reports.GetReportBytes(report, default)); // stores the encrypted copy
+            await reports.UpdateFileAndRemoveUnencryptedPdf(report, default);
+            Assert.False(await reports.CheckS3FileExists(pdfKey, "reports", default));
         }
 
         /// <summary>
