@@ -9,6 +9,7 @@ using ALDANIX.Business.Entity;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Notifications;
+using ALDANIX.Business.Request;
 using ALDANIX.Repository.quaroMex;
 using Hangfire;
 using LabWebPortalCore.Managers;
@@ -112,6 +113,13 @@ namespace LabWebPortal.Tests
             Assert.Equal(NotificationStatus.Completed, status(mailed.Key));
             Assert.Equal(NotificationStatus.Failed, status(orphan.Key));
             Assert.True(MailTo("notified@lab.test"));
+        }
+
+        [Fact]
+        public async Task CancelledMailIsNotReportedAsSent()
+        {
+            using var portal = new Portal();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => portal.Get<ExtensionService>().SendEmail(new EmailSendRequest { ToEmail = "late@lab.test" }, new CancellationToken(true)));
         }
 
         [Fact]

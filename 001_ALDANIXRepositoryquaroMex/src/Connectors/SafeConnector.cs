@@ -30,8 +30,8 @@ namespace ALDANIX.Repository.quaroMex.Connectors
                 _sessionId = info[1];
                 _cookieName = info[0];
             }
-            // A trailing slash is forced so relative request URLs resolve under the base path
-            // rather than replacing its last segment.
+            // A trailing slash is forced on a non-blank base URL so relative request URLs resolve
+            // under the base path rather than replacing its last segment.
             _baseUrl = NormalizeBaseUrl(baseUrl);                  
             _timeout = timeout ?? TimeSpan.FromSeconds(90);
             // The useHanderJson flag only controls whether proxy settings are loaded from file.
@@ -189,15 +189,15 @@ namespace ALDANIX.Repository.quaroMex.Connectors
 
             try
             {
-                // Cancellation, aggregate and argument failures yield default(T) instead of
-                // throwing, so callers may receive null for a cancelled or timed-out call.
+                // Aggregate and argument failures yield default(T) instead of throwing; a cancelled
+                // or timed-out call throws.
                 cancellationToken.ThrowIfCancellationRequested();
 
                 response = await operation(_httpClient).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
-                return default(T);
+                throw;
             }
             catch (AggregateException)
             {
@@ -365,7 +365,7 @@ namespace ALDANIX.Repository.quaroMex.Connectors
         private static string NormalizeBaseUrl(string url)
         {
             // Throws NullReferenceException if url is null.
-            if (!url.EndsWith("/"))
+            if (!url.EndsWith("/") && !string.IsNullOrWhiteSpace(url))
             {
                 return url + "/";
             }
