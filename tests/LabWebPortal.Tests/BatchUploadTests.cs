@@ -7,6 +7,7 @@ using ALDANIX.Business;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.SupportClasses;
 using ALDANIX.Repository.quaroMex;
+using ALDANIX.Repository.quaroMex.Managers;
 using ClosedXML.Excel;
 using LabWebPortalCore.Requests.BatchUpload;
 using MediatR;
@@ -96,6 +97,17 @@ namespace LabWebPortal.Tests
             for (int i = 0; i < 300 && (locations.FetchFirst("Name", "South Lab") == null || locations.FetchFirst("Name", "North Lab") == null); i++) await Task.Delay(100);
             Assert.Equal("Albany", locations.FetchFirst("Name", "North Lab")?.City);
             Assert.Equal("Utica", locations.FetchFirst("Name", "South Lab")?.City);
+        }
+
+        [Fact]
+        public void ItemOfAModelWithNoRepositoryFailsQuietly()
+        {
+            using var portal = new Portal();
+            var processor = portal.Get<QueueProcessor>();
+            var item = BatchItem.CreateItem("B1", User, new FormModelInfo { Key = "M9", Entity = "NoSuchEntity" }, new Dictionary<string, object> { ["name"] = "North Lab" });
+            processor.QueueBatchItem(item, 60);
+
+            Assert.Null(Record.Exception(() => processor.ProcessBatchItem(item)));
         }
     }
 }

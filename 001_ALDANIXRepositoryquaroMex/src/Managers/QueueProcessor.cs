@@ -85,7 +85,7 @@ namespace ALDANIX.Repository.quaroMex.Managers {
             }
             catch (Exception ex) {
                 IRepository orderRepository = GetRepository(item.Model.Entity);
-                EntityRecord order = orderRepository.Fetch("QueueId", item.QueueId).FirstOrDefault();
+                EntityRecord order = orderRepository?.Fetch("QueueId", item.QueueId).FirstOrDefault();
                 Logger.LogError("ERROR: This order was not submitted.\n" +
                                 "Error: " + ex.Message + "\n" +
                                 "Order: " + item.Model?.Key + "\n" +
