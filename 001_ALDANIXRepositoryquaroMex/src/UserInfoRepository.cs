@@ -100,7 +100,7 @@ namespace ALDANIX.Repository.quaroMex
         /// </summary>
         protected override UserInfo SaveDirtyRecord(string action, UserInfo item)
         {
-            var result = UserRepo.FetchFirst(x => x.User.Key == item.Key.ToUpper());
+            var result = UserRepo.FetchFirst(x => x.UserKey == item.Key.ToUpper());
             if (result != null)
             {
                 UserRepo.AddOrUpdate(result, false);

@@ -180,7 +180,7 @@ namespace ALDANIX.Repository.quaroMex
 
         public void Update(UserInfo item)
         {
-            var completeUser = FetchFirst(x => x.User.Key == item.Key.ToUpper());
+            var completeUser = FetchFirst(x => x.UserKey == item.Key.ToUpper());
             if (completeUser != null)
             {
                 completeUser.User = item;

@@ -1,4 +1,5 @@
 using ALDANIX.Business;
+using ALDANIX.Business.Entity;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Request;
@@ -59,6 +60,20 @@ namespace LabWebPortal.Tests
             Assert.Equal(LoginResult.Success, login.Result);
             users.SetUserProfile(login.User, new UserProfileRequest { FirstName = "Amy", NotificationSettings = new NotificationSettings() });
             Assert.Equal("Amy", users.FillUserProfile(login.User).FirstName);
+        }
+
+        [Fact]
+        public void UserIsSavedBesideAStoreEntryWithNoUser()
+        {
+            using var portal = new Portal();
+            var users = portal.Get<UsersRepository>();
+            users.AddOrUpdate(new UserItem { Key = "LOST" }, false);
+
+            users.Add(new UserInfo { Key = "U1", UserName = "jdoe", Status = UserStatus.Active }, "Secret#123");
+            var user = users.FindByUserName("jdoe");
+            user.FullName = "John Doe";
+            users.Update(user);
+            Assert.Equal("John Doe", portal.Get<UserInfoRepository>().Find(user.Key).FullName);
         }
     }
 }
