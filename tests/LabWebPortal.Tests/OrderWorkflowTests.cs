@@ -9,6 +9,7 @@ using ALDANIX.Business.Entity.Environmental;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.Settings;
 using ALDANIX.Repository.quaroMex;
+using ALDANIX.Repository.quaroMex.Extensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Session;
@@ -54,6 +55,22 @@ namespace LabWebPortal.Tests
             loginPage.Update(page);
             var entities = portal.Scoped<EntityManager>();
             return (entities, (FacilityInfo)entities.AddOrUpdate("Facility", new FacilityInfo { Name = "North Lab", City = "Albany" }));
+        }
+
+        public class CorrectedOrder
+        {
+            public Dictionary<string, object> CorrectionFields { get; set; }
+        }
+
+        [Fact]
+        public void CorrectionFieldsExtendAgainAndMayBeEmpty()
+        {
+            var order = new CorrectedOrder { CorrectionFields = new Dictionary<string, object> { ["collected"] = new DateTime(2024, 3, 1, 9, 30, 0), ["comment"] = null } };
+            order.ExtendObjectProperties();
+
+            var fields = JObject.FromObject(order.ExtendObjectProperties())["correctionFields"];
+            Assert.Equal("09:30", (string)fields["collectedTimeOnlyHHmm"]);
+            Assert.Equal(2, order.CorrectionFields.Count);
         }
 
         [Fact]

@@ -448,19 +448,19 @@ public static class EntityExtensions
             if (propertyInfo.Name.ToLower().Contains("correctionfields"))
             {
                 var correctionFields =
-                    (Dictionary<string, object>)propertyInfo.GetValue(obj);
+                    new Dictionary<string, object>((Dictionary<string, object>)propertyInfo.GetValue(obj));
 
                 // The loop runs over a snapshot copy because SetDateFields and the phone mask both
                 // insert new keys into this same dictionary. Adding keys to a Dictionary while
                 // enumerating it throws.
                 foreach (var item in correctionFields.ToList())
                 {
-                    if (item.Value.GetType() == typeof(DateTime))
+                    if (item.Value?.GetType() == typeof(DateTime))
                     {
                         DateTime value = (DateTime)item.Value;
                         SetDateFields(userLocalTime, timeZoneInfo, correctionFields, item.Key, value);
                     }
-                    if (item.Value.GetType() == typeof(DateTime?))
+                    if (item.Value?.GetType() == typeof(DateTime?))
                     {
                         DateTime? value = (DateTime?)item.Value;
                         SetDateFields(userLocalTime, timeZoneInfo, correctionFields, item.Key, value);
