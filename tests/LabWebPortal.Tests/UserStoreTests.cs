@@ -67,7 +67,7 @@ namespace LabWebPortal.Tests
         {
             using var portal = new Portal();
             var users = portal.Get<UsersRepository>();
-            users.AddOrUpdate(new UserItem { Key = "LOST" }, false);
+            users.AddOrUpdate(new UserItem { Key = "LOST" }, false); // the store lists it before U1
 
             users.Add(new UserInfo { Key = "U1", UserName = "jdoe", Status = UserStatus.Active }, "Secret#123");
             var user = users.FindByUserName("jdoe");
