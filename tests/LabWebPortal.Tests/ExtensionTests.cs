@@ -9,6 +9,7 @@ using ALDANIX.Business.Entity;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Notifications;
+using ALDANIX.Business.Request;
 using ALDANIX.Repository.quaroMex;
 using Hangfire;
 using LabWebPortalCore.Managers;
@@ -167,6 +168,13 @@ namespace LabWebPortal.Tests
                 Environment.SetEnvironmentVariable("TZ", zone);
                 TimeZoneInfo.ClearCachedData();
             }
+        }
+
+        [Fact]
+        public async Task CancelledMailIsNotReportedAsSent()
+        {
+            using var portal = new Portal();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => portal.Get<ExtensionService>().SendEmail(new EmailSendRequest { ToEmail = "late@lab.test" }, new CancellationToken(true)));
         }
 
         [Fact]

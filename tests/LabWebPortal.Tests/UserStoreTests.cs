@@ -83,5 +83,19 @@ namespace LabWebPortal.Tests
             users.SetUserProfile(login.User, new UserProfileRequest { FirstName = "Amy", NotificationSettings = new NotificationSettings() });
             Assert.Equal("Amy", users.FillUserProfile(login.User).FirstName);
         }
+
+        [Fact]
+        public void UserIsSavedBesideAStoreEntryWithNoUser()
+        {
+            using var portal = new Portal();
+            var users = portal.Get<UsersRepository>();
+            users.AddOrUpdate(new UserItem { Key = "LOST" }, false); // the store lists it before U1
+
+            users.Add(new UserInfo { Key = "U1", UserName = "jdoe", Status = UserStatus.Active }, "Secret#123");
+            var user = users.FindByUserName("jdoe");
+            user.FullName = "John Doe";
+            users.Update(user);
+            Assert.Equal("John Doe", portal.Get<UserInfoRepository>().Find(user.Key).FullName);
+        }
     }
 }
