@@ -157,6 +157,10 @@ var keys = app.Services.GetRequiredService<KeyRepository>();
 keys.Setup("Key", app.Services);
 keys.Startup();
 WaitUntilReady(new[] { "Key" }, name => keys.IsReady);
+// The user records start before the user store: a first start saves its admin user through them.
+var userInfos = app.Services.GetRequiredService<UserInfoRepository>();
+userInfos.Setup("Users", app.Services);
+userInfos.Startup();
 var users = app.Services.GetRequiredService<UsersRepository>();
 users.Setup(settings, app.Services);
 users.Start();
