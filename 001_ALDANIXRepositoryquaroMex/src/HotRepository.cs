@@ -1069,6 +1069,10 @@ namespace ALDANIX.Repository.quaroMex
             if (File.Exists(fileName))
             {
                 var addFileName = Path.ChangeExtension(fileName, ".PendingAdd");
+                if (File.Exists(addFileName))
+                {
+                    File.Delete(addFileName);
+                }
                 File.Move(fileName, addFileName); //ensure it does not loop endlessly
                 var cloned = ((JToken)JObject.FromObject(this.Settings)).ToObject<CoreSettings>();
                 cloned.EncKey = "";

@@ -918,6 +918,8 @@ namespace ALDANIX.Repository.quaroMex {
             }
 
             var pendingFile = Path.ChangeExtension(file, ".PendingAdd");
+            if (File.Exists(pendingFile))
+                File.Delete(pendingFile);
             File.Move(file, pendingFile);
             var newSettings = JObject.FromObject(this.Settings).ToObject<CoreSettings>();
             newSettings.EncKey = ""; //defaults to core settings
