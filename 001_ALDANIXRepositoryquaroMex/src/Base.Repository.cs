@@ -477,6 +477,14 @@ namespace ALDANIX.Repository.quaroMex
                 return default;
             }
 
+            RaiseBeforeAdd(itemBefore, request.User, out cancel);
+
+            if (cancel)
+            {
+                request.Item = JObject.FromObject(itemBefore);
+                return default;
+            }
+
             T itemAfter = SaveDirtyRecord("Update", itemBefore);
 
             Records.TryAdd(itemAfter.Key.ToUpper(), itemAfter);
@@ -525,6 +533,10 @@ namespace ALDANIX.Repository.quaroMex
             if (cancel)
                 return item;
 
+            RaiseBeforeDelete(item, SessionManager.CurrentUser, out cancel);
+            if (cancel)
+                return item;
+
             var dbItem = SaveDirtyRecord("Delete", item);
 
             if (!Records.TryRemove(key.ToUpper(), out var value))
@@ -533,6 +545,7 @@ namespace ALDANIX.Repository.quaroMex
             }
 
             AfterDelete(dbItem, out var canJournalize);
+            RaiseAfterDelete(dbItem);
             RecordJournal(dbItem, "Delete", canJournalize);
             return dbItem;
         }
@@ -598,6 +611,14 @@ namespace ALDANIX.Repository.quaroMex
                 return Add(request);
 
             var cancel = await BeforeAddOrUpdate(itemBefore, request.User);
+            if (cancel)
+            {
+                request.Item = JObject.FromObject(itemBefore);
+                return default;
+            }
+
+            RaiseBeforeUpdate(itemBefore, request.User, out cancel);
+
             if (cancel)
             {
                 request.Item = JObject.FromObject(itemBefore);

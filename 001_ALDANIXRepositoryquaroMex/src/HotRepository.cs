@@ -331,6 +331,11 @@ namespace ALDANIX.Repository.quaroMex
             {
                 return item;
             }
+            this.RaiseBeforeDelete(item, SessionManager.CurrentUser, out cancel);
+            if (cancel)
+            {
+                return item;
+            }
             var newItem = this.SaveDirtyRecord("Delete", item);
             if(!Records.TryRemove(key.ToUpper(), out T removedItem))
             {
@@ -340,6 +345,7 @@ namespace ALDANIX.Repository.quaroMex
                     "\nStack: Repository.Remove");
             }
             this.AfterDelete(newItem, out bool canJournalize);
+            this.RaiseAfterDelete(newItem);
             this.RecordJournal(newItem, "Delete", canJournalize);
             return newItem;
         }

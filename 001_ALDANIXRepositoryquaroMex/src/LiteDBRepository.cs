@@ -306,8 +306,11 @@ namespace ALDANIX.Repository.quaroMex {
 
             BeforeDelete(item, out var cancel);
             if (cancel) return item;
+            this.RaiseBeforeDelete(item, SessionManager.CurrentUser, out cancel);
+            if (cancel) return item;
             var ni = this.SaveDirtyRecord("Delete", item);
             AfterDelete(ni, out var canJournalize);
+            this.RaiseAfterDelete(ni);
             this.RecordJournal(ni, "Delete", canJournalize);
 
             return ni;

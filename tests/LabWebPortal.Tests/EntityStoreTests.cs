@@ -8,8 +8,10 @@ using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.Entity.Environmental;
 using ALDANIX.Business.Enums;
+using ALDANIX.Business.Request;
 using ALDANIX.Repository.quaroMex;
 using ALDANIX.Repository.quaroMex.Environmental;
+using LiteDB;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -52,6 +54,47 @@ namespace LabWebPortal.Tests
 
             Assert.Equal(2, page.TotalItems);
             Assert.Equal("South Lab", (string)JObject.FromObject(page.Data.Single())["Name"]);
+        }
+
+        [Fact]
+        public async Task DeletesAndAsyncSavesRaiseTheRepositoryEvents()
+        {
+            using var portal = new Portal();
+            var entities = portal.Scoped<EntityManager>();
+            var facilities = portal.Get<FacilityRepository>();
+            var locations = portal.Get<LocationRepository>();
+            var facility = entities.AddOrUpdate("Facility", new FacilityInfo { Name = "North Lab" });
+            var location = entities.AddOrUpdate("Location", new LocationInfo { Name = "Freezer" });
+            var deleted = new List<string>();
+            facilities.OnBeforeDelete += (_, e) => e.Cancel = true;
+            locations.OnAfterDelete += (_, e) => deleted.Add(e.Item.Key);
+            facilities.OnBeforeAdd += (_, e) => e.Cancel = true;
+            facilities.OnBeforeUpdate += (_, e) => e.Cancel = true;
+
+            entities.Delete("Facility", facility.Key);
+            entities.Delete("Location", location.Key);
+            await facilities.AddOrUpdateAsync(new UpsertRequest { Item = JObject.FromObject(new FacilityInfo { Name = "Closed Lab" }) });
+            await facilities.AddOrUpdateAsync(new UpsertRequest { Item = JObject.FromObject(new FacilityInfo { Key = facility.Key, Name = "South Lab" }) });
+
+            Assert.Equal("North Lab", ((FacilityInfo)entities.Get("Facility", facility.Key))?.Name);
+            Assert.Equal(new[] { location.Key }, deleted);
+            Assert.DoesNotContain(facilities.GetAll(), f => f.Name == "Closed Lab");
+        }
+
+        /// <summary>A start that finds an add file beside the pending add file of a run that stopped.</summary>
+        [Fact]
+        public void AddFileIsTakenInOverAPendingAddFileLeftOnDisk()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "labportal-tests", Guid.NewGuid().ToString("N"));
+            var store = Path.Combine(folder, "cache", "Location", "Location.");
+            Directory.CreateDirectory(Path.GetDirectoryName(store));
+            using (var db = new LiteDatabase(store + "Add"))
+                db.GetCollection<LocationInfo>().Insert(new LocationInfo { Name = "Freezer" });
+            File.WriteAllText(store + "PendingAdd", "left by a stopped run");
+
+            using var portal = new Portal(folder);
+            Assert.Equal(new[] { "Freezer" }, portal.Get<LocationRepository>().GetAll().Select(l => l.Name));
+            Assert.False(File.Exists(store + "PendingAdd"));
         }
 
         [Fact]
