@@ -1290,7 +1290,7 @@ namespace ALDANIX.Repository.quaroMex
                     var newData = new List<T>();
                     foreach (var itemId in resultIds)
                     {
-                        var item = Repository<T>.Records[itemId];
+                        var item = Repository<T>.Records.GetValueOrDefault(itemId);
                         var oi = JSON.Serialize(item);
                         if (item is not null)
                         {
@@ -1304,10 +1304,10 @@ namespace ALDANIX.Repository.quaroMex
                 {
                     List<string> searchColumns = new List<string>(request.Columns);
 
-                    GridViewInfo grid = GridViewRepo.GetGridView(filter.GridViewKey);
-                    searchColumns.Clear();
+                    GridViewInfo grid = string.IsNullOrEmpty(filter.GridViewKey) ? null : GridViewRepo.GetGridView(filter.GridViewKey);
                     if (!string.IsNullOrEmpty(filter.GridViewKey) && grid is not null)
                     {
+                        searchColumns.Clear();
                         if (grid.GlobalSearchRankSort.Any())
                             foreach (var gsrs in grid.GlobalSearchRankSort)
                                 searchColumns.Add(gsrs);
@@ -1325,7 +1325,7 @@ namespace ALDANIX.Repository.quaroMex
                     }
 
                     FieldFilterInfo extraFilter = null;
-                    if (grid.DetailsGlobalSearchEnabled && filter.DetailsFilter is not null)
+                    if (grid is not null && grid.DetailsGlobalSearchEnabled && filter.DetailsFilter is not null)
                     {
                         var detailsRequest = DataRequests.GetRequest(filter.DetailsFilter.DataRequestKey);
                         if (!string.IsNullOrEmpty(detailsRequest.MapToProp))

@@ -33,6 +33,22 @@ namespace LabWebPortal.Tests
         }
 
         [Fact]
+        public async Task GlobalSearchWithoutAGridSearchesTheRequestColumns()
+        {
+            using var portal = new Portal();
+            var entities = portal.Scoped<EntityManager>();
+            foreach (var (name, city) in new[] { ("North Lab", "Albany"), ("East Lab", "Troy") })
+                entities.AddOrUpdate("Facility", new FacilityInfo { Name = name, City = city });
+            portal.Get<DataRequestRepository>().Add(new DataRequest { Key = "Labs", RepoName = "Facility", Columns = { "Name", "City" } });
+
+            foreach (var grid in new[] { null, "NoSuchGrid" })
+            {
+                var found = await entities.GetData(new DataRequestFilter { DataRequestKey = "Labs", GridViewKey = grid, GlobalSearchValue = "troy" });
+                Assert.Equal(new[] { "East Lab" }, found.Data.Select(r => (string)((dynamic)r).Name));
+            }
+        }
+
+        [Fact]
         public async Task LiteDbEntityTakesOrChainsGlobalSearchAndEndsWithAmongOtherFilters()
         {
             using var portal = new Portal();
