@@ -403,7 +403,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             T item = default;
 
-            MethodInfo mi = typeof(T).GetType().GetMethod("DefaultNewItem");
+            MethodInfo mi = typeof(T).GetMethod("DefaultNewItem");
             if (mi is not null)
                 item = (T)mi.Invoke(this, null);
 
@@ -1039,7 +1039,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             T item = default;
 
-            MethodInfo mi = typeof(T).GetType().GetMethod("DefaultNewItem");
+            MethodInfo mi = typeof(T).GetMethod("DefaultNewItem");
             if (mi is not null)
                 item = (T)mi.Invoke(this, null);
 

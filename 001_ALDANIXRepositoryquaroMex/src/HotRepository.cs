@@ -267,7 +267,7 @@ namespace ALDANIX.Repository.quaroMex
             T item = default;
             item = default;
             //see if there is a static method for the entity to create a new instance
-            var getItem = typeof(T).GetType().GetMethod("DefaultNewItem");
+            var getItem = typeof(T).GetMethod("DefaultNewItem");
             if (getItem != null)
             {
                 item = (T)getItem.Invoke(this, null);
@@ -683,7 +683,7 @@ namespace ALDANIX.Repository.quaroMex
             T item = default;
             item = default;
             //see if there is a static method for the entity to create a new instance
-            var getItem = typeof(T).GetType().GetMethod("DefaultNewItem");
+            var getItem = typeof(T).GetMethod("DefaultNewItem");
             if (getItem != null)
             {
                 item = (T)getItem.Invoke(this, null);

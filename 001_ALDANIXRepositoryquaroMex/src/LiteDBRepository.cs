@@ -257,7 +257,7 @@ namespace ALDANIX.Repository.quaroMex {
 
         public T GetNewItem() {
             var item = default(T);
-            var fn = typeof(T).GetType().GetMethod("DefaultNewItem");
+            var fn = typeof(T).GetMethod("DefaultNewItem");
             if (fn != null)
                 item = (T)fn.Invoke(this, null);
             if (item != null) return item;
@@ -517,7 +517,7 @@ namespace ALDANIX.Repository.quaroMex {
 
         public T GetNewRecord() {
             var item = default(T);
-            var fn = typeof(T).GetType().GetMethod("DefaultNewItem");
+            var fn = typeof(T).GetMethod("DefaultNewItem");
             if (fn != null)
                 item = (T)fn.Invoke(this, null);
             if (item != null) return item;

@@ -1195,9 +1195,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       T result;
       result = null;
-      // This looks for the method on the runtime type of the Type object, not on T. When the
-      // lookup returns null, T is built with its parameterless constructor, so T must have one.
-      var m = typeof(T).GetType().GetMethod("DefaultNewItem");
+      // When the lookup returns null, T is built with its parameterless constructor, so T must have one.
+      var m = typeof(T).GetMethod("DefaultNewItem");
       if (m != null)
       {
         result = (T)m.Invoke(this, null);
