@@ -700,7 +700,8 @@ namespace ALDANIX.Repository.quaroMex
         {
             var key = info.EntityObject["key"]?.Value<string>();
             var hasKeyFromClient = !string.IsNullOrEmpty(key);
-            var foundFromClient = this.FindByClientKey(info.SyncFrom, info.GetKey(info.SyncFrom)) != null;
+            var match = this.FindByClientKey(info.SyncFrom, info.GetKey(info.SyncFrom));
+            var foundFromClient = match != null;
             var newEntity = ((JToken)info.EntityObject).ToObject<T>();
             var request = new UpsertRequest()
             {
@@ -713,6 +714,7 @@ namespace ALDANIX.Repository.quaroMex
             }
             else if(foundFromClient)
             {
+                info.EntityObject["key"] = match.Key;
                 newEntity = Update(request);
             }
             else
