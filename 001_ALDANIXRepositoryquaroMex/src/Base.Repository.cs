@@ -896,7 +896,7 @@ namespace ALDANIX.Repository.quaroMex
 
             if (dItem is not null)
             {
-                Records.TryAdd(dItem.Key, item);
+                Records.TryAdd(dItem.Key, dItem);
                 return dItem;
             }
 

@@ -100,7 +100,7 @@ namespace ALDANIX.Repository.quaroMex
             {
                 EntityRecord item = i;
                 item.IsDirty = false;
-                Records.TryAdd(item.Key, i);
+                Records[item.Key] = i;
             }
         }
         private void UpdateKeyKeeper()
