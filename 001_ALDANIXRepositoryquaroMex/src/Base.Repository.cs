@@ -1833,6 +1833,7 @@ namespace ALDANIX.Repository.quaroMex
         #endregion
 
         #region Timer Event
+        private System.Threading.Timer _timer;
         protected virtual void MinuteTimer(object state)
         {
 
@@ -1848,6 +1849,7 @@ namespace ALDANIX.Repository.quaroMex
             TimeSpan timeToFour = startTime - nowTime;
 
             timer.Change(timeToFour, TimeSpan.FromHours(6));
+            _timer = timer;
         }
         #endregion
 

@@ -967,6 +967,7 @@ namespace ALDANIX.Repository.quaroMex {
             }
         }
         private bool _isDumping { get; set; }
+        private Timer _timer;
 
         protected virtual void DoSomethingHere(object state) {
             //should be implemented in derived classes or we should force this not to be virtual
@@ -984,6 +985,7 @@ namespace ALDANIX.Repository.quaroMex {
             TimeSpan duration = targetTime - now;
 
             myTimer.Change(duration, TimeSpan.FromHours(6));
+            _timer = myTimer;
         }
 
         public void ScheduleAction(Action action, DateTime executionTime) {

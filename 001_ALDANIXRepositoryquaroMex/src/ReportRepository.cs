@@ -1207,6 +1207,8 @@ namespace ALDANIX.Repository.quaroMex
             }
         }
 
+        private Timer _tempCleanupTimer;
+
         //Uses a timer to remove all temporary reports that have been cached
         private void CleanUpTempFolderEvery15()
         {
@@ -1216,6 +1218,7 @@ namespace ALDANIX.Repository.quaroMex
 
             TimeSpan ts15Min = fiveAfter - now;
             t.Change(ts15Min, new TimeSpan(0, 15, 0));
+            _tempCleanupTimer = t;
         }
 
         private void CleanUpTempFolder(object state)
