@@ -403,7 +403,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             T item = default;
 
-            MethodInfo mi = typeof(T).GetType().GetMethod("DefaultNewItem");
+            MethodInfo mi = typeof(T).GetMethod("DefaultNewItem");
             if (mi is not null)
                 item = (T)mi.Invoke(this, null);
 
@@ -477,6 +477,14 @@ namespace ALDANIX.Repository.quaroMex
                 return default;
             }
 
+            RaiseBeforeAdd(itemBefore, request.User, out cancel);
+
+            if (cancel)
+            {
+                request.Item = JObject.FromObject(itemBefore);
+                return default;
+            }
+
             T itemAfter = SaveDirtyRecord("Update", itemBefore);
 
             Records.TryAdd(itemAfter.Key.ToUpper(), itemAfter);
@@ -525,6 +533,10 @@ namespace ALDANIX.Repository.quaroMex
             if (cancel)
                 return item;
 
+            RaiseBeforeDelete(item, SessionManager.CurrentUser, out cancel);
+            if (cancel)
+                return item;
+
             var dbItem = SaveDirtyRecord("Delete", item);
 
             if (!Records.TryRemove(key.ToUpper(), out var value))
@@ -533,6 +545,7 @@ namespace ALDANIX.Repository.quaroMex
             }
 
             AfterDelete(dbItem, out var canJournalize);
+            RaiseAfterDelete(dbItem);
             RecordJournal(dbItem, "Delete", canJournalize);
             return dbItem;
         }
@@ -598,6 +611,14 @@ namespace ALDANIX.Repository.quaroMex
                 return Add(request);
 
             var cancel = await BeforeAddOrUpdate(itemBefore, request.User);
+            if (cancel)
+            {
+                request.Item = JObject.FromObject(itemBefore);
+                return default;
+            }
+
+            RaiseBeforeUpdate(itemBefore, request.User, out cancel);
+
             if (cancel)
             {
                 request.Item = JObject.FromObject(itemBefore);
@@ -875,7 +896,7 @@ namespace ALDANIX.Repository.quaroMex
 
             if (dItem is not null)
             {
-                Records.TryAdd(dItem.Key, item);
+                Records.TryAdd(dItem.Key, dItem);
                 return dItem;
             }
 
@@ -1018,7 +1039,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             T item = default;
 
-            MethodInfo mi = typeof(T).GetType().GetMethod("DefaultNewItem");
+            MethodInfo mi = typeof(T).GetMethod("DefaultNewItem");
             if (mi is not null)
                 item = (T)mi.Invoke(this, null);
 
@@ -1269,7 +1290,7 @@ namespace ALDANIX.Repository.quaroMex
                     var newData = new List<T>();
                     foreach (var itemId in resultIds)
                     {
-                        var item = Repository<T>.Records[itemId];
+                        var item = Repository<T>.Records.GetValueOrDefault(itemId);
                         var oi = JSON.Serialize(item);
                         if (item is not null)
                         {
@@ -1283,10 +1304,10 @@ namespace ALDANIX.Repository.quaroMex
                 {
                     List<string> searchColumns = new List<string>(request.Columns);
 
-                    GridViewInfo grid = GridViewRepo.GetGridView(filter.GridViewKey);
-                    searchColumns.Clear();
+                    GridViewInfo grid = string.IsNullOrEmpty(filter.GridViewKey) ? null : GridViewRepo.GetGridView(filter.GridViewKey);
                     if (!string.IsNullOrEmpty(filter.GridViewKey) && grid is not null)
                     {
+                        searchColumns.Clear();
                         if (grid.GlobalSearchRankSort.Any())
                             foreach (var gsrs in grid.GlobalSearchRankSort)
                                 searchColumns.Add(gsrs);
@@ -1304,7 +1325,7 @@ namespace ALDANIX.Repository.quaroMex
                     }
 
                     FieldFilterInfo extraFilter = null;
-                    if (grid.DetailsGlobalSearchEnabled && filter.DetailsFilter is not null)
+                    if (grid is not null && grid.DetailsGlobalSearchEnabled && filter.DetailsFilter is not null)
                     {
                         var detailsRequest = DataRequests.GetRequest(filter.DetailsFilter.DataRequestKey);
                         if (!string.IsNullOrEmpty(detailsRequest.MapToProp))
@@ -1812,6 +1833,7 @@ namespace ALDANIX.Repository.quaroMex
         #endregion
 
         #region Timer Event
+        private System.Threading.Timer _timer;
         protected virtual void MinuteTimer(object state)
         {
 
@@ -1827,6 +1849,7 @@ namespace ALDANIX.Repository.quaroMex
             TimeSpan timeToFour = startTime - nowTime;
 
             timer.Change(timeToFour, TimeSpan.FromHours(6));
+            _timer = timer;
         }
         #endregion
 

@@ -100,7 +100,7 @@ namespace ALDANIX.Repository.quaroMex
             {
                 EntityRecord item = i;
                 item.IsDirty = false;
-                Records.TryAdd(item.Key, i);
+                Records[item.Key] = i;
             }
         }
         private void UpdateKeyKeeper()
@@ -267,7 +267,7 @@ namespace ALDANIX.Repository.quaroMex
             T item = default;
             item = default;
             //see if there is a static method for the entity to create a new instance
-            var getItem = typeof(T).GetType().GetMethod("DefaultNewItem");
+            var getItem = typeof(T).GetMethod("DefaultNewItem");
             if (getItem != null)
             {
                 item = (T)getItem.Invoke(this, null);
@@ -331,6 +331,11 @@ namespace ALDANIX.Repository.quaroMex
             {
                 return item;
             }
+            this.RaiseBeforeDelete(item, SessionManager.CurrentUser, out cancel);
+            if (cancel)
+            {
+                return item;
+            }
             var newItem = this.SaveDirtyRecord("Delete", item);
             if(!Records.TryRemove(key.ToUpper(), out T removedItem))
             {
@@ -340,6 +345,7 @@ namespace ALDANIX.Repository.quaroMex
                     "\nStack: Repository.Remove");
             }
             this.AfterDelete(newItem, out bool canJournalize);
+            this.RaiseAfterDelete(newItem);
             this.RecordJournal(newItem, "Delete", canJournalize);
             return newItem;
         }
@@ -677,7 +683,7 @@ namespace ALDANIX.Repository.quaroMex
             T item = default;
             item = default;
             //see if there is a static method for the entity to create a new instance
-            var getItem = typeof(T).GetType().GetMethod("DefaultNewItem");
+            var getItem = typeof(T).GetMethod("DefaultNewItem");
             if (getItem != null)
             {
                 item = (T)getItem.Invoke(this, null);
@@ -694,7 +700,8 @@ namespace ALDANIX.Repository.quaroMex
         {
             var key = info.EntityObject["key"]?.Value<string>();
             var hasKeyFromClient = !string.IsNullOrEmpty(key);
-            var foundFromClient = this.FindByClientKey(info.SyncFrom, info.GetKey(info.SyncFrom)) != null;
+            var match = this.FindByClientKey(info.SyncFrom, info.GetKey(info.SyncFrom));
+            var foundFromClient = match != null;
             var newEntity = ((JToken)info.EntityObject).ToObject<T>();
             var request = new UpsertRequest()
             {
@@ -707,6 +714,7 @@ namespace ALDANIX.Repository.quaroMex
             }
             else if(foundFromClient)
             {
+                info.EntityObject["key"] = match.Key;
                 newEntity = Update(request);
             }
             else
@@ -1069,6 +1077,10 @@ namespace ALDANIX.Repository.quaroMex
             if (File.Exists(fileName))
             {
                 var addFileName = Path.ChangeExtension(fileName, ".PendingAdd");
+                if (File.Exists(addFileName))
+                {
+                    File.Delete(addFileName);
+                }
                 File.Move(fileName, addFileName); //ensure it does not loop endlessly
                 var cloned = ((JToken)JObject.FromObject(this.Settings)).ToObject<CoreSettings>();
                 cloned.EncKey = "";

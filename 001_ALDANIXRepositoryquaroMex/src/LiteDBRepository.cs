@@ -257,7 +257,7 @@ namespace ALDANIX.Repository.quaroMex {
 
         public T GetNewItem() {
             var item = default(T);
-            var fn = typeof(T).GetType().GetMethod("DefaultNewItem");
+            var fn = typeof(T).GetMethod("DefaultNewItem");
             if (fn != null)
                 item = (T)fn.Invoke(this, null);
             if (item != null) return item;
@@ -306,8 +306,11 @@ namespace ALDANIX.Repository.quaroMex {
 
             BeforeDelete(item, out var cancel);
             if (cancel) return item;
+            this.RaiseBeforeDelete(item, SessionManager.CurrentUser, out cancel);
+            if (cancel) return item;
             var ni = this.SaveDirtyRecord("Delete", item);
             AfterDelete(ni, out var canJournalize);
+            this.RaiseAfterDelete(ni);
             this.RecordJournal(ni, "Delete", canJournalize);
 
             return ni;
@@ -514,7 +517,7 @@ namespace ALDANIX.Repository.quaroMex {
 
         public T GetNewRecord() {
             var item = default(T);
-            var fn = typeof(T).GetType().GetMethod("DefaultNewItem");
+            var fn = typeof(T).GetMethod("DefaultNewItem");
             if (fn != null)
                 item = (T)fn.Invoke(this, null);
             if (item != null) return item;
@@ -918,6 +921,8 @@ namespace ALDANIX.Repository.quaroMex {
             }
 
             var pendingFile = Path.ChangeExtension(file, ".PendingAdd");
+            if (File.Exists(pendingFile))
+                File.Delete(pendingFile);
             File.Move(file, pendingFile);
             var newSettings = JObject.FromObject(this.Settings).ToObject<CoreSettings>();
             newSettings.EncKey = ""; //defaults to core settings
@@ -962,6 +967,7 @@ namespace ALDANIX.Repository.quaroMex {
             }
         }
         private bool _isDumping { get; set; }
+        private Timer _timer;
 
         protected virtual void DoSomethingHere(object state) {
             //should be implemented in derived classes or we should force this not to be virtual
@@ -979,6 +985,7 @@ namespace ALDANIX.Repository.quaroMex {
             TimeSpan duration = targetTime - now;
 
             myTimer.Change(duration, TimeSpan.FromHours(6));
+            _timer = myTimer;
         }
 
         public void ScheduleAction(Action action, DateTime executionTime) {
