@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using ALDANIX.Business;
 using ALDANIX.Business.DataRequest;
@@ -40,11 +41,10 @@ namespace ALDANIX.Repository.quaroMex
         {
             try
             {
-                // Date of birth is stored as a UTC date string, for example "1980-05-02" becomes
-                // "05/02/1980" when the local offset keeps it on the same day; an unparseable
-                // value throws and is logged.
+                // Date of birth is stored as a date string of the same day, for example
+                // "1980-05-02" becomes "05/02/1980"; an unparseable value throws and is logged.
                 if (!string.IsNullOrEmpty(item.DateOfBirth))
-                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth).ToUniversalTime().ToString("MM/dd/yyyy");
+                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth, CultureInfo.InvariantCulture).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
                 ValidateRecord(item);
 

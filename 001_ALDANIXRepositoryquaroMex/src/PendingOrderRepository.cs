@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -260,15 +261,15 @@ namespace ALDANIX.Repository.quaroMex
 
         /// <summary>
         /// DateSubmitted is always cleared on a pending order, and dates are stored as MM/dd/yyyy
-        /// UTC strings.
+        /// strings of the same day.
         /// </summary>
         private void CorrectDates(PendingOrderInfo order)
         {
             order.DateSubmitted = null;
             if (!string.IsNullOrEmpty(order.PatientDateOfBirth))
-                order.PatientDateOfBirth = Convert.ToDateTime(order.PatientDateOfBirth).ToUniversalTime().ToString(DateOnlyFormateString);
+                order.PatientDateOfBirth = Convert.ToDateTime(order.PatientDateOfBirth, CultureInfo.InvariantCulture).ToString(DateOnlyFormateString, CultureInfo.InvariantCulture);
             if (!string.IsNullOrEmpty(order.PatientDateOfDeath))
-                order.PatientDateOfDeath = Convert.ToDateTime(order.PatientDateOfDeath).ToUniversalTime().ToString(DateOnlyFormateString);
+                order.PatientDateOfDeath = Convert.ToDateTime(order.PatientDateOfDeath, CultureInfo.InvariantCulture).ToString(DateOnlyFormateString, CultureInfo.InvariantCulture);
             // The user's local time is recorded only once, from the current session, and is stored
             // wrapped in single quotes.
             if (SessionManager.CurrentSession != null && string.IsNullOrEmpty(order.UserLocalTime))

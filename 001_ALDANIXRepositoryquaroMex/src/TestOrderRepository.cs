@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -341,16 +342,14 @@ namespace ALDANIX.Repository.quaroMex
 
             if (!string.IsNullOrEmpty(order.PatientDateOfBirth))
             {
-                // Dates of birth and death are stored as MM/dd/yyyy strings after conversion to
-                // UTC. An unparsable string throws here and aborts the save. Because the value is
-                // converted to UTC, a midnight local date east of UTC can move back one day on
-                // every save.
-                order.PatientDateOfBirth = Convert.ToDateTime(order.PatientDateOfBirth).ToUniversalTime().ToString(DateOnlyFormateString);
+                // Dates of birth and death are stored as MM/dd/yyyy strings of the same day. An
+                // unparsable string throws here and aborts the save.
+                order.PatientDateOfBirth = Convert.ToDateTime(order.PatientDateOfBirth, CultureInfo.InvariantCulture).ToString(DateOnlyFormateString, CultureInfo.InvariantCulture);
             }
 
             if (!string.IsNullOrEmpty(order.PatientDateOfDeath))
             {
-                order.PatientDateOfDeath = Convert.ToDateTime(order.PatientDateOfDeath).ToUniversalTime().ToString(DateOnlyFormateString);
+                order.PatientDateOfDeath = Convert.ToDateTime(order.PatientDateOfDeath, CultureInfo.InvariantCulture).ToString(DateOnlyFormateString, CultureInfo.InvariantCulture);
             }
 
             if (SessionManager.CurrentSession != null && string.IsNullOrEmpty(order.UserLocalTime))

@@ -6,12 +6,13 @@ using ALDANIX.Business.Settings;
 using ALDANIX.Repository.quaroMex;
 using Microsoft.Extensions.DependencyInjection;
 using System;
+using System.Globalization;
 
 namespace ALDANIX.CoreExtensions.quaroMex
 {
     /// <summary>
-    /// Stamps the creator on new patients and rewrites DateOfBirth as a UTC MM/dd/yyyy string on
-    /// both add and update.
+    /// Stamps the creator on new patients and rewrites DateOfBirth as a MM/dd/yyyy string of the
+    /// same day on both add and update.
     /// </summary>
     public class Patients : IGenericExtensionService
     {
@@ -42,11 +43,9 @@ namespace ALDANIX.CoreExtensions.quaroMex
                 UserInfo user = SessionManager.CurrentUser;
                 PatientInfo item = e.Item as PatientInfo;
                 
-                // The string is parsed with the current culture and converted from local time, so
-                // a midnight date can move a day. For example, "1980-03-05" read at UTC+2 becomes
-                // "03/04/1980".
+                // The day is kept as given. For example, "1980-03-05" becomes "03/05/1980".
                 if (!string.IsNullOrEmpty(item.DateOfBirth))
-                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth).ToUniversalTime().ToString("MM/dd/yyyy");
+                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth, CultureInfo.InvariantCulture).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
                 // This runs after the date rewrite, so a date that fails to parse also skips the
                 // creator stamp.
@@ -69,7 +68,7 @@ namespace ALDANIX.CoreExtensions.quaroMex
                 PatientInfo item = e.Item as PatientInfo;
 
                 if (!string.IsNullOrEmpty(item.DateOfBirth))
-                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth).ToUniversalTime().ToString("MM/dd/yyyy");
+                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth, CultureInfo.InvariantCulture).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
             }
             catch
             {

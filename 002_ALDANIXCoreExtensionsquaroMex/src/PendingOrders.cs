@@ -7,6 +7,7 @@ using ALDANIX.Repository.quaroMex;
 using ALDANIX.Repository.quaroMex.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using System;
+using System.Globalization;
 
 namespace ALDANIX.CoreExtensions.quaroMex
 {
@@ -47,8 +48,8 @@ namespace ALDANIX.CoreExtensions.quaroMex
 
         /// <summary>
         /// A DateSubmitted still at DateTime.MinValue counts as unset and gets the current UTC
-        /// time; any other value is kept. Birth and death strings are parsed with the current
-        /// culture and shifted from local time to UTC. An unparsable string throws FormatException.
+        /// time; any other value is kept. Birth and death strings keep their day. An unparsable
+        /// string throws FormatException.
         /// </summary>
         private void CorrectDates(PendingOrderInfo order)
         {
@@ -56,10 +57,10 @@ namespace ALDANIX.CoreExtensions.quaroMex
                 order.DateSubmitted = System.DateTime.UtcNow;
 
             if (!string.IsNullOrEmpty(order.PatientDateOfBirth))
-                order.PatientDateOfBirth = System.Convert.ToDateTime(order.PatientDateOfBirth).ToUniversalTime().ToString(DateOnlyFormateString);
+                order.PatientDateOfBirth = System.Convert.ToDateTime(order.PatientDateOfBirth, CultureInfo.InvariantCulture).ToString(DateOnlyFormateString, CultureInfo.InvariantCulture);
 
             if (!string.IsNullOrEmpty(order.PatientDateOfDeath))
-                order.PatientDateOfDeath = System.Convert.ToDateTime(order.PatientDateOfDeath).ToUniversalTime().ToString(DateOnlyFormateString);
+                order.PatientDateOfDeath = System.Convert.ToDateTime(order.PatientDateOfDeath, CultureInfo.InvariantCulture).ToString(DateOnlyFormateString, CultureInfo.InvariantCulture);
 
         }
         private void PendingOrder_AfterUpdate(object sender, EntityEventArg e)

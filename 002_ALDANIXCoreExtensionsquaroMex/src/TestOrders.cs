@@ -13,6 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -76,17 +77,14 @@ namespace ALDANIX.CoreExtensions.quaroMex
             }
             if (!string.IsNullOrEmpty(order.PatientDateOfBirth))
             {
-                // Convert.ToDateTime uses the current culture and throws FormatException on text
-                // it cannot parse. A value with no zone is treated as local, so in a zone ahead of
-                // UTC a birth date at midnight becomes the previous day in UTC. Only the
-                // MM/dd/yyyy date part is kept.
-                order.PatientDateOfBirth = Convert.ToDateTime(order.PatientDateOfBirth).ToUniversalTime().ToString(DateOnlyFormateString);
+                // Convert.ToDateTime throws FormatException on text it cannot parse. The day is
+                // kept as given; only the MM/dd/yyyy date part is stored.
+                order.PatientDateOfBirth = Convert.ToDateTime(order.PatientDateOfBirth, CultureInfo.InvariantCulture).ToString(DateOnlyFormateString, CultureInfo.InvariantCulture);
             }
             if (!string.IsNullOrEmpty(order.PatientDateOfDeath))
             {
-                // The death date follows the same parsing, UTC conversion and date-only format as
-                // the birth date.
-                order.PatientDateOfDeath = Convert.ToDateTime(order.PatientDateOfDeath).ToUniversalTime().ToString(DateOnlyFormateString);
+                // The death date follows the same parsing and date-only format as the birth date.
+                order.PatientDateOfDeath = Convert.ToDateTime(order.PatientDateOfDeath, CultureInfo.InvariantCulture).ToString(DateOnlyFormateString, CultureInfo.InvariantCulture);
             }
             // The session's local time is stored wrapped in single quotes.
             order.UserLocalTime = $"'{SessionManager.CurrentSession.UserLocalTime}'";

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -29,6 +30,31 @@ namespace LabWebPortal.Tests
             Assert.Equal("Ann", order.PatientFirstName);
             Assert.Equal("North Lab", order.FacilityName);
             Assert.Equal("Ann", ((TestOrderInfo)entities.Get("TestOrder", order.Key)).PatientFirstName);
+        }
+
+        /// <summary>On a server east of UTC and of another culture too: a birth date keeps its day on every save.</summary>
+        [Fact]
+        public void PatientBirthDateKeepsItsDay()
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            var culture = CultureInfo.CurrentCulture;
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                using var portal = new Portal();
+                var entities = portal.Scoped<EntityManager>();
+                var patient = entities.AddOrUpdate("Patient", new PatientInfo { FirstName = "Ann", DateOfBirth = "1980-05-02" });
+                entities.AddOrUpdate("Patient", patient);
+                Assert.Equal("05/02/1980", ((PatientInfo)entities.Get("Patient", patient.Key)).DateOfBirth);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -83,6 +84,40 @@ namespace LabWebPortal.Tests
             var stored = portal.Get<FacilityRepository>().Find(facility.Key);
             Assert.Equal(user.Key, stored.CreatedByKey);
             Assert.Equal("fmaker", stored.CreatedByName);
+        }
+
+        /// <summary>
+        /// The TestOrders plug-in, listed as appsettings would list it, on a server east of UTC and of another
+        /// culture: birth and death dates keep their day.
+        /// </summary>
+        [Fact]
+        public void TestOrderPluginKeepsTheDays()
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            var culture = CultureInfo.CurrentCulture;
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            Environment.SetEnvironmentVariable("CoreSettings__Extensions__TestOrders__DLLFileName", "ALDANIX.CoreExtensions.quaroMex.dll");
+            Environment.SetEnvironmentVariable("CoreSettings__Extensions__TestOrders__Namespace", "ALDANIX.CoreExtensions.quaroMex.TestOrders");
+            try
+            {
+                using var portal = new Portal();
+                OrderWorkflowTests.SignIn(portal, "plugger");
+
+                var order = portal.Scoped<EntityManager>().AddOrUpdate("TestOrder", new TestOrderInfo { PatientDateOfBirth = "1980-05-02", PatientDateOfDeath = "2020-01-03", Status = TestOrderStatus.InTransit });
+
+                var stored = portal.Get<TestOrderRepository>().Find(order.Key);
+                Assert.Equal("05/02/1980 01/03/2020", stored.PatientDateOfBirth + " " + stored.PatientDateOfDeath);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+                CultureInfo.CurrentCulture = culture;
+                foreach (var name in new[] { "Extensions__TestOrders__DLLFileName", "Extensions__TestOrders__Namespace" })
+                    Environment.SetEnvironmentVariable("CoreSettings__" + name, null);
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -33,7 +34,7 @@ namespace LabWebPortal.Tests
         private static bool HasReport(Portal portal, string key) => portal.Get<ReportRepository>().GetAll().Any(r => r.AttachedToKey == key && r.TypeOfReport == "Accessioning");
 
         /// <summary>A request of a signed-in active user, as the login route makes it.</summary>
-        private static void SignIn(Portal portal, string name)
+        internal static void SignIn(Portal portal, string name)
         {
             var users = portal.Get<UsersRepository>();
             users.Add(new UserInfo { UserName = name, EmailAddress = name + "@lab.test", Status = UserStatus.Active }, "Secret#123");
@@ -80,6 +81,35 @@ namespace LabWebPortal.Tests
             entities.AddOrUpdate("PendingOrder", order);
             Assert.Null(entities.Get("PendingOrder", order.Key));
             Assert.Equal("Ann", ((TestOrderInfo)entities.Get("TestOrder", order.Key)).PatientFirstName);
+        }
+
+        /// <summary>On a server east of UTC and of another culture too: birth and death dates keep their day on every save and on the move to TestOrder.</summary>
+        [Fact]
+        public void OrderBirthAndDeathDatesKeepTheirDay()
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            var culture = CultureInfo.CurrentCulture;
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                using var portal = new Portal();
+                var entities = portal.Scoped<EntityManager>();
+                var order = (PendingOrderInfo)entities.AddOrUpdate("PendingOrder", new PendingOrderInfo { PatientDateOfBirth = "1980-05-02", PatientDateOfDeath = "2020-01-03", IsPending = true, Status = TestOrderStatus.Pending });
+                order = (PendingOrderInfo)entities.AddOrUpdate("PendingOrder", order);
+                Assert.Equal("05/02/1980 01/03/2020", order.PatientDateOfBirth + " " + order.PatientDateOfDeath);
+                order.IsPending = false;
+                entities.AddOrUpdate("PendingOrder", order);
+                var moved = (TestOrderInfo)entities.Get("TestOrder", order.Key);
+                Assert.Equal("05/02/1980 01/03/2020", moved.PatientDateOfBirth + " " + moved.PatientDateOfDeath);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
