@@ -34,8 +34,7 @@ namespace ALDANIX.Repository.quaroMex
             Common.GlobalVaribles.TryAdd("PatientLoaded", true);
         }
         /// <summary>
-        /// Any failure here is logged and swallowed, so the save still goes ahead with whatever was
-        /// filled before the error.
+        /// Any failure here is logged and thrown again, so the save does not go ahead.
         /// </summary>
         protected override void BeforeAddOrUpdate(PatientInfo item, UserInfo user, out bool cancel)
         {
@@ -56,6 +55,7 @@ namespace ALDANIX.Repository.quaroMex
             catch (Exception err)
             {
                 Logger.LogError("Error before add or update of " + this.EntityName + " info: " + err.ToString());
+                throw;
             }
             cancel = false;
         }

@@ -32,7 +32,7 @@ namespace LabWebPortal.Tests
             Assert.Equal("Ann", ((TestOrderInfo)entities.Get("TestOrder", order.Key)).PatientFirstName);
         }
 
-        /// <summary>On a server east of UTC and of another culture too: a birth date keeps its day on every save.</summary>
+        /// <summary>On a server east of UTC and of another culture too: a birth date keeps its day on every save; one that can't be read is not saved.</summary>
         [Fact]
         public void PatientBirthDateKeepsItsDay()
         {
@@ -48,6 +48,9 @@ namespace LabWebPortal.Tests
                 var patient = entities.AddOrUpdate("Patient", new PatientInfo { FirstName = "Ann", DateOfBirth = "1980-05-02" });
                 entities.AddOrUpdate("Patient", patient);
                 Assert.Equal("05/02/1980", ((PatientInfo)entities.Get("Patient", patient.Key)).DateOfBirth);
+
+                Assert.ThrowsAny<Exception>(() => entities.AddOrUpdate("Patient", new PatientInfo { FirstName = "Bo", DateOfBirth = "May the 2nd" }));
+                Assert.DoesNotContain(portal.Get<PatientRepository>().GetAll(), p => p.FirstName == "Bo");
             }
             finally
             {
