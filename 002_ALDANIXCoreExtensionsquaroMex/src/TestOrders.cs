@@ -160,8 +160,9 @@ namespace ALDANIX.CoreExtensions.quaroMex
             var order = e.Item as TestOrderInfo;
             //we will request a server side process to generate pdf type of accession report for this order
             var task = SendToReporting(order,order.Key);
+            task.ContinueWith(t => Services.GetRequiredService<ILogger>().LogError(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             // SendToReporting is started above and keeps running while the draft is removed and
-            // the order locked; its file name result is not read here.
+            // the order locked; its file name result is not read here, and a failure is logged.
             var po = this.Entities.Get("PendingOrder", order.Key);
             if (po != null)
             {
