@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -34,31 +33,17 @@ namespace LabWebPortal.Tests
 
         /// <summary>On a server east of UTC and of another culture too: a birth date keeps its day on every save; one that can't be read is not saved.</summary>
         [Fact]
-        public void PatientBirthDateKeepsItsDay()
+        public void PatientBirthDateKeepsItsDay() => Portal.EastOfUtc(() =>
         {
-            var zone = Environment.GetEnvironmentVariable("TZ");
-            var culture = CultureInfo.CurrentCulture;
-            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
-            TimeZoneInfo.ClearCachedData();
-            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
-            try
-            {
-                using var portal = new Portal();
-                var entities = portal.Scoped<EntityManager>();
-                var patient = entities.AddOrUpdate("Patient", new PatientInfo { FirstName = "Ann", DateOfBirth = "1980-05-02" });
-                entities.AddOrUpdate("Patient", patient);
-                Assert.Equal("05/02/1980", ((PatientInfo)entities.Get("Patient", patient.Key)).DateOfBirth);
+            using var portal = new Portal();
+            var entities = portal.Scoped<EntityManager>();
+            var patient = entities.AddOrUpdate("Patient", new PatientInfo { FirstName = "Ann", DateOfBirth = "1980-05-02" });
+            entities.AddOrUpdate("Patient", patient);
+            Assert.Equal("05/02/1980", ((PatientInfo)entities.Get("Patient", patient.Key)).DateOfBirth);
 
-                Assert.ThrowsAny<Exception>(() => entities.AddOrUpdate("Patient", new PatientInfo { FirstName = "Bo", DateOfBirth = "May the 2nd" }));
-                Assert.DoesNotContain(portal.Get<PatientRepository>().GetAll(), p => p.FirstName == "Bo");
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TZ", zone);
-                TimeZoneInfo.ClearCachedData();
-                CultureInfo.CurrentCulture = culture;
-            }
-        }
+            Assert.ThrowsAny<Exception>(() => entities.AddOrUpdate("Patient", new PatientInfo { FirstName = "Bo", DateOfBirth = "May the 2nd" }));
+            Assert.DoesNotContain(portal.Get<PatientRepository>().GetAll(), p => p.FirstName == "Bo");
+        });
 
         [Fact]
         public async Task DataRequestFileFiltersOrdersAndPages()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -94,33 +93,28 @@ namespace LabWebPortal.Tests
         [Fact]
         public void TestOrderPluginKeepsTheDaysAndLogsAReportItCannotWrite()
         {
-            var zone = Environment.GetEnvironmentVariable("TZ");
-            var culture = CultureInfo.CurrentCulture;
-            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
-            TimeZoneInfo.ClearCachedData();
-            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
             Environment.SetEnvironmentVariable("CoreSettings__SlackSettings__Enabled", "true");
             Environment.SetEnvironmentVariable("CoreSettings__Extensions__TestOrders__DLLFileName", "ALDANIX.CoreExtensions.quaroMex.dll");
             Environment.SetEnvironmentVariable("CoreSettings__Extensions__TestOrders__Namespace", "ALDANIX.CoreExtensions.quaroMex.TestOrders");
             try
             {
-                using var portal = new Portal();
-                OrderWorkflowTests.SignIn(portal, "plugger");
-                File.WriteAllText(portal.Get<CoreSettings>().ReportingServiceLocation = Path.Combine(portal.DataFolder, "a-file"), "");
+                Portal.EastOfUtc(() =>
+                {
+                    using var portal = new Portal();
+                    OrderWorkflowTests.SignIn(portal, "plugger");
+                    File.WriteAllText(portal.Get<CoreSettings>().ReportingServiceLocation = Path.Combine(portal.DataFolder, "a-file"), "");
 
-                var order = portal.Scoped<EntityManager>().AddOrUpdate("TestOrder", new TestOrderInfo { PatientDateOfBirth = "1980-05-02", PatientDateOfDeath = "2020-01-03", Status = TestOrderStatus.InTransit });
+                    var order = portal.Scoped<EntityManager>().AddOrUpdate("TestOrder", new TestOrderInfo { PatientDateOfBirth = "1980-05-02", PatientDateOfDeath = "2020-01-03", Status = TestOrderStatus.InTransit });
 
-                var stored = portal.Get<TestOrderRepository>().Find(order.Key);
-                Assert.Equal("05/02/1980 01/03/2020", stored.PatientDateOfBirth + " " + stored.PatientDateOfDeath);
-                Func<bool> logged = () => File.Exists(StandIns.SlackFile) && File.ReadAllText(StandIns.SlackFile).Contains("TestOrders.SendToReporting");
-                WaitFor(logged);
-                Assert.True(logged());
+                    var stored = portal.Get<TestOrderRepository>().Find(order.Key);
+                    Assert.Equal("05/02/1980 01/03/2020", stored.PatientDateOfBirth + " " + stored.PatientDateOfDeath);
+                    Func<bool> logged = () => File.Exists(StandIns.SlackFile) && File.ReadAllText(StandIns.SlackFile).Contains("TestOrders.SendToReporting");
+                    WaitFor(logged);
+                    Assert.True(logged());
+                });
             }
             finally
             {
-                Environment.SetEnvironmentVariable("TZ", zone);
-                TimeZoneInfo.ClearCachedData();
-                CultureInfo.CurrentCulture = culture;
                 foreach (var name in new[] { "SlackSettings__Enabled", "Extensions__TestOrders__DLLFileName", "Extensions__TestOrders__Namespace" })
                     Environment.SetEnvironmentVariable("CoreSettings__" + name, null);
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -85,32 +84,18 @@ namespace LabWebPortal.Tests
 
         /// <summary>On a server east of UTC and of another culture too: birth and death dates keep their day on every save and on the move to TestOrder.</summary>
         [Fact]
-        public void OrderBirthAndDeathDatesKeepTheirDay()
+        public void OrderBirthAndDeathDatesKeepTheirDay() => Portal.EastOfUtc(() =>
         {
-            var zone = Environment.GetEnvironmentVariable("TZ");
-            var culture = CultureInfo.CurrentCulture;
-            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
-            TimeZoneInfo.ClearCachedData();
-            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
-            try
-            {
-                using var portal = new Portal();
-                var entities = portal.Scoped<EntityManager>();
-                var order = (PendingOrderInfo)entities.AddOrUpdate("PendingOrder", new PendingOrderInfo { PatientDateOfBirth = "1980-05-02", PatientDateOfDeath = "2020-01-03", IsPending = true, Status = TestOrderStatus.Pending });
-                order = (PendingOrderInfo)entities.AddOrUpdate("PendingOrder", order);
-                Assert.Equal("05/02/1980 01/03/2020", order.PatientDateOfBirth + " " + order.PatientDateOfDeath);
-                order.IsPending = false;
-                entities.AddOrUpdate("PendingOrder", order);
-                var moved = (TestOrderInfo)entities.Get("TestOrder", order.Key);
-                Assert.Equal("05/02/1980 01/03/2020", moved.PatientDateOfBirth + " " + moved.PatientDateOfDeath);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TZ", zone);
-                TimeZoneInfo.ClearCachedData();
-                CultureInfo.CurrentCulture = culture;
-            }
-        }
+            using var portal = new Portal();
+            var entities = portal.Scoped<EntityManager>();
+            var order = (PendingOrderInfo)entities.AddOrUpdate("PendingOrder", new PendingOrderInfo { PatientDateOfBirth = "1980-05-02", PatientDateOfDeath = "2020-01-03", IsPending = true, Status = TestOrderStatus.Pending });
+            order = (PendingOrderInfo)entities.AddOrUpdate("PendingOrder", order);
+            Assert.Equal("05/02/1980 01/03/2020", order.PatientDateOfBirth + " " + order.PatientDateOfDeath);
+            order.IsPending = false;
+            entities.AddOrUpdate("PendingOrder", order);
+            var moved = (TestOrderInfo)entities.Get("TestOrder", order.Key);
+            Assert.Equal("05/02/1980 01/03/2020", moved.PatientDateOfBirth + " " + moved.PatientDateOfDeath);
+        });
 
         [Fact]
         public void AnimalOrderCopiesFacilityAndContactAndStoresReport()

@@ -1,6 +1,7 @@
 extern alias portal;
 
 using System;
+using System.Globalization;
 using System.IO;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -40,6 +41,26 @@ namespace LabWebPortal.Tests
         {
             base.Dispose(disposing);
             if (!KeepData) Delete(DataFolder);
+        }
+
+        /// <summary>Runs a test as on a server east of UTC (Tokyo) with a day-first culture (en-GB), then puts both back.</summary>
+        public static void EastOfUtc(Action test)
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            var culture = CultureInfo.CurrentCulture;
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                test();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         public static void Delete(string folder)
