@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using ALDANIX.Business;
 using ALDANIX.Business.DataRequest;
@@ -33,18 +34,16 @@ namespace ALDANIX.Repository.quaroMex
             Common.GlobalVaribles.TryAdd("PatientLoaded", true);
         }
         /// <summary>
-        /// Any failure here is logged and swallowed, so the save still goes ahead with whatever was
-        /// filled before the error.
+        /// Any failure here is logged and thrown again, so the save does not go ahead.
         /// </summary>
         protected override void BeforeAddOrUpdate(PatientInfo item, UserInfo user, out bool cancel)
         {
             try
             {
-                // Date of birth is stored as a UTC date string, for example "1980-05-02" becomes
-                // "05/02/1980" when the local offset keeps it on the same day; an unparseable
-                // value throws and is logged.
+                // Date of birth is stored as a date string of the same day, for example
+                // "1980-05-02" becomes "05/02/1980"; an unparseable value throws and is logged.
                 if (!string.IsNullOrEmpty(item.DateOfBirth))
-                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth).ToUniversalTime().ToString("MM/dd/yyyy");
+                    item.DateOfBirth = Convert.ToDateTime(item.DateOfBirth, CultureInfo.InvariantCulture).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
                 ValidateRecord(item);
 
@@ -56,6 +55,7 @@ namespace ALDANIX.Repository.quaroMex
             catch (Exception err)
             {
                 Logger.LogError("Error before add or update of " + this.EntityName + " info: " + err.ToString());
+                throw;
             }
             cancel = false;
         }

@@ -10,6 +10,7 @@ using ALDANIX.Business.Enums;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Notifications;
 using ALDANIX.Business.Request;
+using ALDANIX.Business.Settings;
 using ALDANIX.Repository.quaroMex;
 using Hangfire;
 using LabWebPortalCore.Managers;
@@ -84,6 +85,40 @@ namespace LabWebPortal.Tests
             var stored = portal.Get<FacilityRepository>().Find(facility.Key);
             Assert.Equal(user.Key, stored.CreatedByKey);
             Assert.Equal("fmaker", stored.CreatedByName);
+        }
+
+        /// <summary>
+        /// The TestOrders plug-in, listed as appsettings would list it, on a server east of UTC and of another
+        /// culture: birth and death dates keep their day, and an accessioning PDF it cannot write is logged.
+        /// </summary>
+        [Fact]
+        public void TestOrderPluginKeepsTheDaysAndLogsAReportItCannotWrite()
+        {
+            Environment.SetEnvironmentVariable("CoreSettings__SlackSettings__Enabled", "true");
+            Environment.SetEnvironmentVariable("CoreSettings__Extensions__TestOrders__DLLFileName", "ALDANIX.CoreExtensions.quaroMex.dll");
+            Environment.SetEnvironmentVariable("CoreSettings__Extensions__TestOrders__Namespace", "ALDANIX.CoreExtensions.quaroMex.TestOrders");
+            try
+            {
+                Portal.EastOfUtc(() =>
+                {
+                    using var portal = new Portal();
+                    OrderWorkflowTests.SignIn(portal, "plugger");
+                    File.WriteAllText(portal.Get<CoreSettings>().ReportingServiceLocation = Path.Combine(portal.DataFolder, "a-file"), "");
+
+                    var order = portal.Scoped<EntityManager>().AddOrUpdate("TestOrder", new TestOrderInfo { PatientDateOfBirth = "1980-05-02", PatientDateOfDeath = "2020-01-03", Status = TestOrderStatus.InTransit });
+
+                    var stored = portal.Get<TestOrderRepository>().Find(order.Key);
+                    Assert.Equal("05/02/1980 01/03/2020", stored.PatientDateOfBirth + " " + stored.PatientDateOfDeath);
+                    Func<bool> logged = () => File.Exists(StandIns.SlackFile) && File.ReadAllText(StandIns.SlackFile).Contains("TestOrders.SendToReporting");
+                    WaitFor(logged);
+                    Assert.True(logged());
+                });
+            }
+            finally
+            {
+                foreach (var name in new[] { "SlackSettings__Enabled", "Extensions__TestOrders__DLLFileName", "Extensions__TestOrders__Namespace" })
+                    Environment.SetEnvironmentVariable("CoreSettings__" + name, null);
+            }
         }
 
         [Fact]
