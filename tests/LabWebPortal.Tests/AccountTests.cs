@@ -111,8 +111,15 @@ namespace LabWebPortal.Tests
             using var portal = new Portal();
             var user = AddUser(portal, "partner");
             var browser = Browser(portal);
-            async Task<HttpResponseMessage> SignIn(string password) => await browser.GetAsync((await browser.PostAsync("/ExternalCommunications/Login",
-                new StringContent($"{{\"userName\":\"partner\",\"password\":\"{password}\"}}", Encoding.UTF8, "application/json"))).Headers.Location);
+            async Task<HttpResponseMessage> SignIn(string password)
+            {
+                // The partner's POST is passed on as it came (307), its fields in the body, never in the URL.
+                StringContent Body() => new StringContent($"{{\"userName\":\"partner\",\"password\":\"{password}\"}}", Encoding.UTF8, "application/json");
+                var redirect = await browser.PostAsync("/ExternalCommunications/Login", Body());
+                Assert.Equal(HttpStatusCode.TemporaryRedirect, redirect.StatusCode);
+                Assert.Equal("/Login/Login", redirect.Headers.Location.OriginalString);
+                return await browser.PostAsync(redirect.Headers.Location, Body());
+            }
 
             Assert.Equal(HttpStatusCode.Unauthorized, (await SignIn("wrong")).StatusCode);
             Assert.Empty(SessionManager.GetAll());

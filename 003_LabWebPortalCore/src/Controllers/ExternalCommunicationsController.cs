@@ -55,7 +55,7 @@ namespace LabWebPortalCore.Controllers
         {
             if (!ModelState.IsValid) { ModelState.Clear(); }
 
-            return RedirectToAction("Login", "Login", request);
+            return RedirectToActionPreserveMethod("Login", "Login");
         }
         /// <summary>
         /// This method will receive a external request to update an existing user

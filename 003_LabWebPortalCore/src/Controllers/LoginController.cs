@@ -28,5 +28,13 @@ namespace LabWebPortalCore.Controllers
                 return Ok(response);
             return Unauthorized(response);
         }
+
+        /// <summary>
+        /// The same sign-in with the fields in a JSON body, as ExternalCommunications/Login posts
+        /// them on, so they never travel in a URL.
+        /// </summary>
+        [HttpPost("Login")]
+        [ActionName("Login")]
+        public Task<IActionResult> LoginWithBody([FromBody] LoginRequest request) => Login(request);
     }
 }
