@@ -9,6 +9,7 @@ using ALDANIX.Business.Entity;
 using ALDANIX.Business.Enums;
 using ALDANIX.Business.Interfaces;
 using ALDANIX.Business.Notifications;
+using ALDANIX.Business.Settings;
 using ALDANIX.Repository.quaroMex;
 using Hangfire;
 using LabWebPortalCore.Managers;
@@ -47,10 +48,15 @@ namespace LabWebPortal.Tests
             page.UserRequestEmailAddress = "admin-" + email;
             loginPage.Update(page);
             var form = new FormCollection(new Dictionary<string, StringValues> { ["f3-action"] = "REGISTER", ["f3-guid"] = guid, ["f3-regdata"] = regdata });
+            portal.Get<CoreSettings>().SSOSettings.UseSSO = false; // the store then keeps the password it is given
 
             Assert.IsType<OkObjectResult>(RegistrationManager.SamlRegistrationForm(form));
             var users = portal.Get<IUserRepository>();
-            Assert.Equal(email, users.FindUserByClientKey(guid)?.EmailAddress);
+            var registered = users.FindUserByClientKey(guid);
+            Assert.Equal(email, registered?.EmailAddress);
+            registered.Status = UserStatus.Active;
+            users.Update(registered);
+            Assert.Equal(LoginResult.BadCredentials, users.Login(email, guid).Result); // the client key of the form is no password
             WaitFor(() => MailTo(email) && MailTo("admin-" + email));
             Assert.True(MailTo(email) && MailTo("admin-" + email));
             Func<bool> audited = () => portal.Get<AuditTrailRepository>().GetAll().Any(a => a.Action == "Registration Request" && a.Data.Contains(email));

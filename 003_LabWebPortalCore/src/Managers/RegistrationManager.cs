@@ -147,7 +147,9 @@ namespace LabWebPortalCore.Managers
             var attributes = new Dictionary<string, string>();
 
             var userInfo = new UserInfo();
-            userInfo.Password = token;
+            // The token travels in the form, so it is the client key only; the password is a
+            // random one that nobody is sent.
+            userInfo.Password = Guid.NewGuid().ToString();
             userInfo.ClientKey = token;
 
             foreach (F3UserRegistrationF3UserRegistrationItem attribute in result.F3UserRegistrationItem)
@@ -212,14 +214,16 @@ namespace LabWebPortalCore.Managers
             
             var result = Users.Register(request) as MessageResponse;
 
-            if (result.Result)
-            {
-                Task.Run(() => SendRegistrationEmailToUser(request).Wait());           
-                Task.Run(() => SendRegistrationEmailToAdmin(request).Wait());
-            }
-
             request.Password = null;
             request.PasswordConfirmation = null;
+
+            if (result.Result)
+            {
+                // The mails run beside the audit below: the admin mail, which adds the requested
+                // organization, gets a copy of its own.
+                Task.Run(() => SendRegistrationEmailToUser(request).Wait());           
+                Task.Run(() => SendRegistrationEmailToAdmin(request.Copy<UserInfo>()).Wait());
+            }
 
             Manager.AddOrUpdate("AuditTrail", new AuditTrailInfo
             {
