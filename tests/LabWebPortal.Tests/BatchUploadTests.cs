@@ -71,6 +71,8 @@ namespace LabWebPortal.Tests
 
             var templates = await mediator.Send(new GetBatchTemplatesRequest { User = User });
             Assert.Equal(new[] { "T1" }, templates.Select(t => t.Key));
+            Assert.Equal("T1", (await mediator.Send(new GetBatchTemplateRequest { TemplateKey = "T1", User = User })).Key);
+            Assert.Null(await mediator.Send(new GetBatchTemplateRequest { TemplateKey = "T2", User = User }));
 
             await Assert.ThrowsAsync<FileNotFoundException>(() => mediator.Send(new GenerateSpreadsheetRequest { TemplateKey = "T9", Manager = manager }));
             var sheetFile = Path.Combine(portal.DataFolder, "upload.xlsx");

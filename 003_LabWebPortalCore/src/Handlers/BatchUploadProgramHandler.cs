@@ -37,6 +37,8 @@ namespace LabWebPortalCore.Handlers
 
         public Task<BatchUploadInfo> Handle(GetBatchTemplateRequest request, CancellationToken cancellationToken)
         {
+            if (!request.User.DefaultRole.BatchUploadPermissions.Any(x => x.UniqueId == request.TemplateKey))
+                return Task.FromResult<BatchUploadInfo>(null);
             return Repo.GetBatch(request.TemplateKey);
         }
     }

@@ -38,8 +38,10 @@ namespace LabWebPortalCore.Requests.BatchUpload
 
 		public Task<BatchUploadInfo> Handle(GetBatchTemplateRequest request, CancellationToken cancellationToken)
 		{
-			// No permission check is applied here, so any template key can be fetched regardless
-			// of the user's role.
+			// As in the list, only a template whose Key matches a batch upload permission of the
+			// user's default role is given; any other key gives null, as a missing one does.
+			if (!request.User.DefaultRole.BatchUploadPermissions.Any(x => x.UniqueId == request.TemplateKey))
+				return Task.FromResult<BatchUploadInfo>(null);
 			return Repo.GetBatch(request.TemplateKey);
 		}
 
