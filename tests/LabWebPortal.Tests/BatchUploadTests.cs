@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ALDANIX.Business;
+using ALDANIX.Business.DataRequest;
 using ALDANIX.Business.Entity;
 using ALDANIX.Business.SupportClasses;
 using ALDANIX.Repository.quaroMex;
@@ -98,6 +99,57 @@ namespace LabWebPortal.Tests
             for (int i = 0; i < 300 && (locations.FetchFirst("Name", "South Lab") == null || locations.FetchFirst("Name", "North Lab") == null); i++) await Task.Delay(100);
             Assert.Equal("Albany", locations.FetchFirst("Name", "North Lab")?.City);
             Assert.Equal("Utica", locations.FetchFirst("Name", "South Lab")?.City);
+        }
+
+        /// <summary>
+        /// Samples of a lab picked by name, whose city is required unless the lab is a mobile unit;
+        /// the template's "city" names a group it lacks, and two read-only checkbox groups are in no column.
+        /// </summary>
+        [Fact]
+        public async Task EachRowIsCheckedOnItsOwnAgainstItsOptionsAndConditions()
+        {
+            var folder = DataFolderWithTemplates();
+            FileCache.DumpToFile(Path.Combine(folder, "cache", "Form", "M2.Model"), new FormModelInfo
+            {
+                Key = "M2", Name = "Samples", Entity = "LabLocation",
+                Fields = JObject.Parse(@"{ lab: { type: 'select', options: { label: 'Lab' }, dataParams: { dataRequestKey: 'Labs', displayField: 'Name' }, lookupFields: [ { settings: {
+                        calculateVariables: { mobile: { field: 'labname', operator: 'Contains', value: 'mobile' } }, behaviours: [ { type: 'setHidden', fields: [ 'city' ], conditions: [ 'mobile' ], value: true } ] } } ] },
+                    city: { type: 'text', options: { label: 'City' }, validationRules: [ { type: 'required' } ] },
+                    tags: { type: 'checkboxGroup', options: { label: 'Tags' }, dataParams: { values: [ 'Swab', 'Nasal Swab' ] } },
+                    panels: { type: 'multiSelect', options: { label: 'Panels' }, dataParams: { values: [ 'Flu A', 'Flu B' ] } },
+                    collected: { type: 'datePicker', options: { label: 'Collected', disableFuture: true } },
+                    kit: { type: 'checkboxGroup', options: { label: 'Kit', readOnly: true }, dataParams: { values: [ 'Box' ] } }, notes: { type: 'checkboxGroup', options: { label: 'Notes', readOnly: true } } }")
+            });
+            FileCache.DumpToFile(Path.Combine(folder, "cache", "BatchUpload", "T3.BatchUpload"), new BatchUploadInfo
+            {
+                Key = "T3", Name = "Samples", ModelKey = "M2",
+                Fields = { new BatchUploadField { Key = "lab", Label = "Lab", Visible = true }, new BatchUploadField { Key = "city", Label = "City", Visible = true, Groups = { "site" } },
+                    new BatchUploadField { Key = "tags", Label = "Tags", Visible = true }, new BatchUploadField { Key = "panels", Label = "Panels", Visible = true }, new BatchUploadField { Key = "collected", Label = "Collected", Visible = true } }
+            });
+            using var portal = new Portal(folder);
+            var manager = SignIn(portal);
+            var mediator = portal.Get<IMediator>();
+            portal.Get<DataRequestRepository>().Add(new DataRequest { Key = "Labs", RepoName = "LabLocation" });
+            foreach (var name in new[] { "Mobile Unit 1", "North Lab" })
+                manager.AddOrUpdate("LabLocation", new LabLocatioInfo { Name = name });
+
+            var sheetFile = Path.Combine(portal.DataFolder, "samples.xlsx");
+            using (var book = new XLWorkbook(new MemoryStream(await mediator.Send(new GenerateSpreadsheetRequest { TemplateKey = "T3", Manager = manager }))))
+            {
+                var sheet = book.Worksheet(1);
+                Assert.Equal(new[] { "lab", "city", "tags", "panels", "collected" }, sheet.Row(1).CellsUsed().Select(c => c.GetString()));
+                sheet.Cell(3, 1).Value = "Mobile Unit 1"; sheet.Cell(3, 3).Value = "Nasal Swab"; sheet.Cell(3, 4).Value = "Flu A, Flu B"; sheet.Cell(3, 5).Value = DateTime.Today.AddDays(-1);
+                sheet.Cell(4, 1).Value = "North Lab"; sheet.Cell(4, 4).Value = "Flu C"; sheet.Cell(4, 5).Value = DateTime.Today.AddDays(2);
+                book.SaveAs(sheetFile);
+            }
+
+            var rows = await mediator.Send(new ImportExcelFileRequest { TemplateKey = "T3", FilePath = sheetFile, Manager = manager });
+            Assert.Empty((List<string>)rows[0]["Errors"]);
+            Assert.Equal(new[] { "Nasal Swab" }, (List<string>)rows[0]["tags"]);
+            Assert.Equal(new[] { "Flu A", "Flu B" }, (List<string>)rows[0]["panels"]);
+            Assert.Collection((List<string>)rows[1]["Errors"], e => Assert.Contains("City - is a required field", e),
+                e => Assert.Contains("Panels - One or more items", e), e => Assert.Contains("Collected - Date cannot be in the future", e));
+            Assert.Null(rows[1]["collected"]);
         }
     }
 }

@@ -261,10 +261,9 @@ namespace LabWebPortalCore.Requests.BatchUpload
                         clone["internalStatus"] = 0;//Update to reset status!
                     }
 
-                    // The draft is deleted before its copy is saved, so if the save fails the
-                    // draft is gone and no replacement exists.
-                    Manager.Delete(searchEntity, key);
+                    // The draft is deleted only once its copy is saved, so a failed save keeps it.
                     var newEntityRecord = Manager.AddOrUpdate(searchEntity, JObject.FromObject(clone));
+                    Manager.Delete(searchEntity, key);
                     KeyMatches.Add(key, newEntityRecord.Key);
                 }
                 key = KeyMatches[key];

@@ -90,12 +90,13 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 LookupDataRequest = modelField.DataParams?.DataRequestKey,
                 LookupDisplayField = modelField.DataParams?.DisplayField
             };
-            // Only a field that belongs to a group gets one; a field in no group is left ungrouped.
+            // Only a field that belongs to a group of the template gets one; any other field is left
+            // ungrouped.
             if (groups.Any() && templateField.Groups.Any())
             {
                 var group = groups.FirstOrDefault(f => f.Key == templateField.Groups.First());
-                spreadsheetField.GroupLevel = group.Key;
-                spreadsheetField.GroupName = group.Label;
+                spreadsheetField.GroupLevel = group?.Key;
+                spreadsheetField.GroupName = group?.Label;
             }
             if (modelField.DataParams?.Values != null && modelField.DataParams?.Values.Any() == true)
             {

@@ -22,13 +22,17 @@ namespace LabWebPortalCore.Requests.BatchUpload
     public partial class BatchImportHandler
     {
         /// <summary>
-        /// A single cell's text becomes the list form. Checkbox groups are also matched against the
-        /// allowed options.
+        /// A single cell's comma-separated text becomes the list form, matched against the allowed
+        /// options when there are any. A missing column counts as an empty cell.
         /// </summary>
         private List<string> SetAndValidateMultiSelectFields(Dictionary<string, object> entity, ModelFieldInfoTemplate fieldModelField, string formFieldCaption)
         {
             List<string> errors = new List<string>();
             var fieldName = fieldModelField.FieldName;
+            if (!entity.ContainsKey(fieldName))
+            {
+                entity[fieldName] = null;
+            }
             if (fieldModelField.Type?.ToLower() == "checkboxgroup")
             {
                 string val = Convert.ToString(entity[fieldName]);
@@ -43,11 +47,15 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 var selectedValues = new List<string>();
                 if (!string.IsNullOrEmpty(Convert.ToString(entity[fieldName])))
                 {
-                    selectedValues.Add(Convert.ToString(entity[fieldName]));
+                    selectedValues.AddRange(Convert.ToString(entity[fieldName]).Split(',').Select(s => s.Trim()));
                 }
                 // Multi-select stores a list even for an empty cell, giving an empty list instead
                 // of null.
                 entity[fieldName] = selectedValues;
+                if (selectedValues.Any() && fieldModelField.DataParams.Values?.Any() == true)
+                {
+                    errors.AddRange(ValidateMultiSelectValues(entity, fieldModelField, formFieldCaption, string.Join(",", selectedValues)));
+                }
             }
             return errors;
         }
@@ -92,7 +100,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
         }
         /// <summary>
         /// Adds or removes the "required" rule on matching fields. These are shared model objects,
-        /// so the change carries over to later rows in the same run.
+        /// whose rules ProcessRecord puts back after the row.
         /// </summary>
         private void ProcessSetRequiredBehavior(ModelBehaviourInfo behaviour, Dictionary<string, bool> conditions, Dictionary<string, object> entity, Dictionary<string, ModelFieldInfoTemplate> fields)
         {
@@ -179,7 +187,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
         }
         /// <summary>
         /// Hiding a field nulls its value and every "prefix.x" column of its lookup, then drops the
-        /// "required" rule. The rule change lasts for later rows in the run.
+        /// "required" rule for the rest of the row.
         /// </summary>
         private void ProcessSetHiddenBehavior(ModelBehaviourInfo behaviour, Dictionary<string, bool> conditions, Dictionary<string, object> entity, Dictionary<string, ModelFieldInfoTemplate> fields)
         {
@@ -249,7 +257,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
         }
         /// <summary>
         /// Compares text without regard to case. Contains, StartsWith and EndsWith test whether the
-        /// configured value contains the entity's value, not the other way round.
+        /// entity's value contains the configured value.
         /// </summary>
         private bool CalculateCondition(ModelCalculateInfo info, Dictionary<string, object> entity)
         {
@@ -266,7 +274,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
             switch (op)
             {
                 case FilterOperator.Contains:
-                    return value.Contains(entityValue);
+                    return entityValue.Contains(value);
                 case FilterOperator.Equals:
                     return entityValue == value;
                 case FilterOperator.NotEqual:
@@ -276,11 +284,11 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 case FilterOperator.IsNotEmpty:
                     return !string.IsNullOrEmpty(entityValue);
                 case FilterOperator.NotContains:
-                    return !value.Contains(entityValue);
+                    return !entityValue.Contains(value);
                 case FilterOperator.StartsWith:
-                    return value.StartsWith(entityValue);
+                    return entityValue.StartsWith(value);
                 case FilterOperator.EndsWith:
-                    return value.EndsWith(entityValue);
+                    return entityValue.EndsWith(value);
                 default:
                     return false;
             }
@@ -499,6 +507,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
             if (input.HasValue)
             {
                 checking = input.Value;
+                output = checking;
                 if (field.Options.DisableFuture)
                 {
                     if (checking > DateTime.UtcNow)
@@ -513,9 +522,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                     errorList.Add($"{caption}: {field.Options.Label} - Date must be greater than 1/1/1900");
                 }
             }
-            // Output is always set, even when a check failed, so an invalid value still reaches
-            // the record. A null input gives DateTime.MinValue.
-            output = checking;
+            // A failed check or a null input gives a null output.
             return errorList;
         }
         private List<string> ValidateMaxLength(string caption, Dictionary<string, object> entity, ModelFieldInfoTemplate modelField)
@@ -597,8 +604,8 @@ namespace LabWebPortalCore.Requests.BatchUpload
         }
 
         /// <summary>
-        /// Picks every allowed option whose text appears in the cell, ignoring case. The row fails
-        /// unless the sorted comma-separated input matches the sorted picks exactly.
+        /// Picks every allowed option that is one of the cell's comma-separated items, ignoring case.
+        /// The row fails unless the sorted comma-separated input matches the sorted picks exactly.
         /// </summary>
         private List<string> ValidateMultiSelectValues(Dictionary<string, object> entity, ModelFieldInfoTemplate fieldModelField, string formFieldCaption, string val)
         {
@@ -609,9 +616,8 @@ namespace LabWebPortalCore.Requests.BatchUpload
             List<string> selecteValues = new List<string>();
             foreach (var option in valueMatches)
             {
-                // Matching is by substring, so an option that is part of another option is also
-                // selected. For example "Red Blue" selects "Red" and "Blue".
-                if ((val.ToLower()).Contains(option.ToLower()) && !selecteValues.Contains(option))
+                // Matching is by whole item, so "Red Blue" selects "Red Blue" alone, not "Red".
+                if (val.Split(',').Any(s => s.Trim().ToLower() == option.ToLower()) && !selecteValues.Contains(option))
                 {
                     selecteValues.Add(option);
                 }
@@ -648,7 +654,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 field.GridColumn = gridColumn;
                 if (gridColumn.Groups.Any())
                 {
-                    maker = BatchProgram.Fields.First(f => f.Key == gridColumn.Groups.First()).Label;
+                    maker = BatchProgram.Fields.FirstOrDefault(f => f.Key == gridColumn.Groups.First())?.Label ?? maker;
                 }
                 field.Caption = maker;
             }
@@ -675,7 +681,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
 
             }
             // A checkbox group with no preset values takes its options from the lookup data.
-            if (field.Type?.ToLower() == "checkboxgroup" && (field.DataParams?.Values == null || field.DataParams?.Values.Any() == false))
+            if (field.Type?.ToLower() == "checkboxgroup" && field.DataParams != null && (field.DataParams.Values == null || field.DataParams.Values.Any() == false))
             {
                 var tempData=StripFieldValues(field);
                 field.DataParams.Values = tempData;

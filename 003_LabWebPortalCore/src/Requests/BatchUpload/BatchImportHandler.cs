@@ -168,6 +168,9 @@ namespace LabWebPortalCore.Requests.BatchUpload
         {
             var errors = new List<string>();
             var entityData = GetEntityDataFromRecord(record);
+            // Behaviours change the rules of the shared model fields for this row only: the rules
+            // are put back in the finally block.
+            var rules = ModelFields.Values.Concat(ModelFields.Values.SelectMany(f => f.ModelFields.Values)).ToDictionary(f => f, f => f.ValidationRules?.ToList());
             // The grouped lookup data is attached for FillEntityData and removed again in the
             // finally block, so it never reaches the output.
             record.Add("ENTITYDATA", entityData);
@@ -292,6 +295,10 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 record.Remove("ENTITYDATA");
                 record["HasErrors"] = errors.Count > 0;
                 record["Errors"] = errors;
+                foreach (var rule in rules)
+                {
+                    rule.Key.ValidationRules = rule.Value;
+                }
             }
             return Task.FromResult(errors);
         }
