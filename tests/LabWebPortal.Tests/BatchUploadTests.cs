@@ -116,15 +116,16 @@ namespace LabWebPortal.Tests
                         calculateVariables: { mobile: { field: 'labname', operator: 'Contains', value: 'mobile' } }, behaviours: [ { type: 'setHidden', fields: [ 'city' ], conditions: [ 'mobile' ], value: true } ] } } ] },
                     city: { type: 'text', options: { label: 'City' }, validationRules: [ { type: 'required' } ] },
                     tags: { type: 'checkboxGroup', options: { label: 'Tags' }, dataParams: { values: [ 'Swab', 'Nasal Swab' ] } },
-                    panels: { type: 'multiSelect', options: { label: 'Panels' }, dataParams: { values: [ 'Flu A', 'Flu B' ] } },
+                    panels: { type: 'multiSelect', options: { label: 'Panels' }, dataParams: { values: [ 'Flu A', 'Flu B' ] } }, sites: { type: 'multiSelect', options: { label: 'Sites' }, dataParams: { dataRequestKey: 'Labs', displayField: 'Name' } },
                     collected: { type: 'datePicker', options: { label: 'Collected', disableFuture: true } },
                     kit: { type: 'checkboxGroup', options: { label: 'Kit', readOnly: true }, dataParams: { values: [ 'Box' ] } }, notes: { type: 'checkboxGroup', options: { label: 'Notes', readOnly: true } } }")
             });
             FileCache.DumpToFile(Path.Combine(folder, "cache", "BatchUpload", "T3.BatchUpload"), new BatchUploadInfo
             {
                 Key = "T3", Name = "Samples", ModelKey = "M2",
-                Fields = { new BatchUploadField { Key = "lab", Label = "Lab", Visible = true }, new BatchUploadField { Key = "city", Label = "City", Visible = true, Groups = { "site" } },
-                    new BatchUploadField { Key = "tags", Label = "Tags", Visible = true }, new BatchUploadField { Key = "panels", Label = "Panels", Visible = true }, new BatchUploadField { Key = "collected", Label = "Collected", Visible = true } }
+                Fields = { new BatchUploadField { Key = "sample", Label = "Sample", IsGroup = true }, new BatchUploadField { Key = "lab", Label = "Lab", Visible = true, Groups = { "sample" } },
+                    new BatchUploadField { Key = "city", Label = "City", Visible = true, Groups = { "site" } }, new BatchUploadField { Key = "tags", Label = "Tags", Visible = true },
+                    new BatchUploadField { Key = "panels", Label = "Panels", Visible = true }, new BatchUploadField { Key = "sites", Label = "Sites", Visible = true }, new BatchUploadField { Key = "collected", Label = "Collected", Visible = true } }
             });
             using var portal = new Portal(folder);
             var manager = SignIn(portal);
@@ -137,9 +138,9 @@ namespace LabWebPortal.Tests
             using (var book = new XLWorkbook(new MemoryStream(await mediator.Send(new GenerateSpreadsheetRequest { TemplateKey = "T3", Manager = manager }))))
             {
                 var sheet = book.Worksheet(1);
-                Assert.Equal(new[] { "lab", "city", "tags", "panels", "collected" }, sheet.Row(1).CellsUsed().Select(c => c.GetString()));
-                sheet.Cell(3, 1).Value = "Mobile Unit 1"; sheet.Cell(3, 3).Value = "Nasal Swab"; sheet.Cell(3, 4).Value = "Flu A, Flu B"; sheet.Cell(3, 5).Value = DateTime.Today.AddDays(-1);
-                sheet.Cell(4, 1).Value = "North Lab"; sheet.Cell(4, 4).Value = "Flu C"; sheet.Cell(4, 5).Value = DateTime.Today.AddDays(2);
+                Assert.Equal(new[] { "lab", "city", "tags", "panels", "sites", "collected" }, sheet.Row(1).CellsUsed().Select(c => c.GetString()));
+                sheet.Cell(3, 1).Value = "Mobile Unit 1"; sheet.Cell(3, 3).Value = "Nasal Swab"; sheet.Cell(3, 4).Value = "Flu A, Flu B"; sheet.Cell(3, 5).Value = "Mobile Unit 1, North Lab"; sheet.Cell(3, 6).Value = DateTime.Today.AddDays(-1);
+                sheet.Cell(4, 1).Value = "North Lab"; sheet.Cell(4, 4).Value = "Flu C"; sheet.Cell(4, 6).Value = DateTime.Today.AddDays(2);
                 book.SaveAs(sheetFile);
             }
 
@@ -147,6 +148,7 @@ namespace LabWebPortal.Tests
             Assert.Empty((List<string>)rows[0]["Errors"]);
             Assert.Equal(new[] { "Nasal Swab" }, (List<string>)rows[0]["tags"]);
             Assert.Equal(new[] { "Flu A", "Flu B" }, (List<string>)rows[0]["panels"]);
+            Assert.Equal(new[] { "Mobile Unit 1", "North Lab" }, (List<string>)rows[0]["sites"]);
             Assert.Collection((List<string>)rows[1]["Errors"], e => Assert.Contains("City - is a required field", e),
                 e => Assert.Contains("Panels - One or more items", e), e => Assert.Contains("Collected - Date cannot be in the future", e));
             Assert.Null(rows[1]["collected"]);
