@@ -98,7 +98,7 @@ namespace LabWebPortal.Tests
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Charts/StatesInfo/Daily/Nope")).StatusCode);
         }
 
-        /// <summary>On a server east of UTC too: the first of a month is no day of the month before.</summary>
+        /// <summary>On a server east of UTC too: the first of a month is no day of the month before, nor midnight an hour of the day before.</summary>
         [Fact]
         public async Task ChartDataCountsMonthsOfTheFilteredRecords()
         {
@@ -113,6 +113,9 @@ namespace LabWebPortal.Tests
                 var months = await Json(client, "/Charts/Data/Monthly/States/v");
                 Assert.Equal($"{Today:MMM} {Today.Year}:2", string.Join(" ", months.Select(m => $"{m["period"]}:{m["count"]}")));
                 Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Charts/Data/Nope/States/v")).StatusCode);
+                var month = (await Json(client, "/Charts/Data/Monthly"))["States"]["charts"]["VT"].Last();
+                Assert.Equal($"{Today:MMM} {Today.Year}:2", $"{month["period"]}:{month["count"]}");
+                Assert.Equal(2, (int)(await Json(client, "/Charts/Data/Daily"))["States"]["charts"]["VT"].Last()["count"]);
             }
             finally
             {
