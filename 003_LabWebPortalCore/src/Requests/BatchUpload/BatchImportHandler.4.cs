@@ -52,7 +52,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 // Multi-select stores a list even for an empty cell, giving an empty list instead
                 // of null.
                 entity[fieldName] = selectedValues;
-                if (selectedValues.Any() && fieldModelField.DataParams.Values?.Any() == true)
+                if (selectedValues.Any() && fieldModelField.DataParams?.Values?.Any() == true)
                 {
                     errors.AddRange(ValidateMultiSelectValues(entity, fieldModelField, formFieldCaption, string.Join(",", selectedValues)));
                 }
