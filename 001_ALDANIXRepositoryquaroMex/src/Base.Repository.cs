@@ -364,7 +364,7 @@ namespace ALDANIX.Repository.quaroMex
         /// Called after an add or update to pass-thru the item as it exists after the add or update.
         /// </summary>
         /// <param name="item">The item as it exists always.</param>
-        /// <param name="user">Just who dadzone it.</param>
+        /// <param name="user">The user who made the change.</param>
         protected virtual void AfterAddOrUpdate(T item, UserInfo user, out bool canJournalize)
         {
             canJournalize = true;
@@ -1279,7 +1279,7 @@ namespace ALDANIX.Repository.quaroMex
             string properties = CorrectedDataRequest.RefactorList(request.Columns);
 
             IEnumerable<T> fData = null;
-            int ftbd = -1;
+            int searchEngineTotal = -1;
 
             if (!string.IsNullOrEmpty(filter.GlobalSearchValue))
             {
@@ -1298,7 +1298,7 @@ namespace ALDANIX.Repository.quaroMex
                         }
                     }
                     fData = newData;
-                    ftbd = newData.Count;
+                    searchEngineTotal = newData.Count;
                 }
                 else
                 {
@@ -1309,8 +1309,8 @@ namespace ALDANIX.Repository.quaroMex
                     {
                         searchColumns.Clear();
                         if (grid.GlobalSearchRankSort.Any())
-                            foreach (var gsrs in grid.GlobalSearchRankSort)
-                                searchColumns.Add(gsrs);
+                            foreach (var rankedColumn in grid.GlobalSearchRankSort)
+                                searchColumns.Add(rankedColumn);
 
                         foreach (var column in grid.Columns)
                         {
@@ -1356,10 +1356,10 @@ namespace ALDANIX.Repository.quaroMex
                                 searchColumns.AddRange(detailsSearchColumns);
                             else
                             {
-                                var guf = BuildGlobalSearchFilter(filter, detailsSearchColumns);
-                                List<FieldFilterInfo> filters2 = new List<FieldFilterInfo>(detailsRequest.Filters);
-                                filters2.Add(guf);
-                                var foreignData = Entities.Lookup(detailsRequest, filters2).GetAwaiter().GetResult();
+                                var detailsSearchFilter = BuildGlobalSearchFilter(filter, detailsSearchColumns);
+                                List<FieldFilterInfo> detailsFilters = new List<FieldFilterInfo>(detailsRequest.Filters);
+                                detailsFilters.Add(detailsSearchFilter);
+                                var foreignData = Entities.Lookup(detailsRequest, detailsFilters).GetAwaiter().GetResult();
 
                                 var set = new HashSet<string>();
                                 var leftKeyName = grid.MasterDetailsFilter.FieldName;
@@ -1422,7 +1422,7 @@ namespace ALDANIX.Repository.quaroMex
 
             var data = listing;
 
-            DataResults raviResult = null;
+            DataResults beforePagingResults = null;
 
             if (filter.IsOnExport)
             {
@@ -1431,7 +1431,7 @@ namespace ALDANIX.Repository.quaroMex
             }
             else if (request.AfterLookup.Any())
             {
-                raviResult = RunBeforePagingEvents(request, filter, data, SessionManager.CurrentUser);
+                beforePagingResults = RunBeforePagingEvents(request, filter, data, SessionManager.CurrentUser);
             }
 
             if (!string.IsNullOrEmpty(request.MapToProp))
@@ -1467,13 +1467,13 @@ namespace ALDANIX.Repository.quaroMex
                 }
             }
 
-            if (raviResult is not null)
-                return raviResult;
+            if (beforePagingResults is not null)
+                return beforePagingResults;
 
             var results = new DataResults();
 
-            if (ftbd >= 0)
-                results.TotalItems = ftbd;
+            if (searchEngineTotal >= 0)
+                results.TotalItems = searchEngineTotal;
             else
                 results.TotalItems = (long)LookupCount(filters, request.AfterLookup, request.LinqClause);
 
@@ -1846,9 +1846,9 @@ namespace ALDANIX.Repository.quaroMex
             if (nowTime > startTime)
                 startTime = startTime.AddDays(1);
 
-            TimeSpan timeToFour = startTime - nowTime;
+            TimeSpan dueTime = startTime - nowTime;
 
-            timer.Change(timeToFour, TimeSpan.FromHours(6));
+            timer.Change(dueTime, TimeSpan.FromHours(6));
             _timer = timer;
         }
         #endregion
