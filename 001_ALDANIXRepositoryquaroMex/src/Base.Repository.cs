@@ -1254,7 +1254,7 @@ namespace ALDANIX.Repository.quaroMex
                         var pVal = p.GetValue(item);
                         set.Add(pVal);
                     }
-                    var detailsKeyName = ((List<object>)grid.MasterDetailsFilter.Values)[0].ToString();
+                    var detailsKeyName = grid.MasterDetailsFilter.Values[0].ToString();
                     detailsKeyName = detailsKeyName.First().ToString().ToUpper() + detailsKeyName.Substring(1);
                     if (set.Any())
                         filters.Add(new FieldFilterInfo
@@ -1370,7 +1370,7 @@ namespace ALDANIX.Repository.quaroMex
                                     var pVal = p.GetValue(item);
                                     set.Add(pVal);
                                 }
-                                var detailsKeyName = ((List<object>)grid.MasterDetailsFilter.Values)[0].ToString();
+                                var detailsKeyName = grid.MasterDetailsFilter.Values[0].ToString();
                                 detailsKeyName = detailsKeyName.First().ToString().ToUpper() + detailsKeyName.Substring(1);
 
                                 extraFilter = new FieldFilterInfo
@@ -1453,7 +1453,7 @@ namespace ALDANIX.Repository.quaroMex
                         FieldName = f.FieldName.Split('.').Last(), ColumnDisplayType = f.ColumnDisplayType, Operator = f.Operator, Values = f.Values
                     }).ToList();
 
-                    string wClauseD = CreateQuery(detailsFilter, ((dynamic)temp.First()).GetType());
+                    string wClauseD = CreateQuery(detailsFilter, temp.First().GetType());
                     string orderByD = CreateOrderByDetails(request, filter);
                     if (!string.IsNullOrEmpty(wClauseD))
                         if (!string.IsNullOrEmpty(orderByD))
@@ -1475,7 +1475,7 @@ namespace ALDANIX.Repository.quaroMex
             if (searchEngineTotal >= 0)
                 results.TotalItems = searchEngineTotal;
             else
-                results.TotalItems = (long)LookupCount(filters, request.AfterLookup, request.LinqClause);
+                results.TotalItems = LookupCount(filters, request.AfterLookup, request.LinqClause);
 
             if (filter.PageNumber == 1)
                 results.Data = data.Take(take).ToList();
