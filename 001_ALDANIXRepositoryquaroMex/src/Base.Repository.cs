@@ -1508,7 +1508,7 @@ namespace ALDANIX.Repository.quaroMex
             var filterInfo = new FieldFilterInfo
             {
                 FieldName = searchColumns.First(),
-                Operator = 1,
+                Operator = (int)FilterOperator.Contains,
                 Values = new List<dynamic> { filter.GlobalSearchValue }
             };
 
@@ -1518,7 +1518,7 @@ namespace ALDANIX.Repository.quaroMex
                 prev.OrFilter = new FieldFilterInfo
                 {
                     FieldName = coln,
-                    Operator = 1,
+                    Operator = (int)FilterOperator.Contains,
                     Values = new List<dynamic> { filter.GlobalSearchValue }
                 };
                 prev = prev.OrFilter;
