@@ -100,19 +100,19 @@ namespace ALDANIX.Repository.quaroMex {
         }
 
         private void UpdateKeyKeeper() {
-            var test = this.GetNewRecord();
-            if (String.IsNullOrEmpty(test.Prefix)) {
+            var newRecord = this.GetNewRecord();
+            if (String.IsNullOrEmpty(newRecord.Prefix)) {
                 //means keykeeper will not be working.
                 return;
             }
-            var lastKeyFromDb = this.KeyKeeper.GetLastKey(test.Prefix);
-            var lastKeyInData = this.DataStorage.CheckLastKey(test.Prefix, lastKeyFromDb);
+            var lastKeyFromDb = this.KeyKeeper.GetLastKey(newRecord.Prefix);
+            var lastKeyInData = this.DataStorage.CheckLastKey(newRecord.Prefix, lastKeyFromDb);
             if (string.IsNullOrEmpty(lastKeyInData)) {
                 return;
             }
-            int partToCut = (test.Prefix + this.Settings.ClientCode + "YY").Length;
+            int partToCut = (newRecord.Prefix + this.Settings.ClientCode + "YY").Length;
             var num = Convert.ToInt64(Regex.Replace(lastKeyInData.Substring(partToCut), "[^0-9]", ""));
-            this.KeyKeeper.SetLastKey(test.Prefix, num);
+            this.KeyKeeper.SetLastKey(newRecord.Prefix, num);
         }
 
         public virtual void UpdateDirect(object item) {
@@ -732,9 +732,9 @@ namespace ALDANIX.Repository.quaroMex {
                             });
                         }
                     }
-                    string fg = this.CreateQuery(newFilters, singleColumnData.First().GetType());
-                    if (!String.IsNullOrEmpty(fg)) {
-                        finalData = singleColumnData.ToAnonymousList().AsQueryable().Where(fg).ToDynamicList();
+                    string whereClause = this.CreateQuery(newFilters, singleColumnData.First().GetType());
+                    if (!String.IsNullOrEmpty(whereClause)) {
+                        finalData = singleColumnData.ToAnonymousList().AsQueryable().Where(whereClause).ToDynamicList();
                     }
                     else
                         finalData = singleColumnData;
