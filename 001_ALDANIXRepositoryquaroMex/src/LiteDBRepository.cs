@@ -265,7 +265,7 @@ namespace ALDANIX.Repository.quaroMex {
         }
 
         protected virtual T Add(UpsertRequest request) {
-            var item = (request.Item as JToken).ToObject<T>();
+            var item = request.Item.ToObject<T>();
             AssignNewKey(item);
             var junk = item.KeyEncoded;
             BeforeAddOrUpdate(item, request.User, out var cancel);
@@ -316,7 +316,7 @@ namespace ALDANIX.Repository.quaroMex {
             return ni;
         }
         protected virtual T Update(UpsertRequest request) {
-            var item = (request.Item as JToken).ToObject<T>();
+            var item = request.Item.ToObject<T>();
             if (string.IsNullOrEmpty(item.Key)) {
                 return this.Add(request);
             }
@@ -424,7 +424,7 @@ namespace ALDANIX.Repository.quaroMex {
             return this.AddOrUpdate(r);
         }
         public virtual T AddOrUpdate(UpsertRequest request) {
-            var item = (request.Item as JToken).ToObject<T>();
+            var item = request.Item.ToObject<T>();
             var itemFromDb = FindRecord(item);
             if (itemFromDb is null) {
                 this.Add(request);
@@ -438,7 +438,7 @@ namespace ALDANIX.Repository.quaroMex {
                 request.Item = JObject.FromObject(item);
                 this.Update(request);
             }
-            return (request.Item as JToken).ToObject<T>();
+            return request.Item.ToObject<T>();
         }
         public virtual void Dump() {
             Task.Run(() => this.StoreData());
@@ -451,8 +451,7 @@ namespace ALDANIX.Repository.quaroMex {
             if (String.IsNullOrEmpty(item.Key) && String.IsNullOrEmpty(item.LimsKey))
                 return null;
             if (!String.IsNullOrEmpty(item.Key)) {
-                var thing = this.Find(item.Key);
-                return thing;
+                return this.Find(item.Key);
             }
 
             if (!String.IsNullOrEmpty(item.LimsKey)) {
@@ -527,9 +526,9 @@ namespace ALDANIX.Repository.quaroMex {
         public string SyncFromClient(SyncRecord info) {
             var key = info.EntityObject?["key"]?.Value<string>();
             bool hasKey = !String.IsNullOrEmpty(key);
-            var match = this.FindByClientKey(((SyncIndex)info).SyncFrom, ((SyncIndex)info).GetKey(((SyncIndex)info).SyncFrom));
+            var match = this.FindByClientKey(info.SyncFrom, info.GetKey(info.SyncFrom));
             var hasClientKey = match != null;
-            var item = ((JToken)info.EntityObject).ToObject<T>();
+            var item = info.EntityObject.ToObject<T>();
             var r = new UpsertRequest {
                 Item = info.EntityObject,
                 RecordJournal = false
@@ -705,8 +704,7 @@ namespace ALDANIX.Repository.quaroMex {
             //here we look for any after events this repo supports which can do a final filter/change on the results.
             List<dynamic> finalData = Entities.CheckForAfterEvents(request.AfterLookup, orderedData, SessionManager.CurrentUser).ToList();
 
-            var finalList = finalData.ToList();
-            var totalCount = finalList.Count;
+            var totalCount = finalData.Count;
 
             //since this last thing can mess up the page and return counts, these are done here.
             if (!String.IsNullOrEmpty(request.MapToProp)) {
@@ -806,7 +804,7 @@ namespace ALDANIX.Repository.quaroMex {
                                     break;
                                 }
 
-                                if (propVal.ToString().ToLower().Contains(((string)searchValue).ToLower())) {
+                                if (propVal.ToString().ToLower().Contains(searchValue.ToLower())) {
                                     matches.Add(obj);
                                     break;
                                 }
