@@ -646,7 +646,7 @@ namespace ALDANIX.Repository.quaroMex {
                 }
                 var searchFilter = new FieldFilterInfo() {
                     FieldName = columns.First(),
-                    Operator = 1, //"Contains",
+                    Operator = (int)FilterOperator.Contains,
                     Values = new() { filter.GlobalSearchValue }
                 };
                 if (filter.DetailsFilter is not null) {
@@ -662,7 +662,7 @@ namespace ALDANIX.Repository.quaroMex {
                 foreach (var col in columns.Skip(1)) {
                     orfilter.OrFilter = new FieldFilterInfo() {
                         FieldName = col,
-                        Operator = 1, //"Contains",
+                        Operator = (int)FilterOperator.Contains,
                         Values = new() { filter.GlobalSearchValue }
                     };
                     orfilter = orfilter.OrFilter;
