@@ -95,8 +95,8 @@ namespace ALDANIX.Repository.quaroMex
         protected abstract void AfterStartup();
         protected virtual void InitializeData()
         {
-            var cachedList = this.Settings.RepositorySettings.HotCacheDays;
-            foreach (T i in this.DataStorage.GetHot(cachedList))
+            var hotCacheDays = this.Settings.RepositorySettings.HotCacheDays;
+            foreach (T i in this.DataStorage.GetHot(hotCacheDays))
             {
                 EntityRecord item = i;
                 item.IsDirty = false;
@@ -1144,12 +1144,12 @@ namespace ALDANIX.Repository.quaroMex
                     this.DataStorage.Upsert(item);
                     item.IsDirty = false;
                 }
-                int cachedHrs = this.Settings.RepositorySettings.HotCacheDays;
-                if (cachedHrs == 0)
+                int hotCacheDays = this.Settings.RepositorySettings.HotCacheDays;
+                if (hotCacheDays == 0)
                 {
                     return;
                 }
-                var cutoff = DateTime.UtcNow.AddDays(cachedHrs * -1);
+                var cutoff = DateTime.UtcNow.AddDays(hotCacheDays * -1);
                 foreach (var key in Records.Values.Where(x => x.Stamp < cutoff).Where(x => x.IsDirty == false).Select(x=>x.Key).ToList())
                 {
                     Records.TryRemove(key, out T val);
