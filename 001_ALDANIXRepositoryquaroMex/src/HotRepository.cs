@@ -243,8 +243,7 @@ namespace ALDANIX.Repository.quaroMex
             {
                 this.DataStorage.Upsert(item);
             }
-            var clone = JSON.CloneAs<T>(item);
-            return clone;
+            return JSON.CloneAs<T>(item);
         }
         protected virtual void BeforeAddOrUpdate(T item, UserInfo user, out bool cancel)
         {
@@ -265,7 +264,6 @@ namespace ALDANIX.Repository.quaroMex
         public T GetNewItem()
         {
             T item = default;
-            item = default;
             //see if there is a static method for the entity to create a new instance
             var getItem = typeof(T).GetMethod("DefaultNewItem");
             if (getItem != null)
@@ -282,7 +280,7 @@ namespace ALDANIX.Repository.quaroMex
         }
         protected virtual T Add(UpsertRequest request)
         {
-            var item = ((JToken)request.Item).ToObject<T>();
+            var item = request.Item.ToObject<T>();
             this.AssignNewKey(item);
             var keyEncoded = item.KeyEncoded;
             this.BeforeAddOrUpdate(item, request.User, out bool cancel);
@@ -351,7 +349,7 @@ namespace ALDANIX.Repository.quaroMex
         }
         protected virtual T Update(UpsertRequest request)
         {
-            var item = ((JToken)request.Item).ToObject<T>();
+            var item = request.Item.ToObject<T>();
             if (string.IsNullOrEmpty(item.Key))
             {
                 return this.Add(request);
@@ -517,7 +515,7 @@ namespace ALDANIX.Repository.quaroMex
         public virtual T AddOrUpdate(UpsertRequest request)
         {
             //we want to ensure we are returning a clone from the Records cache.
-            var item = ((JToken)request.Item).ToObject<T>();
+            var item = request.Item.ToObject<T>();
             var currRecord = this.FindRecord(item);
             if (currRecord == null)
             {
@@ -532,7 +530,7 @@ namespace ALDANIX.Repository.quaroMex
                 request.Item = JObject.FromObject(item);
                 this.Update(request);
             }
-            return ((JToken)request.Item).ToObject<T>();
+            return request.Item.ToObject<T>();
         }
         public virtual void Dump()
         {
@@ -577,8 +575,7 @@ namespace ALDANIX.Repository.quaroMex
                 RecordJournal = true
             };
             var newItem = this.Update(request);
-            var clone = JSON.CloneAs<T>(newItem);
-            return (T)clone;
+            return JSON.CloneAs<T>(newItem);
         }
         public virtual Type GetRecordType() { return typeof(T); }
         /// <summary>
@@ -681,7 +678,6 @@ namespace ALDANIX.Repository.quaroMex
         public T GetNewRecord()
         {
             T item = default;
-            item = default;
             //see if there is a static method for the entity to create a new instance
             var getItem = typeof(T).GetMethod("DefaultNewItem");
             if (getItem != null)
@@ -702,7 +698,7 @@ namespace ALDANIX.Repository.quaroMex
             var hasKeyFromClient = !string.IsNullOrEmpty(key);
             var match = this.FindByClientKey(info.SyncFrom, info.GetKey(info.SyncFrom));
             var foundFromClient = match != null;
-            var newEntity = ((JToken)info.EntityObject).ToObject<T>();
+            var newEntity = info.EntityObject.ToObject<T>();
             var request = new UpsertRequest()
             {
                 Item = info.EntityObject,
@@ -733,7 +729,7 @@ namespace ALDANIX.Repository.quaroMex
         {
             var result = this.Find(key);
             if(result == null) { return null; }
-            return (EntityRecord)result;
+            return result;
         }
         object IRepository.Remove(string key)
         {
@@ -743,13 +739,13 @@ namespace ALDANIX.Repository.quaroMex
         {
             var result = this.FindByClientKey(clientName, key);
             if (result == null) { return null; }
-            return (EntityRecord)result;
+            return result;
         }
         EntityRecord IRepository.FindByClientKey(string fulllLimsKey)
         {
             var result = this.FindByClientKey(fulllLimsKey);
             if (result == null) { return null; }
-            return (EntityRecord)result;
+            return result;
         }
         object IRepository.AddOrUpdate(UpsertRequest request)
         {
@@ -757,7 +753,7 @@ namespace ALDANIX.Repository.quaroMex
         }
         public object FindRecord(object item)
         {
-            return (T)this.FindRecord((T)item);
+            return this.FindRecord((T)item);
         }
         object IRepository.GetUpdated(string key)
         {
@@ -985,7 +981,7 @@ namespace ALDANIX.Repository.quaroMex
                     }
 
                 }
-                return (IEnumerable<dynamic>)temp;
+                return temp;
 
             }).Invoke(globalSearchValue, data));
 
@@ -1053,7 +1049,7 @@ namespace ALDANIX.Repository.quaroMex
                     File.Delete(updFileName);
                 }
                 File.Move(fileName, updFileName);
-                var cloned = ((JToken)JObject.FromObject(this.Settings)).ToObject<CoreSettings>();
+                var cloned = JObject.FromObject(this.Settings).ToObject<CoreSettings>();
                 cloned.EncKey = "";
                 cloned.IV = "";
                 var ld = new LiteDbDriver<T>(this.EntityName, cloned, updFileName);
@@ -1082,7 +1078,7 @@ namespace ALDANIX.Repository.quaroMex
                     File.Delete(addFileName);
                 }
                 File.Move(fileName, addFileName); //ensure it does not loop endlessly
-                var cloned = ((JToken)JObject.FromObject(this.Settings)).ToObject<CoreSettings>();
+                var cloned = JObject.FromObject(this.Settings).ToObject<CoreSettings>();
                 cloned.EncKey = "";
                 cloned.IV = "";
                 var ld = new LiteDbDriver<T>(this.EntityName, cloned, addFileName);
