@@ -34,19 +34,19 @@ namespace ALDANIX.Repository.quaroMex
         {
             // Matching ignores case because both sides are upper-cased. A null text throws.
             string searchText = text.ToUpper();
-            var startWith1 = _all.Where(x => x.Name != null && x.Name.ToUpper().StartsWith(searchText));
-            var contains1 = _all.Where(x => x.Name != null && x.Name.ToUpper().Contains(searchText));
+            var nameStartsWith = _all.Where(x => x.Name != null && x.Name.ToUpper().StartsWith(searchText));
+            var nameContains = _all.Where(x => x.Name != null && x.Name.ToUpper().Contains(searchText));
 
-            var startWith2 = _all.Where(x => x.TestCode != null && x.TestCode.ToUpper().StartsWith(searchText)).OrderBy(x => x.TestCode);
-            var contains2 = _all.Where(x => x.TestCode != null && x.TestCode.ToUpper().Contains(searchText)).OrderBy(x => x.TestCode);
+            var testCodeStartsWith = _all.Where(x => x.TestCode != null && x.TestCode.ToUpper().StartsWith(searchText)).OrderBy(x => x.TestCode);
+            var testCodeContains = _all.Where(x => x.TestCode != null && x.TestCode.ToUpper().Contains(searchText)).OrderBy(x => x.TestCode);
 
-            var contains3 = _all.Where(x => x.Description != null && x.Description.ToUpper().Contains(searchText)).OrderBy(x => x.Name);
+            var descriptionContains = _all.Where(x => x.Description != null && x.Description.ToUpper().Contains(searchText)).OrderBy(x => x.Name);
 
-            var final = startWith1.ToList();
-            final.AddRange(contains1);
-            final.AddRange(startWith2);
-            final.AddRange(contains2);
-            final.AddRange(contains3);
+            var final = nameStartsWith.ToList();
+            final.AddRange(nameContains);
+            final.AddRange(testCodeStartsWith);
+            final.AddRange(testCodeContains);
+            final.AddRange(descriptionContains);
 
             // Distinct keeps the first occurrence, so each test stays in its highest-ranked group.
             return final.Select(i => i.Key).Distinct().ToList();
