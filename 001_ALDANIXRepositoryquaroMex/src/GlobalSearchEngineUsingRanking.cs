@@ -9,13 +9,6 @@ using System.Threading.Tasks;
 
 namespace ALDANIX.Repository.quaroMex
 {
-    using System;
-    using System.Threading.Tasks;
-    using Lifti;
-    using Lifti.Querying;
-    using System.Linq;
-    using System.Collections.Generic;
-    
     /// <summary>
     /// Name is indexed five times under different field names, which gives name matches more weight
     /// in the ranking than matches in other fields.
