@@ -923,8 +923,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
       foreach (var value in values)
       {
-        var xx = fieldInfo.PropertyType.ToString();
-        switch (xx)
+        var fieldType = fieldInfo.PropertyType.ToString();
+        switch (fieldType)
         {
           case "System.Nullable`1[System.DateTime]":
             if (!DateTime.TryParse(value.ToString(), out DateTime valueDate1))
@@ -960,8 +960,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
       foreach (var value in values)
       {
-        var xx = fieldInfo.PropertyType.ToString();
-        switch (xx)
+        var fieldType = fieldInfo.PropertyType.ToString();
+        switch (fieldType)
         {
           case "System.Nullable`1[System.DateTime]":
             if (!DateTime.TryParse(value.ToString(), out DateTime valueDate1))
@@ -997,8 +997,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(valueLeft.ToString(), out DateTime dateLeft) &&
@@ -1040,8 +1040,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(value.ToString(), out DateTime dateValue))
@@ -1062,8 +1062,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(value.ToString(), out DateTime dateValue))
@@ -1084,8 +1084,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(value.ToString(), out DateTime dateValue))
@@ -1106,8 +1106,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(value.ToString(), out DateTime dateValue))
