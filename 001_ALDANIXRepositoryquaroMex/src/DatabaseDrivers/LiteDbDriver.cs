@@ -1216,12 +1216,11 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     public Dictionary<string, bool> GetIndexes()
     {
       var results = new Dictionary<string, bool>();
-      var r = GetIndexInfos();
-      foreach (var rr in r)
+      foreach (var indexInfo in GetIndexInfos())
       {
-        var fieldName = rr["name"].AsString;
-        var fieldValue = rr["unique"].AsBoolean;
-        results.Add(fieldName, fieldValue);
+        var fieldName = indexInfo["name"].AsString;
+        var isUnique = indexInfo["unique"].AsBoolean;
+        results.Add(fieldName, isUnique);
       }
 
       return results;
@@ -1288,8 +1287,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       foreach (var i in GetIndexInfos())
       {
         var fieldName = i["name"].AsString;
-        var fieldValue = i["unique"].AsBoolean;
-        newRepo.AddIndex(fieldName, fieldValue);
+        var isUnique = i["unique"].AsBoolean;
+        newRepo.AddIndex(fieldName, isUnique);
       }
 
       var count = 0;
