@@ -1402,14 +1402,14 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
         try
         {
           var fromdate = DateTime.MinValue;
-          var t = Path.GetFileName(upsertNowDbFilePath).Split('.');
-          var i = t.Length - 2;
+          var nameParts = Path.GetFileName(upsertNowDbFilePath).Split('.');
+          var i = nameParts.Length - 2;
           // A name with only one dot, such as "Repo.UpsertNow", has no date part, so every record
           // is imported.
           if (i != 0)
           {
             string formatString = "yyyyMMdd";
-            fromdate = DateTime.ParseExact(t[i], formatString, new System.Globalization.CultureInfo("en-US"));
+            fromdate = DateTime.ParseExact(nameParts[i], formatString, new System.Globalization.CultureInfo("en-US"));
           }
 
           //Get the password
