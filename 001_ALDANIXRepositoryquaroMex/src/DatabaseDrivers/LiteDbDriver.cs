@@ -194,8 +194,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     public IEnumerable<T> GetHot(int days)
     {
       if (days == 0) { return GetAll(); }
-      var z = days * -1;
-      var startDate = DateTime.Now.AddDays(z);
+      var startDate = DateTime.Now.AddDays(days * -1);
       var filters = new List<FieldFilterInfo>();
       filters.Add(FieldFilterInfo.GreaterThanOrEqualsValue("Stamp", startDate));
 
@@ -255,9 +254,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       var key = string.Concat("<", clientName, "|", clientKey, ">").ToLower();
 
-      var record = DB.FindOne(x => x.LimsKey.Contains(key));
-
-      return record;
+      return DB.FindOne(x => x.LimsKey.Contains(key));
 
     }
 
@@ -1242,7 +1239,6 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     /// <returns></returns>
     public bool NeedsUpdated()
     {
-      var tmpResult = false;
       var newDataVersion = new DataVersionInfo();
       var fileName = $"{RepositoryName}.VersionInfo";
       var verPath = Path.Combine(StorageLocation, fileName);
@@ -1260,7 +1256,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
           return true;
         }
       }
-      return tmpResult;
+      return false;
     }
 
     /// <summary>
@@ -1532,8 +1528,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     }
     private string SerializeRec(object objToSerialize)
     {
-      string strJson = JsonConvert.SerializeObject(objToSerialize, SerializerSettingsWithError);
-      return strJson;
+      return JsonConvert.SerializeObject(objToSerialize, SerializerSettingsWithError);
     }
 
     private JsonSerializerSettings SerializerSettingsWithError => new JsonSerializerSettings
