@@ -927,8 +927,8 @@ namespace ALDANIX.Repository.quaroMex
             if (filter.OrFilter != null)
             {
                 // clone and remove or filter
-                var orIsCasedByUser = filter.OrFilter.Clone();
-                var corr = SetFilterParameters(orIsCasedByUser, user);
+                var orFilter = filter.OrFilter.Clone();
+                var corr = SetFilterParameters(orFilter, user);
                 if (corr != null)  // create the expression
                 {
                     filter.OrFilter = corr;
