@@ -842,9 +842,9 @@ namespace ALDANIX.Repository.quaroMex
 
             var srvType = Type.GetType(repoType);
 
-            var repo = Services.GetServices(srvType).ToList();
+            var repos = Services.GetServices(srvType).ToList();
 
-            return (IRepository)repo[0];
+            return (IRepository)repos[0];
         }
 
         public IRepository GetRepo(string entityName)
@@ -1003,9 +1003,8 @@ namespace ALDANIX.Repository.quaroMex
         private object GetParameterValue(string paramName, UserInfo user)
         {
             //The method will verify and parse the parameter to get its value based on the user
-            var u = user;
             var prop = TypeInfoAllMemberExtensions.GetProperty(typeof(UserInfo).GetTypeInfo(), paramName.Replace("@", "").Trim());
-            var value = prop == null ? String.Empty : prop.GetValue(u);
+            var value = prop == null ? String.Empty : prop.GetValue(user);
             if (value is Enum)
             {
                 value = Convert.ToInt32(value);
