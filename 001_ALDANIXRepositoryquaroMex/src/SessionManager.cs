@@ -59,12 +59,12 @@ namespace ALDANIX.Repository.quaroMex
         {
             // Iterates a snapshot so removing entries while looping does not disturb the
             // enumeration.
-            foreach (var key in _records.ToList())
+            foreach (var entry in _records.ToList())
             {
                 // Admins keep their sessions so they can still work during maintenance.
-                if (!key.Value.User.IsAdmin)
+                if (!entry.Value.User.IsAdmin)
                 {
-                    Remove(key.Key);
+                    Remove(entry.Key);
                 }
             }
         }
