@@ -57,29 +57,29 @@ namespace ALDANIX.Repository.quaroMex
 
 			// Each default is added only when missing, so values the caller supplies take
 			// precedence.
-			var hashtable = email.Parameters;
-			if (!hashtable.ContainsKey("WebSiteLink"))
+			var parameters = email.Parameters;
+			if (!parameters.ContainsKey("WebSiteLink"))
 			{
-				hashtable.Add("WebSiteLink", Settings.WebSiteLink);
+				parameters.Add("WebSiteLink", Settings.WebSiteLink);
 			}
 
-			if (!hashtable.ContainsKey("ClientCode"))
+			if (!parameters.ContainsKey("ClientCode"))
 			{
-				hashtable.Add("ClientCode", Settings.ClientCode);
+				parameters.Add("ClientCode", Settings.ClientCode);
 			}
 
-			if (!hashtable.ContainsKey("PortalInformation"))
+			if (!parameters.ContainsKey("PortalInformation"))
 			{
 				// LoginPage.Get() is called once here and again for the service address below.
-				hashtable.Add("PortalInformation", JObject.FromObject(LoginPage.Get()));
+				parameters.Add("PortalInformation", JObject.FromObject(LoginPage.Get()));
 			}
 
-			if (!hashtable.ContainsKey("ClientServiceEmailAddress"))
+			if (!parameters.ContainsKey("ClientServiceEmailAddress"))
 			{
-				hashtable.Add("ClientServiceEmailAddress", LoginPage.Get().ClientServiceEmailAddress);
+				parameters.Add("ClientServiceEmailAddress", LoginPage.Get().ClientServiceEmailAddress);
 			}
 
-			email.Parameters = hashtable;
+			email.Parameters = parameters;
 			await Ext.PostAsync("email/send", email, cancellationToken);
 			return true;
 		}
@@ -170,8 +170,8 @@ namespace ALDANIX.Repository.quaroMex
 		/// </summary>
 		public Task<string> AppendCsvData(System.Guid guid, dynamic data, CancellationToken cancellationToken = default(CancellationToken))
 		{
-			var data1 = new { guid, data };
-			return Ext.PostAsync("pdf/AppendCsv", data1, cancellationToken);
+			var body = new { guid, data };
+			return Ext.PostAsync("pdf/AppendCsv", body, cancellationToken);
 		}
 
 		public async Task<byte[]> GetCsvFile(System.Guid guid, CancellationToken cancellationToken = default(CancellationToken))
