@@ -381,11 +381,11 @@ public static class EntityExtensions
     public static object ExtendObjectProperties(this object obj, DateTime userTodayLocalTime)
     {
         string userLocalTime = null;
-        var resultProperty = obj.GetType().GetProperty("UserLocalTime");
+        var userLocalTimeProperty = obj.GetType().GetProperty("UserLocalTime");
 
         // Single quotes are removed before the value is passed as the user local time, matching
         // the typed overloads.
-        if (resultProperty != null) userLocalTime = Convert.ToString(resultProperty.GetValue(obj))?.Replace("'", "");
+        if (userLocalTimeProperty != null) userLocalTime = Convert.ToString(userLocalTimeProperty.GetValue(obj))?.Replace("'", "");
 
         // The passed date is used only when the object has no usable UserLocalTime of its own.
         // DateTime.MinValue means that no date was supplied.
@@ -578,13 +578,13 @@ public static class EntityExtensions
             if (propertyInfo.PropertyType == typeof(TimeZoneInfo))
             {
                 var zone = (TimeZoneInfo)propertyInfo.GetValue(obj);
-                var pfName = "";
+                var displayName = "";
                 if (zone != null)
                 {
                     var tzInfo = TZNames.GetAbbreviationsForTimeZone(zone.Id, cultureInfo);
-                    pfName = tzInfo.Standard;
+                    displayName = tzInfo.Standard;
                 }
-                extended.Add(propertyInfo.Name + "DisplayName", pfName ?? "");
+                extended.Add(propertyInfo.Name + "DisplayName", displayName ?? "");
             }
 
             // Labels is expected to be a list of string dictionaries. Each entry becomes a key
@@ -596,11 +596,11 @@ public static class EntityExtensions
             {
                 // The "as" cast yields null for any other list element type, and then no label
                 // keys are added.
-                var p = propertyInfo.GetValue(obj) as List<Dictionary<string, string>>;
+                var labels = propertyInfo.GetValue(obj) as List<Dictionary<string, string>>;
 
-                if (p != null && p.Any())
-                    for (int i = 0; i < p.Count; i++)
-                        foreach (var label in p[i]) extended.Add(propertyInfo.Name + label.Key + (i + 1), label.Value);
+                if (labels != null && labels.Any())
+                    for (int i = 0; i < labels.Count; i++)
+                        foreach (var label in labels[i]) extended.Add(propertyInfo.Name + label.Key + (i + 1), label.Value);
             }
         }
 
