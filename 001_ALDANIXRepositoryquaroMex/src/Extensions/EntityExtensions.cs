@@ -410,7 +410,7 @@ public static class EntityExtensions
         var extended = JObject.FromObject(obj);
         // The current culture picks the language of the time-zone abbreviations. It also drives
         // the "d" and default DateTime formats, so output varies with the server culture.
-        var cultureInfo = System.Globalization.CultureInfo.CurrentCulture.Name;
+        var cultureName = System.Globalization.CultureInfo.CurrentCulture.Name;
         TimeZoneInfo timeZoneInfo = null;
         // The first TimeZoneInfo-typed property on the object supplies the zone used for the DST
         // abbreviations. Without one, those keys fall back to the plain time or an empty string.
@@ -581,7 +581,7 @@ public static class EntityExtensions
                 var displayName = "";
                 if (zone != null)
                 {
-                    var tzInfo = TZNames.GetAbbreviationsForTimeZone(zone.Id, cultureInfo);
+                    var tzInfo = TZNames.GetAbbreviationsForTimeZone(zone.Id, cultureName);
                     displayName = tzInfo.Standard;
                 }
                 extended.Add(propertyInfo.Name + "DisplayName", displayName ?? "");
@@ -834,7 +834,7 @@ public static class EntityExtensions
     /// </summary>
     private static string AddTimezoneAbbreviation(DateTime dateTime, TimeZoneInfo zone)
     {
-        var cultureInfo = System.Globalization.CultureInfo.CurrentCulture.Name;
+        var cultureName = System.Globalization.CultureInfo.CurrentCulture.Name;
         if (zone == null)
             return dateTime.ToString();
 
@@ -842,7 +842,7 @@ public static class EntityExtensions
         // standard and daylight accordingly.
         var isDaylightSaving = zone.IsDaylightSavingTime(dateTime);
 
-        var tzInfo = TZNames.GetAbbreviationsForTimeZone(zone.Id, cultureInfo);
+        var tzInfo = TZNames.GetAbbreviationsForTimeZone(zone.Id, cultureName);
         var timezone = tzInfo.Standard;
         if (isDaylightSaving)
             timezone = tzInfo.Daylight;
@@ -855,13 +855,13 @@ public static class EntityExtensions
     /// </summary>
     private static string GetTimezoneAbbreviation(DateTime dateTime, TimeZoneInfo zone)
     {
-        var cultureInfo = System.Globalization.CultureInfo.CurrentCulture.Name;
+        var cultureName = System.Globalization.CultureInfo.CurrentCulture.Name;
         if (zone == null)
             return string.Empty;
 
         var isDaylightSaving = zone.IsDaylightSavingTime(dateTime);
 
-        var tzInfo = TZNames.GetAbbreviationsForTimeZone(zone.Id, cultureInfo);
+        var tzInfo = TZNames.GetAbbreviationsForTimeZone(zone.Id, cultureName);
         var timezone = tzInfo.Standard;
         if (isDaylightSaving)
             timezone = tzInfo.Daylight;
