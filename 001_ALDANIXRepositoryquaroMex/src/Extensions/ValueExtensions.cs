@@ -38,11 +38,11 @@ public static class ValueExtensions
 
     public static IDictionary<string, object> ToDictionary<TModel>(this TModel model)
     {
-        BindingFlags modelProperties = BindingFlags.Instance | BindingFlags.Public;
+        BindingFlags bindingFlags = BindingFlags.Instance | BindingFlags.Public;
         var dictionary = new Dictionary<string, object>();
         // This uses the runtime type, so properties declared on a subtype are included. A null
         // model throws here.
-        foreach (var property in model.GetType().GetProperties(modelProperties))
+        foreach (var property in model.GetType().GetProperties(bindingFlags))
         {
             if (property.CanRead)
                 dictionary.Add(property.Name, property.GetValue(model, null));
