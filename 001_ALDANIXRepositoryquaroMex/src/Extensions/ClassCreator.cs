@@ -25,8 +25,7 @@ namespace ALDANIX.Repository.quaroMex.Extensions {
                 // must be a unique, legal member name.
                 CreateProperty(tb, row.Key, row.Value.GetType());
             }
-            Type objectType = tb.CreateTypeInfo();
-            return objectType;
+            return tb.CreateTypeInfo();
         }
 
         /// <summary>
