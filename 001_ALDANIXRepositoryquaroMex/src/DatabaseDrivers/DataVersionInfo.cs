@@ -62,12 +62,11 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
         {
             // Each message line gets the same prefix, e.g. "[05Mar24 14:07:09]" plus tab, space,
             // tab, so a banner of five lines shares one time.
-            var line = "[" + DateTime.Now.ToString("ddMMMyy HH:mm:ss") + "]\t \t";
+            var prefix = "[" + DateTime.Now.ToString("ddMMMyy HH:mm:ss") + "]\t \t";
 
             foreach (var msg in messages)
             {
-                var item = line + msg;
-                Log.Add(item);
+                Log.Add(prefix + msg);
             }
 
         }
