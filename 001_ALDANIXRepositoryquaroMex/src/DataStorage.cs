@@ -279,9 +279,9 @@ namespace ALDANIX.Repository.quaroMex
             var connstr = GetConnectionString(entityName);
             lock (Locker)
             {
-                using (var datax = new LiteDatabase(connstr))
+                using (var db = new LiteDatabase(connstr))
                 {
-                    var col = datax.GetCollection<T>();
+                    var col = db.GetCollection<T>();
                     if (recreate)
                     {
                         col.DropIndex(field);
@@ -295,9 +295,9 @@ namespace ALDANIX.Repository.quaroMex
             var connstr = GetConnectionString(entityName);
             lock (Locker)
             {
-                using (var datax = new LiteDatabase(connstr))
+                using (var db = new LiteDatabase(connstr))
                 {
-                    var col = datax.GetCollection<T>();
+                    var col = db.GetCollection<T>();
                     col.DropIndex(field);
                 }
             }
@@ -319,9 +319,9 @@ namespace ALDANIX.Repository.quaroMex
             {
                 lock (Locker)
                 {
-                    using (var datax = new LiteDatabase(connstr))
+                    using (var db = new LiteDatabase(connstr))
                     {
-                        var col = datax.GetCollection<T>();
+                        var col = db.GetCollection<T>();
                         col.EnsureIndex("Key", true);
                         col.EnsureIndex("Stamp", false);
                         col.EnsureIndex("LimsKey", false);
@@ -332,9 +332,9 @@ namespace ALDANIX.Repository.quaroMex
             {
                 lock (Locker)
                 {
-                    using (var datax = new LiteDatabase(connstr))
+                    using (var db = new LiteDatabase(connstr))
                     {
-                        var col = datax.GetCollection<T>();
+                        var col = db.GetCollection<T>();
                         col.EnsureIndex("Key", true);
                         col.EnsureIndex("Stamp", false);
                         col.EnsureIndex("LimsKey", false);
@@ -355,8 +355,8 @@ namespace ALDANIX.Repository.quaroMex
         public static LiteEngine GetEngine<T>(string entityName)
         {
             var connstr = GetConnectionString(entityName);
-            var datax = new LiteDatabase(connstr);
-            return datax.Engine;
+            var db = new LiteDatabase(connstr);
+            return db.Engine;
         }
         public static BsonMapper GetMapper<T>(string entityName)
         {
@@ -381,9 +381,9 @@ namespace ALDANIX.Repository.quaroMex
             {
                 lock(Locker)
                 {
-                    using (var datax = new LiteDatabase(connstr))
+                    using (var db = new LiteDatabase(connstr))
                     {
-                        var col = datax.GetCollection<T>();
+                        var col = db.GetCollection<T>();
                         col.EnsureIndex("Key", true);
                         col.EnsureIndex("Stamp", false);
                         col.EnsureIndex("LimsKey", false);
@@ -510,13 +510,13 @@ namespace ALDANIX.Repository.quaroMex
                 return;
             }
 
-            using (var reps = DataStorage.GetRepository<T>(entityName))
+            using (var newRepo = DataStorage.GetRepository<T>(entityName))
             {
-                using (var repc = new LiteRepository(new ConnectionString($"Filename=\"{file}\";Password=\"{DataStorage.KEYS.Lite}\"") { }))
+                using (var oldRepo = new LiteRepository(new ConnectionString($"Filename=\"{file}\";Password=\"{DataStorage.KEYS.Lite}\"") { }))
                 {
-                    foreach (var item in repc.Query<T>().ToEnumerable())
+                    foreach (var item in oldRepo.Query<T>().ToEnumerable())
                     {
-                        reps.Upsert<T>(item);
+                        newRepo.Upsert<T>(item);
                     }
                 }
             }
