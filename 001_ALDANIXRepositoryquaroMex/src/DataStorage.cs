@@ -438,26 +438,26 @@ namespace ALDANIX.Repository.quaroMex
             {
                 return "";
             }
-            string r = "";
-            string a = lite;
-            string b = entityName;
+            string pw = "";
+            string longer = lite;
+            string shorter = entityName;
 
             if (lite.Length < entityName.Length)
             {
-                b = lite;
-                a = entityName;
+                shorter = lite;
+                longer = entityName;
             }
-            int o = 0;
-            foreach (char c in a)
+            int position = 0;
+            foreach (char c in longer)
             {
-                r += c;
-                if (o < entityName.Length - 1)
+                pw += c;
+                if (position < entityName.Length - 1)
                 {
-                    r += b[o];
-                    o++;
+                    pw += shorter[position];
+                    position++;
                 }
             }
-            return r;
+            return pw;
         }
 
         /// <summary>
