@@ -178,15 +178,15 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
             // EncKey and IV are decoded first and then read as Base64, and Lite keeps the decoded
             // Base64 text of the key.
-            string str = Settings.EncKey.DecodeString();
-            string str2 = Settings.IV.DecodeString();
-            byte[] bytes = Convert.FromBase64String(str);
-            byte[] iV = Convert.FromBase64String(str2);
+            string key = Settings.EncKey.DecodeString();
+            string iv = Settings.IV.DecodeString();
+            byte[] keyBytes = Convert.FromBase64String(key);
+            byte[] ivBytes = Convert.FromBase64String(iv);
             return new EncKeys
             {
-                ByteKey = bytes,
-                IV = iV,
-                Lite = str
+                ByteKey = keyBytes,
+                IV = ivBytes,
+                Lite = key
             };
         }
         #endregion
