@@ -67,8 +67,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
                 }
                 // The caller gets a fresh clone on every read, so changes to the returned
                 // dictionary never reach the cached key set.
-                var lockKeys = EncKEYS.CloneAs<Dictionary<string, string>>();
-                return lockKeys;
+                return EncKEYS.CloneAs<Dictionary<string, string>>();
             }
         }
 
