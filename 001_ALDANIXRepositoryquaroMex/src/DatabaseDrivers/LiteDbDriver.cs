@@ -194,8 +194,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     public IEnumerable<T> GetHot(int days)
     {
       if (days == 0) { return GetAll(); }
-      var z = days * -1;
-      var startDate = DateTime.Now.AddDays(z);
+      var startDate = DateTime.Now.AddDays(days * -1);
       var filters = new List<FieldFilterInfo>();
       filters.Add(FieldFilterInfo.GreaterThanOrEqualsValue("Stamp", startDate));
 
@@ -255,9 +254,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       var key = string.Concat("<", clientName, "|", clientKey, ">").ToLower();
 
-      var record = DB.FindOne(x => x.LimsKey.Contains(key));
-
-      return record;
+      return DB.FindOne(x => x.LimsKey.Contains(key));
 
     }
 
@@ -923,8 +920,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
       foreach (var value in values)
       {
-        var xx = fieldInfo.PropertyType.ToString();
-        switch (xx)
+        var fieldType = fieldInfo.PropertyType.ToString();
+        switch (fieldType)
         {
           case "System.Nullable`1[System.DateTime]":
             if (!DateTime.TryParse(value.ToString(), out DateTime valueDate1))
@@ -960,8 +957,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
 
       foreach (var value in values)
       {
-        var xx = fieldInfo.PropertyType.ToString();
-        switch (xx)
+        var fieldType = fieldInfo.PropertyType.ToString();
+        switch (fieldType)
         {
           case "System.Nullable`1[System.DateTime]":
             if (!DateTime.TryParse(value.ToString(), out DateTime valueDate1))
@@ -997,8 +994,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(valueLeft.ToString(), out DateTime dateLeft) &&
@@ -1040,8 +1037,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(value.ToString(), out DateTime dateValue))
@@ -1062,8 +1059,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(value.ToString(), out DateTime dateValue))
@@ -1084,8 +1081,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(value.ToString(), out DateTime dateValue))
@@ -1106,8 +1103,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     {
       //Check to see if this is a date
       var fieldInfo = GetFieldPropertyInfo(field);
-      var xx = fieldInfo.PropertyType.ToString();
-      switch (xx)
+      var fieldType = fieldInfo.PropertyType.ToString();
+      switch (fieldType)
       {
         case "System.Nullable`1[System.DateTime]":
           if (DateTime.TryParse(value.ToString(), out DateTime dateValue))
@@ -1216,12 +1213,11 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     public Dictionary<string, bool> GetIndexes()
     {
       var results = new Dictionary<string, bool>();
-      var r = GetIndexInfos();
-      foreach (var rr in r)
+      foreach (var indexInfo in GetIndexInfos())
       {
-        var fieldName = rr["name"].AsString;
-        var fieldValue = rr["unique"].AsBoolean;
-        results.Add(fieldName, fieldValue);
+        var fieldName = indexInfo["name"].AsString;
+        var isUnique = indexInfo["unique"].AsBoolean;
+        results.Add(fieldName, isUnique);
       }
 
       return results;
@@ -1243,7 +1239,6 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     /// <returns></returns>
     public bool NeedsUpdated()
     {
-      var tmpResult = false;
       var newDataVersion = new DataVersionInfo();
       var fileName = $"{RepositoryName}.VersionInfo";
       var verPath = Path.Combine(StorageLocation, fileName);
@@ -1261,7 +1256,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
           return true;
         }
       }
-      return tmpResult;
+      return false;
     }
 
     /// <summary>
@@ -1288,8 +1283,8 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
       foreach (var i in GetIndexInfos())
       {
         var fieldName = i["name"].AsString;
-        var fieldValue = i["unique"].AsBoolean;
-        newRepo.AddIndex(fieldName, fieldValue);
+        var isUnique = i["unique"].AsBoolean;
+        newRepo.AddIndex(fieldName, isUnique);
       }
 
       var count = 0;
@@ -1403,14 +1398,14 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
         try
         {
           var fromdate = DateTime.MinValue;
-          var t = Path.GetFileName(upsertNowDbFilePath).Split('.');
-          var i = t.Length - 2;
+          var nameParts = Path.GetFileName(upsertNowDbFilePath).Split('.');
+          var i = nameParts.Length - 2;
           // A name with only one dot, such as "Repo.UpsertNow", has no date part, so every record
           // is imported.
           if (i != 0)
           {
             string formatString = "yyyyMMdd";
-            fromdate = DateTime.ParseExact(t[i], formatString, new System.Globalization.CultureInfo("en-US"));
+            fromdate = DateTime.ParseExact(nameParts[i], formatString, new System.Globalization.CultureInfo("en-US"));
           }
 
           //Get the password
@@ -1533,8 +1528,7 @@ namespace ALDANIX.Repository.quaroMex.DatabaseDrivers
     }
     private string SerializeRec(object objToSerialize)
     {
-      string strJson = JsonConvert.SerializeObject(objToSerialize, SerializerSettingsWithError);
-      return strJson;
+      return JsonConvert.SerializeObject(objToSerialize, SerializerSettingsWithError);
     }
 
     private JsonSerializerSettings SerializerSettingsWithError => new JsonSerializerSettings
