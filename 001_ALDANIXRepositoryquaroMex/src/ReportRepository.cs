@@ -101,7 +101,7 @@ namespace ALDANIX.Repository.quaroMex
         public void PublishReportsTile(DashboardDisplayItem ddi)
         {
             DataRequestRepository request = Services.GetRequiredService<DataRequestRepository>();
-            string userId = ((EntityRecord)SessionManager.CurrentUser)?.Key;
+            string userId = SessionManager.CurrentUser?.Key;
             ALDANIX.Business.DataRequest.DataRequest r = request.GetRequest("ReportsCount", SessionManager.CurrentUser?.DefaultRole);
 
             IEnumerable<object> records = this.Entities.Lookup(r, null).GetAwaiter().GetResult();
@@ -127,7 +127,7 @@ namespace ALDANIX.Repository.quaroMex
             List<string> entityIds = (from object x in request.Data
                                       select x.GetType().GetProperty(attachedTo).GetValue(x)).Cast<string>().Distinct().ToList();
 
-            string userId = ((UserInfo)request.CurrentUser).Key;
+            string userId = request.CurrentUser.Key;
             Dictionary<string, bool> notSeen = HasUserNotSeenThoseReports(userId, entityIds, typeOfReport);
             foreach (dynamic o in request.Data)
             {
@@ -153,7 +153,7 @@ namespace ALDANIX.Repository.quaroMex
                 typeOfReport = request.Args["typeOfReport"];
             }
 
-            string userId = ((UserInfo)request.CurrentUser).Key;
+            string userId = request.CurrentUser.Key;
 
 
             object item = request.Data.FirstOrDefault();
@@ -197,7 +197,7 @@ namespace ALDANIX.Repository.quaroMex
                         o.IsNew = true;
                 }
                 request.Finals = r;
-                request.Data = (List<object>)r.Data;
+                request.Data = r.Data;
                 return;
                 //END-HACK
             }

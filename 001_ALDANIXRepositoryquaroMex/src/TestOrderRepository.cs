@@ -1175,7 +1175,7 @@ namespace ALDANIX.Repository.quaroMex
             {
                 // If no patient has this key, the key is tried as a LimsPID value. When that finds
                 // a patient, the order is re-pointed to the patient's portal key.
-                patient = (PatientInfo)Patients.FetchFirst("LimsPID", order.PatientKey);
+                patient = Patients.FetchFirst("LimsPID", order.PatientKey);
                 if (patient != null)
                 {
                     order.PatientKey = patient.Key;
