@@ -100,14 +100,14 @@ namespace ALDANIX.Repository.quaroMex
 
         public void PublishReportsTile(DashboardDisplayItem ddi)
         {
-            DataRequestRepository request = Services.GetRequiredService<DataRequestRepository>();
+            DataRequestRepository dataRequests = Services.GetRequiredService<DataRequestRepository>();
             string userId = SessionManager.CurrentUser?.Key;
-            ALDANIX.Business.DataRequest.DataRequest r = request.GetRequest("ReportsCount", SessionManager.CurrentUser?.DefaultRole);
+            ALDANIX.Business.DataRequest.DataRequest r = dataRequests.GetRequest("ReportsCount", SessionManager.CurrentUser?.DefaultRole);
 
             IEnumerable<object> records = this.Entities.Lookup(r, null).GetAwaiter().GetResult();
             ddi.Value = records.Count();
-            int id = records.Where(x => !((ReportInfo)x).ViewByUsers.Contains(userId) && !((ReportInfo)x).ViewByFacilities.Contains(((ReportInfo)x).FacilityKey) && !((ReportInfo)x).IsOld).Count();
-            ddi.ProgressValue = id;
+            int unreadCount = records.Where(x => !((ReportInfo)x).ViewByUsers.Contains(userId) && !((ReportInfo)x).ViewByFacilities.Contains(((ReportInfo)x).FacilityKey) && !((ReportInfo)x).IsOld).Count();
+            ddi.ProgressValue = unreadCount;
         }
         public void SetHasUnreadReport(RepoCommandRequest request)
         {
@@ -163,9 +163,9 @@ namespace ALDANIX.Repository.quaroMex
                 return;
 
             List<string> entityIds = request.Data.Select(x => prop.GetValue(x)).Cast<string>().Distinct().ToList();
-            List<string> noReport = GetUnreadReports(entityIds, userId, typeOfReport).Select(x => x.AttachedToKey).Distinct().ToList();
+            List<string> unreadKeys = GetUnreadReports(entityIds, userId, typeOfReport).Select(x => x.AttachedToKey).Distinct().ToList();
 
-            var unreadCnt = request.Data.Join(noReport, x => prop.GetValue(x), y => (object)y, (x, y) => x);
+            var unreadItems = request.Data.Join(unreadKeys, x => prop.GetValue(x), y => (object)y, (x, y) => x);
 
 
 
@@ -179,14 +179,14 @@ namespace ALDANIX.Repository.quaroMex
 
                 //HACK
                 DataResults r = new DataResults();
-                r.TotalItems = unreadCnt.Count();
+                r.TotalItems = unreadItems.Count();
                 if (request.PageNumber == 1)
                 {
-                    r.Data = unreadCnt.Take(take).ToList();
+                    r.Data = unreadItems.Take(take).ToList();
                 }
                 else
                 {
-                    r.Data = unreadCnt.Skip(skip).Take(take).ToList();
+                    r.Data = unreadItems.Skip(skip).Take(take).ToList();
                 }
 
                 foreach (dynamic o in r.Data)
@@ -202,7 +202,7 @@ namespace ALDANIX.Repository.quaroMex
                 //END-HACK
             }
 
-            foreach (dynamic o in unreadCnt)
+            foreach (dynamic o in unreadItems)
             {
                 if (canHasUnreadReport)
                     o.HasUnreadReport = true;
@@ -490,21 +490,21 @@ namespace ALDANIX.Repository.quaroMex
                 }
                 else if (info.TypeOfReport?.ToLower() != "accessioning" && info.AttachedToEntity.ToLower() == "testorder")
                 {
-                    TestOrderInfo i = (TestOrderInfo)Entities.Get(info.AttachedToEntity, info.AttachedToKey);
-                    if (!i.DateOtherReportViewed.HasValue)
+                    TestOrderInfo order = (TestOrderInfo)Entities.Get(info.AttachedToEntity, info.AttachedToKey);
+                    if (!order.DateOtherReportViewed.HasValue)
                     {
-                        i.DateOtherReportViewed = DateTime.UtcNow;
-                        Entities.AddOrUpdateNoJournal(info.AttachedToEntity, i);
+                        order.DateOtherReportViewed = DateTime.UtcNow;
+                        Entities.AddOrUpdateNoJournal(info.AttachedToEntity, order);
                     }
                 }
 
                 if (!info.IsPortalReport && info.AttachedToEntity.ToLower() == "sample")
                 {
-                    SampleInfo i = (SampleInfo)Entities.Get(info.AttachedToEntity, info.AttachedToKey);
-                    if (!i.DateReportViewed.HasValue)
+                    SampleInfo sample = (SampleInfo)Entities.Get(info.AttachedToEntity, info.AttachedToKey);
+                    if (!sample.DateReportViewed.HasValue)
                     {
-                        i.DateReportViewed = DateTime.UtcNow;
-                        Entities.AddOrUpdate(info.AttachedToEntity, i);
+                        sample.DateReportViewed = DateTime.UtcNow;
+                        Entities.AddOrUpdate(info.AttachedToEntity, sample);
                     }
                 }
 
@@ -1214,9 +1214,9 @@ namespace ALDANIX.Repository.quaroMex
         {
             Timer t = new Timer(new TimerCallback(CleanUpTempFolder));
             DateTime now = DateTime.Now;
-            DateTime fiveAfter = DateTime.Now.AddMinutes(15);
+            DateTime fifteenAfter = DateTime.Now.AddMinutes(15);
 
-            TimeSpan ts15Min = fiveAfter - now;
+            TimeSpan ts15Min = fifteenAfter - now;
             t.Change(ts15Min, new TimeSpan(0, 15, 0));
             _tempCleanupTimer = t;
         }
@@ -1350,9 +1350,9 @@ namespace ALDANIX.Repository.quaroMex
             await AWS.DeleteObjectAsync(deleteObjectRequest);
         }
 
-        private string CalculateSha512FromLocalFile(ReportInfo filename)
+        private string CalculateSha512FromLocalFile(ReportInfo info)
         {
-            using (var stream = new FileStream(GetLocalReportPath(filename), FileMode.Open))
+            using (var stream = new FileStream(GetLocalReportPath(info), FileMode.Open))
             using (var bstream = new BufferedStream(stream))
             using (SHA512Managed sha = new SHA512Managed())
             {
