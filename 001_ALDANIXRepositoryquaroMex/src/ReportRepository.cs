@@ -667,9 +667,7 @@ namespace ALDANIX.Repository.quaroMex
 
                         if (!existing.Any())
                         {
-                            var data = new Dictionary<string, string>();
-                            string txn = "TestOrder";
-                            Notifications.AddNotification(data, np, null, txn, nameof(TestOrderRepository.SendSummaryNotification));
+                            Notifications.AddNotification(new Dictionary<string, string>(), np, null, "TestOrder", nameof(TestOrderRepository.SendSummaryNotification));
                         }
                     }
 
