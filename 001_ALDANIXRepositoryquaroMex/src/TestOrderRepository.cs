@@ -1258,10 +1258,10 @@ namespace ALDANIX.Repository.quaroMex
             {
                 return;
             }
-            LabLocatioInfo facility = LabLocations.Find(order.LabLocationKey);
-            if (facility != null)
+            LabLocatioInfo labLocation = LabLocations.Find(order.LabLocationKey);
+            if (labLocation != null)
             {
-                order.FillLabLocationDetails(facility);
+                order.FillLabLocationDetails(labLocation);
             }
         }
 
