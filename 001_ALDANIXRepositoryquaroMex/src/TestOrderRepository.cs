@@ -502,8 +502,6 @@ namespace ALDANIX.Repository.quaroMex
                 // Received, once for each enabled preference.
                 if (order.Status != TestOrderStatus.Received && item.Status == TestOrderStatus.Received)
                 {
-                    NotificationPreferenceRepository notificationPreferences = NotificationPreferences;
-
                     List<FieldFilterInfo> filters = new List<FieldFilterInfo>()
                     {
                         new FieldFilterInfo
@@ -520,7 +518,7 @@ namespace ALDANIX.Repository.quaroMex
                         }
                     };
 
-                    var notificationSettings = notificationPreferences.Lookup(filters);
+                    var notificationSettings = NotificationPreferences.Lookup(filters);
 
                     foreach (NotificationPreferenceInfo notificationSetting in notificationSettings)
                     {
@@ -600,8 +598,6 @@ namespace ALDANIX.Repository.quaroMex
                     Task.Run(() => this.SendTestOrderPendingReviewEmail(item, user));
                 }
 
-                NotificationPreferenceRepository notificationPreferences = NotificationPreferences;
-
                 List<FieldFilterInfo> filters = new List<FieldFilterInfo>()
                 {
                     new FieldFilterInfo
@@ -618,7 +614,7 @@ namespace ALDANIX.Repository.quaroMex
                     }
                 };
 
-                var notificationSettings = notificationPreferences.Lookup(filters);
+                var notificationSettings = NotificationPreferences.Lookup(filters);
 
                 foreach (NotificationPreferenceInfo notificationSetting in notificationSettings)
                 {
