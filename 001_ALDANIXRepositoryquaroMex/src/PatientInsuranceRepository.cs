@@ -75,10 +75,10 @@ namespace ALDANIX.Repository.quaroMex
         {
             if (string.IsNullOrEmpty(info.InsuranceProviderKey)) return;
             
-                var srv = (InsuranceProviderInfo)Entities.Get("InsuranceProvider", info.InsuranceProviderKey);
-                if (srv != null)
+                var provider = (InsuranceProviderInfo)Entities.Get("InsuranceProvider", info.InsuranceProviderKey);
+                if (provider != null)
                 {
-                    info.FillInsuranceProviderInfo(srv);
+                    info.FillInsuranceProviderInfo(provider);
                 }
             
         }
