@@ -51,8 +51,7 @@ namespace ALDANIX.Repository.quaroMex
 			{
 				// Tests are cloned so editing results does not change the tests stored on the
 				// order.
-				var testClone = item.Clone();
-				result.Tests.Add(testClone);
+				result.Tests.Add(item.Clone());
 			}
 			// Goes through the upsert request path with journaling on, not the direct AddOrUpdate
 			// used elsewhere.
