@@ -489,10 +489,10 @@ namespace ALDANIX.Repository.quaroMex
             if (string.IsNullOrEmpty(order.PatientPrimaryInsuranceKey))
                 return;
 
-            var contact = (VTPatientInsuranceInfo)Entities.Get("VTPatientInsurance", order.PatientPrimaryInsuranceKey);
+            var insurance = (VTPatientInsuranceInfo)Entities.Get("VTPatientInsurance", order.PatientPrimaryInsuranceKey);
 
-            if (contact != null)
-                order.FillPrimaryInsuranceInfo(contact);
+            if (insurance != null)
+                order.FillPrimaryInsuranceInfo(insurance);
         }
 
         private void FillOrderSecondaryInsuranceInfo(VTTestOrderInfo order)
@@ -500,10 +500,10 @@ namespace ALDANIX.Repository.quaroMex
             if (string.IsNullOrEmpty(order.PatientSecondaryInsuranceKey))
                 return;
 
-            var contact = (VTPatientInsuranceInfo)Entities.Get("VTPatientInsurance", order.PatientSecondaryInsuranceKey);
+            var insurance = (VTPatientInsuranceInfo)Entities.Get("VTPatientInsurance", order.PatientSecondaryInsuranceKey);
 
-            if (contact != null)
-                order.FillSecondaryInsuranceInfo(contact);
+            if (insurance != null)
+                order.FillSecondaryInsuranceInfo(insurance);
         }
 
         public ReportInfo SendToReporting(VTTestOrderInfo reportableItem, string unique)
