@@ -522,11 +522,11 @@ namespace ALDANIX.Repository.quaroMex
                 TypeOfReport = "Accessioning"
             };
 
-            var requestRepo = new ReportCreationRequest();
+            var reportCreationRequest = new ReportCreationRequest();
 
             var order = FillTestsNames(reportableItem);
-            requestRepo.DataObject = order.ExtendObjectProperties();
-            requestRepo.Template = Settings.ClientCode.ToUpper();
+            reportCreationRequest.DataObject = order.ExtendObjectProperties();
+            reportCreationRequest.Template = Settings.ClientCode.ToUpper();
 
             if (!string.IsNullOrEmpty(reportableItem.FormKey))
             {
@@ -536,14 +536,14 @@ namespace ALDANIX.Repository.quaroMex
                     // The checks run in order and later matches overwrite earlier ones. A form
                     // name containing both "203" and "408" uses the 408 template. A name with none
                     // of them keeps the plain client-code template.
-                    if (f.Name.Contains("201")) requestRepo.Template = $"{Settings.ClientCode.ToUpper()}201";
-                    if (f.Name.Contains("203")) requestRepo.Template = $"{Settings.ClientCode.ToUpper()}203";
-                    if (f.Name.Contains("408")) requestRepo.Template = $"{Settings.ClientCode.ToUpper()}408";
+                    if (f.Name.Contains("201")) reportCreationRequest.Template = $"{Settings.ClientCode.ToUpper()}201";
+                    if (f.Name.Contains("203")) reportCreationRequest.Template = $"{Settings.ClientCode.ToUpper()}203";
+                    if (f.Name.Contains("408")) reportCreationRequest.Template = $"{Settings.ClientCode.ToUpper()}408";
                 }
             }
             // This blocks until the PDF bytes are returned. It is called from a background task,
             // so the save itself is not held up.
-            var bytes = this.Extensions.CreatePdf(requestRepo).GetAwaiter().GetResult();
+            var bytes = this.Extensions.CreatePdf(reportCreationRequest).GetAwaiter().GetResult();
             reportInfo.AttachmentFileBytes = bytes;
 
             Reports.AddReport(reportInfo);
@@ -571,24 +571,24 @@ namespace ALDANIX.Repository.quaroMex
                 TypeOfReport = "Accessioning"
             };
 
-            var requestRepo = new ReportCreationRequest();
+            var reportCreationRequest = new ReportCreationRequest();
 
             var order = FillTestsNames(reportableItem);
-            requestRepo.DataObject = order.ExtendObjectProperties();
-            requestRepo.Template = Settings.ClientCode.ToUpper();
+            reportCreationRequest.DataObject = order.ExtendObjectProperties();
+            reportCreationRequest.Template = Settings.ClientCode.ToUpper();
 
             if (!string.IsNullOrEmpty(reportableItem.FormKey))
             {
                 var f = this.FormRepo.GetFormOnly(reportableItem.FormKey);
                 if (f != null)
                 {
-                    if (f.Name.Contains("201")) requestRepo.Template = $"{Settings.ClientCode.ToUpper()}201";
-                    if (f.Name.Contains("203")) requestRepo.Template = $"{Settings.ClientCode.ToUpper()}203";
-                    if (f.Name.Contains("408")) requestRepo.Template = $"{Settings.ClientCode.ToUpper()}408";
+                    if (f.Name.Contains("201")) reportCreationRequest.Template = $"{Settings.ClientCode.ToUpper()}201";
+                    if (f.Name.Contains("203")) reportCreationRequest.Template = $"{Settings.ClientCode.ToUpper()}203";
+                    if (f.Name.Contains("408")) reportCreationRequest.Template = $"{Settings.ClientCode.ToUpper()}408";
                 }
             }
 
-            var bytes = this.Extensions.CreatePdf(requestRepo).GetAwaiter().GetResult();
+            var bytes = this.Extensions.CreatePdf(reportCreationRequest).GetAwaiter().GetResult();
             reportInfo.AttachmentFileBytes = bytes;
 
             Reports.AddReport(reportInfo);
@@ -634,19 +634,19 @@ namespace ALDANIX.Repository.quaroMex
         {
             // The JSON round trip makes a separate VTTestOrderExt copy. Adding the name lists here
             // never changes the stored order.
-            var jObj = JsonConvert.DeserializeObject<VTTestOrderExt>(JObject.FromObject(order).ToString());
-            if (jObj.Tests != null && jObj.Tests.Any())
+            var result = JsonConvert.DeserializeObject<VTTestOrderExt>(JObject.FromObject(order).ToString());
+            if (result.Tests != null && result.Tests.Any())
             {
                 // Distinct removes repeated references to the same test. The names keep the order
                 // in which the tests were selected.
-                jObj.TestsNames = jObj.Tests.Distinct().Select(t => t.Name).ToList();
+                result.TestsNames = result.Tests.Distinct().Select(t => t.Name).ToList();
             }
 
-            if (jObj.ConfirmationTests != null && jObj.ConfirmationTests.Any())
+            if (result.ConfirmationTests != null && result.ConfirmationTests.Any())
             {
-                jObj.ConfirmationTestsNames = jObj.ConfirmationTests.Distinct().Select(t => t.Name).ToList();
+                result.ConfirmationTestsNames = result.ConfirmationTests.Distinct().Select(t => t.Name).ToList();
             }
-            return jObj;
+            return result;
         }
 
         private void SetPatientDrugs(VTTestOrderInfo item)
