@@ -543,8 +543,7 @@ namespace ALDANIX.Repository.quaroMex
             }
             // This blocks until the PDF bytes are returned. It is called from a background task,
             // so the save itself is not held up.
-            var bytes = this.Extensions.CreatePdf(reportCreationRequest).GetAwaiter().GetResult();
-            reportInfo.AttachmentFileBytes = bytes;
+            reportInfo.AttachmentFileBytes = this.Extensions.CreatePdf(reportCreationRequest).GetAwaiter().GetResult();
 
             Reports.AddReport(reportInfo);
 
@@ -588,8 +587,7 @@ namespace ALDANIX.Repository.quaroMex
                 }
             }
 
-            var bytes = this.Extensions.CreatePdf(reportCreationRequest).GetAwaiter().GetResult();
-            reportInfo.AttachmentFileBytes = bytes;
+            reportInfo.AttachmentFileBytes = this.Extensions.CreatePdf(reportCreationRequest).GetAwaiter().GetResult();
 
             Reports.AddReport(reportInfo);
 
