@@ -218,7 +218,7 @@ namespace ALDANIX.Repository.quaroMex
         public List<ReportInfo> GetUnreadReports(List<string> attachedToKeys, string userId, string typeOfReport)
         {
             IEnumerable<ReportInfo> response =
-                 from ReportInfo x in Records.Values join string y in attachedToKeys on x.AttachedToKey equals y select x;
+                 from x in Records.Values join y in attachedToKeys on x.AttachedToKey equals y select x;
 
             if (!string.IsNullOrEmpty(typeOfReport))
             {
