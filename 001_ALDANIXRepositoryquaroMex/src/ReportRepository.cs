@@ -100,14 +100,14 @@ namespace ALDANIX.Repository.quaroMex
 
         public void PublishReportsTile(DashboardDisplayItem ddi)
         {
-            DataRequestRepository request = Services.GetRequiredService<DataRequestRepository>();
-            string userId = ((EntityRecord)SessionManager.CurrentUser)?.Key;
-            ALDANIX.Business.DataRequest.DataRequest r = request.GetRequest("ReportsCount", SessionManager.CurrentUser?.DefaultRole);
+            DataRequestRepository dataRequests = Services.GetRequiredService<DataRequestRepository>();
+            string userId = SessionManager.CurrentUser?.Key;
+            ALDANIX.Business.DataRequest.DataRequest r = dataRequests.GetRequest("ReportsCount", SessionManager.CurrentUser?.DefaultRole);
 
             IEnumerable<object> records = this.Entities.Lookup(r, null).GetAwaiter().GetResult();
             ddi.Value = records.Count();
-            int id = records.Where(x => !((ReportInfo)x).ViewByUsers.Contains(userId) && !((ReportInfo)x).ViewByFacilities.Contains(((ReportInfo)x).FacilityKey) && !((ReportInfo)x).IsOld).Count();
-            ddi.ProgressValue = id;
+            int unreadCount = records.Where(x => !((ReportInfo)x).ViewByUsers.Contains(userId) && !((ReportInfo)x).ViewByFacilities.Contains(((ReportInfo)x).FacilityKey) && !((ReportInfo)x).IsOld).Count();
+            ddi.ProgressValue = unreadCount;
         }
         public void SetHasUnreadReport(RepoCommandRequest request)
         {
@@ -127,7 +127,7 @@ namespace ALDANIX.Repository.quaroMex
             List<string> entityIds = (from object x in request.Data
                                       select x.GetType().GetProperty(attachedTo).GetValue(x)).Cast<string>().Distinct().ToList();
 
-            string userId = ((UserInfo)request.CurrentUser).Key;
+            string userId = request.CurrentUser.Key;
             Dictionary<string, bool> notSeen = HasUserNotSeenThoseReports(userId, entityIds, typeOfReport);
             foreach (dynamic o in request.Data)
             {
@@ -153,7 +153,7 @@ namespace ALDANIX.Repository.quaroMex
                 typeOfReport = request.Args["typeOfReport"];
             }
 
-            string userId = ((UserInfo)request.CurrentUser).Key;
+            string userId = request.CurrentUser.Key;
 
 
             object item = request.Data.FirstOrDefault();
@@ -163,9 +163,9 @@ namespace ALDANIX.Repository.quaroMex
                 return;
 
             List<string> entityIds = request.Data.Select(x => prop.GetValue(x)).Cast<string>().Distinct().ToList();
-            List<string> noReport = GetUnreadReports(entityIds, userId, typeOfReport).Select(x => x.AttachedToKey).Distinct().ToList();
+            List<string> unreadKeys = GetUnreadReports(entityIds, userId, typeOfReport).Select(x => x.AttachedToKey).Distinct().ToList();
 
-            var unreadCnt = request.Data.Join(noReport, x => prop.GetValue(x), y => (object)y, (x, y) => x);
+            var unreadItems = request.Data.Join(unreadKeys, x => prop.GetValue(x), y => (object)y, (x, y) => x);
 
 
 
@@ -179,14 +179,14 @@ namespace ALDANIX.Repository.quaroMex
 
                 //HACK
                 DataResults r = new DataResults();
-                r.TotalItems = unreadCnt.Count();
+                r.TotalItems = unreadItems.Count();
                 if (request.PageNumber == 1)
                 {
-                    r.Data = unreadCnt.Take(take).ToList();
+                    r.Data = unreadItems.Take(take).ToList();
                 }
                 else
                 {
-                    r.Data = unreadCnt.Skip(skip).Take(take).ToList();
+                    r.Data = unreadItems.Skip(skip).Take(take).ToList();
                 }
 
                 foreach (dynamic o in r.Data)
@@ -197,12 +197,12 @@ namespace ALDANIX.Repository.quaroMex
                         o.IsNew = true;
                 }
                 request.Finals = r;
-                request.Data = (List<object>)r.Data;
+                request.Data = r.Data;
                 return;
                 //END-HACK
             }
 
-            foreach (dynamic o in unreadCnt)
+            foreach (dynamic o in unreadItems)
             {
                 if (canHasUnreadReport)
                     o.HasUnreadReport = true;
@@ -218,7 +218,7 @@ namespace ALDANIX.Repository.quaroMex
         public List<ReportInfo> GetUnreadReports(List<string> attachedToKeys, string userId, string typeOfReport)
         {
             IEnumerable<ReportInfo> response =
-                 from ReportInfo x in Records.Values join string y in attachedToKeys on x.AttachedToKey equals y select x;
+                 from x in Records.Values join y in attachedToKeys on x.AttachedToKey equals y select x;
 
             if (!string.IsNullOrEmpty(typeOfReport))
             {
@@ -490,21 +490,21 @@ namespace ALDANIX.Repository.quaroMex
                 }
                 else if (info.TypeOfReport?.ToLower() != "accessioning" && info.AttachedToEntity.ToLower() == "testorder")
                 {
-                    TestOrderInfo i = (TestOrderInfo)Entities.Get(info.AttachedToEntity, info.AttachedToKey);
-                    if (!i.DateOtherReportViewed.HasValue)
+                    TestOrderInfo order = (TestOrderInfo)Entities.Get(info.AttachedToEntity, info.AttachedToKey);
+                    if (!order.DateOtherReportViewed.HasValue)
                     {
-                        i.DateOtherReportViewed = DateTime.UtcNow;
-                        Entities.AddOrUpdateNoJournal(info.AttachedToEntity, i);
+                        order.DateOtherReportViewed = DateTime.UtcNow;
+                        Entities.AddOrUpdateNoJournal(info.AttachedToEntity, order);
                     }
                 }
 
                 if (!info.IsPortalReport && info.AttachedToEntity.ToLower() == "sample")
                 {
-                    SampleInfo i = (SampleInfo)Entities.Get(info.AttachedToEntity, info.AttachedToKey);
-                    if (!i.DateReportViewed.HasValue)
+                    SampleInfo sample = (SampleInfo)Entities.Get(info.AttachedToEntity, info.AttachedToKey);
+                    if (!sample.DateReportViewed.HasValue)
                     {
-                        i.DateReportViewed = DateTime.UtcNow;
-                        Entities.AddOrUpdate(info.AttachedToEntity, i);
+                        sample.DateReportViewed = DateTime.UtcNow;
+                        Entities.AddOrUpdate(info.AttachedToEntity, sample);
                     }
                 }
 
@@ -667,9 +667,7 @@ namespace ALDANIX.Repository.quaroMex
 
                         if (!existing.Any())
                         {
-                            var data = new Dictionary<string, string>();
-                            string txn = "TestOrder";
-                            Notifications.AddNotification(data, np, null, txn, nameof(TestOrderRepository.SendSummaryNotification));
+                            Notifications.AddNotification(new Dictionary<string, string>(), np, null, "TestOrder", nameof(TestOrderRepository.SendSummaryNotification));
                         }
                     }
 
@@ -1214,9 +1212,9 @@ namespace ALDANIX.Repository.quaroMex
         {
             Timer t = new Timer(new TimerCallback(CleanUpTempFolder));
             DateTime now = DateTime.Now;
-            DateTime fiveAfter = DateTime.Now.AddMinutes(15);
+            DateTime fifteenAfter = DateTime.Now.AddMinutes(15);
 
-            TimeSpan ts15Min = fiveAfter - now;
+            TimeSpan ts15Min = fifteenAfter - now;
             t.Change(ts15Min, new TimeSpan(0, 15, 0));
             _tempCleanupTimer = t;
         }
@@ -1350,9 +1348,9 @@ namespace ALDANIX.Repository.quaroMex
             await AWS.DeleteObjectAsync(deleteObjectRequest);
         }
 
-        private string CalculateSha512FromLocalFile(ReportInfo filename)
+        private string CalculateSha512FromLocalFile(ReportInfo info)
         {
-            using (var stream = new FileStream(GetLocalReportPath(filename), FileMode.Open))
+            using (var stream = new FileStream(GetLocalReportPath(info), FileMode.Open))
             using (var bstream = new BufferedStream(stream))
             using (SHA512Managed sha = new SHA512Managed())
             {

@@ -502,8 +502,6 @@ namespace ALDANIX.Repository.quaroMex
                 // Received, once for each enabled preference.
                 if (order.Status != TestOrderStatus.Received && item.Status == TestOrderStatus.Received)
                 {
-                    NotificationPreferenceRepository notificationPreferences = NotificationPreferences;
-
                     List<FieldFilterInfo> filters = new List<FieldFilterInfo>()
                     {
                         new FieldFilterInfo
@@ -520,7 +518,7 @@ namespace ALDANIX.Repository.quaroMex
                         }
                     };
 
-                    var notificationSettings = notificationPreferences.Lookup(filters);
+                    var notificationSettings = NotificationPreferences.Lookup(filters);
 
                     foreach (NotificationPreferenceInfo notificationSetting in notificationSettings)
                     {
@@ -600,8 +598,6 @@ namespace ALDANIX.Repository.quaroMex
                     Task.Run(() => this.SendTestOrderPendingReviewEmail(item, user));
                 }
 
-                NotificationPreferenceRepository notificationPreferences = NotificationPreferences;
-
                 List<FieldFilterInfo> filters = new List<FieldFilterInfo>()
                 {
                     new FieldFilterInfo
@@ -618,7 +614,7 @@ namespace ALDANIX.Repository.quaroMex
                     }
                 };
 
-                var notificationSettings = notificationPreferences.Lookup(filters);
+                var notificationSettings = NotificationPreferences.Lookup(filters);
 
                 foreach (NotificationPreferenceInfo notificationSetting in notificationSettings)
                 {
@@ -1175,7 +1171,7 @@ namespace ALDANIX.Repository.quaroMex
             {
                 // If no patient has this key, the key is tried as a LimsPID value. When that finds
                 // a patient, the order is re-pointed to the patient's portal key.
-                patient = (PatientInfo)Patients.FetchFirst("LimsPID", order.PatientKey);
+                patient = Patients.FetchFirst("LimsPID", order.PatientKey);
                 if (patient != null)
                 {
                     order.PatientKey = patient.Key;
@@ -1258,10 +1254,10 @@ namespace ALDANIX.Repository.quaroMex
             {
                 return;
             }
-            LabLocatioInfo facility = LabLocations.Find(order.LabLocationKey);
-            if (facility != null)
+            LabLocatioInfo labLocation = LabLocations.Find(order.LabLocationKey);
+            if (labLocation != null)
             {
-                order.FillLabLocationDetails(facility);
+                order.FillLabLocationDetails(labLocation);
             }
         }
 
