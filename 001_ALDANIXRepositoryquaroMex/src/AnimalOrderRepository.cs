@@ -529,17 +529,15 @@ namespace ALDANIX.Repository.quaroMex
                         notification.SendTo = user.EmailAddress;
                     }
 
-                    // Operator codes 10 and 2 are the lookup's filter operators, applied here to
-                    // the date cutoff and to "Final" reports respectively.
                     IEnumerable<string> orders = Lookup(new List<FieldFilterInfo> 
                     { 
-                        new FieldFilterInfo { FieldName = "DateSubmitted", Operator = 10, Values = new List<object> { DateTime.UtcNow.AddDays(-1) } }
+                        new FieldFilterInfo { FieldName = "DateSubmitted", Operator = (int)FilterOperator.GreaterThan, Values = new List<object> { DateTime.UtcNow.AddDays(-1) } }
                     }, null).Select(o => o.Key);
 
                     IEnumerable<string> reports = Reports.Lookup(new List<FieldFilterInfo>
                     {
-                        new FieldFilterInfo { FieldName = "DateReceived", Operator = 10, Values = new List<object> { DateTime.UtcNow.AddDays(-1) } },
-                        new FieldFilterInfo { FieldName = "TypeOfReport", Operator = 2, Values = new List<object> { "Final" } }
+                        new FieldFilterInfo { FieldName = "DateReceived", Operator = (int)FilterOperator.GreaterThan, Values = new List<object> { DateTime.UtcNow.AddDays(-1) } },
+                        new FieldFilterInfo { FieldName = "TypeOfReport", Operator = (int)FilterOperator.Equals, Values = new List<object> { "Final" } }
                     }, null).Select(r => r.AttachedToKey);
 
                     // An empty result gives an empty string, not a missing key, so the template

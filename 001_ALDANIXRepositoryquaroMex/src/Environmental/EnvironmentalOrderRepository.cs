@@ -545,9 +545,8 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                         new FieldFilterInfo
                         {
                             // Orders submitted in the last 24 hours from now, not since midnight.
-                            // The meaning of operator 10 lives in Lookup.
                             FieldName = nameof(EnvironmentalOrderInfo.DateSubmitted),
-                            Operator = 10,
+                            Operator = (int)FilterOperator.GreaterThan,
                             Values = new List<object>
                             {
                                 DateTime.UtcNow.AddDays(-1),
@@ -562,7 +561,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                         new FieldFilterInfo
                         {
                             FieldName = nameof(ReportInfo.DateReceived),
-                            Operator = 10,
+                            Operator = (int)FilterOperator.GreaterThan,
                             Values = new List<object>
                             {
                                 DateTime.UtcNow.AddDays(-1),
@@ -571,7 +570,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                         new FieldFilterInfo
                         {
                             FieldName = nameof(ReportInfo.TypeOfReport),
-                            Operator = 2,
+                            Operator = (int)FilterOperator.Equals,
                             Values = new List<object>
                             {
                                 "Final",
