@@ -81,7 +81,7 @@ namespace ALDANIX.Repository.quaroMex
         protected override AuditTrailInfo Add(UpsertRequest request)
         {
             // Avoid deadlock on operations such as add/update on these repositories since they are running on their journalization instead
-            AuditTrailInfo item = ((JToken)request.Item).ToObject<AuditTrailInfo>();
+            AuditTrailInfo item = request.Item.ToObject<AuditTrailInfo>();
 
             // A key is reserved here so the caller gets it right away, before the background write
             // has finished.

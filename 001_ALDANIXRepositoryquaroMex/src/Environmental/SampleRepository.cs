@@ -479,7 +479,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
             var patient = Patients.Find(order.PatientKey);
             if (patient == null)
             {
-                patient = (PatientInfo)Patients.FetchFirst("LimsPID", order.PatientKey);
+                patient = Patients.FetchFirst("LimsPID", order.PatientKey);
                 if (patient != null)
                 {
                     order.PatientKey = patient.Key;

@@ -79,8 +79,8 @@ namespace ALDANIX.Repository.quaroMex.Managers {
                     temp.Add(row.Key, value);
                 }
                 item.Data = temp;
-                ((Dictionary<string, object>)item.Data).UpsertValue("CreatedByKey", item.User.Key);
-                ((Dictionary<string, object>)item.Data).UpsertValue("CreatedByName", item.User.AddressingName);
+                item.Data.UpsertValue("CreatedByKey", item.User.Key);
+                item.Data.UpsertValue("CreatedByName", item.User.AddressingName);
                 RunBatchItem(item);
             }
             catch (Exception ex) {
