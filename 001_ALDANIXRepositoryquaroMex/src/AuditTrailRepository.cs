@@ -85,8 +85,7 @@ namespace ALDANIX.Repository.quaroMex
 
             // A key is reserved here so the caller gets it right away, before the background write
             // has finished.
-            string key = KeyKeeper.GetNextKey(item.Prefix, true);
-            item.Key = key;
+            item.Key = KeyKeeper.GetNextKey(item.Prefix, true);
             item.KeyEncoded = string.Empty;
             // Any incoming key is discarded, so every call creates a new entry and none updates an
             // existing one.

@@ -48,8 +48,7 @@ namespace ALDANIX.Repository.quaroMex
         /// </summary>
         public override async void Startup()
         {
-            var u = Services.GetRequiredService<IUserRepository>();
-            UserRepo = u as UsersRepository;
+            UserRepo = Services.GetRequiredService<IUserRepository>() as UsersRepository;
             HasStarted = true;
             await Task.Run(() => { InitializeData(); });
             AfterStartup();

@@ -174,8 +174,7 @@ namespace ALDANIX.Repository.quaroMex
 
         public UserItem GetCompleteUser(string key)
         {
-            var item = FetchFirst(x => x.Key == key.ToUpper());
-            return item;
+            return FetchFirst(x => x.Key == key.ToUpper());
         }
 
         public void Update(UserInfo item)
@@ -966,8 +965,7 @@ namespace ALDANIX.Repository.quaroMex
                 var result = new List<object>();
                 foreach(var item in bsonList)
                 {
-                    var item2 = ConvertBsonValue(item);
-                    result.Add(item2);
+                    result.Add(ConvertBsonValue(item));
                 }
                 return result;
             }
@@ -979,8 +977,7 @@ namespace ALDANIX.Repository.quaroMex
                 {
                     if (item1.Key != "_type")
                     {
-                        var item3 = ConvertBsonValue(item1.Value);
-                        dictOutput.Add(item1.Key, item3);
+                        dictOutput.Add(item1.Key, ConvertBsonValue(item1.Value));
                     }
                 }
                 return dictOutput;

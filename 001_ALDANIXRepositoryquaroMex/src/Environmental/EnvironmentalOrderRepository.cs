@@ -203,9 +203,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                     reportableItem.AttachedFiles = new Dictionary<string, byte[]>();
                 }
 
-                var addedReport = Reports.AddReport(report);
-
-                return addedReport;
+                return Reports.AddReport(report);
             }
             catch (Exception e)
             {

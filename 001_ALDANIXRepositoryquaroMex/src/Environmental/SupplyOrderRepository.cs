@@ -168,9 +168,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
             // this method, but the flag is already true, so it stops there.
             if (!item.HasAccessioningReport)
             {
-                var unique = item.Key;
-
-                var report = SendToReporting(item, unique);
+                var report = SendToReporting(item, item.Key);
                 if (report != null)
                 {
                     item.HasAccessioningReport = true;

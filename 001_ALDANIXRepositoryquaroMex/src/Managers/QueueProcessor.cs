@@ -171,9 +171,7 @@ namespace ALDANIX.Repository.quaroMex.Managers {
                 // ["a","b"] becomes "a,b".
                 if (orderQuestion.Key.ToUpper().StartsWith("QUESTION")) {
                     if (orderQuestion.Value.Type.ToString() == "Array") {
-                        JToken q = order[orderQuestion.Key];
-                        string jo = string.Join(",", q);
-                        order[orderQuestion.Key] = jo;
+                        order[orderQuestion.Key] = string.Join(",", order[orderQuestion.Key]);
                     }
                 }
             }

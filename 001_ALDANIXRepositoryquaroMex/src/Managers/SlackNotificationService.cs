@@ -78,8 +78,7 @@ namespace ALDANIX.Repository.quaroMex.Managers
         {
             // An empty buffer still posts a message, with an empty code block under the client
             // tag.
-            string s = string.Join("\n", Log.ToArray());
-            PostMessage(s);
+            PostMessage(string.Join("\n", Log.ToArray()));
             // The buffer is cleared only after the post returns, so if the upload throws, the
             // messages stay buffered for the next PostBuffer.
             Log.Clear();
@@ -160,11 +159,10 @@ namespace ALDANIX.Repository.quaroMex.Managers
 
         private T LoadFromFile<T>(string filePath)
         {
-            string fileName = filePath;
-            if (!File.Exists(fileName))
+            if (!File.Exists(filePath))
                 return default(T);
 
-            string fileContents = File.ReadAllText(fileName);
+            string fileContents = File.ReadAllText(filePath);
             return Deserialize<T>(fileContents);
         }
 
