@@ -71,8 +71,8 @@ namespace ALDANIX.Repository.quaroMex
                             // "a,b", and are marked as multi-select.
                             if (updateItem[$"question{i}"].Type == JTokenType.Array)
                             {
-                                var consolidateString = from j in updateItem[$"question{i}"].CastToList<JValue>() select Convert.ToString(j);
-                                answer = String.Join(",", consolidateString);
+                                var answers = from j in updateItem[$"question{i}"].CastToList<JValue>() select Convert.ToString(j);
+                                answer = String.Join(",", answers);
                                 question.Type = QuestionType.MultiSelect;
                             }
                             var modelKey = Convert.ToString(updateItem["modelKey"]);
@@ -151,11 +151,11 @@ namespace ALDANIX.Repository.quaroMex
             FillOrderFormInfo(item);
             CorrectDates(item);
 
-            var testOrder = Find(item.Key);
+            var storedOrder = Find(item.Key);
             // An order that is already stored and no longer pending is saved as a TestOrder and
             // removed from here; the pending save is cancelled only when that TestOrder save
             // returns a record.
-            if (testOrder != null && !item.IsPending)
+            if (storedOrder != null && !item.IsPending)
             {
                 if (Entities.AddOrUpdate("TestOrder", item) != null)
                 {
@@ -291,28 +291,28 @@ namespace ALDANIX.Repository.quaroMex
         {
             if (string.IsNullOrEmpty(order.LabContactKey)) return;
 
-            var srv = (LabContactInfo)Entities.Get("LabContact", order.LabContactKey);
+            var labContact = (LabContactInfo)Entities.Get("LabContact", order.LabContactKey);
 
-            order.FillLabContactInfo(srv);
+            order.FillLabContactInfo(labContact);
         }
 
         private void FillOrderPhysicianInfo(PendingOrderInfo order)
         {
             if (string.IsNullOrEmpty(order.PhysicianKey)) return;
 
-            var srv = (PhysicianInfo)Entities.Get("Physician", order.PhysicianKey);
+            var physician = (PhysicianInfo)Entities.Get("Physician", order.PhysicianKey);
 
-            order.FillPhysicianInfo(srv);
+            order.FillPhysicianInfo(physician);
         }
 
         private void FillOrderSecondaryInsuranceInfo(TestOrderInfo order)
         {
             if (string.IsNullOrEmpty(order.SecondaryInsuranceKey)) return;
 
-            var srv = (PatientInsuranceInfo)Entities.Get("PatientInsurance", order.SecondaryInsuranceKey);
-            if (srv != null)
+            var insurance = (PatientInsuranceInfo)Entities.Get("PatientInsurance", order.SecondaryInsuranceKey);
+            if (insurance != null)
             {
-                order.FillSecondaryInsuranceInfo(srv);
+                order.FillSecondaryInsuranceInfo(insurance);
             }
         }
 
@@ -320,10 +320,10 @@ namespace ALDANIX.Repository.quaroMex
         {
             if (string.IsNullOrEmpty(order.PrimaryInsuranceKey)) return;
 
-            var srv = (PatientInsuranceInfo)Entities.Get("PatientInsurance", order.PrimaryInsuranceKey);
-            if (srv != null)
+            var insurance = (PatientInsuranceInfo)Entities.Get("PatientInsurance", order.PrimaryInsuranceKey);
+            if (insurance != null)
             {
-                order.FillPrimaryInsuranceInfo(srv);
+                order.FillPrimaryInsuranceInfo(insurance);
             }
         }
 
@@ -343,26 +343,26 @@ namespace ALDANIX.Repository.quaroMex
         {
             if (string.IsNullOrEmpty(order.OfficialKey)) return;
 
-            var srv = (LabContactInfo)Entities.Get("LabContact", order.OfficialKey);
+            var official = (LabContactInfo)Entities.Get("LabContact", order.OfficialKey);
 
-            order.FillPublicHealthOfficialInfo(srv);
+            order.FillPublicHealthOfficialInfo(official);
         }
 
         private void FillOrderCollectionFacilityInfo(PendingOrderInfo order)
         {
             if (string.IsNullOrEmpty(order.CollectionFacilityKey)) return;
 
-            var srv = (FacilityInfo)Entities.Get("Facility", order.CollectionFacilityKey);
+            var facility = (FacilityInfo)Entities.Get("Facility", order.CollectionFacilityKey);
 
-            order.FillCollectionFacilityInfo(srv);
+            order.FillCollectionFacilityInfo(facility);
         }
         private void FillOrderFacilityInfo(PendingOrderInfo order)
         {
             if (string.IsNullOrEmpty(order.FacilityKey)) return;
 
-            var srv = (FacilityInfo)Entities.Get("Facility", order.FacilityKey);
+            var facility = (FacilityInfo)Entities.Get("Facility", order.FacilityKey);
 
-            order.FillFacilityInfo(srv);
+            order.FillFacilityInfo(facility);
         }
         private void SetFormInfo(PendingOrderInfo order)
         {
