@@ -70,15 +70,15 @@ namespace ALDANIX.Repository.quaroMex.Managers {
             try {
                 // Copies the data into a case-insensitive dictionary and trims string values, so
                 // later key lookups ignore case.
-                Dictionary<string, object> temp = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, object> data = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (KeyValuePair<string, object> row in item.Data) {
                     object value = row.Value;
                     if (value?.GetType() == typeof(string)) {
                         value = value.ToString().Trim();
                     }
-                    temp.Add(row.Key, value);
+                    data.Add(row.Key, value);
                 }
-                item.Data = temp;
+                item.Data = data;
                 item.Data.UpsertValue("CreatedByKey", item.User.Key);
                 item.Data.UpsertValue("CreatedByName", item.User.AddressingName);
                 RunBatchItem(item);
@@ -222,15 +222,15 @@ namespace ALDANIX.Repository.quaroMex.Managers {
                                 defaultIndex = question.BatchFieldIndex;
                             }
                             if (entity.ContainsKey($"question{defaultIndex}")) {
-                                string temp = Convert.ToString(entity[string.Format("question{0}", defaultIndex)]);
+                                string answer = Convert.ToString(entity[string.Format("question{0}", defaultIndex)]);
                                 // A value starting with "[" is read as a JSON list of answers;
                                 // anything else is set as one answer.
-                                if (temp.StartsWith("[")) {
+                                if (answer.StartsWith("[")) {
                                     IEnumerable<string> values = FileCache.Deserialize<IEnumerable<string>>(Convert.ToString(entity[string.Format("question{0}", defaultIndex)]));
                                     question.SetAnswer(values);
                                 }
                                 else {
-                                    question.SetAnswer(temp);
+                                    question.SetAnswer(answer);
                                 }
                             }
                             defaultIndex++;
