@@ -177,18 +177,17 @@ namespace ALDANIX.Repository.quaroMex.Managers
             }
             else
             {
-                var response = JObject.Parse(dataString);
-                return response.ToObject<T>();
+                return JObject.Parse(dataString).ToObject<T>();
             }
         }
         private string Serialize(object obj)
         {
-            var serializer = new JsonSerializerSettings()
+            var serializerSettings = new JsonSerializerSettings()
             {
                 DateFormatHandling = DateFormatHandling.IsoDateFormat,
                 DateTimeZoneHandling = DateTimeZoneHandling.RoundtripKind
             };
-            return JsonConvert.SerializeObject(obj, Newtonsoft.Json.Formatting.Indented, serializer);
+            return JsonConvert.SerializeObject(obj, Newtonsoft.Json.Formatting.Indented, serializerSettings);
         }
     
     }
