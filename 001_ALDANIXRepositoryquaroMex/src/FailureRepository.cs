@@ -80,8 +80,8 @@ namespace ALDANIX.Repository.quaroMex
 		{
 			var logPath = Path.Combine(Directory.GetCurrentDirectory(), "Logs");
 			// A GUID in the name gives each failure its own file, so none overwrite.
-			var fileTime = "ErrorInWorkflow" + Guid.NewGuid().ToString() + ".log";
-			var filePath = Path.Combine(logPath, fileTime);
+			var fileName = "ErrorInWorkflow" + Guid.NewGuid().ToString() + ".log";
+			var filePath = Path.Combine(logPath, fileName);
 			FileCache.DumpToFile(filePath, item);
 			return true;
 		}

@@ -145,7 +145,7 @@ namespace ALDANIX.Repository.quaroMex
                         switch (notification.Type)
                         {
                             case NotificationType.Email:
-                                var attachedToEntities = new JObject();
+                                var parameters = new JObject();
                                 var setting = (NotificationPreferenceInfo)Manager.Get("NotificationPreference", notification.NotificationPreferenceKey);
                                 if (setting == null)
                                 {
@@ -160,7 +160,7 @@ namespace ALDANIX.Repository.quaroMex
                                         notification.Status = NotificationStatus.Failed;
                                         break;
                                     }
-                                    attachedToEntities = JObject.FromObject(user);
+                                    parameters = JObject.FromObject(user);
                                     notification.SendTo = user.EmailAddress;
                                 }
 
@@ -174,7 +174,7 @@ namespace ALDANIX.Repository.quaroMex
                                         // then leaves the switch, so nothing is sent.
                                         break;
                                     }
-                                    attachedToEntities.Add(entityKey.Key, JObject.FromObject(entity));
+                                    parameters.Add(entityKey.Key, JObject.FromObject(entity));
                                 }
                                 if (notification.Status == NotificationStatus.Failed)
                                     break;
@@ -187,7 +187,7 @@ namespace ALDANIX.Repository.quaroMex
                                     Template = notification.Template ?? $"NotificationEmail.{AldanixSettings.ClientCode}.txt",
                                     ToEmail = notification.SendTo,
                                     ToFull = notification.SendTo,
-                                    Parameters = attachedToEntities.ToObject<Dictionary<string, object>>()
+                                    Parameters = parameters.ToObject<Dictionary<string, object>>()
                                 };
                                 Extensions.SendEmail(request, new CancellationToken()).GetAwaiter().GetResult();
 

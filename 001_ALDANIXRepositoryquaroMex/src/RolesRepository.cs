@@ -58,11 +58,11 @@ namespace ALDANIX.Repository.quaroMex
 
         public void Remove(string key)
         {
-            RoleInfo input;
+            RoleInfo removed;
             // The store ignores case, so the upper-cased key still finds an entry stored in mixed
             // case. A null key throws here, before anything is removed. A key that is not found
             // leaves the store unchanged, but it is still dumped.
-            _records.TryRemove(key.ToUpper(), out input);
+            _records.TryRemove(key.ToUpper(), out removed);
             Dump();
         }
 

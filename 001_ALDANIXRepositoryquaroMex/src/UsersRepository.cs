@@ -857,9 +857,9 @@ namespace ALDANIX.Repository.quaroMex
         private string GenerateRandomString(int byteLength = 32)
         {
             //we need to create a byte array then populate it with random data
-            var randomArray = RandomNumberGenerator.Create();
+            var generator = RandomNumberGenerator.Create();
             var randomByteArray = new byte[byteLength];
-            randomArray.GetBytes(randomByteArray);
+            generator.GetBytes(randomByteArray);
 
 
             //we need to return a base64 version of that byte array so it is easily storable
@@ -973,11 +973,11 @@ namespace ALDANIX.Repository.quaroMex
             {
                 var dictInput = (Dictionary<string, BsonValue>)value.RawValue;
                 var dictOutput = new Dictionary<string, object>();
-                foreach(KeyValuePair<string, BsonValue> item1 in dictInput)
+                foreach(KeyValuePair<string, BsonValue> entry in dictInput)
                 {
-                    if (item1.Key != "_type")
+                    if (entry.Key != "_type")
                     {
-                        dictOutput.Add(item1.Key, ConvertBsonValue(item1.Value));
+                        dictOutput.Add(entry.Key, ConvertBsonValue(entry.Value));
                     }
                 }
                 return dictOutput;

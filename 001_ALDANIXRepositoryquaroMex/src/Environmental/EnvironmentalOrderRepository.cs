@@ -353,9 +353,9 @@ namespace ALDANIX.Repository.quaroMex.Environmental
             // refreshed from the form.
             if (string.IsNullOrEmpty(info.FormName) && !string.IsNullOrEmpty(info.FormKey))
             {
-                var tform = FormRepo.Get(info.FormKey);
-                if (tform != null)
-                    info.FormName = tform.Name;
+                var form = FormRepo.Get(info.FormKey);
+                if (form != null)
+                    info.FormName = form.Name;
             }
         }
 

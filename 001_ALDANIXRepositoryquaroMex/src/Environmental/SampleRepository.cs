@@ -194,8 +194,8 @@ namespace ALDANIX.Repository.quaroMex.Environmental
             // tries again.
             if (!item.HasAccessioningReport)
             {
-                var repo = SendToReporting(item, item.Key);
-                if (repo != null)
+                var report = SendToReporting(item, item.Key);
+                if (report != null)
                 {
                     item.HasAccessioningReport = true;
                     AddOrUpdate(item);
