@@ -47,8 +47,7 @@ namespace ALDANIX.Repository.quaroMex
 				new FieldFilterInfo {FieldName = "InternalStatus", Operator = FieldFilterOperator.Equals, Values = new List<object> { (int)InternalStatus.Preview }},
 				new FieldFilterInfo {FieldName = "InternalType", Operator = FieldFilterOperator.Equals, Values = new List<object> { (int)FacilityType.Epi }}
 			};
-			// Every filter must match for a record to be removed, judging by the three conditions
-			// named in the comment.
+			// Every filter must match for a record to be removed.
 			var records = Lookup(filters);
 			foreach (var record in records)
 			{
