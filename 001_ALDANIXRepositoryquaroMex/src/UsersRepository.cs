@@ -174,8 +174,7 @@ namespace ALDANIX.Repository.quaroMex
 
         public UserItem GetCompleteUser(string key)
         {
-            var item = FetchFirst(x => x.Key == key.ToUpper());
-            return item;
+            return FetchFirst(x => x.Key == key.ToUpper());
         }
 
         public void Update(UserInfo item)
@@ -858,9 +857,9 @@ namespace ALDANIX.Repository.quaroMex
         private string GenerateRandomString(int byteLength = 32)
         {
             //we need to create a byte array then populate it with random data
-            var randomArray = RandomNumberGenerator.Create();
+            var generator = RandomNumberGenerator.Create();
             var randomByteArray = new byte[byteLength];
-            randomArray.GetBytes(randomByteArray);
+            generator.GetBytes(randomByteArray);
 
 
             //we need to return a base64 version of that byte array so it is easily storable
@@ -966,8 +965,7 @@ namespace ALDANIX.Repository.quaroMex
                 var result = new List<object>();
                 foreach(var item in bsonList)
                 {
-                    var item2 = ConvertBsonValue(item);
-                    result.Add(item2);
+                    result.Add(ConvertBsonValue(item));
                 }
                 return result;
             }
@@ -975,12 +973,11 @@ namespace ALDANIX.Repository.quaroMex
             {
                 var dictInput = (Dictionary<string, BsonValue>)value.RawValue;
                 var dictOutput = new Dictionary<string, object>();
-                foreach(KeyValuePair<string, BsonValue> item1 in dictInput)
+                foreach(KeyValuePair<string, BsonValue> entry in dictInput)
                 {
-                    if (item1.Key != "_type")
+                    if (entry.Key != "_type")
                     {
-                        var item3 = ConvertBsonValue(item1.Value);
-                        dictOutput.Add(item1.Key, item3);
+                        dictOutput.Add(entry.Key, ConvertBsonValue(entry.Value));
                     }
                 }
                 return dictOutput;

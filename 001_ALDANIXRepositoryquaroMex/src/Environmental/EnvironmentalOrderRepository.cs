@@ -203,9 +203,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                     reportableItem.AttachedFiles = new Dictionary<string, byte[]>();
                 }
 
-                var addedReport = Reports.AddReport(report);
-
-                return addedReport;
+                return Reports.AddReport(report);
             }
             catch (Exception e)
             {
@@ -355,9 +353,9 @@ namespace ALDANIX.Repository.quaroMex.Environmental
             // refreshed from the form.
             if (string.IsNullOrEmpty(info.FormName) && !string.IsNullOrEmpty(info.FormKey))
             {
-                var tform = FormRepo.Get(info.FormKey);
-                if (tform != null)
-                    info.FormName = tform.Name;
+                var form = FormRepo.Get(info.FormKey);
+                if (form != null)
+                    info.FormName = form.Name;
             }
         }
 
@@ -545,9 +543,8 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                         new FieldFilterInfo
                         {
                             // Orders submitted in the last 24 hours from now, not since midnight.
-                            // The meaning of operator 10 lives in Lookup.
                             FieldName = nameof(EnvironmentalOrderInfo.DateSubmitted),
-                            Operator = 10,
+                            Operator = (int)FilterOperator.GreaterThan,
                             Values = new List<object>
                             {
                                 DateTime.UtcNow.AddDays(-1),
@@ -562,7 +559,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                         new FieldFilterInfo
                         {
                             FieldName = nameof(ReportInfo.DateReceived),
-                            Operator = 10,
+                            Operator = (int)FilterOperator.GreaterThan,
                             Values = new List<object>
                             {
                                 DateTime.UtcNow.AddDays(-1),
@@ -571,7 +568,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
                         new FieldFilterInfo
                         {
                             FieldName = nameof(ReportInfo.TypeOfReport),
-                            Operator = 2,
+                            Operator = (int)FilterOperator.Equals,
                             Values = new List<object>
                             {
                                 "Final",

@@ -194,8 +194,8 @@ namespace ALDANIX.Repository.quaroMex.Environmental
             // tries again.
             if (!item.HasAccessioningReport)
             {
-                var repo = SendToReporting(item, item.Key);
-                if (repo != null)
+                var report = SendToReporting(item, item.Key);
+                if (report != null)
                 {
                     item.HasAccessioningReport = true;
                     AddOrUpdate(item);
@@ -479,7 +479,7 @@ namespace ALDANIX.Repository.quaroMex.Environmental
             var patient = Patients.Find(order.PatientKey);
             if (patient == null)
             {
-                patient = (PatientInfo)Patients.FetchFirst("LimsPID", order.PatientKey);
+                patient = Patients.FetchFirst("LimsPID", order.PatientKey);
                 if (patient != null)
                 {
                     order.PatientKey = patient.Key;

@@ -70,17 +70,17 @@ namespace ALDANIX.Repository.quaroMex.Managers {
             try {
                 // Copies the data into a case-insensitive dictionary and trims string values, so
                 // later key lookups ignore case.
-                Dictionary<string, object> temp = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, object> data = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (KeyValuePair<string, object> row in item.Data) {
                     object value = row.Value;
                     if (value?.GetType() == typeof(string)) {
                         value = value.ToString().Trim();
                     }
-                    temp.Add(row.Key, value);
+                    data.Add(row.Key, value);
                 }
-                item.Data = temp;
-                ((Dictionary<string, object>)item.Data).UpsertValue("CreatedByKey", item.User.Key);
-                ((Dictionary<string, object>)item.Data).UpsertValue("CreatedByName", item.User.AddressingName);
+                item.Data = data;
+                item.Data.UpsertValue("CreatedByKey", item.User.Key);
+                item.Data.UpsertValue("CreatedByName", item.User.AddressingName);
                 RunBatchItem(item);
             }
             catch (Exception ex) {
@@ -171,9 +171,7 @@ namespace ALDANIX.Repository.quaroMex.Managers {
                 // ["a","b"] becomes "a,b".
                 if (orderQuestion.Key.ToUpper().StartsWith("QUESTION")) {
                     if (orderQuestion.Value.Type.ToString() == "Array") {
-                        JToken q = order[orderQuestion.Key];
-                        string jo = string.Join(",", q);
-                        order[orderQuestion.Key] = jo;
+                        order[orderQuestion.Key] = string.Join(",", order[orderQuestion.Key]);
                     }
                 }
             }
@@ -224,15 +222,15 @@ namespace ALDANIX.Repository.quaroMex.Managers {
                                 defaultIndex = question.BatchFieldIndex;
                             }
                             if (entity.ContainsKey($"question{defaultIndex}")) {
-                                string temp = Convert.ToString(entity[string.Format("question{0}", defaultIndex)]);
+                                string answer = Convert.ToString(entity[string.Format("question{0}", defaultIndex)]);
                                 // A value starting with "[" is read as a JSON list of answers;
                                 // anything else is set as one answer.
-                                if (temp.StartsWith("[")) {
+                                if (answer.StartsWith("[")) {
                                     IEnumerable<string> values = FileCache.Deserialize<IEnumerable<string>>(Convert.ToString(entity[string.Format("question{0}", defaultIndex)]));
                                     question.SetAnswer(values);
                                 }
                                 else {
-                                    question.SetAnswer(temp);
+                                    question.SetAnswer(answer);
                                 }
                             }
                             defaultIndex++;
