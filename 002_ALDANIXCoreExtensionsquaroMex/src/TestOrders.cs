@@ -303,7 +303,6 @@ namespace ALDANIX.CoreExtensions.quaroMex
 
         private async Task<string> SendToReporting(TestOrderInfo reportableItem, string unique)
         {
-            var fileLocation = this.Settings.ReportingServiceLocation;
             // The template name is the upper-cased state code, so StateCode must not be null. The
             // data object is the order's extended property set.
             ReportCreationRequest reportRequest = new ReportCreationRequest() { DataObject = reportableItem.ExtendObjectProperties(), Template=this.Settings.StateCode.ToUpper() };
