@@ -116,10 +116,10 @@ namespace LabWebPortalCore.Requests.BatchUpload
             var prefix = field.Field.Replace("Key", "");
             if (modelField.LookupOptions?.AllowAdd ?? false)
             {
-                var IMFConfigForm = FormRepo.GetFormOnly(modelField.LookupOptions.FormId);
-                var IMFConfigModel = FormRepo.GetModel(IMFConfigForm.ModelKey);
-                var IMFConfigFields = IMFConfigModel.Fields.Deserialize<Dictionary<string, ModelFieldInfoTemplate>>();
-                foreach (var child in IMFConfigFields)
+                var lookupForm = FormRepo.GetFormOnly(modelField.LookupOptions.FormId);
+                var lookupModel = FormRepo.GetModel(lookupForm.ModelKey);
+                var lookupFields = lookupModel.Fields.Deserialize<Dictionary<string, ModelFieldInfoTemplate>>();
+                foreach (var child in lookupFields)
                 {
                     if (!child.Value.Options.ReadOnly)
                     {

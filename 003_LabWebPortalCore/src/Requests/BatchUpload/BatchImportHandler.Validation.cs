@@ -458,11 +458,11 @@ namespace LabWebPortalCore.Requests.BatchUpload
             List<string> errorList = new List<string>();
             output = null;
             DateTime checking = DateTime.MinValue;
-            var parsed = DateTime.TryParse(Convert.ToString(input), out DateTime out2);
+            var parsed = DateTime.TryParse(Convert.ToString(input), out DateTime parsedInput);
             if (parsed) //when parsing time from datetime offset info will be lost
             {
                 // Seconds are kept but milliseconds and the time-zone kind are dropped.
-                checking = new DateTime(out2.Year, out2.Month, out2.Day, out2.Hour, out2.Minute, out2.Second, DateTimeKind.Unspecified);
+                checking = new DateTime(parsedInput.Year, parsedInput.Month, parsedInput.Day, parsedInput.Hour, parsedInput.Minute, parsedInput.Second, DateTimeKind.Unspecified);
                 if (field.Type == "dateTimePicker")
                 {
                     var userOffset = DateTimeOffset.Parse(UserLocalTime.Replace("'", ""));
@@ -650,13 +650,13 @@ namespace LabWebPortalCore.Requests.BatchUpload
             var gridColumn = BatchProgram?.Fields.FirstOrDefault(f => f.Key == fieldName);
             if (gridColumn != null)
             {
-                string maker = "";
+                string groupCaption = "";
                 field.GridColumn = gridColumn;
                 if (gridColumn.Groups.Any())
                 {
-                    maker = BatchProgram.Fields.FirstOrDefault(f => f.Key == gridColumn.Groups.First())?.Label ?? maker;
+                    groupCaption = BatchProgram.Fields.FirstOrDefault(f => f.Key == gridColumn.Groups.First())?.Label ?? groupCaption;
                 }
-                field.Caption = maker;
+                field.Caption = groupCaption;
             }
             if (!string.IsNullOrEmpty(field.DataParams?.DataRequestKey))
             {
@@ -664,9 +664,9 @@ namespace LabWebPortalCore.Requests.BatchUpload
             }
             if(!string.IsNullOrEmpty(field.LookupOptions?.FormId))
             {
-                var IMFConfigForm = FormRepo.GetFormOnly(field.LookupOptions?.FormId);
-                var IMFConfigModel = FormRepo.GetModel(IMFConfigForm.ModelKey);
-                field.ModelFields = IMFConfigModel.Fields.Deserialize<Dictionary<string, ModelFieldInfoTemplate>>();
+                var lookupForm = FormRepo.GetFormOnly(field.LookupOptions?.FormId);
+                var lookupModel = FormRepo.GetModel(lookupForm.ModelKey);
+                field.ModelFields = lookupModel.Fields.Deserialize<Dictionary<string, ModelFieldInfoTemplate>>();
                 foreach(var keyPair in field.ModelFields)
                 {
                     // Child fields of a linked form are filled recursively, which also loads their
@@ -828,13 +828,13 @@ namespace LabWebPortalCore.Requests.BatchUpload
                             }
 
                         }
-                        foreach (var key in record)
+                        foreach (var entry in record)
                         {
-                            if (key.Key.ToLower().StartsWith($"{searchEntity}.".ToLower()))
+                            if (entry.Key.ToLower().StartsWith($"{searchEntity}.".ToLower()))
                             {
-                                var nextKeys = key.Key.Split('.');
+                                var nextKeys = entry.Key.Split('.');
                                 var entityKey = nextKeys[1];
-                                var value = key.Value;
+                                var value = entry.Value;
                                 // Only the part after the first dot is used, so "physician.a.b" is
                                 // stored as "a".
                                 entityDatarecord[entityKey] = Convert.ToString(value)?.Trim();
@@ -852,13 +852,13 @@ namespace LabWebPortalCore.Requests.BatchUpload
         /// </summary>
         private void RecheckEntitysForDraftRecords()
         {
-            foreach (var draftPair in Rechecks)
+            foreach (var recheckPair in Rechecks)
             {
                 bool dirty = false;
-                var draftInfo = draftPair.Value;
-                if (!string.IsNullOrEmpty(draftInfo.Key))
+                var recheck = recheckPair.Value;
+                if (!string.IsNullOrEmpty(recheck.Key))
                 {
-                    var jItem = Manager.GetAsJObject(draftInfo.RepoName, draftInfo.Key);
+                    var jItem = Manager.GetAsJObject(recheck.RepoName, recheck.Key);
                     if (jItem != null)
                     {
                         string jsonData = jItem.ToString();
@@ -874,7 +874,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                         }
                         if (dirty)
                         {
-                            Manager.AddOrUpdateNoJournal(draftInfo.RepoName, JObject.Parse(jsonData));
+                            Manager.AddOrUpdateNoJournal(recheck.RepoName, JObject.Parse(jsonData));
                         }
                     }
                 }
