@@ -47,7 +47,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                     {
                         return null;
                     }
-                    var converted = ((JToken)item).ToObject<Dictionary<string, object>>();
+                    var converted = item.ToObject<Dictionary<string, object>>();
                     // Rebuilt with a case-insensitive comparer so field lookups ignore case in the
                     // incoming JSON property names.
                     var record = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -59,8 +59,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                     var entityData = GetEntityDataFromRecord(record);
 
                     record.Add("ENTITYDATA", entityData);
-                    var val = await ProcessSubmitRecord(record).ConfigureAwait(false);
-                    var errors = val;
+                    var errors = await ProcessSubmitRecord(record).ConfigureAwait(false);
 
                     record["errors"] = errors;
 
@@ -85,7 +84,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                     batchItem.TotalNumberInBatch = total;
                     // Items are numbered from 1 and zero-padded to three digits, for example 7
                     // becomes "007". Larger numbers simply grow wider, for example 1234.
-                    batchItem.Log = (count++).ToString($"D{3}");
+                    batchItem.Log = (count++).ToString("D3");
                     // Items are queued only after the total is known, so each one carries the
                     // final TotalNumberInBatch.
                     Queue.QueueBatchItem(batchItem, 0);

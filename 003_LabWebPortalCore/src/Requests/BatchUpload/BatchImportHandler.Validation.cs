@@ -261,7 +261,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
         /// </summary>
         private bool CalculateCondition(ModelCalculateInfo info, Dictionary<string, object> entity)
         {
-            var value = info.Value; ;
+            var value = info.Value;
             var op = info.Operator;
             var fieldName = info.Field;
             if (!entity.ContainsKey(fieldName))
@@ -405,11 +405,11 @@ namespace LabWebPortalCore.Requests.BatchUpload
             {
                 foreach (var param in fieldModelField.DataParams.Filter)
                 {
-                    if (((List<object>)param.Values).Any())
+                    if (param.Values.Any())
                     {
                         // The filter's first value names another field of the entity, written with
                         // a leading "@". An empty value in that field rejects the lookup.
-                        var paramKey = Convert.ToString(((List<object>)param.Values).First()).Replace("@", "");
+                        var paramKey = Convert.ToString(param.Values.First()).Replace("@", "");
                         var paramValue = Convert.ToString(entity[paramKey]);
                         if (string.IsNullOrEmpty(paramValue))
                         {
@@ -458,7 +458,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
             List<string> errorList = new List<string>();
             output = null;
             DateTime checking = DateTime.MinValue;
-            var parsed = DateTime.TryParse(Convert.ToString(input), out DateTime parsedInput);
+            var parsed = DateTime.TryParse(input, out DateTime parsedInput);
             if (parsed) //when parsing time from datetime offset info will be lost
             {
                 // Seconds are kept but milliseconds and the time-zone kind are dropped.
@@ -489,7 +489,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
             else
             {
                 // Blank input gives a null output and no error.
-                if (!string.IsNullOrEmpty(Convert.ToString(input)))
+                if (!string.IsNullOrEmpty(input))
                 {
                     output = null;
                     errorList.Add($"{caption}: {field.Options.Label} - Invalid Date");
@@ -562,7 +562,6 @@ namespace LabWebPortalCore.Requests.BatchUpload
         /// </summary>
         private void ValidateLookupFieldDependency(Dictionary<string, object> entity, ModelLookupFieldInfo field, JObject item, string baseField)
         {
-            var modelFields = this.ModelFields;
             if (field.Settings.CalculateVariables.Any() && field.Settings.Behaviours.Any())//Check Dependent Calculations
             {
                 var conditions = new Dictionary<string, bool>();
@@ -579,7 +578,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 }
                 foreach (var behaviour in field.Settings.Behaviours)
                 {
-                    ProcessBehaviour(behaviour, conditions, entity, modelFields);
+                    ProcessBehaviour(behaviour, conditions, entity, ModelFields);
                 }
             }
         }
@@ -683,8 +682,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
             // A checkbox group with no preset values takes its options from the lookup data.
             if (field.Type?.ToLower() == "checkboxgroup" && field.DataParams != null && (field.DataParams.Values == null || field.DataParams.Values.Any() == false))
             {
-                var tempData=StripFieldValues(field);
-                field.DataParams.Values = tempData;
+                field.DataParams.Values = StripFieldValues(field);
             }
             return true;
         }
@@ -692,9 +690,8 @@ namespace LabWebPortalCore.Requests.BatchUpload
         {
             if (field.DataRequest != null)
             {
-                var validData = field.SearchData;
                 var result = new List<string>();
-                foreach (var data in validData)
+                foreach (var data in field.SearchData)
                 {
                     var property = data.GetType().GetProperty(field.DataParams.DisplayField, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                     var entry = Convert.ToString(property.GetValue(data));
@@ -706,8 +703,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                         {
                             // A default entry replaces all others, so the group's only option is
                             // that default.
-                            result = new List<string> { entry };
-                            return result;
+                            return new List<string> { entry };
                         }
                     }
                     result.Add(entry);

@@ -100,7 +100,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                         return null;
                     }
                     var record = row.ConvertToDictionary();
-                    var val = await ProcessRecord(record).ConfigureAwait(false);
+                    await ProcessRecord(record).ConfigureAwait(false);
                     // Set after processing, so the line number is never treated as a form field
                     // during validation.
                     record["SpreadsheetLineNumber"] = rowNumber;
