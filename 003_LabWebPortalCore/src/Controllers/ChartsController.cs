@@ -148,9 +148,9 @@ namespace LabWebPortalCore.Controllers
 
                 // Pads today and the 29 days before it with zero counts. The same text matching is
                 // used, on "dd MMM yyyy".
-                for (int months = 0; months < 30; months++)
+                for (int days = 0; days < 30; days++)
                 {
-                  var newDate = DateTime.Today.AddDays(-months);
+                  var newDate = DateTime.Today.AddDays(-days);
                   string dateString = $"{newDate:dd MMM} {newDate.Year}";
 
                   if (dayClauses.Any(c => $"{c.Key:dd MMM} {c.Key.Year}" == dateString))
