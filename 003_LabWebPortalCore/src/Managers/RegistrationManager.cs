@@ -72,7 +72,7 @@ namespace LabWebPortalCore.Managers
             {
                 var guid = form["f3-guid"];
 
-                var result = CancelUserByClientKey(guid);
+                CancelUserByClientKey(guid);
 
                 return new OkResult();
             }
@@ -113,7 +113,7 @@ namespace LabWebPortalCore.Managers
             {
                 var guid = form["f3-guid"];
 
-                var result = CancelUserByClientKey(guid);
+                CancelUserByClientKey(guid);
 
                 return new OkResult();
             }
@@ -137,12 +137,12 @@ namespace LabWebPortalCore.Managers
 
         public static IActionResult SAMLRegisterNewUser(string token, string xmlRegistrationInfo)
         {
-            var stNamesTestObject = new StringReader(xmlRegistrationInfo);
+            var reader = new StringReader(xmlRegistrationInfo);
 
             var serializer = new XmlSerializer(typeof(F3UserRegistration));
 
             //This is the collection of registration items
-            var result = serializer.Deserialize(stNamesTestObject) as F3UserRegistration;
+            var result = serializer.Deserialize(reader) as F3UserRegistration;
 
             var attributes = new Dictionary<string, string>();
 
@@ -212,7 +212,7 @@ namespace LabWebPortalCore.Managers
         public static IActionResult Register(UserInfo request)
         {
             
-            var result = Users.Register(request) as MessageResponse;
+            var result = Users.Register(request);
 
             request.Password = null;
             request.PasswordConfirmation = null;
@@ -248,7 +248,7 @@ namespace LabWebPortalCore.Managers
                 Parameters = jObject.ToObject<Dictionary<string, object>>()
             };
 
-            var result = await Extensions.SendEmail(emailRequest).ConfigureAwait(false);
+            await Extensions.SendEmail(emailRequest).ConfigureAwait(false);
         }
 
         private static async Task SendRegistrationEmailToAdmin(UserInfo registration)
@@ -298,7 +298,7 @@ namespace LabWebPortalCore.Managers
                 Parameters = jObject.ToObject<Dictionary<string, object>>()
             };
 
-            var result = await Extensions.SendEmail(emailRequest).ConfigureAwait(false);
+            await Extensions.SendEmail(emailRequest).ConfigureAwait(false);
         }
 
 
@@ -315,9 +315,7 @@ namespace LabWebPortalCore.Managers
                     Template = "Registration." + Settings.ClientCode
                 };
 
-                var result = Extensions.CreatePdf(request).GetAwaiter().GetResult();
-
-                return result;
+                return Extensions.CreatePdf(request).GetAwaiter().GetResult();
             }
             catch(Exception ex)
             {
