@@ -58,11 +58,10 @@ namespace LabWebPortalCore.Managers
             try
             {
 
-                var regpath = Path.Combine(AppPath, filename ?? "");
+                var dllPath = Path.Combine(AppPath, filename ?? "");
                 var context = AssemblyLoadContext.Default;
-                Assembly lib = context.LoadFromAssemblyPath(regpath);
-                var obj = lib.CreateInstance(ns, true);
-                return obj;
+                Assembly lib = context.LoadFromAssemblyPath(dllPath);
+                return lib.CreateInstance(ns, true);
             }
             catch(Exception)
             {
