@@ -98,9 +98,7 @@ namespace LabWebPortalCore.Controllers
 
                 // The handler's IActionResult is returned unchanged, so that handler decides the
                 // whole response for a validated user.
-                var result = await _mediator.Send(clientValidate, cancellationToken).ConfigureAwait(false);
-
-                return result;
+                return await _mediator.Send(clientValidate, cancellationToken).ConfigureAwait(false);
             }
 
             // This branch is reached only if the authorization filter let an unauthenticated user
