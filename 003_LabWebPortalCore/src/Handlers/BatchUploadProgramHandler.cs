@@ -27,12 +27,12 @@ namespace LabWebPortalCore.Handlers
             // A template is listed only when its key matches the UniqueId of one of the default
             // role's batch upload permissions.
             var permissions = request.User.DefaultRole.BatchUploadPermissions;
-            var br = Repo.GetAll()
+            var templates = Repo.GetAll()
                     .Where(i => permissions.Any(x => x.UniqueId == i.Key))
                     ?.OrderBy(b => b.Name);
 
             // The filter is synchronous, so the sorted result is wrapped in a completed task.
-            return Task.FromResult(br.AsEnumerable());
+            return Task.FromResult(templates.AsEnumerable());
         }
 
         public Task<BatchUploadInfo> Handle(GetBatchTemplateRequest request, CancellationToken cancellationToken)
