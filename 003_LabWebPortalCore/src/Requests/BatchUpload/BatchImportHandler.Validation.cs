@@ -261,7 +261,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
         /// </summary>
         private bool CalculateCondition(ModelCalculateInfo info, Dictionary<string, object> entity)
         {
-            var value = info.Value; ;
+            var value = info.Value;
             var op = info.Operator;
             var fieldName = info.Field;
             if (!entity.ContainsKey(fieldName))
@@ -405,11 +405,11 @@ namespace LabWebPortalCore.Requests.BatchUpload
             {
                 foreach (var param in fieldModelField.DataParams.Filter)
                 {
-                    if (((List<object>)param.Values).Any())
+                    if (param.Values.Any())
                     {
                         // The filter's first value names another field of the entity, written with
                         // a leading "@". An empty value in that field rejects the lookup.
-                        var paramKey = Convert.ToString(((List<object>)param.Values).First()).Replace("@", "");
+                        var paramKey = Convert.ToString(param.Values.First()).Replace("@", "");
                         var paramValue = Convert.ToString(entity[paramKey]);
                         if (string.IsNullOrEmpty(paramValue))
                         {
@@ -458,11 +458,11 @@ namespace LabWebPortalCore.Requests.BatchUpload
             List<string> errorList = new List<string>();
             output = null;
             DateTime checking = DateTime.MinValue;
-            var parsed = DateTime.TryParse(Convert.ToString(input), out DateTime out2);
+            var parsed = DateTime.TryParse(input, out DateTime parsedInput);
             if (parsed) //when parsing time from datetime offset info will be lost
             {
                 // Seconds are kept but milliseconds and the time-zone kind are dropped.
-                checking = new DateTime(out2.Year, out2.Month, out2.Day, out2.Hour, out2.Minute, out2.Second, DateTimeKind.Unspecified);
+                checking = new DateTime(parsedInput.Year, parsedInput.Month, parsedInput.Day, parsedInput.Hour, parsedInput.Minute, parsedInput.Second, DateTimeKind.Unspecified);
                 if (field.Type == "dateTimePicker")
                 {
                     var userOffset = DateTimeOffset.Parse(UserLocalTime.Replace("'", ""));
@@ -489,7 +489,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
             else
             {
                 // Blank input gives a null output and no error.
-                if (!string.IsNullOrEmpty(Convert.ToString(input)))
+                if (!string.IsNullOrEmpty(input))
                 {
                     output = null;
                     errorList.Add($"{caption}: {field.Options.Label} - Invalid Date");
@@ -562,7 +562,6 @@ namespace LabWebPortalCore.Requests.BatchUpload
         /// </summary>
         private void ValidateLookupFieldDependency(Dictionary<string, object> entity, ModelLookupFieldInfo field, JObject item, string baseField)
         {
-            var modelFields = this.ModelFields;
             if (field.Settings.CalculateVariables.Any() && field.Settings.Behaviours.Any())//Check Dependent Calculations
             {
                 var conditions = new Dictionary<string, bool>();
@@ -579,7 +578,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                 }
                 foreach (var behaviour in field.Settings.Behaviours)
                 {
-                    ProcessBehaviour(behaviour, conditions, entity, modelFields);
+                    ProcessBehaviour(behaviour, conditions, entity, ModelFields);
                 }
             }
         }
@@ -650,13 +649,13 @@ namespace LabWebPortalCore.Requests.BatchUpload
             var gridColumn = BatchProgram?.Fields.FirstOrDefault(f => f.Key == fieldName);
             if (gridColumn != null)
             {
-                string maker = "";
+                string groupCaption = "";
                 field.GridColumn = gridColumn;
                 if (gridColumn.Groups.Any())
                 {
-                    maker = BatchProgram.Fields.FirstOrDefault(f => f.Key == gridColumn.Groups.First())?.Label ?? maker;
+                    groupCaption = BatchProgram.Fields.FirstOrDefault(f => f.Key == gridColumn.Groups.First())?.Label ?? groupCaption;
                 }
-                field.Caption = maker;
+                field.Caption = groupCaption;
             }
             if (!string.IsNullOrEmpty(field.DataParams?.DataRequestKey))
             {
@@ -664,9 +663,9 @@ namespace LabWebPortalCore.Requests.BatchUpload
             }
             if(!string.IsNullOrEmpty(field.LookupOptions?.FormId))
             {
-                var IMFConfigForm = FormRepo.GetFormOnly(field.LookupOptions?.FormId);
-                var IMFConfigModel = FormRepo.GetModel(IMFConfigForm.ModelKey);
-                field.ModelFields = IMFConfigModel.Fields.Deserialize<Dictionary<string, ModelFieldInfoTemplate>>();
+                var lookupForm = FormRepo.GetFormOnly(field.LookupOptions?.FormId);
+                var lookupModel = FormRepo.GetModel(lookupForm.ModelKey);
+                field.ModelFields = lookupModel.Fields.Deserialize<Dictionary<string, ModelFieldInfoTemplate>>();
                 foreach(var keyPair in field.ModelFields)
                 {
                     // Child fields of a linked form are filled recursively, which also loads their
@@ -683,8 +682,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
             // A checkbox group with no preset values takes its options from the lookup data.
             if (field.Type?.ToLower() == "checkboxgroup" && field.DataParams != null && (field.DataParams.Values == null || field.DataParams.Values.Any() == false))
             {
-                var tempData=StripFieldValues(field);
-                field.DataParams.Values = tempData;
+                field.DataParams.Values = StripFieldValues(field);
             }
             return true;
         }
@@ -692,9 +690,8 @@ namespace LabWebPortalCore.Requests.BatchUpload
         {
             if (field.DataRequest != null)
             {
-                var validData = field.SearchData;
                 var result = new List<string>();
-                foreach (var data in validData)
+                foreach (var data in field.SearchData)
                 {
                     var property = data.GetType().GetProperty(field.DataParams.DisplayField, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                     var entry = Convert.ToString(property.GetValue(data));
@@ -706,8 +703,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                         {
                             // A default entry replaces all others, so the group's only option is
                             // that default.
-                            result = new List<string> { entry };
-                            return result;
+                            return new List<string> { entry };
                         }
                     }
                     result.Add(entry);
@@ -828,13 +824,13 @@ namespace LabWebPortalCore.Requests.BatchUpload
                             }
 
                         }
-                        foreach (var key in record)
+                        foreach (var entry in record)
                         {
-                            if (key.Key.ToLower().StartsWith($"{searchEntity}.".ToLower()))
+                            if (entry.Key.ToLower().StartsWith($"{searchEntity}.".ToLower()))
                             {
-                                var nextKeys = key.Key.Split('.');
+                                var nextKeys = entry.Key.Split('.');
                                 var entityKey = nextKeys[1];
-                                var value = key.Value;
+                                var value = entry.Value;
                                 // Only the part after the first dot is used, so "physician.a.b" is
                                 // stored as "a".
                                 entityDatarecord[entityKey] = Convert.ToString(value)?.Trim();
@@ -852,13 +848,13 @@ namespace LabWebPortalCore.Requests.BatchUpload
         /// </summary>
         private void RecheckEntitysForDraftRecords()
         {
-            foreach (var draftPair in Rechecks)
+            foreach (var recheckPair in Rechecks)
             {
                 bool dirty = false;
-                var draftInfo = draftPair.Value;
-                if (!string.IsNullOrEmpty(draftInfo.Key))
+                var recheck = recheckPair.Value;
+                if (!string.IsNullOrEmpty(recheck.Key))
                 {
-                    var jItem = Manager.GetAsJObject(draftInfo.RepoName, draftInfo.Key);
+                    var jItem = Manager.GetAsJObject(recheck.RepoName, recheck.Key);
                     if (jItem != null)
                     {
                         string jsonData = jItem.ToString();
@@ -874,7 +870,7 @@ namespace LabWebPortalCore.Requests.BatchUpload
                         }
                         if (dirty)
                         {
-                            Manager.AddOrUpdateNoJournal(draftInfo.RepoName, JObject.Parse(jsonData));
+                            Manager.AddOrUpdateNoJournal(recheck.RepoName, JObject.Parse(jsonData));
                         }
                     }
                 }
