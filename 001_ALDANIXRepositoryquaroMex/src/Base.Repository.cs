@@ -1834,13 +1834,13 @@ namespace ALDANIX.Repository.quaroMex
 
         #region Timer Event
         private System.Threading.Timer _timer;
-        protected virtual void MinuteTimer(object state)
+        protected virtual void SixHourTimerElapsed(object state)
         {
 
         }
         private void SetupTimer()
         {
-            var timer = new System.Threading.Timer(MinuteTimer);
+            var timer = new System.Threading.Timer(SixHourTimerElapsed);
             DateTime nowTime = DateTime.Now;
             DateTime startTime = DateTime.Now.AddHours(6);
             if (nowTime > startTime)

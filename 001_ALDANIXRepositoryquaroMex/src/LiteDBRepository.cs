@@ -967,12 +967,12 @@ namespace ALDANIX.Repository.quaroMex {
         private bool _isDumping { get; set; }
         private Timer _timer;
 
-        protected virtual void DoSomethingHere(object state) {
+        protected virtual void SixHourTimerElapsed(object state) {
             //should be implemented in derived classes or we should force this not to be virtual
         }
 
         private void SetupTimer() {
-            Timer myTimer = new Timer(DoSomethingHere);
+            Timer myTimer = new Timer(SixHourTimerElapsed);
             DateTime now = DateTime.Now;
             DateTime targetTime = DateTime.Now.AddHours(6);
 
