@@ -1,5 +1,5 @@
 // Stand-in for the external "extension service" that the portal posts e-mails and PDF requests to
-// (client: 001_ALDANIXRepositoryquaroMex/src/ExtensionService.cs over Connectors/SafeConnector.cs).
+// (client: ALDANIX.Repository.quaroMex/src/ExtensionService.cs over Connectors/SafeConnector.cs).
 // Only the calls that the portal's jobs need are here: POST email/send, POST pdf, POST pdf/download
 // and GET QRCode. Request bodies arrive as Newtonsoft JSON (PascalCase names, byte[] as base64).
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the Slack incoming webhook that the portal's error logging posts to
-// (clients: 001_ALDANIXRepositoryquaroMex/src/SlackLogger.cs and SlackClient.cs, which send
+// (clients: ALDANIX.Repository.quaroMex/src/SlackLogger.cs and SlackClient.cs, which send
 // form-encoded "payload=<json>" with WebClient.UploadValues). Every POST, on any path, has its
 // payload appended as one JSON line to a file.
 using System;
